@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+
+using Newtonsoft.Json;
+
+
+namespace PCLMellavan
+{
+	public class StationInfo
+	{
+		public string NERR_Site_ID { get; set; }
+		public string Station_Code { get; set; }
+		public string Station_Name { get; set; }
+		public string Lat_Long { get; set; }
+		public double Latitude { get; set; }
+		public double Longitude { get; set; }
+		public string Status { get; set; }
+		public string Active_Dates { get; set; }
+		public string State { get; set; }
+		public string Reserve_Name { get; set; }
+        private string _Params_Reported;
+		public string Params_Reported 
+        { 
+            get
+            {
+                return _Params_Reported.Replace(",", ", ");
+            }
+            set
+            {
+                _Params_Reported = value;
+            }
+        }
+		public string Real_Time { get; set; }
+	}
+
+
+
+	public class Datum
+	{
+		public DateTime dtLocalDate { get; set; }
+		public DateTime dtUTCDate { get; set; }
+		public string sValue { get; set; }
+	}
+	public class CoastWatchUtility
+	{
+		public static async Task<List<StationInfo>> GetStationCodesAsync()
+		{
+			List<StationInfo> listItems;
+			{
+				listItems = new List<StationInfo>();
+				HttpClient client = new HttpClient();
+				client.DefaultRequestHeaders.Accept.
+					Add(new MediaTypeWithQualityHeaderValue("application/json"));
+				var response = await client.GetStringAsync("https://www.coastdata.example/CoastWatch/api/NERRS/GetStationCodes");
+				var t = JsonConvert.DeserializeObject<List<StationInfo>>(response);
+				return t;
+			}
+		}
+
+        public async static Task<Datum> GetLatestValueAsync(string Station_Code, string sParamName)
+        {
+            Datum returnValue = null;
+            try
+            {
+                List<Datum> listDescriptors = new List<Datum>();
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Accept.
+                        Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                string path = "https://www.coastdata.example/CoastWatch/api/NERRS/SingleParam/" + Station_Code + "/1/" + sParamName;
+                string response = await client.GetStringAsync(path);
+                listDescriptors = JsonConvert.DeserializeObject<List<Datum>>(response);
+                if(listDescriptors.Count==1)
+                {
+                    returnValue = listDescriptors[0];
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return returnValue;
+        }
+
+		public async static Task<List<Datum>> GetLatestSingleParamRangeAsync(string Station_Code, DateTime mindate, DateTime maxdate, string sParamName)
+		{
+			List<Datum> listDescriptors = new List<Datum>();
+			try
+			{
+				HttpClient client = new HttpClient();
+				client.DefaultRequestHeaders.Accept.
+						Add(new MediaTypeWithQualityHeaderValue("application/json"));
+				string path = "https://www.coastdata.example/CoastWatch/api/NERRS/SingleParamRange/" + Station_Code +
+					"/" + mindate.ToString("yyyy-MM-dd HHmmss") + "/" + maxdate.ToString("yyyy-MM-dd HHmmss") + "/" + sParamName;
+				string response = await client.GetStringAsync(path);
+				listDescriptors = JsonConvert.DeserializeObject<List<Datum>>(response);
+			}
+			catch (Exception)
+			{
+			}
+			return listDescriptors;
+		}
+	}
+}

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+
+namespace PCLMellavan
+{
+	public class QueueLimitSize<T> : Queue<T>
+	{
+		public int Size { get; private set; }
+
+		private readonly object syncObject = new object();
+
+		public QueueLimitSize(int size) { Size = size; }
+
+		public void Enqueue(T obj)
+		{
+			base.Enqueue(obj);
+			lock (syncObject)
+			{
+				while (base.Count > Size)
+				{
+					base.Dequeue();
+				}
+			}
+		}
+
+	}
+
+}

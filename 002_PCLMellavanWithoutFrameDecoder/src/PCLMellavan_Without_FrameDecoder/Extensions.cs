@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+
+namespace PCLMellavan
+{
+    public static partial class Extensions
+    {
+        /// <summary>
+        /// Check if an array is the begining part of an another array
+        /// Reference: http://stackoverflow.com/questions/4256490/check-if-a-component-of-a-byte-has-the-specified-content
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="aSelf"></param>
+        /// <param name="aTarget"></param>
+        /// <returns>The start index, which will never be 0</returns>
+        public static int IndexOf<T>(this T[] aSelf, T[] aTarget)
+        {
+            return (IndexOf<T>(aSelf, aTarget, 0u));
+        }
+
+        /// <summary>
+        /// Trim off the last part of the URI. Example: for an URI string of ws://abc.com:86/watch/1is the domain name, this function will return ws://abc.com:86/
+        /// </summary>
+        /// <param name="uri"></param>
+        /// <returns></returns>
+        public static string GetLeftPart(this Uri uri)
+        {
+            return (uri.AbsoluteUri.Remove(uri.AbsoluteUri.IndexOf(uri.AbsolutePath)));
+        }
+    }
+}

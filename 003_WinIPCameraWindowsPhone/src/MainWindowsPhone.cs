@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading.Tasks;
+using Windows.Foundation;
+using Windows.Storage;
+using Windows.UI.Core;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Media.Imaging;
+using Microsoft.Samples.SimpleCommunication;
+
+namespace WinIPCamera
+{
+    public sealed partial class Main : Page, INotifyPropertyChanged
+    {
+        async void RunDisplayVideo(StspMediaSinkProxy smsp)
+        {
+            await Windows.System.Threading.ThreadPool.RunAsync(async delegate
+            {
+                int iTickCount, iTickCount0;
+                bool bOutofMemoryException;
+                iTickCount = Environment.TickCount;
+
+                if (bAudioAvailable && bAudioOn)
+                    SampleAudioDataAsync(smsp) ;
+
+                while (smsp == _smsp && bIsPreviewing)
+                {
+                    iTickCount0 = Environment.TickCount;
+                    bOutofMemoryException = false;
+                    int iTotalTime = bAudioAlarmOn ? 10 : 47;
+                    DateTime t0 = DateTime.Now;
+                    for (int iTime = 0; iTime < iTotalTime; ++iTime)
+                    {
+                        if (qIMRAS.Count < 4)
+                            break;
+
+                        int iTime0 = Environment.TickCount - iTickCount0;
+
+                        await Task.Delay(10).ConfigureAwait(false);
+
+                        int iTime1 = Environment.TickCount - iTickCount0;
+                    }
+                     
+                    int iTime4 = Environment.TickCount - iTickCount0;    
+
+                    if (_uiRASCount % 30 == 0)
+                    {
+                        ulAvailableMemory = (Windows.System.MemoryManager.AppMemoryUsageLimit - Windows.System.MemoryManager.AppMemoryUsage) / ((ulong)1e6);
+                        if (ulAvailableMemory < 20)
+                        {
+                            bStreamingOn = false;
+                            await Task.Delay(600);
+                            ClassLibraryUniversal.Utility.ShowMessageAsync("Low memory." +
+                                "  Please restart the app.  Sorry for this inconvenience");
+                        }
+                        else if (ulAvailableMemory < 30)
+                        {
+                            bStreamingOn = false;
+                            await Task.Delay(600);
+                            bStreamingOn = true;
+                        }
+                    }
+
+                    int iTime5 = Environment.TickCount - iTickCount0;
+                    int iLastWorkingPosition = 0;
+                    try
+                    {
+                        Windows.Storage.Streams.InMemoryRandomAccessStream imras = null;
+                        try
+                        { imras = await Task.Run(() => GetT()); }
+                        catch (OutOfMemoryException) { bOutofMemoryException = true; }
+
+                        int iTime6 = Environment.TickCount - iTickCount0;
+                        if (imras != null && imras.Size > 0)
+                        {
+                            iLastWorkingPosition = 0;
+                            try
+                            {
+                                qIMRAS.Enqueue(imras);
+                                _uiRASCount++;
+                                if (qIMRAS.Count > 4)
+                                    qIMRAS.Dequeue();
+
+                                DateTime t = DateTime.Now;
+                                if (t < dtSnapshotEndTime && t > dtSnapshotPreviousTime + TimeSpan.FromMilliseconds(300))
+                                {
+                                    dtSnapshotPreviousTime = t;
+
+                                    StorageFolder sfPictureFolder = await (KnownFolders.PicturesLibrary.CreateFolderAsync
+                                                                          ("WinIPCamera", CreationCollisionOption.OpenIfExists));
+
+
+                                    StorageFile sfSeqFile = await sfPictureFolder.CreateFileAsync("WIC " + t.ToString("yyMMdd HHmmss fff") + ".jpg",
+                                                                  CreationCollisionOption.ReplaceExisting);
+                                    using (Stream sqfileStream = await sfSeqFile.OpenStreamForWriteAsync())
+                                        await Windows.Storage.Streams.RandomAccessStream.CopyAndCloseAsync(imras.GetInputStreamAt(0), sqfileStream.AsOutputStream());
+                                }
+
+                                int iTime10 = Environment.TickCount - iTickCount0;
+                                uiFrameInterval = (uint)
+                                      (uiFrameInterval * 0.9 + (Environment.TickCount - iTickCount) * 0.1);
+                                iTickCount = Environment.TickCount;
+                                int iTime11 = Environment.TickCount - iTickCount0;
+
+                                await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async delegate
+                                {
+                                    try
+                                    {
+                                        await Task.Delay(1);
+
+                                        if (iConnectionCount > 0)
+                                            sStatus = ClassLibraryUniversal.XRUtils.GetString("streaming_video_");
+                                        else
+                                            sStatus = ClassLibraryUniversal.XRUtils.GetString("slow_updating_due_to_no_connection_");
+
+                                        if (!bPowerSaving)
+                                        {
+                                            biJPEG = new BitmapImage();
+                                            biJPEG.SetSource(imras);
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in updating preview:", ex);
+                                    }
+                                });
+
+                                int iTime20 = Environment.TickCount - iTickCount0;
+                            }
+                            catch (OutOfMemoryException) { bOutofMemoryException = true; }
+                            catch (Exception ex)
+                            {
+                                if (!ex.Message.Contains("0x88982F48"))
+                                    {ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in encoding JPEG in DisplayVideo(). iLastWorkingPosition: " + iLastWorkingPosition, ex);}                                  
+                            }
+                        }
+                    }
+                    catch (OutOfMemoryException) { bOutofMemoryException = true; }
+                    catch (Exception ex)
+                    {
+                        Exception ex1 = ex;
+                        await Task.Delay(300);
+                        ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in encoding JPEG.  ", ex1);
+                    }
+
+                    if (Environment.TickCount - iLastJPEGRequestTimeMS > 10 * 1000 && bBatteryMode)
+                    {
+                        bStreamingOn = false;
+                        sStatus = "Streaming has stopped due to no connection with the battery mode on";
+                        continue;
+                    }
+
+                    if (bOutofMemoryException)
+                    {
+                        sCaptureError = ClassLibraryUniversal.XRUtils.GetString("out_of_memory_during_jpeg_transcoding_win_ip_camera_requires_about_100_mb_memory_for_streaming_video_") +
+                                  ClassLibraryUniversal.XRUtils.GetString("win_ip_camera_has_stopped_streaming_to_free_some_memory_and_will_try_to_restart_");
+                        bStreamingOn = false;
+                        await Task.Delay(3000);
+                        bStreamingOn = true;
+                    }
+                } 
+            });
+        }
+
+        async Task RunSampleAudioDataAsync(StspMediaSinkProxy smsp)
+        {
+            await Windows.System.Threading.ThreadPool.RunAsync(async delegate
+            {
+                try
+                {
+                    var cqAudioFromDevice = new Queue<byte[]>();
+                    while (smsp == _smsp && bIsPreviewing)
+                    {
+                        int iBytes = 0;
+                        cqAudioFromDevice.Clear();
+                        byte[] baData;
+                        while (smsp == _smsp && bIsPreviewing)
+                        {
+                            baData = smsp.GetAudioData();
+
+                            if (baData == null || baData.Length == 0)
+                                break;
+                            cqAudioFromDevice.Enqueue(baData);
+                            iBytes += baData.Length;
+                        }
+
+                        if (iBytes == 0)
+                        {
+                            await Task.Delay(10);
+                            continue;
+                        }
+
+                        byte[] ba = new byte[iBytes];
+                        int i = 0;
+                        foreach (byte[] x in cqAudioFromDevice)
+                        {
+                            Array.Copy(x, 0, ba, i, x.Length);
+                            i += x.Length;
+                        }
+
+                        short[] asiAudio = new short[ba.Length / 2];
+                        Buffer.BlockCopy(ba, 0, asiAudio, 0, ba.Length);
+
+                        if (Environment.TickCount - iAudioUIUpdateLastTimeMS > 300)
+                            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async delegate
+                            {
+                                int n = 0;
+                                foreach (short s in asiAudio)
+                                    n = Math.Max(n, Math.Abs((int)s));
+
+                                iAudioPeak = n;
+                            });
+
+                        foreach (var q in cdAudioDataQueue.Values)
+                        {
+                            while (q.Count > 20)
+                            {
+                                short[] tb;
+                                q.TryDequeue(out tb);
+                            }
+                            q.Enqueue(asiAudio);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in SampleAudioDataAsync():", ex);
+                }
+            });
+        }
+    }
+}
