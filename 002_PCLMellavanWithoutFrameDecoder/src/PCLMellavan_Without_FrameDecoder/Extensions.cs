@@ -19,6 +19,27 @@ namespace PCLMellavan
         }
 
         /// <summary>
+        /// The index of the first occurrence of aTarget in aSelf at or after uiStartIndex, -1 if there is none
+        /// </summary>
+        public static int IndexOf<T>(this T[] aSelf, T[] aTarget, uint uiStartIndex)
+        {
+            EqualityComparer<T> comparer = EqualityComparer<T>.Default;
+            for (int i = (int)uiStartIndex; i <= aSelf.Length - aTarget.Length; i++)
+            {
+                int j = 0;
+                while (j < aTarget.Length && comparer.Equals(aSelf[i + j], aTarget[j]))
+                {
+                    j++;
+                }
+                if (j == aTarget.Length)
+                {
+                    return (i);
+                }
+            }
+            return (-1);
+        }
+
+        /// <summary>
         /// Trim off the last part of the URI. Example: for an URI string of ws://abc.com:86/watch/1is the domain name, this function will return ws://abc.com:86/
         /// </summary>
         /// <param name="uri"></param>
