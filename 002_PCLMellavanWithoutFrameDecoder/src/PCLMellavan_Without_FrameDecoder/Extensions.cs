@@ -46,7 +46,7 @@ namespace PCLMellavan
         /// <returns></returns>
         public static string GetLeftPart(this Uri uri)
         {
-            return (uri.AbsoluteUri.Remove(uri.AbsoluteUri.IndexOf(uri.AbsolutePath)));
+            return (uri.GetLeftPart(UriPartial.Authority));
         }
     }
 }

@@ -268,7 +268,7 @@ namespace PCLMellavan
             // (\s*?=\s*?"(?<param>.*?)"|\s*?=\s*?(?<param>.+?)(\s|$|,)) parameter with double quote or no quope
             // (?<x>regex) named group
             // 
-            Match match = Regex.Match(sSource, sParameterName + "(\\s*?=\\s*?\"(?<param>.*?)\"|\\s*?=\\s*?(?<param>.+?)(\\s|$|,))");
+            Match match = Regex.Match(sSource, "(?<![\\w-])" + sParameterName + "\\s*=\\s*(?:\"(?<param>[^\"]*)\"|(?<param>[^;,\\s]+))");
             if (match.Success)
             {
                 sRet = match.Groups["param"].Captures[0].Value;

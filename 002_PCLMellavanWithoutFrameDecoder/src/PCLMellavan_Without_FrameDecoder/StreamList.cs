@@ -82,6 +82,7 @@ namespace PCLMellavan
                     // Ask the BR to read the bytes into the buffer. 
                     //
                     iBytesRead = br.Read(abBuffer, 0, abBuffer.Length);
+                    if (iBytesRead == 0) break; // the stream has ended
                     //
                     // Ask the BR to write to the buffer, which takes the job realy quick
                     // 

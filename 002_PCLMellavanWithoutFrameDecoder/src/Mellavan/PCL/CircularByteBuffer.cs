@@ -173,7 +173,7 @@ namespace PCLMellavan
 				{
 					await Task.Delay(10);
 				}
-				if (_bDisposed)
+				if (getDataLength() == 0)
 					throw new IOException("Stream has reached the end.");
 				bool bWriteFront;
 				lock (this)
@@ -226,7 +226,7 @@ namespace PCLMellavan
 				else
 				{
 					listData.Capacity = listData.Count + iEndReadingIndex;
-					if (iEndReadingIndex > (abBuffer.Length - _iReadStartIndex))
+					if (iEndReadingIndex >= (abBuffer.Length - _iReadStartIndex))
 					{
 						int iFirstPartLength = abBuffer.Length - _iReadStartIndex;
 						for (int i = _iReadStartIndex; i < abBuffer.Length; i++)
@@ -523,7 +523,7 @@ namespace PCLMellavan
 							return Result;
 						else if (Result == 0)
 						{
-							await Task.Delay(100);
+							Result = -1; // the stream has ended
 						}
 						else
 						{
@@ -573,6 +573,8 @@ namespace PCLMellavan
 								bNewDataAvailable = true;
 								Result += iBuffered;
 							}
+							else
+								Result = -1; // the stream has ended
 						}
 					}
 				}

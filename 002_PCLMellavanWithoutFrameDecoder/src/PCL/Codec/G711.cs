@@ -11,7 +11,7 @@ namespace PCLMellavan
 			byte exponents = PCLUtility.GetBigEndianBits(bComplemented, 1, 3);
 			byte mantissa = PCLUtility.GetBigEndianBits(bComplemented, 4, 4);
 			bool bSign = (bComplemented & 0x80) > 0;
-			Int16 iSample = (Int16)(1 << (0x5 + exponents));
+			Int16 iSample = (Int16)(33 << exponents);
 			iSample += (Int16)(mantissa << (exponents + 1));
 			iSample -= 33;
 			if (bSign) iSample *= -1;
@@ -38,7 +38,7 @@ namespace PCLMellavan
 
 		public static Int16 DecodeG711ALawByte(byte b)
 		{
-			Int16 iSample = 0;
+			Int16 iSample = 1;
 			byte bComplemented = (byte)(b ^ 0xD5); //complemented all the odd bits
 
 			byte exponents = PCLUtility.GetBigEndianBits(bComplemented, 1, 3);
@@ -46,8 +46,8 @@ namespace PCLMellavan
 			bool bSign = (bComplemented & 0x80) > 0;
 
 			if (exponents > 0)
-				iSample = (Int16)(1 << (0x4 + exponents));
-			iSample += (Int16)(mantissa << (exponents + 1));
+				iSample = (Int16)(33 << (exponents - 1));
+			iSample += (Int16)(mantissa << Math.Max((int)exponents, 1));
 			if (bSign) iSample *= -1;
 			iSample *= 8;
 			return iSample;
