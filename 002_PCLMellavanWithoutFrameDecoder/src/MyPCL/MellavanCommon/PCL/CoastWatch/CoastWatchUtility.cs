@@ -46,6 +46,8 @@ namespace PCLMellavan
 	}
 	public class CoastWatchUtility
 	{
+		public static String sCoastWatchURLBase = "https://www.coastdata.example";
+
 		public static async Task<List<StationInfo>> GetStationCodesAsync()
 		{
 			List<StationInfo> listItems;
@@ -54,7 +56,7 @@ namespace PCLMellavan
 				HttpClient client = new HttpClient();
 				client.DefaultRequestHeaders.Accept.
 					Add(new MediaTypeWithQualityHeaderValue("application/json"));
-				var response = await client.GetStringAsync("https://www.coastdata.example/CoastWatch/api/NERRS/GetStationCodes");
+				var response = await client.GetStringAsync(sCoastWatchURLBase + "/CoastWatch/api/NERRS/GetStationCodes");
 				var t = JsonConvert.DeserializeObject<List<StationInfo>>(response);
 				return t;
 			}
@@ -69,7 +71,7 @@ namespace PCLMellavan
                 HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Accept.
                         Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                string path = "https://www.coastdata.example/CoastWatch/api/NERRS/SingleParam/" + Station_Code + "/1/" + sParamName;
+                string path = sCoastWatchURLBase + "/CoastWatch/api/NERRS/SingleParam/" + Station_Code + "/1/" + sParamName;
                 string response = await client.GetStringAsync(path);
                 listDescriptors = JsonConvert.DeserializeObject<List<Datum>>(response);
                 if(listDescriptors.Count==1)
@@ -91,7 +93,7 @@ namespace PCLMellavan
 				HttpClient client = new HttpClient();
 				client.DefaultRequestHeaders.Accept.
 						Add(new MediaTypeWithQualityHeaderValue("application/json"));
-				string path = "https://www.coastdata.example/CoastWatch/api/NERRS/SingleParamRange/" + Station_Code +
+				string path = sCoastWatchURLBase + "/CoastWatch/api/NERRS/SingleParamRange/" + Station_Code +
 					"/" + mindate.ToString("yyyy-MM-dd HHmmss") + "/" + maxdate.ToString("yyyy-MM-dd HHmmss") + "/" + sParamName;
 				string response = await client.GetStringAsync(path);
 				listDescriptors = JsonConvert.DeserializeObject<List<Datum>>(response);
