@@ -48,5 +48,24 @@ namespace PCLMellavan
         {
             return (uri.GetLeftPart(UriPartial.Authority));
         }
+
+        /// <summary>
+        /// True when the string is an integer number
+        /// </summary>
+        public static bool IsInt(this string s)
+        {
+            int i;
+            return (int.TryParse(s, out i));
+        }
+
+        /// <summary>
+        /// The integer number in the string, 0 when it is none
+        /// </summary>
+        public static int ToInt(this string s)
+        {
+            int i;
+            int.TryParse(s, out i);
+            return (i);
+        }
     }
 }
