@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using PCLMellavan.NVT;
 using PCLMellavan;
 using Windows.Networking.Sockets;
-using PCLMellavan.NVT.H265;
+using static PCLMellavan.NVT.H265;
 using Nito.AsyncEx;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;

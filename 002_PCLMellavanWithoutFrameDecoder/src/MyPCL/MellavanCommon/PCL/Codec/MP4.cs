@@ -14,7 +14,7 @@ namespace PCLMellavan
 		}
 	}
 
-	public class MP4Box
+	public partial class MP4Box
 	{
 		public byte[] abType;
 		private uint uiSize { get; set; }
@@ -121,7 +121,7 @@ namespace PCLMellavan
 		}
 	}
 
-	public class FileTypeBox : MP4Box
+	public partial class FileTypeBox : MP4Box
 	{
 		public FileTypeBox() : base("ftyp") { }
 		
