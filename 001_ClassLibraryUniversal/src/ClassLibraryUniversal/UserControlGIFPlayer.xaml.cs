@@ -11,7 +11,7 @@ namespace ClassLibraryUniversal
 {
     public sealed partial class UserControlGIFPlayer : UserControl
     {
-        private boolClass bDisposed = new boolClass();
+        private boolClass bDisposed = new boolClass(false);
         StorageFile _sfGIF = null;
 
         [EditorBrowsable(EditorBrowsableState.Always)]

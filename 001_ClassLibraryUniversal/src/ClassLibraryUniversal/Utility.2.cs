@@ -36,7 +36,7 @@ namespace ClassLibraryUniversal
 		/// Logs the message.
 		/// </summary>
 		/// <param name="sMessage">The message.</param>
-		static async void LogMessageJsonAsync(String sMessage)
+		public static async void LogMessageJsonAsync(String sMessage)
 		{
 			try
 			{
@@ -211,7 +211,7 @@ namespace ClassLibraryUniversal
 		/// </summary>
 		/// <param name="sFolder">The s path.</param>
 		/// <param name="sEntry">The s entry.</param>
-		async public static void AddLogAsync(string sFolder, string sLogFileName, string sEntry)
+		async public static void AddLogAsync(string sLogFileName, string sEntry, string sFolder = "local")
 		{
 			//https://msdn.microsoft.com/en-us/library/windows/apps/mt299148.aspx
 			//Apps should not assume exclusive read/write access to their local data (%LOCALAPPDATA% 

@@ -21,7 +21,7 @@ namespace ClassLibraryUniversal
     public static partial class Utility
     {
 
-        public static async void ShowMessageAsync(string sMessage)
+        public static async Task ShowMessageAsync(string sMessage)
         {
             try
             {

@@ -15,34 +15,34 @@ namespace ClassLibraryUniversal
 {
     public static partial class Utility
     {
-        public static void PresentSharingUI(CMyData cmyData)
+        public static void PresentSharingUI(string sAdFreeLicenseStatusKey, string seMailAddress)
         {
-            string sBody = Utility.GetFeedbackBody(cmyData.sFlickrDownloaderFlickrSecret, cmyData.sAdFreeLicenseStatusKey);
+            string sBody = new StreamReader(GetStreamFromResourceFile("ClassLibraryUniversal.Assets.Feedback.html", typeof(Utility))).ReadToEnd();
 
             DataTransferManager.GetForCurrentView().DataRequested += (sender, e) =>
             {
                 DataRequest request = e.Request;
-                request.Data.Properties.Title = "Feedback for " + Utility.GetAppNameVer(cmyData.sAdFreeLicenseStatusKey);
-                if (String.IsNullOrEmpty(cmyData.seMailAddress))
+                request.Data.Properties.Title = "Feedback for " + Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
+                if (String.IsNullOrEmpty(seMailAddress))
                 {
-                    cmyData.seMailAddress = "support@feedback.example";
+                    seMailAddress = "support@feedback.example";
                 }
-                sBody = "Please send to: " + cmyData.seMailAddress + System.Environment.NewLine + "<hr>" + System.Environment.NewLine + sBody;
+                sBody = "Please send to: " + seMailAddress + System.Environment.NewLine + "<hr>" + System.Environment.NewLine + sBody;
                 request.Data.Properties.Description = "Please email to support@feedback.example";
 
                 // From https://code.msdn.microsoft.com/windowsapps/Share-a-link-from-your-aa51079f/view/SourceCode
                 request.Data.SetHtmlFormat(HtmlFormatHelper.CreateHtmlFormat(sBody));
 
                 // Share source is optional.  You can customize this or remove it.
-                request.Data.Properties.ApplicationName = Utility.GetAppNameVer(cmyData.sAdFreeLicenseStatusKey);
+                request.Data.Properties.ApplicationName = Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                 request.Data.Properties.ContentSourceApplicationLink = Utility.GetAppUri();
 
                 sender.DataRequested += (dtm, dre) =>
                 {
                     request = dre.Request;
-                    request.Data.Properties.Title = Utility.GetAppNameVer(cmyData.sAdFreeLicenseStatusKey);
+                    request.Data.Properties.Title = Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                     request.Data.Properties.Description = "I'd like to share this app with you.";
-                    request.Data.Properties.ApplicationName = Utility.GetAppNameVer(cmyData.sAdFreeLicenseStatusKey);
+                    request.Data.Properties.ApplicationName = Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                     request.Data.Properties.ContentSourceApplicationLink = Utility.GetAppUri();
                     request.Data.SetWebLink(Utility.GetAppUri());
                 };
@@ -81,12 +81,12 @@ namespace ClassLibraryUniversal
             }
         }
 
-        public static async Task<bool> IsInternetConnected(bool bAlertErrorIfDisconnected, CMyData cmyData)
+        public static async Task<bool> IsInternetConnected(bool bAlertErrorIfDisconnected, int iInternetConnectionErrorType)
         {
             var result = await GetInternetConnectionErrorMessageAsync();
             if (!result.Item1)
             {
-                if( cmyData.iInternetConnectionErrorType == 0 )
+                if( iInternetConnectionErrorType == 0 )
                 {
                     if (bAlertErrorIfDisconnected)
                     {

@@ -27,6 +27,7 @@ using System.Runtime.CompilerServices;
 using Windows.UI.Xaml;
 using Nito.AsyncEx;
 using Windows.System.Threading;
+using ThreadPool = Windows.System.Threading.ThreadPool;
 using Windows.UI.Popups;
 
 namespace ClassLibraryUniversal
@@ -41,44 +42,6 @@ namespace ClassLibraryUniversal
         const string sAnnouncementKey = "Announcement";
         const string sProLicenseCheckCountKey = "sProLicenseCheckCountKey";
         const string sLastAnnouncementRecordIDKey = "LastAnnouncementRecordID";
-        //treat parameter as json
-        public static async void LogMessageJsonAsync(string sMessage)
-        {
-            try
-            {
-                await Task.Run(async () =>
-                {
-
-                    try
-                    {
-                        Windows.Storage.ApplicationDataContainer localSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
-
-                        object oSessionIDObj;
-                        //if boolIsNetFramework is true, log all messages
-                        if (!App.boolIsNetFramework)
-                        {
-                            oSessionIDObj = localSettings.Values["SessionID"];
-                            if (oSessionIDObj == null) return;
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-                    try
-                    {
-                       await CloudStorage.LogMessageJsonUtilAsync(sMessage + System.Environment.NewLine + "Available Memory:" + System.Environment.NewLine + (ulong)System.Convert.ToInt64(Windows.System.MemoryManager.AppMemoryUsage/Constants.OneMillion) + " MB used" + System.Environment.NewLine + System.Environment.NewLine);
-                    }
-                    catch (Exception ex)
-                    {
-                       await CloudStorage.LogMessageJsonUtilAsync("Exception in LogMessageJsonAsync(treat parameter as json):" + System.Environment.NewLine + (ex.Message == null ? "no exception message" : ex.Message));
-                    }
-                });
-            }
-            catch (Exception ex)
-            {
-                AddLogAsync("log.txt", "Exception: " + ex.Message + ", sDescription" + System.Environment.NewLine + "sDescription: " + sMessage);
-            }
-        }
         public static async void ReportErrorAsync(string sErrorMessage , Exception ex = null)
         {
             //only report error messages when in connection to the internet
@@ -139,7 +102,7 @@ namespace ClassLibraryUniversal
                     ApplicationDataContainer localSettings = ApplicationData.Current.LocalSettings;
 
 
-                    if (!PCLMellavan.PCLUtility.GetSettingValueWithDefault(Utility.GetHardwareId() + DateTime.Today.Ticks, false))
+                    if (!Utility.GetOrSetDefaultSettingValue(Utility.GetHardwareId() + DateTime.Today.Ticks, false))
                     {
                         string sOutput = System.Environment.NewLine + "Initial use: " + DateTime.Today.ToString() + System.Environment.NewLine + 
                             "App version: " + Utility.GetAppVer(sLicenseStatusKey) + System.Environment.NewLine;
@@ -150,7 +113,7 @@ namespace ClassLibraryUniversal
                         CloudStorage.ReportStatisticsUtil(sOutput);
 
                         await CloudStorage.ReportDeviceInfoUtilAsync();
-                        PCLMellavan.PCLUtility.SetSettingValue(Utility.GetHardwareId() + DateTime.Today.Ticks, true);
+                        Utility.SetSettingValue(Utility.GetHardwareId() + DateTime.Today.Ticks, true);
                         bRet = true;
                     }
                 }
@@ -177,89 +140,8 @@ namespace ClassLibraryUniversal
                 LogMessageJsonAsync("Exception in LogMessageJsonExAsynch(). Type:" + ex.GetType());
             }
         }
-        public static async void AddLogAsync(string sLogFileName, string sEntry, string sFolder = "local")
-        {
- 
-                if (string.IsNullOrEmpty(sEntry))
-                {
-                    return;
-                }
-                try
-                {
-                    //remove asterisk
-                    sEntry = sEntry.Replace("*", "");
-                    //insert a line feed
-                    sEntry = "\r\n" + sEntry;
-
-                    StorageFile sf;
-                    if (sFolder == "local")
-                    {
-                        sf = await ApplicationData.Current.LocalFolder.CreateFileAsync(sLogFileName, CreationCollisionOption.OpenIfExists);
-                    }
-                    else
-                    {
-                        sf = await ApplicationData.Current.RoamingFolder.CreateFileAsync(sLogFileName, CreationCollisionOption.OpenIfExists);
-                    }
-
-                    await FileIO.AppendTextAsync(sf, sEntry, Windows.Storage.Streams.UnicodeEncoding.Utf8);
-
-
-                }
-                catch (Exception e)
-                {
-
-                    LogMessageJsonAsync("Exception in AddLogAsync(). Message: " + e.Message + System.Environment.NewLine + "log file name: " + sLogFileName +
-                        System.Environment.NewLine + "entry: " + sEntry);
-                }
-
-        }
   
 
-        public static async void UpdateLogAsync(string sLogFileName, string sContent, string sFolder = "local")
-        {
-
-            try
-            {
-                char[] bytesText = (sContent).ToCharArray();
-                sContent = "";
-                foreach (char ch in bytesText)
-                {
-
-                        sContent += ch;
-
-                }
-                StorageFile sf;
-                if (sFolder == "local")
-                {
-                    sf = await ApplicationData.Current.LocalFolder.CreateFileAsync(sLogFileName, CreationCollisionOption.OpenIfExists);
-                }
-                else
-                {
-                    sf = await ApplicationData.Current.RoamingFolder.CreateFileAsync(sLogFileName, CreationCollisionOption.OpenIfExists);
-                }
-                await FileIO.WriteTextAsync(sf, sContent, Windows.Storage.Streams.UnicodeEncoding.Utf8);
-            }
-            catch (Exception e)
-            {
-                LogMessageJsonExAsynch("Exception in UpdateLogAsync(). log file name: " + sLogFileName + " Content: " + sContent + " Folder:" + sFolder, e);
-            }
-
-        }
-        public static async Task<string> GetLogAsync(string sLogFileName)
-        {
-            string sOut = null;
-            try
-            {
-                StorageFile sf = await ApplicationData.Current.LocalFolder.CreateFileAsync(sLogFileName, CreationCollisionOption.OpenIfExists);
-                sOut = await FileIO.ReadTextAsync(sf);
-
-            }
-            catch (Exception e)
-            {
-                LogMessageJsonExAsynch("Exception in getLogTextAsync(). Log file name: " + sLogFileName, e);
-            }
-            return sOut;
-        }
 
         // split the log file by line feed
         // append the tail lines of the file to ulMaxSize bytes long
@@ -640,7 +522,7 @@ namespace ClassLibraryUniversal
                 {
                     sNC = BitConverter.ToString(PCLUtility.GetByteArrayBigEndian(nc));
                     sNC = sNC.Replace("-", string.Empty);
-                    sHash = MD5Core.GetHashString(strTempA1 + ":" + _sNonce + ":" + sNC + ":" + _sCNONCE + ":" + _qop + ":" + strTempA2);
+                    sHash = MD5Core.GetHashString(strTempA1 + ":" + _sNonce + ":" + sNC + ":" + _sCNONCE + ":" + _qop + ":" + strTempA2).ToLower();
                 }
                 catch (Exception e)
                 {
@@ -727,7 +609,7 @@ namespace ClassLibraryUniversal
 
                     sNC = BitConverter.ToString(PCLUtility.GetByteArrayBigEndian(nc));
                     sNC = sNC.Replace("-", string.Empty);
-                    sHash = MD5Core.GetHashString(strTempA1 + ":" + _sNonce + ":" + sNC + ":" + _sCNONCE + ":" + qop + ":" + strTempA2);
+                    sHash = MD5Core.GetHashString(strTempA1 + ":" + _sNonce + ":" + sNC + ":" + _sCNONCE + ":" + qop + ":" + strTempA2).ToLower();
                 }
                 catch (Exception e)
                 {
@@ -823,14 +705,6 @@ namespace ClassLibraryUniversal
         {
             ReportErrorAsync("Sorry an error has just occurred.  Please report this error:" + ex.Message);
             LogMessageJsonExAsynch("Exception from " + sCallerName, ex);
-        }
-       public static async void ShowMessageAsync(string sMessage)
-        {
-            await App.uiSyncContext.PostAsync(async () =>
-            {
-                MessageDialog md = new MessageDialog(sMessage);
-                await md.ShowAsync();
-            });
         }
         public static async void ShowMessageFlyout(string sMessage, Grid gridRoot)
         {
@@ -938,47 +812,6 @@ namespace ClassLibraryUniversal
             });
         }
 
-        /// <summary>
-        /// Update license status for all features based on the status of IAP tokens
-        /// </summary>
-        public static async void UpdateIAPStatus(string sInAppTokenName, string sLicenseStatusKey)
-        {
-            await Task.Run(async () =>
-            {
-                try
-                {
-                    //check ad free status again for extra protection even if it is included in the umbrella token
-                    //if there exists ad free in-app purchase token 
-                    LicenseInformation licenceinfo;
-                    if (CurrentApp.LicenseInformation != null)
-                    {
-                        licenceinfo = CurrentApp.LicenseInformation;
-
-                        if (licenceinfo.ProductLicenses[sInAppTokenName].IsActive == true)
-                        {
-                            try
-                            {
-                                Utility.SetSettingValue(sLicenseStatusKey, true);
-                            }
-                            catch (Exception e)
-                            {
-                                LogMessageJsonAsync("LicenseStausCheckTimer_Tick(): " + e.Message);
-                            }
-
-                        }
-                        else
-                        {
-                            Utility.SetSettingValue(sLicenseStatusKey, false);
-                        }
-                    }
-
-                }
-                catch (Exception e)
-                {
-                    LogMessageJsonAsync("Exception in UpdateLicenseStatus(): " + e.Message);
-                }
-            });
-        }
 
         public static string GetAppVer(string sAdFreeLicenseStatusKey = null)
         {

@@ -160,7 +160,15 @@ namespace ClassLibraryUniversal
 
         public async Task<int> ReadAsync()
         {
-            int iByteRead = (byte)await cbb.takeByteAsync();
+            int iByteRead = -1;
+            try
+            {
+                iByteRead = await cbb.takeByteAsync();
+            }
+            catch (IOException)
+            {
+                // takeByteAsync() signals the end of the stream
+            }
 
             if (iByteRead == -1)
             {
@@ -239,7 +247,7 @@ namespace ClassLibraryUniversal
                 await Task.Delay(10);
             }
 
-            if (_bDispose || cbb.IsDisposed)
+            if (_bDispose || cbb.getDataLength() == 0)
                 return -1;
 
             int iByteRead = Math.Min(cbb.getDataLength(), iByteToRead);
@@ -249,6 +257,7 @@ namespace ClassLibraryUniversal
 
         protected override void Dispose(bool disposing)
         {
+            _bDispose = true;
             cbb.Dispose();
         }
 

@@ -90,7 +90,7 @@ namespace ClassLibraryUniversal
                 }
 
                 MP4Box_MovieHeader boxMvhd = new MP4Box_MovieHeader();
-                boxMvhd.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-04")).TotalSeconds;
+                boxMvhd.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-01")).TotalSeconds;
                 boxMvhd.modification_time = boxMvhd.creation_time;
                 boxMvhd.timescale = 1000000; //There are one million microseconds per second.
                 boxMvhd.duration = uiTotalDuration;
@@ -99,7 +99,7 @@ namespace ClassLibraryUniversal
 
                 MP4Box_TrackHeaderBox boxTkhd = new MP4Box_TrackHeaderBox();
                 boxTkhd.flags[2] = 1;
-                boxTkhd.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-04")).TotalSeconds;
+                boxTkhd.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-01")).TotalSeconds;
                 boxTkhd.modification_time = boxTkhd.creation_time;
                 boxTkhd.track_ID = 1;
                 boxTkhd.width = uiSampleWidth << 16;
@@ -110,7 +110,7 @@ namespace ClassLibraryUniversal
 
                 MP4Box boxMdiaVideo = new MP4Box("mdia");
                 MP4Box_MediaHeaderBox boxMdhd = new MP4Box_MediaHeaderBox();
-                boxMdhd.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-04")).TotalSeconds;
+                boxMdhd.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-01")).TotalSeconds;
                 boxMdhd.modification_time = boxMdhd.creation_time;
                 boxMdhd.timescale = 1000000; //There are one million microseconds per second.
                 boxMdhd.duration = uiTotalDuration;
@@ -218,7 +218,7 @@ namespace ClassLibraryUniversal
 
                     MP4Box_TrackHeaderBox boxTkhdAudio = new MP4Box_TrackHeaderBox();
                     boxTkhdAudio.flags[2] = 1;
-                    boxTkhdAudio.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-04")).TotalSeconds;
+                    boxTkhdAudio.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-01")).TotalSeconds;
                     boxTkhdAudio.modification_time = boxTkhdAudio.creation_time;
                     boxTkhdAudio.track_ID = 2;
                     boxTkhdAudio.width = 0;
@@ -236,7 +236,7 @@ namespace ClassLibraryUniversal
 
                     MP4Box boxMdiaAudio = new MP4Box("mdia");
                     MP4Box_MediaHeaderBox boxMdhdAudio = new MP4Box_MediaHeaderBox();
-                    boxMdhdAudio.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-04")).TotalSeconds;
+                    boxMdhdAudio.creation_time = (uint)(DateTime.UtcNow - DateTime.Parse("1904-01-01")).TotalSeconds;
                     boxMdhdAudio.modification_time = boxMdhdAudio.creation_time;
                     boxMdhdAudio.timescale = (uint) rtspDecoder.iClockRateAudio;
                     boxMdhdAudio.duration = uiAudioDuration;
@@ -407,7 +407,7 @@ namespace ClassLibraryUniversal
                     boxMdat.Write(streamWriteToNow);
 
                     PCLMellavan.PCLUtility.AddLog("Finished writing all data.");
-                    rtspDecoder.listSampleGroupsAudio.Clear();
+                    rtspDecoder.listSampleGroupsVideo.Clear();
                     rtspDecoder.listSampleGroupsAudio.Clear();
                 }
 

@@ -36,13 +36,6 @@ namespace ClassLibraryUniversal
 {
     public static partial class Utility
     {
-        public static async Task Lock(boolClass bLock, LockedFunc func)
-        {
-            using (var releaser = await bLock.al.LockAsync())
-            {
-                await func();
-            }
-        }
         private static List<string> listLoggedMessages = null;
         private static string sLoggedMessagesFileName = "LoggedMessages.xml";
         // It looks like if there are concurrency among xmlserializer and reading from the same file(Loggedmessages.xml) presumably by
@@ -52,66 +45,6 @@ namespace ClassLibraryUniversal
         private static int iLogFileAccessingCount = 0;
         private static int iLogFileAccessCountTotal = 0;
         private static Windows.Foundation.IAsyncOperation<IUICommand> asyncCommandMesssageBox = null;
-        public static async Task<string> ReadNewAnnouncements()
-        {
-            if (!NetworkConnected())
-            {
-                throw new Exception("An Internet connection is required for retrieving announcements. To view the last retrieved announcements, please launch the Settings App and navigate to it.");
-            }
-            try
-            {
-                XDocument docAnnouncements = new XDocument();
-
-                // Load embedded Announcements.xml
-                StorageFile sf = await StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///Assets/Announcements.xml"));
-                using (var inputStream = await sf.OpenSequentialReadAsync())
-                {
-                    StreamReader sr = new StreamReader(inputStream.AsStreamForRead());
-
-                    docAnnouncements = XDocument.Load(sr);                    
-                }
-                return docAnnouncements.ToString();
-            }
-            catch(Exception ex)
-            {
-                throw new Exception("Failed in loading new announcements from the internet.", ex);
-            }
-        }
-        public static async Task<string> RetrieveWebPageAsync(string sURL, string sUserName, string sPassword)
-        {
-            if (!NetworkConnected())
-            {
-                throw new Exception("An Internet connection is required for retrieving the web content. Failed to retrive web page from " + sURL);
-            }
-            sURL = sURL.Trim();
-            try
-            {
-                HttpClientHandler handler = new HttpClientHandler();
-                if (sUserName != null)
-                {
-                    handler.Credentials = new NetworkCredential(sUserName.Trim(), sPassword.Trim());
-                    handler.Proxy = null;
-                    // DO NOT clean up the cookies.  This would result in failing digest authentication for other files
-                }
-                Uri uri = new Uri(sURL);
-                HttpClient httpClient = new HttpClient(new PreAuthoriseHandler(handler));
-
-                HttpResponseMessage response = await httpClient.GetAsync(uri);
-                if (response.Content != null && response.Content.Headers != null && response.Content.Headers.ContentType != null)
-                {
-                }
-                else
-                {
-                    throw new Exception("Failed to retrieve the web content. " + sURL);
-                }
-                string sWebText = await response.Content.ReadAsStringAsync();
-                return sWebText;
-            }
-            catch (Exception e)
-            {
-                throw e;
-            }
-        }
 
         /// <summary>
         /// Getting the public IP address
@@ -120,7 +53,7 @@ namespace ClassLibraryUniversal
         /// <returns></returns>
         public static async Task<string> GetPublicIP()
         {
-            if (!NetworkConnected())
+            if (!HasInternetConnection())
             {
                 throw new Exception("An Internet connection is required for validating authority.  To view the last retrived announcements, please launch the Settings App and navigate to it.");
             }
@@ -474,40 +407,9 @@ namespace ClassLibraryUniversal
             // Uri.TryCreate validates the format, not the validity of the address
             Uri uri;
             bool bDontCare = Uri.TryCreate(sURLToTest, UriKind.Absolute, out uri);
-            return await CUtility.ValidateURLAsync(uri);
+            return await ValidateURLAsync(sURLToTest);
         }
 
-        public static async Task<Tuple<bool, string>> ValidateURLAsync(string sURL)
-        {
-            try
-            {
-                // https://msdn.microsoft.com/en-us/library/ff650303.aspx
-                string sAuthorityEntries = @"([[:alnum:]]+:\\)?([[:alnum:]]+\\[[:alnum:]]+\\)?[[:alnum:]]+";
-
-                Match m = Regex.Match(sURL, sAuthorityEntries, RegexOptions.IgnoreCase);
-                bool bMatched = m.Success;
-                // To validate the format to make sure it's something like http[s]://something
-                if (!bMatched) throw new Exception("Path makes no sense.");
-                if (!sURL.Contains("http://"))
-                {
-                    sURL = "http://" + sURL;
-                }
-                Uri uriTest;
-                bool bURLwellformed = Uri.TryCreate(sURL, UriKind.Absolute, out uriTest);
-                if (!bURLwellformed) throw new Exception("URL format is incorrect.");
-
-                HttpClientHandler handler = new HttpClientHandler();
-                HttpClient httpClient = new HttpClient(new PreAuthoriseHandler(handler));
-                HttpResponseMessage response = await httpClient.GetAsync(uriTest);
-                return new Tuple<bool, string>(true, CErrorMessages.smPathVarified);
-
-            }
-            catch (Exception ex)
-            {
-                return new Tuple<bool, string>(false, ex.Message);
-            }
-
-        }
         // Get the IP address of all connection profiles
         // http://stackoverflow.com/questions/19556384/acquiring-ipv4an-alternative-to-obsolete-system-net-dns-resolve
         public static IEnumerable<string> GetIpAddresses()
@@ -526,11 +428,9 @@ namespace ClassLibraryUniversal
         public static async Task FinishRecording(StorageFile sfVideoFile, RTSPDecoder rtspDecoder)
         {
 
-            BackgroundCaptureSession bcSession = await rtspDecoder.StopRecordingAsync();
+            await FinishRecording(rtspDecoder, sfVideoFile);
 
-            await CUtility.MoveFileAndDeleteRecordingOrigFileAsync(sfVideoFile, bcSession);
-
-            await CUtility.OKButtonMessageBoxAsync("Video recording saved to: " + sfVideoFile.Path);
+            await ShowMessageAsync("Video recording saved to: " + sfVideoFile.Path);
 
         }
 

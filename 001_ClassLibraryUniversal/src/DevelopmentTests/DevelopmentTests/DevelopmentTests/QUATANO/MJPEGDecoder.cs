@@ -1,5 +1,4 @@
 using PCLMellavan;
-using PCLUtilityQUATANO;
 using System;
 using System.Net.Http;
 using Windows.Foundation;
