@@ -131,7 +131,11 @@ namespace WinIPCamera
                         int level = Math.Max((short)0, asiAudio.Max()) * 100 / 32767;
                         iAudioVolume = level;
                         if (iAudioVolume > iAudioAlarmVolumeThreshold)
+                        {
+                            if (bAudioAlarmGoing == false && bAudioAlarmOn)
+                                StartAlarm();
                             bAudioAlarmGoing = true;
+                        }
                         else
                             bAudioAlarmGoing = false;
                     });

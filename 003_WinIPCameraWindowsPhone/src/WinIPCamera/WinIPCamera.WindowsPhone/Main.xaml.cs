@@ -353,10 +353,14 @@ namespace WinIPCamera
 
         private void tsAudioAlarm_Toggled(object sender, RoutedEventArgs e)
         {
+            if (((ToggleSwitch)sender).IsOn == false)
+                StopAlarm();
         }
 
         private void meSiren_MediaFailed(object sender, ExceptionRoutedEventArgs e)
         {
+            bAlarmRunning = false;
+            Utility.LogMessageJsonAsync("Siren failed: " + e.ErrorMessage);
         }
 
         private void meSiren_MediaOpened(object sender, RoutedEventArgs e)
@@ -365,6 +369,7 @@ namespace WinIPCamera
 
         private void meSiren_MediaEnded(object sender, RoutedEventArgs e)
         {
+            bAlarmRunning = false;
         }
 
         private void meSiren_CurrentStateChanged(object sender, RoutedEventArgs e)
