@@ -11,7 +11,9 @@ namespace Tests
 {
     /// <summary>
     /// ClassLibraryUniversal (001): the paths that run without WinRT: GIF block parsing, UnbufferedStreamReader, XRUtils strings.
+    /// XRUtils keeps one language for the whole process: other tests that call XRUtils.Initialize belong in the collection "XRUtils".
     /// </summary>
+    [Collection("XRUtils")]
     public class ClassLibraryUniversalTests
     {
         // A 3x2 GIF89a: global colour table of 4, NETSCAPE2.0 loop extension, graphic control extension (disposal 2,
