@@ -15,7 +15,7 @@ namespace WinIPCamera
         bool bAlarmRunning = false;
 
         //the siren and the alarm e-mail are Pro features
-        static bool IsAlarmAllowed()
+        internal static bool IsAlarmAllowed()
         {
             return (Utility.GetOrSetDefaultSettingValue<bool>(App.sAdFreeLicenseStatusKey, false));
         }
