@@ -27,8 +27,6 @@ namespace ClassLibraryUniversal
         {
             try
             {
-                ciLanguage = (string.IsNullOrEmpty(sLanguage) ? CultureInfo.CurrentUICulture : new CultureInfo(sLanguage));
-
                 Assembly assembly = typeResourceOwner.GetTypeInfo().Assembly;
                 string sResourceName = assembly.GetManifestResourceNames().FirstOrDefault(s => s == "Strings.resources" || s.EndsWith(".Strings.resources"));
                 lock (listStrings)
@@ -44,6 +42,8 @@ namespace ClassLibraryUniversal
                             listStrings.Add(kvStrings);
                     }
                 }
+
+                ciLanguage = (string.IsNullOrEmpty(sLanguage) ? CultureInfo.CurrentUICulture : new CultureInfo(sLanguage));
             }
             catch (Exception ex)
             {
