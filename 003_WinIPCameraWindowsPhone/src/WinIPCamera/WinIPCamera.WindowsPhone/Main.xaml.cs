@@ -122,6 +122,43 @@ namespace WinIPCamera
             }
         }
 
+        /// <summary>
+        /// Runs a remote command that the server hands over (StepServer.DataReq, on the page's thread) and returns its answer
+        /// </summary>
+        async Task<string> DataRead(StepServer sender, string sCommand)
+        {
+            switch (sCommand)
+            {
+                case StepServer.sPathIncreaseResolution:
+                    return (await IncreaseResolution());
+                case StepServer.sPathDecreaseResolution:
+                    return (await DecreaseResolution());
+                case StepServer.sPathSwitchCamera:
+                    return (await SwitchCamera());
+                case StepServer.sPathFlashlightOn:
+                    return (await SwitchOnFlashlight());
+                case StepServer.sPathFlashlightOff:
+                    return (await SwitchOffFlashlight());
+                case StepServer.sPathStreamingOn:
+                    bStreamingOn = true;
+                    return ("Streaming on");
+                case StepServer.sPathStreamingOff:
+                    //after the answer has gone: streaming off shuts the server down
+                    var _ = Dispatcher.RunAsync(CoreDispatcherPriority.Low, () => bStreamingOn = false);
+                    return ("Streaming off");
+            }
+            return (string.Empty);
+        }
+
+        /// <summary>
+        /// Shows the message on the page and queues it for the viewers
+        /// </summary>
+        void QueueMessageForBrowserAndPhone(string sMessage)
+        {
+            sStatus = sMessage;
+            _server?.QueueMessage(sMessage);
+        }
+
         private void App_OnLicenseChange(object sender, EventArgs e)
         {
             ManageAdDisplay();
@@ -266,7 +303,7 @@ namespace WinIPCamera
 
         private async void abbTerminaConnections_Click(object sender, RoutedEventArgs e)
         {
-            Utility.TerminateAllRemoteConnections();
+            _server?.TerminateAllRemoteConnections();
             await Helper.ShowMessageAsync(GetString("all_remote_connections_terminated"));
         }
 

@@ -50,7 +50,7 @@ namespace WinIPCamera
             {
                 base.OnNavigatedTo(e);
                 bcClosed.bValue = false;
-                bHTTPServer.Start();
+                _server?.Start();
                 await EnumerateWebcamsAsync();
 
 
@@ -121,7 +121,7 @@ namespace WinIPCamera
             {
                 bcClosed.bValue = true;
                 bDisplayActive = false;
-                bHTTPServer.Stop();
+                _server?.Stop();
 
                 await CleanupMediaCaptureAsync(true);
 
