@@ -8,6 +8,9 @@ using PCLMellavan.NVT;
 
 namespace PCLMellavan
 {
+    /// <summary>
+    /// Kind of a received packet; the value is also the RTSP interleaved channel (RFC 2326 10.12) set up for it
+    /// </summary>
     public enum PackeType { RTP, RTCP, RTP_Audio, RTCP_Audio }
 
     public enum AuthenticationMethod { NONE, BASIC, DIGEST }
@@ -15,13 +18,18 @@ namespace PCLMellavan
     public enum VideoEncoding { H264, H265, JPEG }
 
     /// <summary>
-    /// Portable RTSP 1.0 client core (RFC 2326); a platform subclass supplies the sockets and the media rendering through the hooks
+    /// Portable RTSP 1.0 client core (RFC 2326): requests, authentication, SDP, RTP depacketising and RTCP receiver reports.
+    /// A platform subclass supplies the sockets and the media rendering through the abstract hooks.
     /// </summary>
     public abstract class RTSPDecoder : VideoDecoder
     {
         public bool bShowStatus;
         public bool bGetChannelEstablished;
         public bool bMuted;
+        /// <summary>
+        /// While true, the received samples are also collected in listSampleGroupsVideo/Audio for Utility.FinishRecording
+        /// </summary>
+        public bool bRecording;
         public string sHost;
         public string sURLBase;
         public string sguidRTSPx_sessioncookie;
@@ -39,6 +47,9 @@ namespace PCLMellavan
         public int icSeq = 1;
         public int _iCurrentSocketID;
         public int iClockRateAudio;
+        /// <summary>
+        /// RTP time stamp of the first video packet; ulong.MaxValue until it arrives
+        /// </summary>
         public ulong _ulTimeStamp = ulong.MaxValue;
         public AuthenticationMethod HTTPAuthenticationMethod = AuthenticationMethod.NONE;
         public DigestAuthenticationHeader digestAuthenticationHeaderHTTP;
@@ -53,6 +64,9 @@ namespace PCLMellavan
         public byte[] abPPS;
         public HEAACWAVEFORMAT heaacwf;
         public WAVEFORMATEX wfx;
+        /// <summary>
+        /// Audio bit rate (bit/s) from the SDP b=AS line
+        /// </summary>
         public uint bitrate;
         public List<SampleGroup> listSampleGroupsVideo = new List<SampleGroup>();
         public List<SampleGroup> listSampleGroupsAudio = new List<SampleGroup>();
@@ -75,32 +89,1181 @@ namespace PCLMellavan
         protected abstract Task SetupMediaElementVideoOnly(string sVideoEncodingName, byte[] abSPS);
         protected abstract Task SetupMediaElementAudioOnlyAsync();
 
-        protected void InitializeParams()
+        private class MediaTrack
         {
+            public string sMedia;
+            public int iPayloadType;
+            public string sEncodingName = String.Empty;
+            public int iClockRate;
+            public int iChannels = 1;
+            public string sFmtp = String.Empty;
+            public string sControl;
+            public uint uiBandwidth;
         }
 
+        private class RTPSource
+        {
+            public uint uiSSRC;
+            public bool bStarted;
+            public ushort usBaseSeq;
+            public ushort usMaxSeq;
+            public uint uiCycles;
+            public uint uiReceived;
+            public uint uiExpectedPrior;
+            public uint uiReceivedPrior;
+        }
+
+        private static readonly byte[] abStartCode = new byte[] { 0, 0, 0, 1 };
+        private Dictionary<int, string[]> dictCSeqCommand = new Dictionary<int, string[]>();
+        private List<MediaTrack> listTrack = new List<MediaTrack>();
+        private int iTrackSetupIndex;
+        private string sSessionControl;
+        private string sVideoEncodingName = String.Empty;
+        private int iSessionTimeout = 60;
+        private DateTime dtLastKeepAlive = DateTime.Now;
+        private bool bMediaElementSetup;
+        private bool bParameterSetsQueued;
+        private SliceDataVideo sdFragmented;
+        private int iFragmentedNALType;
+        private List<byte> listJPEG;
+        private int iJPEGHeaderLength;
+        private ulong _ulTimeStampAudio = ulong.MaxValue;
+        private uint uiCurrentTimeStamp;
+        private ulong uCurrentTick;
+        private uint uiLastVideoTimeStamp;
+        private int iAACSizeLength = 13;
+        private int iAACIndexLength = 3;
+        private int iAACIndexDeltaLength = 3;
+        private RTPSource rtpVideo = new RTPSource();
+        private RTPSource rtpAudio = new RTPSource();
+        private uint uiOwnSSRC = (uint)new Random().Next();
+        private SliceData sdPendingVideo;
+        private uint uiPendingVideoTimeStamp;
+        private SliceData sdPendingAudio;
+        private uint uiPendingAudioTimeStamp;
+
+        /// <summary>
+        /// Resets the parser and session state before a new connection
+        /// </summary>
+        protected void InitializeParams()
+        {
+            dictCSeqCommand.Clear();
+            listTrack.Clear();
+            iTrackSetupIndex = 0;
+            sSessionControl = null;
+            sSession = null;
+            bMediaElementSetup = false;
+            bParameterSetsQueued = false;
+            sdFragmented = null;
+            listJPEG = null;
+            abVPS = null;
+            abSPS = null;
+            abPPS = null;
+            _ulTimeStampAudio = ulong.MaxValue;
+            rtpVideo = new RTPSource();
+            rtpAudio = new RTPSource();
+            sdPendingVideo = null;
+            sdPendingAudio = null;
+            dtLastKeepAlive = DateTime.Now;
+        }
+
+        /// <summary>
+        /// The GET half of RTSP tunnelled over HTTP; a new x-sessioncookie ties it to the POST half
+        /// </summary>
         protected string GetHTTPGetRequest()
         {
+            sguidRTSPx_sessioncookie = Guid.NewGuid().ToString("N").Substring(0, 22);
+            string sPath = String.IsNullOrEmpty(sVideoStreamPath) ? "/" : sVideoStreamPath;
+            string sRequest = "GET " + sPath + " HTTP/1.0\r\n";
+            sRequest += "User-Agent: BST\r\n";
+            sRequest += "x-sessioncookie: " + sguidRTSPx_sessioncookie + "\r\n";
+            sRequest += "Accept: application/x-rtsp-tunnelled\r\n";
+            sRequest += "Pragma: no-cache\r\n";
+            sRequest += "Cache-Control: no-cache\r\n";
+            sRequest += AuthorizationLine("GET", sPath);
+            sRequest += "\r\n";
+            return (sRequest);
+        }
+
+        /// <summary>
+        /// Completes a request made of the request line, CSeq and the method's own headers: adds Session, Authorization and User-Agent and the closing empty line
+        /// </summary>
+        protected string CreateCommandString(string sCommand, string sMethod)
+        {
+            string[] asLine = sCommand.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            string sURI = asLine[0].Split(' ').Length > 1 ? asLine[0].Split(' ')[1] : String.Empty;
+            int iCSeq;
+            if (int.TryParse(HeaderValue(sCommand, "CSeq"), out iCSeq))
+            {
+                dictCSeqCommand[iCSeq] = new string[] { sMethod, sCommand, HTTPAuthenticationMethod.ToString() };
+            }
+
+            string sRet = sCommand.TrimEnd('\r', '\n') + "\r\n";
+            if (!String.IsNullOrEmpty(sSession) && HeaderValue(sCommand, "Session") == null)
+            {
+                sRet += "Session: " + sSession + "\r\n";
+            }
+            sRet += AuthorizationLine(sMethod, sURI);
+            sRet += "User-Agent: BST\r\n\r\n";
+            return (sRet);
+        }
+
+        private string AuthorizationLine(string sMethod, string sURI)
+        {
+            if (String.IsNullOrEmpty(sUserName))
+            {
+                return (String.Empty);
+            }
+            switch (HTTPAuthenticationMethod)
+            {
+                case AuthenticationMethod.BASIC:
+                    return ("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(sUserName + ":" + sPassword)) + "\r\n");
+                case AuthenticationMethod.DIGEST:
+                    if (digestAuthenticationHeaderHTTP != null)
+                    {
+                        return (DigestAuthHeader(sUserName, sPassword, digestAuthenticationHeaderHTTP, _nc++, sURI, sMethod) + "\r\n");
+                    }
+                    break;
+            }
             return (String.Empty);
         }
 
-        protected string CreateCommandString(string sCommand, string sMethod)
-        {
-            return (sCommand + "\r\n\r\n");
-        }
-
+        /// <summary>
+        /// Pumps the socket stream into the buffer while the socket is the current one and the caller is not disposed
+        /// </summary>
         protected void ReadData(CircularByteBuffer cbbData, int iSocketID, Stream stream)
         {
+            try
+            {
+                while ((bCallerDisposed == null || !bCallerDisposed.bValue) && iSocketID == _iCurrentSocketID && !cbbData.IsDisposed)
+                {
+                    int iRead = cbbData.WriteFromStreamAsync(stream).GetAwaiter().GetResult();
+                    if (iRead > 0)
+                    {
+                        _iTCPDataCount += iRead;
+                        dtLastSocketActivity = DateTime.Now;
+                    }
+                    else if (iRead < 0)
+                    {
+                        break;
+                    }
+                    else
+                    {
+                        Task.Delay(10).Wait();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogException("Exception in ReadData():", ex);
+            }
         }
 
-        protected Task ProcessData(CircularByteBuffer cbbData, List<byte> listBuffer)
+        /// <summary>
+        /// Takes the buffered data and handles every complete RTSP/HTTP response and '$'-interleaved packet; an incomplete tail stays in listBuffer
+        /// </summary>
+        protected async Task ProcessData(CircularByteBuffer cbbData, List<byte> listBuffer)
         {
-            return (Task.CompletedTask);
+            cbbData.bNewDataAvailable = false;
+            int iLength = cbbData.getDataLength();
+            if (iLength > 0)
+            {
+                cbbData.ReadToList(listBuffer, iLength);
+            }
+
+            while (listBuffer.Count > 0)
+            {
+                if (listBuffer[0] == (byte)'$')
+                {
+                    if (listBuffer.Count < 4)
+                    {
+                        return;
+                    }
+                    int iPacketLength = (listBuffer[2] << 8) | listBuffer[3];
+                    if (listBuffer.Count < 4 + iPacketLength)
+                    {
+                        return;
+                    }
+                    int iChannel = listBuffer[1];
+                    byte[] abPacket = listBuffer.GetRange(4, iPacketLength).ToArray();
+                    listBuffer.RemoveRange(0, 4 + iPacketLength);
+                    if (iChannel <= (int)PackeType.RTCP_Audio)
+                    {
+                        await Process_RTP_RTCP_Packet((PackeType)iChannel, abPacket);
+                    }
+                }
+                else if (listBuffer[0] < (byte)'A' || listBuffer[0] > (byte)'Z')
+                {
+                    // Out of step: skip to the next interleaved frame
+                    int iNext = listBuffer.IndexOf((byte)'$');
+                    listBuffer.RemoveRange(0, (iNext < 0) ? listBuffer.Count : iNext);
+                }
+                else
+                {
+                    int iHeaderEnd = IndexOf(listBuffer, Encoding.UTF8.GetBytes("\r\n\r\n"));
+                    if (iHeaderEnd < 0)
+                    {
+                        return;
+                    }
+                    string sHeader = Encoding.UTF8.GetString(listBuffer.GetRange(0, iHeaderEnd + 4).ToArray());
+                    int iContentLength = 0;
+                    if (!sHeader.StartsWith("HTTP/"))
+                    {
+                        int.TryParse(HeaderValue(sHeader, "Content-Length"), out iContentLength);
+                    }
+                    if (listBuffer.Count < iHeaderEnd + 4 + iContentLength)
+                    {
+                        return;
+                    }
+                    string sBody = Encoding.UTF8.GetString(listBuffer.GetRange(iHeaderEnd + 4, iContentLength).ToArray());
+                    listBuffer.RemoveRange(0, iHeaderEnd + 4 + iContentLength);
+                    await ProcessResponse(sHeader, sBody);
+                }
+            }
         }
 
-        protected Task Process_RTP_RTCP_Packet(PackeType packeType, byte[] abData)
+        private static int IndexOf(List<byte> listData, byte[] abTarget)
         {
-            return (Task.CompletedTask);
+            for (int i = 0; i <= listData.Count - abTarget.Length; i++)
+            {
+                int j = 0;
+                while (j < abTarget.Length && listData[i + j] == abTarget[j])
+                {
+                    j++;
+                }
+                if (j == abTarget.Length)
+                {
+                    return (i);
+                }
+            }
+            return (-1);
+        }
+
+        /// <summary>
+        /// Value of the first header line sName, or null
+        /// </summary>
+        private static string HeaderValue(string sMessage, string sName)
+        {
+            foreach (string sLine in sMessage.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None))
+            {
+                if (sLine.StartsWith(sName + ":", StringComparison.OrdinalIgnoreCase))
+                {
+                    return (sLine.Substring(sName.Length + 1).Trim());
+                }
+            }
+            return (null);
+        }
+
+        private async Task ProcessResponse(string sHeader, string sBody)
+        {
+            string sStatusLine = sHeader.Substring(0, sHeader.IndexOf("\r\n"));
+            string[] asStatus = sStatusLine.Split(' ');
+            int iStatus = 0;
+            if (asStatus.Length > 1)
+            {
+                int.TryParse(asStatus[1], out iStatus);
+            }
+
+            if (sHeader.StartsWith("HTTP/"))
+            {
+                // The GET half of the HTTP tunnel
+                if (iStatus == 200)
+                {
+                    bGetChannelEstablished = true;
+                    ShowStatus("GET channel established.");
+                    EstablishPOSTChannel();
+                }
+                else if (iStatus == 401 && HTTPAuthenticationMethod == AuthenticationMethod.NONE && ParseAuthenticate(sHeader))
+                {
+                    InstantiateDataReceivingSocketAsync();
+                }
+                else
+                {
+                    sVideoFailureInformation = "HTTP tunnel refused: " + sStatusLine;
+                    ShowStatus(sVideoFailureInformation, true);
+                }
+                return;
+            }
+            if (!sHeader.StartsWith("RTSP/"))
+            {
+                return;
+            }
+
+            int iCSeq;
+            string[] asCommand;
+            if (!int.TryParse(HeaderValue(sHeader, "CSeq"), out iCSeq) || !dictCSeqCommand.TryGetValue(iCSeq, out asCommand))
+            {
+                return;
+            }
+            dictCSeqCommand.Remove(iCSeq);
+            string sMethod = asCommand[0];
+
+            if (iStatus == 401)
+            {
+                bool bHadAuthorization = asCommand[2] != AuthenticationMethod.NONE.ToString();
+                if (ParseAuthenticate(sHeader) && (!bHadAuthorization || (digestAuthenticationHeaderHTTP != null && String.Equals(digestAuthenticationHeaderHTTP.stale, "true", StringComparison.OrdinalIgnoreCase))))
+                {
+                    string sRetry = System.Text.RegularExpressions.Regex.Replace(asCommand[1], "CSeq: *\\d+", "CSeq: " + icSeq++);
+                    await SendRTSPCommand(sRetry, sMethod);
+                }
+                else
+                {
+                    sVideoFailureInformation = "Authentication failed. Please check the user name and password.";
+                    ShowStatus(sVideoFailureInformation, true);
+                }
+                return;
+            }
+            if (iStatus != 200)
+            {
+                sVideoFailureInformation = sMethod + " failed: " + sStatusLine;
+                ShowStatus(sVideoFailureInformation, true);
+                return;
+            }
+
+            switch (sMethod)
+            {
+                case "DESCRIBE":
+                    string sContentBase = HeaderValue(sHeader, "Content-Base") ?? HeaderValue(sHeader, "Content-Location");
+                    if (!String.IsNullOrEmpty(sContentBase))
+                    {
+                        sURLBase = sContentBase;
+                    }
+                    ParseSDP(sBody);
+                    if (listTrack.Count == 0)
+                    {
+                        sVideoFailureInformation = "The stream has no supported video or audio.";
+                        ShowStatus(sVideoFailureInformation, true);
+                        return;
+                    }
+                    ShowStatus("Setting up the media stream...", true);
+                    await SetupNextTrack();
+                    break;
+                case "SETUP":
+                    string sSessionHeader = HeaderValue(sHeader, "Session");
+                    if (!String.IsNullOrEmpty(sSessionHeader))
+                    {
+                        string[] asSession = sSessionHeader.Split(';');
+                        sSession = asSession[0].Trim();
+                        foreach (string sPart in asSession.Skip(1))
+                        {
+                            string[] asPair = sPart.Split('=');
+                            int iTimeout;
+                            if (asPair.Length == 2 && asPair[0].Trim().ToLower() == "timeout" && int.TryParse(asPair[1].Trim(), out iTimeout) && iTimeout > 0)
+                            {
+                                iSessionTimeout = iTimeout;
+                            }
+                        }
+                    }
+                    await SetupNextTrack();
+                    break;
+                case "PLAY":
+                    dtLastKeepAlive = DateTime.Now;
+                    ShowStatus("Receiving media data...", true);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Reads a WWW-Authenticate challenge (Digest preferred over Basic) into HTTPAuthenticationMethod and digestAuthenticationHeaderHTTP
+        /// </summary>
+        private bool ParseAuthenticate(string sHeader)
+        {
+            if (String.IsNullOrEmpty(sUserName))
+            {
+                sVideoFailureInformation = "The device asks for a user name and password.";
+                ShowStatus(sVideoFailureInformation, true);
+                return (false);
+            }
+            List<string> listChallenge = sHeader.Split(new string[] { "\r\n" }, StringSplitOptions.None)
+                .Where(s => s.StartsWith("WWW-Authenticate:", StringComparison.OrdinalIgnoreCase))
+                .Select(s => s.Substring(17).Trim()).ToList();
+            string sDigest = listChallenge.FirstOrDefault(s => s.StartsWith("Digest", StringComparison.OrdinalIgnoreCase));
+            if (sDigest != null)
+            {
+                DigestAuthenticationHeader dah = new DigestAuthenticationHeader();
+                dah.realm = PCLUtility.getParamValue(sDigest, "realm");
+                dah.domain = PCLUtility.getParamValue(sDigest, "domain");
+                dah.nonce = PCLUtility.getParamValue(sDigest, "nonce");
+                dah.opaque = PCLUtility.getParamValue(sDigest, "opaque");
+                dah.stale = PCLUtility.getParamValue(sDigest, "stale");
+                dah.algorithm = PCLUtility.getParamValue(sDigest, "algorithm");
+                dah.qop = PCLUtility.getParamValue(sDigest, "qop");
+                if (dah.qop.Split(',').Select(s => s.Trim()).Contains("auth"))
+                {
+                    dah.qop = "auth";
+                }
+                digestAuthenticationHeaderHTTP = dah;
+                HTTPAuthenticationMethod = AuthenticationMethod.DIGEST;
+                _nc = 1;
+                return (true);
+            }
+            if (listChallenge.Any(s => s.StartsWith("Basic", StringComparison.OrdinalIgnoreCase)))
+            {
+                HTTPAuthenticationMethod = AuthenticationMethod.BASIC;
+                return (true);
+            }
+            return (false);
+        }
+
+        /// <summary>
+        /// SDP (RFC 4566): the first supported video track and the first supported audio track, with their rtpmap, fmtp and control
+        /// </summary>
+        private void ParseSDP(string sSDP)
+        {
+            List<MediaTrack> listAll = new List<MediaTrack>();
+            MediaTrack track = null;
+            foreach (string sRawLine in sSDP.Split('\n'))
+            {
+                string sLine = sRawLine.Trim();
+                if (sLine.StartsWith("m="))
+                {
+                    string[] asPart = sLine.Substring(2).Split(' ');
+                    track = new MediaTrack();
+                    track.sMedia = asPart[0];
+                    int.TryParse(asPart.Length > 3 ? asPart[3] : "-1", out track.iPayloadType);
+                    // Static payload types, RFC 3551
+                    switch (track.iPayloadType)
+                    {
+                        case 0: track.sEncodingName = "PCMU"; track.iClockRate = 8000; break;
+                        case 8: track.sEncodingName = "PCMA"; track.iClockRate = 8000; break;
+                        case 26: track.sEncodingName = "JPEG"; track.iClockRate = 90000; break;
+                    }
+                    listAll.Add(track);
+                }
+                else if (sLine.StartsWith("a=control:"))
+                {
+                    if (track == null)
+                    {
+                        sSessionControl = sLine.Substring(10).Trim();
+                    }
+                    else
+                    {
+                        track.sControl = sLine.Substring(10).Trim();
+                    }
+                }
+                else if (sLine.StartsWith("a=rtpmap:" + track?.iPayloadType + " "))
+                {
+                    string[] asMap = sLine.Substring(sLine.IndexOf(' ') + 1).Split('/');
+                    track.sEncodingName = asMap[0].Trim();
+                    int.TryParse(asMap.Length > 1 ? asMap[1] : "0", out track.iClockRate);
+                    if (asMap.Length > 2)
+                    {
+                        int.TryParse(asMap[2], out track.iChannels);
+                    }
+                }
+                else if (sLine.StartsWith("a=fmtp:" + track?.iPayloadType + " "))
+                {
+                    track.sFmtp = sLine.Substring(sLine.IndexOf(' ') + 1);
+                }
+                else if (sLine.StartsWith("b=AS:") && track != null)
+                {
+                    uint.TryParse(sLine.Substring(5), out track.uiBandwidth);
+                }
+            }
+
+            MediaTrack trackVideo = listAll.FirstOrDefault(t => t.sMedia == "video" && new string[] { "H264", "H265", "JPEG" }.Contains(t.sEncodingName.ToUpper()));
+            MediaTrack trackAudio = listAll.FirstOrDefault(t => t.sMedia == "audio" && new string[] { "MPEG4-GENERIC", "PCMU", "PCMA" }.Contains(t.sEncodingName.ToUpper()));
+            if (trackVideo != null)
+            {
+                Dictionary<string, string> dictFmtp = ParseFmtp(trackVideo.sFmtp);
+                sVideoEncodingName = trackVideo.sEncodingName.ToUpper();
+                switch (sVideoEncodingName)
+                {
+                    case "H264":
+                        videoEncoding = VideoEncoding.H264;
+                        if (dictFmtp.ContainsKey("sprop-parameter-sets"))
+                        {
+                            string[] asSet = dictFmtp["sprop-parameter-sets"].Split(',');
+                            abSPS = Convert.FromBase64String(asSet[0]);
+                            abPPS = (asSet.Length > 1) ? Convert.FromBase64String(asSet[1]) : null;
+                        }
+                        break;
+                    case "H265":
+                        videoEncoding = VideoEncoding.H265;
+                        abVPS = dictFmtp.ContainsKey("sprop-vps") ? Convert.FromBase64String(dictFmtp["sprop-vps"].Split(',')[0]) : null;
+                        abSPS = dictFmtp.ContainsKey("sprop-sps") ? Convert.FromBase64String(dictFmtp["sprop-sps"].Split(',')[0]) : null;
+                        abPPS = dictFmtp.ContainsKey("sprop-pps") ? Convert.FromBase64String(dictFmtp["sprop-pps"].Split(',')[0]) : null;
+                        break;
+                    default:
+                        videoEncoding = VideoEncoding.JPEG;
+                        break;
+                }
+                listTrack.Add(trackVideo);
+            }
+            if (trackAudio != null)
+            {
+                iClockRateAudio = trackAudio.iClockRate;
+                bitrate = trackAudio.uiBandwidth * 1000;
+                switch (trackAudio.sEncodingName.ToUpper())
+                {
+                    case "MPEG4-GENERIC":
+                        Dictionary<string, string> dictFmtp = ParseFmtp(trackAudio.sFmtp);
+                        int.TryParse(dictFmtp.ContainsKey("sizelength") ? dictFmtp["sizelength"] : "13", out iAACSizeLength);
+                        int.TryParse(dictFmtp.ContainsKey("indexlength") ? dictFmtp["indexlength"] : "3", out iAACIndexLength);
+                        int.TryParse(dictFmtp.ContainsKey("indexdeltalength") ? dictFmtp["indexdeltalength"] : "3", out iAACIndexDeltaLength);
+                        sAudioEncodingName = "mpeg4-generic";
+                        sAudioEncodingCommonName = "AAC";
+                        heaacwf = new HEAACWAVEFORMAT();
+                        heaacwf.baAudioSpecificConfig = dictFmtp.ContainsKey("config") ? PCLUtility.StringToByteArray(dictFmtp["config"]) : new byte[0];
+                        heaacwf.wfInfo.wfx.FormatTag = 0x1610;    // WAVE_FORMAT_MPEG_HEAAC
+                        heaacwf.wfInfo.wfx.Channels = (ushort)trackAudio.iChannels;
+                        heaacwf.wfInfo.wfx.SamplesPerSec = (uint)trackAudio.iClockRate;
+                        heaacwf.wfInfo.wfx.AvgBytesPerSec = bitrate / 8;
+                        heaacwf.wfInfo.wfx.BitsPerSample = 16;
+                        heaacwf.wfInfo.wfx.Size = (ushort)(12 + heaacwf.baAudioSpecificConfig.Length);
+                        heaacwf.wfInfo.wPayloadType = 0;           // raw AAC
+                        heaacwf.wfInfo.wAudioProfileLevelIndication = 0xFE;
+                        break;
+                    default:
+                        bool bMuLaw = trackAudio.sEncodingName.ToUpper() == "PCMU";
+                        sAudioEncodingName = bMuLaw ? "G.711 PCMU" : "G.711 PCMA";
+                        sAudioEncodingCommonName = bMuLaw ? "G.711 \u00B5-law" : "G.711 A-law";
+                        wfx = new WAVEFORMATEX();
+                        wfx.FormatTag = 1;    // PCM, as decoded
+                        wfx.Channels = 1;
+                        wfx.SamplesPerSec = (uint)trackAudio.iClockRate;
+                        wfx.BitsPerSample = 16;
+                        wfx.BlockAlign = 2;
+                        wfx.AvgBytesPerSec = wfx.SamplesPerSec * 2;
+                        break;
+                }
+                listTrack.Add(trackAudio);
+            }
+        }
+
+        private static Dictionary<string, string> ParseFmtp(string sFmtp)
+        {
+            Dictionary<string, string> dictParam = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string sParam in sFmtp.Split(';'))
+            {
+                int iEqual = sParam.IndexOf('=');
+                if (iEqual > 0)
+                {
+                    dictParam[sParam.Substring(0, iEqual).Trim()] = sParam.Substring(iEqual + 1).Trim();
+                }
+            }
+            return (dictParam);
+        }
+
+        private string ControlURL(string sControl)
+        {
+            if (String.IsNullOrEmpty(sControl) || sControl == "*")
+            {
+                return (sURLBase);
+            }
+            if (sControl.StartsWith("rtsp://", StringComparison.OrdinalIgnoreCase))
+            {
+                return (sControl);
+            }
+            return (sURLBase.EndsWith("/") ? sURLBase + sControl : sURLBase + "/" + sControl);
+        }
+
+        /// <summary>
+        /// SETUP for the next track with the chosen transport (video on channels/ports 0-1, audio on 2-3), then PLAY
+        /// </summary>
+        private async Task SetupNextTrack()
+        {
+            if (iTrackSetupIndex < listTrack.Count)
+            {
+                MediaTrack track = listTrack[iTrackSetupIndex++];
+                bool bVideo = track.sMedia == "video";
+                string sTransport;
+                if (transportProtocol == TransportProtocol.UDP)
+                {
+                    sTransport = "RTP/AVP;unicast;client_port=" + (bVideo ? UDP_VideoRTPPort + "-" + UDP_VideoRTCPPort : UDP_AudioRTPPort + "-" + UDP_AudioRTCPPort);
+                }
+                else
+                {
+                    sTransport = "RTP/AVP/TCP;unicast;interleaved=" + (bVideo ? "0-1" : "2-3");
+                }
+                string sCommand = "SETUP " + ControlURL(track.sControl) + " RTSP/1.0\r\nCSeq: " + icSeq++ + "\r\nTransport: " + sTransport;
+                await SendRTSPCommand(sCommand, "SETUP");
+            }
+            else
+            {
+                sPlayURL = ControlURL(sSessionControl);
+                string sCommand = "PLAY " + sPlayURL + " RTSP/1.0\r\nCSeq: " + icSeq++ + "\r\nRange: npt=0.000-";
+                await SendRTSPCommand(sCommand, "PLAY");
+            }
+        }
+
+        private static uint ReadUInt32BigEndian(byte[] abData, int iIndex)
+        {
+            return ((uint)(abData[iIndex] << 24 | abData[iIndex + 1] << 16 | abData[iIndex + 2] << 8 | abData[iIndex + 3]));
+        }
+
+        /// <summary>
+        /// Handles one RTP or RTCP packet (RFC 3550): RTP is depacketised into qVideoSamples/qAudioSamples, an RTCP sender report is answered with a receiver report
+        /// </summary>
+        protected async Task Process_RTP_RTCP_Packet(PackeType packeType, byte[] abData)
+        {
+            try
+            {
+                _uiRTP_RTCP_PacketCount++;
+                dtLastSocketActivity = DateTime.Now;
+                if (!String.IsNullOrEmpty(sSession) && (DateTime.Now - dtLastKeepAlive).TotalSeconds > iSessionTimeout / 2)
+                {
+                    dtLastKeepAlive = DateTime.Now;
+                    await SendRTSPCommand("OPTIONS " + sURLBase + " RTSP/1.0\r\nCSeq: " + icSeq++, "OPTIONS");
+                }
+
+                if (packeType == PackeType.RTCP || packeType == PackeType.RTCP_Audio)
+                {
+                    ProcessRTCP(packeType, abData);
+                    return;
+                }
+                if (abData.Length < 12 || (abData[0] >> 6) != 2)
+                {
+                    return;
+                }
+                uireceivedPacketCount++;
+                bool bMarker = (abData[1] & 0x80) != 0;
+                ushort usSeq = (ushort)(abData[2] << 8 | abData[3]);
+                uint uiTimeStamp = ReadUInt32BigEndian(abData, 4);
+                int iOffset = 12 + 4 * (abData[0] & 0x0F);
+                if ((abData[0] & 0x10) != 0 && iOffset + 4 <= abData.Length)
+                {
+                    iOffset += 4 + 4 * (abData[iOffset + 2] << 8 | abData[iOffset + 3]);
+                }
+                int iEnd = abData.Length - (((abData[0] & 0x20) != 0) ? abData[abData.Length - 1] : 0);
+                if (iOffset >= iEnd)
+                {
+                    return;
+                }
+                uiCurrentTimeStamp = uiTimeStamp;
+
+                if (packeType == PackeType.RTP)
+                {
+                    uint uiLost = UpdateSequence(rtpVideo, abData, usSeq);
+                    if (uiLost > 0)
+                    {
+                        sdFragmented = null;
+                        listJPEG = null;
+                    }
+                    cqVideoTimeStamp.Enqueue(uiTimeStamp);
+                    if (_ulTimeStamp == ulong.MaxValue)
+                    {
+                        _ulTimeStamp = uiTimeStamp;
+                        uiLastVideoTimeStamp = uiTimeStamp;
+                    }
+                    if (uiTimeStamp != uiLastVideoTimeStamp)
+                    {
+                        fFrameRate = 90000f / (uint)(uiTimeStamp - uiLastVideoTimeStamp);
+                        uiLastVideoTimeStamp = uiTimeStamp;
+                    }
+                    uCurrentTick = (ulong)(uint)(uiTimeStamp - (uint)_ulTimeStamp) * 10000000UL / 90000UL;
+                    switch (videoEncoding)
+                    {
+                        case VideoEncoding.H264:
+                            await DepacketizeH264(abData, iOffset, iEnd);
+                            break;
+                        case VideoEncoding.H265:
+                            await DepacketizeH265(abData, iOffset, iEnd);
+                            break;
+                        case VideoEncoding.JPEG:
+                            await DepacketizeJPEG(abData, iOffset, iEnd, bMarker);
+                            break;
+                    }
+                }
+                else
+                {
+                    uiDroppedAudioPacketsCount += UpdateSequence(rtpAudio, abData, usSeq);
+                    cqAudioTimeStamp.Enqueue(uiTimeStamp);
+                    if (_ulTimeStampAudio == ulong.MaxValue)
+                    {
+                        _ulTimeStampAudio = uiTimeStamp;
+                    }
+                    await DepacketizeAudio(abData, iOffset, iEnd, uiTimeStamp);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogException("Exception in Process_RTP_RTCP_Packet():", ex);
+            }
+        }
+
+        /// <summary>
+        /// RFC 3550 A.1 sequence bookkeeping; returns the number of packets missing before this one
+        /// </summary>
+        private static uint UpdateSequence(RTPSource source, byte[] abData, ushort usSeq)
+        {
+            uint uiLost = 0;
+            source.uiSSRC = ReadUInt32BigEndian(abData, 8);
+            if (!source.bStarted)
+            {
+                source.bStarted = true;
+                source.usBaseSeq = usSeq;
+                source.usMaxSeq = usSeq;
+            }
+            else
+            {
+                ushort usDelta = (ushort)(usSeq - source.usMaxSeq);
+                if (usDelta > 0 && usDelta < 0x8000)
+                {
+                    uiLost = (uint)(usDelta - 1);
+                    if (usSeq < source.usMaxSeq)
+                    {
+                        source.uiCycles += 0x10000;
+                    }
+                    source.usMaxSeq = usSeq;
+                }
+            }
+            source.uiReceived++;
+            return (uiLost);
+        }
+
+        private void ProcessRTCP(PackeType packeType, byte[] abData)
+        {
+            int i = 0;
+            while (i + 8 <= abData.Length)
+            {
+                int iLength = ((abData[i + 2] << 8 | abData[i + 3]) + 1) * 4;
+                if (abData[i + 1] == 200 && i + 20 <= abData.Length)
+                {
+                    // Sender report: answer with a receiver report on the same stream
+                    uint uiLSR = ReadUInt32BigEndian(abData, i + 10);    // middle 32 bits of the NTP time stamp
+                    RTPSource source = (packeType == PackeType.RTCP) ? rtpVideo : rtpAudio;
+                    SendRTCPReport(ReceiverReport(source, ReadUInt32BigEndian(abData, i + 4), uiLSR));
+                }
+                i += iLength;
+            }
+        }
+
+        /// <summary>
+        /// RTCP receiver report with one report block, RFC 3550 6.4.2
+        /// </summary>
+        private List<byte> ReceiverReport(RTPSource source, uint uiSenderSSRC, uint uiLSR)
+        {
+            uint uiExtendedMax = source.uiCycles + source.usMaxSeq;
+            uint uiExpected = source.bStarted ? uiExtendedMax - source.usBaseSeq + 1 : 0;
+            int iLost = (int)(uiExpected - source.uiReceived);
+            int iExpectedInterval = (int)(uiExpected - source.uiExpectedPrior);
+            int iLostInterval = iExpectedInterval - (int)(source.uiReceived - source.uiReceivedPrior);
+            source.uiExpectedPrior = uiExpected;
+            source.uiReceivedPrior = source.uiReceived;
+            byte bFraction = (byte)((iExpectedInterval <= 0 || iLostInterval <= 0) ? 0 : Math.Min(255, (iLostInterval << 8) / iExpectedInterval));
+
+            List<byte> listReport = new List<byte>() { 0x81, 201, 0, 7 };
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian(uiOwnSSRC));
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian(uiSenderSSRC));
+            listReport.Add(bFraction);
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian(Math.Max(0, Math.Min(iLost, 0x7FFFFF))).Skip(1));
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian(uiExtendedMax));
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian((uint)0));     // interarrival jitter
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian(uiLSR));
+            listReport.AddRange(PCLUtility.GetByteArrayBigEndian((uint)0));     // delay since the SR: answered at once
+            return (listReport);
+        }
+
+        /// <summary>
+        /// H.264 RTP payload, RFC 6184: single NAL unit, STAP-A (24) and FU-A (28)
+        /// </summary>
+        private async Task DepacketizeH264(byte[] abData, int iOffset, int iEnd)
+        {
+            int iType = abData[iOffset] & 0x1F;
+            if (iType >= 1 && iType <= 23)
+            {
+                await EnqueueNAL(abData, iOffset, iEnd - iOffset, iType);
+            }
+            else if (iType == 24)
+            {
+                await DepacketizeAggregation(abData, iOffset + 1, iEnd, false);
+            }
+            else if (iType == 28 && iEnd - iOffset > 2)
+            {
+                byte bFU = abData[iOffset + 1];
+                if ((bFU & 0x80) != 0)
+                {
+                    iFragmentedNALType = bFU & 0x1F;
+                    sdFragmented = NewSample(new byte[] { (byte)((abData[iOffset] & 0xE0) | iFragmentedNALType) }, 0, 1);
+                }
+                await AddFragment(abData, iOffset + 2, iEnd, (bFU & 0x40) != 0);
+            }
+        }
+
+        /// <summary>
+        /// H.265 RTP payload, RFC 7798: single NAL unit, AP (48) and FU (49)
+        /// </summary>
+        private async Task DepacketizeH265(byte[] abData, int iOffset, int iEnd)
+        {
+            int iType = (abData[iOffset] >> 1) & 0x3F;
+            if (iType < 48)
+            {
+                await EnqueueNAL(abData, iOffset, iEnd - iOffset, iType);
+            }
+            else if (iType == 48)
+            {
+                await DepacketizeAggregation(abData, iOffset + 2, iEnd, true);
+            }
+            else if (iType == 49 && iEnd - iOffset > 3)
+            {
+                byte bFU = abData[iOffset + 2];
+                if ((bFU & 0x80) != 0)
+                {
+                    iFragmentedNALType = bFU & 0x3F;
+                    sdFragmented = NewSample(new byte[] { (byte)((abData[iOffset] & 0x81) | (iFragmentedNALType << 1)), abData[iOffset + 1] }, 0, 2);
+                }
+                await AddFragment(abData, iOffset + 3, iEnd, (bFU & 0x40) != 0);
+            }
+        }
+
+        private async Task DepacketizeAggregation(byte[] abData, int i, int iEnd, bool bH265)
+        {
+            while (i + 2 < iEnd)
+            {
+                int iSize = abData[i] << 8 | abData[i + 1];
+                i += 2;
+                if (iSize == 0 || i + iSize > iEnd)
+                {
+                    return;
+                }
+                await EnqueueNAL(abData, i, iSize, bH265 ? (abData[i] >> 1) & 0x3F : abData[i] & 0x1F);
+                i += iSize;
+            }
+        }
+
+        private async Task AddFragment(byte[] abData, int iOffset, int iEnd, bool bEnd)
+        {
+            if (sdFragmented == null)
+            {
+                return;    // the start fragment was lost
+            }
+            sdFragmented.listData.Add(new SliceData.DataPacket(abData, iOffset, iEnd - iOffset));
+            if (bEnd)
+            {
+                SliceDataVideo sd = sdFragmented;
+                sdFragmented = null;
+                await EnqueueVideo(sd, iFragmentedNALType);
+            }
+        }
+
+        private static SliceDataVideo NewSample(byte[] abData, int iOffset, int iLength)
+        {
+            SliceDataVideo sd = new SliceDataVideo();
+            sd.listData.Add(new SliceData.DataPacket(abStartCode, 0, 4));
+            sd.listData.Add(new SliceData.DataPacket(abData, iOffset, iLength));
+            return (sd);
+        }
+
+        private async Task EnqueueNAL(byte[] abData, int iOffset, int iLength, int iNALType)
+        {
+            await EnqueueVideo(NewSample(abData, iOffset, iLength), iNALType);
+        }
+
+        /// <summary>
+        /// Queues one NAL unit (start code first) for the video player; keeps the parameter sets; sets up the player once they are known
+        /// </summary>
+        private async Task EnqueueVideo(SliceDataVideo sd, int iNALType)
+        {
+            int iCount;
+            dictNALTypeCount.TryGetValue(iNALType, out iCount);
+            dictNALTypeCount[iNALType] = iCount + 1;
+
+            bool bH265 = (videoEncoding == VideoEncoding.H265);
+            bool bParameterSet = bH265 ? (iNALType >= 32 && iNALType <= 34) : (iNALType == 7 || iNALType == 8);
+            if (bParameterSet)
+            {
+                byte[] abNAL = sd.getData().Skip(4).ToArray();
+                switch (iNALType)
+                {
+                    case 7: case 33: abSPS = abNAL; break;
+                    case 8: case 34: abPPS = abNAL; break;
+                    case 32: abVPS = abNAL; break;
+                }
+                bParameterSetsQueued = true;
+            }
+            sd.bIDR = bH265 ? (iNALType >= 16 && iNALType <= 21) : (iNALType == 5);
+            if (sd.bIDR && !bParameterSetsQueued)
+            {
+                // Parameter sets given only in the SDP go in front of the first key frame
+                bParameterSetsQueued = true;
+                foreach (byte[] abSet in new byte[][] { bH265 ? abVPS : null, abSPS, abPPS })
+                {
+                    if (abSet != null)
+                    {
+                        SliceDataVideo sdSet = NewSample(abSet, 0, abSet.Length);
+                        sdSet.uTimeStampTick = uCurrentTick;
+                        lock (qVideoSamples)
+                        {
+                            qVideoSamples.Enqueue(sdSet);
+                        }
+                    }
+                }
+            }
+            sd.uTimeStampTick = uCurrentTick;
+            lock (qVideoSamples)
+            {
+                qVideoSamples.Enqueue(sd);
+            }
+            if (bRecording && !bParameterSet)
+            {
+                // Video track time scale: microseconds
+                AddRecordingSample(listSampleGroupsVideo, ref sdPendingVideo, ref uiPendingVideoTimeStamp, sd, uiCurrentTimeStamp, 1000000, 90000);
+            }
+
+            bool bReady = bH265 ? (abVPS != null && abSPS != null && abPPS != null) : (abSPS != null && abPPS != null);
+            if (bReady && sd.bIDR)
+            {
+                await SetupMediaElementOnce();
+            }
+        }
+
+        private async Task SetupMediaElementOnce()
+        {
+            if (!bMediaElementSetup)
+            {
+                bMediaElementSetup = true;
+                if (listTrack.Any(t => t.sMedia == "video"))
+                {
+                    await SetupMediaElement(sVideoEncodingName, sAudioEncodingName, abSPS);
+                }
+                else
+                {
+                    await SetupMediaElementAudioOnlyAsync();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds a sample to the recording: each sample lasts until the time stamp of the next one, runs of equal durations share a SampleGroup
+        /// </summary>
+        private static void AddRecordingSample(List<SampleGroup> listGroups, ref SliceData sdPending, ref uint uiPendingTimeStamp, SliceData sd, uint uiTimeStamp, ulong ulScale, ulong ulClockRate)
+        {
+            if (sdPending != null)
+            {
+                uint uiDelta = (uint)((ulong)(uint)(uiTimeStamp - uiPendingTimeStamp) * ulScale / ulClockRate);
+                SampleGroup sg = listGroups.LastOrDefault();
+                if (sg == null || sg.uiDeltaTime != uiDelta)
+                {
+                    sg = new SampleGroup();
+                    sg.uiDeltaTime = uiDelta;
+                    listGroups.Add(sg);
+                }
+                sg.listSamples.Add(sdPending);
+            }
+            sdPending = sd;
+            uiPendingTimeStamp = uiTimeStamp;
+        }
+
+        /// <summary>
+        /// AAC (RFC 3640 AU headers) or G.711 decoded to 16-bit PCM into qAudioSamples
+        /// </summary>
+        private async Task DepacketizeAudio(byte[] abData, int iOffset, int iEnd, uint uiTimeStamp)
+        {
+            int iClockRate = (iClockRateAudio > 0) ? iClockRateAudio : 8000;
+            List<SliceData> listSample = new List<SliceData>();
+            if (sAudioEncodingCommonName == "AAC")
+            {
+                int iHeaderBits = abData[iOffset] << 8 | abData[iOffset + 1];
+                int iHeaderBytes = (iHeaderBits + 7) / 8;
+                BitStream bs = new BitStream(abData.Skip(iOffset + 2).Take(iHeaderBytes).ToList());
+                int iData = iOffset + 2 + iHeaderBytes;
+                int iBitsRead = 0;
+                while (iAACSizeLength > 0 && iBitsRead + iAACSizeLength <= iHeaderBits)
+                {
+                    int iSize = (int)bs.u(iAACSizeLength);
+                    int iIndexLength = (listSample.Count == 0) ? iAACIndexLength : iAACIndexDeltaLength;
+                    bs.u(iIndexLength);
+                    iBitsRead += iAACSizeLength + iIndexLength;
+                    if (iData + iSize > iEnd)
+                    {
+                        break;
+                    }
+                    SliceData sd = new SliceData();
+                    sd.listData.Add(new SliceData.DataPacket(abData, iData, iSize));
+                    listSample.Add(sd);
+                    iData += iSize;
+                }
+            }
+            else if (sAudioEncodingCommonName.StartsWith("G.711"))
+            {
+                byte[] abPCM;
+                if (sAudioEncodingName == "G.711 PCMU")
+                {
+                    abPCM = G711.DecodeG711MuLawBytes(abData, iOffset, iEnd - iOffset);
+                }
+                else
+                {
+                    abPCM = new byte[(iEnd - iOffset) * 2];
+                    for (int i = iOffset; i < iEnd; i++)
+                    {
+                        BitConverter.GetBytes(G711.DecodeG711ALawByte(abData[i])).CopyTo(abPCM, (i - iOffset) * 2);
+                    }
+                }
+                SliceData sd = new SliceData();
+                sd.listData.Add(new SliceData.DataPacket(abPCM, 0));
+                listSample.Add(sd);
+            }
+
+            for (int i = 0; i < listSample.Count; i++)
+            {
+                // An AAC access unit holds 1024 samples
+                uint uiSampleTimeStamp = (uint)(uiTimeStamp + i * 1024);
+                listSample[i].uTimeStampTick = (ulong)(uint)(uiSampleTimeStamp - (uint)_ulTimeStampAudio) * 10000000UL / (ulong)iClockRate;
+                lock (qAudioSamples)
+                {
+                    qAudioSamples.Enqueue(listSample[i]);
+                }
+                if (bRecording)
+                {
+                    // Audio track time scale: the RTP clock rate
+                    AddRecordingSample(listSampleGroupsAudio, ref sdPendingAudio, ref uiPendingAudioTimeStamp, listSample[i], uiSampleTimeStamp, 1, 1);
+                }
+            }
+            if (listSample.Count > 0 && !listTrack.Any(t => t.sMedia == "video"))
+            {
+                await SetupMediaElementOnce();
+            }
+        }
+
+        /// <summary>
+        /// RTP/JPEG, RFC 2435: rebuilds the JFIF headers, collects the scan data by fragment offset and renders each complete frame
+        /// </summary>
+        private async Task DepacketizeJPEG(byte[] abData, int iOffset, int iEnd, bool bMarker)
+        {
+            int i = iOffset;
+            int iFragmentOffset = abData[i + 1] << 16 | abData[i + 2] << 8 | abData[i + 3];
+            int iType = abData[i + 4];
+            int iQ = abData[i + 5];
+            int iWidth = abData[i + 6] * 8;
+            int iHeight = abData[i + 7] * 8;
+            i += 8;
+            int iRestartInterval = 0;
+            if (iType >= 64 && iType <= 127)
+            {
+                iRestartInterval = abData[i] << 8 | abData[i + 1];
+                i += 4;
+            }
+            if (iFragmentOffset == 0)
+            {
+                byte[] abQTable;
+                if (iQ >= 128)
+                {
+                    int iQLength = abData[i + 2] << 8 | abData[i + 3];
+                    abQTable = abData.Skip(i + 4).Take(iQLength).ToArray();
+                    i += 4 + iQLength;
+                }
+                else
+                {
+                    abQTable = JPEGQuantizationTables(iQ);
+                }
+                listJPEG = JPEGHeaders(iType & 1, iWidth, iHeight, abQTable, iRestartInterval);
+                iJPEGHeaderLength = listJPEG.Count;
+            }
+            if (listJPEG == null || listJPEG.Count - iJPEGHeaderLength != iFragmentOffset)
+            {
+                listJPEG = null;
+                return;
+            }
+            for (int j = i; j < iEnd; j++)
+            {
+                listJPEG.Add(abData[j]);
+            }
+            if (bMarker)
+            {
+                listJPEG.Add(0xFF);
+                listJPEG.Add(0xD9);
+                MemoryStream msJPEG = new MemoryStream(listJPEG.ToArray());
+                listJPEG = null;
+                RenderJPEGAsync(msJPEG);
+                await SetupMediaElementOnce();
+            }
+        }
+
+        // RFC 2435 Appendix A: the JPEG standard tables in zigzag order
+        private static readonly byte[] abLumaQuantizer = new byte[] {
+            16, 11, 12, 14, 12, 10, 16, 14, 13, 14, 18, 17, 16, 19, 24, 40,
+            26, 24, 22, 22, 24, 49, 35, 37, 29, 40, 58, 51, 61, 60, 57, 51,
+            56, 55, 64, 72, 92, 78, 64, 68, 87, 69, 55, 56, 80, 109, 81, 87,
+            95, 98, 103, 104, 103, 62, 77, 113, 121, 112, 100, 120, 92, 101, 103, 99 };
+        private static readonly byte[] abChromaQuantizer = new byte[] {
+            17, 18, 18, 24, 21, 24, 47, 26, 26, 47, 99, 66, 56, 66, 99, 99,
+            99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99,
+            99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99,
+            99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99, 99 };
+
+        private static byte[] JPEGQuantizationTables(int iQ)
+        {
+            int iFactor = Math.Max(1, Math.Min(99, iQ));
+            int iScale = (iFactor < 50) ? 5000 / iFactor : 200 - iFactor * 2;
+            byte[] abTable = new byte[128];
+            for (int i = 0; i < 64; i++)
+            {
+                abTable[i] = (byte)Math.Max(1, Math.Min(255, (abLumaQuantizer[i] * iScale + 50) / 100));
+                abTable[i + 64] = (byte)Math.Max(1, Math.Min(255, (abChromaQuantizer[i] * iScale + 50) / 100));
+            }
+            return (abTable);
+        }
+
+        // JPEG Annex K.3 Huffman tables: code counts per length, then the symbols of the codes shorter than 16 bits;
+        // the 16-bit codes take the remaining (run, size) symbols in ascending order
+        private static readonly byte[] abLumaDCBits = { 0, 1, 5, 1, 1, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0 };
+        private static readonly byte[] abChromaDCBits = { 0, 3, 1, 1, 1, 1, 1, 1, 1, 1, 1, 0, 0, 0, 0, 0 };
+        private static readonly byte[] abLumaACBits = { 0, 2, 1, 3, 3, 2, 4, 3, 5, 5, 4, 4, 0, 0, 1, 0x7d };
+        private static readonly byte[] abChromaACBits = { 0, 2, 1, 2, 4, 4, 3, 4, 7, 5, 4, 4, 0, 1, 2, 0x77 };
+        private static readonly byte[] abLumaACHead = { 0x01, 0x02, 0x03, 0x00, 0x04, 0x11, 0x05, 0x12, 0x21, 0x31, 0x41, 0x06, 0x13, 0x51, 0x61, 0x07,
+            0x22, 0x71, 0x14, 0x32, 0x81, 0x91, 0xa1, 0x08, 0x23, 0x42, 0xb1, 0xc1, 0x15, 0x52, 0xd1, 0xf0, 0x24, 0x33, 0x62, 0x72, 0x82 };
+        private static readonly byte[] abChromaACHead = { 0x00, 0x01, 0x02, 0x03, 0x11, 0x04, 0x05, 0x21, 0x31, 0x06, 0x12, 0x41, 0x51, 0x07, 0x61, 0x71,
+            0x13, 0x22, 0x32, 0x81, 0x08, 0x14, 0x42, 0x91, 0xa1, 0xb1, 0xc1, 0x09, 0x23, 0x33, 0x52, 0xf0, 0x15, 0x62, 0x72, 0xd1, 0x0a, 0x16, 0x24, 0x34, 0xe1, 0x25, 0xf1 };
+
+        private static List<byte> ACSymbols(byte[] abHead)
+        {
+            List<byte> listSymbol = new List<byte>(abHead);
+            for (int iRun = 0; iRun < 16; iRun++)
+            {
+                for (int iSize = 1; iSize <= 10; iSize++)
+                {
+                    if (!abHead.Contains((byte)(iRun << 4 | iSize)))
+                    {
+                        listSymbol.Add((byte)(iRun << 4 | iSize));
+                    }
+                }
+            }
+            return (listSymbol);
+        }
+
+        private static void AddMarker(List<byte> listJPEG, byte bMarker, List<byte> listSegment)
+        {
+            listJPEG.Add(0xFF);
+            listJPEG.Add(bMarker);
+            listJPEG.Add((byte)((listSegment.Count + 2) >> 8));
+            listJPEG.Add((byte)(listSegment.Count + 2));
+            listJPEG.AddRange(listSegment);
+        }
+
+        /// <summary>
+        /// RFC 2435 Appendix B MakeHeaders: SOI, DQT, DRI, SOF0, DHT and SOS
+        /// </summary>
+        private static List<byte> JPEGHeaders(int iType, int iWidth, int iHeight, byte[] abQTable, int iRestartInterval)
+        {
+            List<byte> listJPEG = new List<byte>() { 0xFF, 0xD8 };
+            for (int iTable = 0; iTable * 64 < abQTable.Length; iTable++)
+            {
+                List<byte> listDQT = new List<byte>() { (byte)iTable };
+                listDQT.AddRange(abQTable.Skip(iTable * 64).Take(64));
+                AddMarker(listJPEG, 0xDB, listDQT);
+            }
+            if (iRestartInterval > 0)
+            {
+                AddMarker(listJPEG, 0xDD, new List<byte>() { (byte)(iRestartInterval >> 8), (byte)iRestartInterval });
+            }
+            byte bChromaTable = (byte)((abQTable.Length > 64) ? 1 : 0);
+            AddMarker(listJPEG, 0xC0, new List<byte>() { 8, (byte)(iHeight >> 8), (byte)iHeight, (byte)(iWidth >> 8), (byte)iWidth, 3,
+                0, (byte)((iType == 0) ? 0x21 : 0x22), 0, 1, 0x11, bChromaTable, 2, 0x11, bChromaTable });
+
+            byte[][] aabBits = { abLumaDCBits, abLumaACBits, abChromaDCBits, abChromaACBits };
+            List<byte>[] alistSymbol = { Enumerable.Range(0, 12).Select(b => (byte)b).ToList(), ACSymbols(abLumaACHead),
+                Enumerable.Range(0, 12).Select(b => (byte)b).ToList(), ACSymbols(abChromaACHead) };
+            byte[] abClassID = { 0x00, 0x10, 0x01, 0x11 };
+            for (int i = 0; i < 4; i++)
+            {
+                List<byte> listDHT = new List<byte>() { abClassID[i] };
+                listDHT.AddRange(aabBits[i]);
+                listDHT.AddRange(alistSymbol[i]);
+                AddMarker(listJPEG, 0xC4, listDHT);
+            }
+            AddMarker(listJPEG, 0xDA, new List<byte>() { 3, 0, 0x00, 1, 0x11, 2, 0x11, 0, 63, 0 });
+            return (listJPEG);
         }
     }
 }
