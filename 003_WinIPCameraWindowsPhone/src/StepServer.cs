@@ -16,6 +16,7 @@ using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
 using WinIPCamera;
 using WinIPCamera.Models;
+using App = WinIPCamera.App;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 
@@ -53,7 +54,7 @@ namespace Microsoft.Samples.SimpleCommunication
         public const string sPathAccessLog = "/accesslog";
         public const string sPathAccessLogDownload = "/accesslogdownload";
 
-        internal enum Access { Granted, Unauthorized, Forbidden, ProFeature, NotFound }
+        public enum Access { Granted, Unauthorized, Forbidden, ProFeature, NotFound }
 
         //watching: every profile; the rest: admin profiles only
         static readonly string[] asViewerPaths = { sPathPage, sPathMJPEG, sPathMessage, sPathAudio, sPathTalk };
