@@ -69,7 +69,7 @@ namespace WinIPCamera
             ToggleSwitch ssbCameraPreview = new ToggleSwitch();
             ssbCameraPreview.Header = "Show Preview:";
 
-            ssbCameraPreview.IsOn = Utility.GetSetting_Roaming_HasDefault(SettingNames.ShowPreview, true) as bool? ?? true;
+            ssbCameraPreview.IsOn = Utility.GetOrSetDefaultSettingValue<bool>(SettingNames.ShowPreview, true);
 
             ssbCameraPreview.Margin = new Thickness(10);
             ssbCameraPreview.Toggled += async (a, b) =>
@@ -135,10 +135,10 @@ namespace WinIPCamera
         {
 
                 cbVideoCaptureDevices.SelectedItem = (cbVideoCaptureDevices.SelectedItem ?? (cbVideoCaptureDevices.Items.FirstOrDefault() as ComboBoxItem).Content).ToString();
-                Utility.SetSetting_Roaming(SettingNames.VideoCaptureDeviceName, cbVideoCaptureDevices.SelectedItem);
+                Utility.SetSettingValue(SettingNames.VideoCaptureDeviceName, cbVideoCaptureDevices.SelectedItem);
 
             if (_bAppVisible)
-                InitalizeCapture();
+                InitializeCaptureAsync();
 
         }
 
@@ -174,14 +174,7 @@ namespace WinIPCamera
             await RestartHTTPServer();
         }
 
-        async System.Threading.Tasks.Task RestartHTTPServer()
-        {
-            bHTTPServer.Stop();
-            await Task.Delay(500);
-            bHTTPServer.Start();
-        }
-
-        void UpdateNetworkStatus()
+        void UpdateHostNameStatus()
         {
             try
             {
@@ -196,7 +189,7 @@ namespace WinIPCamera
                     }
                     catch (Exception ee)
                     {
-                        Utility.LogMessageJson("exception 786" + " icp.NetworkAdapter.NetworkAdapterId:" + icp.NetworkAdapter.NetworkAdapterId.ToString() + " icp.NetworkAdapter.InboundMaxBitsPerSecond:", ee);
+                        Utility.LogMessageJsonExAsynch("exception 786" + " icp.NetworkAdapter.NetworkAdapterId:" + icp.NetworkAdapter.NetworkAdapterId.ToString() + " icp.NetworkAdapter.InboundMaxBitsPerSecond:", ee);
                     }
                     IPHostName = NetworkInformation.GetHostNames().SingleOrDefault(
                 e =>
@@ -226,7 +219,6 @@ namespace WinIPCamera
 
                     IPHostName = NetworkInformation.GetHostNames().SingleOrDefault(
                         e =>
-                        e.Data != null &&
                         e.GetHashCode() != 0 &&
                         e.Type == HostNameType.Ipv4
                 );
@@ -286,10 +278,6 @@ namespace WinIPCamera
         }
         #endregion
 
-        async System.Threading.Tasks.Task InitializeCaptureWithSeparateAudioAsync()
-        {
-            return;
-        }
         async System.Threading.Tasks.Task combineAudioVideoAndStream()
         {
             return;
@@ -301,7 +289,7 @@ namespace WinIPCamera
         }
 
 
-        async Task CleanupMediaCaptureAsync(bool bReinitalizeCameraSettings)
+        async Task CleanupMediaCaptureAsync(bool bReinitalizeCameraSettings = true)
         {
             var imcStopping = await alInitalizeCapture.LockAsync();
 
@@ -384,6 +372,7 @@ namespace WinIPCamera
 
         async void OnWindowVisibilityChanged9102(object sender, VisibilityChangedEventArgs args)
         {
+            _bAppVisible = args.Visible;
             if (mcCapture != null)
             {
                 bool bRecordingNow = bRecording;
@@ -405,12 +394,12 @@ namespace WinIPCamera
             }
         }
         string _sBatteryMode;
-        public string sBatteryMode { get { return _sBatteryMode; } set { _sBatteryMode = value; Utility.SetSetting_Local(SettingNames.sBatteryMode, value); } }
+        public string sBatteryMode { get { return _sBatteryMode; } set { _sBatteryMode = value; Utility.SetSettingValue(SettingNames.sBatteryMode, value); } }
 
         public Main()
         {
             this.InitializeComponent();
-            INIT3();
+            InitializeState();
         }
 
         void RemoveAd()
@@ -432,7 +421,6 @@ namespace WinIPCamera
 
             if (bShow == false)
             {
-                abbAd.Click -= abbAd_Click;
                 abbAd.Visibility = Visibility.Collapsed;
             }
 

@@ -34,7 +34,7 @@ namespace WinIPCamera
 {
     public sealed partial class Main : Page, INotifyPropertyChanged
     {
-        async private void StartAudioCapture()
+        async private Task StartAudioCapture()
         {
             try
             {
@@ -164,7 +164,7 @@ namespace WinIPCamera
         /// Tries getting JPEG of the most recent frame of the camera
         /// </summary>
         /// <returns></returns>
-        async Task<byte[]> GetNewJPEGAsync(ulong ulSizePrevious)
+        public async Task<byte[]> GetNewJPEGAsync(ulong ulSizePrevious)
         {
             if (bStreamingOn == false && bBatteryMode == true)
             {

@@ -26,7 +26,7 @@ namespace WinIPCamera
                 iTickCount = Environment.TickCount;
 
                 if (bAudioAvailable && bAudioOn)
-                    SampleAudioDataAsync(smsp) ;
+                    RunSampleAudioDataAsync(smsp) ;
 
                 while (smsp == _smsp && bIsPreviewing)
                 {

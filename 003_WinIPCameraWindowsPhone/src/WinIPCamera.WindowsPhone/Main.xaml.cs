@@ -26,14 +26,24 @@ namespace WinIPCamera
 
         async private void btMediaFileLocation_Click(object sender, RoutedEventArgs e)
         {
-            await XRUtils.LaunchFolderAsync(await StorageFolder.GetFolderFromPathAsync(XRVariables.localFolder));
+            await XRUtils.LaunchFolderAsync(await GetMdiaFileSavingFolderMethod());
         }
 
         async private void abbClearSnapshots_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                await Utility.NewMessageDialogAsyncWithOKCancel(XRUtils.GetString("do_you_realy_want_delete_folder_with_snapshots").Replace("SNAPSHOT_PATH", XRUtils.RemoveFileName(XRVariables.VariablesPath)));
+                StorageFolder sfSnapshots = await GetMdiaFileSavingFolderMethod();
+                if (await Utility.ShowConfirmationDialogAsync(XRUtils.GetString("clear_snapshots"), XRUtils.GetString("do_you_realy_want_delete_folder_with_snapshots").Replace("SNAPSHOT_PATH", sfSnapshots.Path), "OK", "Cancel"))
+                {
+                    foreach (StorageFile sfSnapshot in await sfSnapshots.GetFilesAsync())
+                    {
+                        if (sfSnapshot.Name.StartsWith("WIC ") && sfSnapshot.Name.EndsWith(".jpg"))
+                        {
+                            await sfSnapshot.DeleteAsync();
+                        }
+                    }
+                }
             }
             catch { }
         }
@@ -52,6 +62,8 @@ namespace WinIPCamera
             this.ucFeedbackPrompt = (global::ClassLibraryUniversal.UCFeedbackPrompt)(this.FindName("ucFeedbackPrompt"));
             this.meSiren = (global::Windows.UI.Xaml.Controls.MediaElement)(this.FindName("meSiren"));
             this.hsVideoCaptureDevice = (global::Windows.UI.Xaml.Controls.HubSection)(this.FindName("hsVideoCaptureDevice"));
+            this.cbEnumedDeviceList = (global::Windows.UI.Xaml.Controls.ComboBox)(this.FindName("cbEnumedDeviceList"));
+            this.cbResolutions = (global::Windows.UI.Xaml.Controls.ComboBox)(this.FindName("cbResolutions"));
         }
 
         [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Windows.UI.Xaml.Build.Tasks", "4.0.0.0")]
@@ -227,7 +239,7 @@ namespace WinIPCamera
             }
         }
 
-        async Task<MediaElement> CreateSirenMediaElementOnUIThread()
+        internal async Task<MediaElement> CreateSirenMediaElementOnUIThread()
         {
             MediaElement me = null;
             await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>
@@ -258,21 +270,6 @@ namespace WinIPCamera
             catch (Exception ex)
             {
                 Utility.LogMessageJsonExAsynch("Exception in CameraCapture.MediaCapture_Failed()", ex);
-            }
-        }
-
-        // spontaneouts video error, shouldn't doo anything other than restarting camera and display
-        async void MediaCapture_RecordLimitationExceeded(MediaCapture sender)
-        {
-            try
-            {
-                bErrorOccured = true; // force a websocket reset and update
-                vdVideo.Reset();
-                vdSpyMode.Reset();
-            }
-            catch (Exception ex)
-            {
-                Utility.LogMessageJsonExAsynch("Exception in CameraCapture.MediaCapture_RecordLimitationExceeded()", ex);
             }
         }
 
@@ -320,7 +317,7 @@ namespace WinIPCamera
                 if (id == null)
                     return;
 
-                var capturefilter = Utility.GetAppState(XRVariables.uapAVCaptureFilter);
+                var capturefilter = Utility.GetOrSetDefaultSettingValue<string>("uapAVCaptureFilter", string.Empty);
 
                 // if we have no capture device or if we're taking the input from the lineIn, give ourselves a second chance to capture
                 if ((id.Count == 0) || ((id.Count > 0) && (capturefilter == "LineIn")))
@@ -331,7 +328,7 @@ namespace WinIPCamera
                         if (id.Count == 0)
                         {
                             ucFeedbackPrompt.sPrompt = XRUtils.GetString("no_default_audio_device_detected");
-                            Utility.LogMessageStatic("EmitCaptureAudioError()  Found no audio input device at all. If this is a mistake, restart the tablet.");
+                            Utility.LogMessageJsonAsync("EmitCaptureAudioError()  Found no audio input device at all. If this is a mistake, restart the tablet.");
                         }
                         else
                         {
@@ -340,7 +337,7 @@ namespace WinIPCamera
                             {
                                 foreach (var item in id)
                                 {
-                                    Utility.LogMessageStatic("EmitCaptureAudioError()  Device Name: " + item.Name + ", Device Id: " + item.Id, 1000);
+                                    Utility.LogMessageJsonAsync("EmitCaptureAudioError()  Device Name: " + item.Name + ", Device Id: " + item.Id);
                                 }
                             }, 1000);
                         }
@@ -353,14 +350,14 @@ namespace WinIPCamera
                     if (capturefilter == "MicIn")
                     {
                         ucFeedbackPrompt.sPrompt = XRUtils.GetString("default_audio_device_detected_activating_standard_monitor_for_channel_1");
-                        Utility.LogMessageStatic("EmitCaptureAudioError()  Default sound device detected, has user turned off this setting?");
+                        Utility.LogMessageJsonAsync("EmitCaptureAudioError()  Default sound device detected, has user turned off this setting?");
                     }
                     else if (capturefilter == "Off")
                     {
                         ucFeedbackPrompt.sPrompt = XRUtils.GetString("default_audio_device_detected_audio_capture_is_now_on");
                         ucFeedbackPrompt.IsAlive(TimeSpan.FromSeconds(5));
                         await StartAudioCapture();
-                        Utility.LogMessageStatic("EmitCaptureAudioError()  Default sound device detected, audio capture is now on (was off)");
+                        Utility.LogMessageJsonAsync("EmitCaptureAudioError()  Default sound device detected, audio capture is now on (was off)");
                     }
                 }
             });

@@ -63,6 +63,7 @@ namespace WinIPCamera
                                     XRUtils.GetString("you_could_use_lower_resolutions_to_improve_performance_on_these_devices_");
             this.UnhandledException += App_UnhandledException;
             InitializeXRUtils();
+            DBPath = System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, "Users.json");
         }
 
         public static void InitializeXRUtils()
@@ -94,7 +95,7 @@ namespace WinIPCamera
         
         
 
-        async void App_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        async void App_UnhandledException(object sender, Windows.UI.Xaml.UnhandledExceptionEventArgs e)
         {
             if (e.Exception.Message != null)
             {
@@ -128,6 +129,9 @@ namespace WinIPCamera
         protected override async void OnLaunched(LaunchActivatedEventArgs e)
         {
             Frame rootFrame = Window.Current.Content as Frame;
+            // what ClassLibraryUniversal needs of the app: the UI thread (dialogs, fly-outs); not a .NET Framework app (the back end keeps its default)
+            ClassLibraryUniversal.App.uiSyncContext = System.Threading.SynchronizationContext.Current;
+            ClassLibraryUniversal.App.boolIsNetFramework = false;
             // Check for license changes and notify user
             try
             {
@@ -198,6 +202,16 @@ namespace WinIPCamera
                 Utility.ShowMessageAsync(sWelcome);
             }
             await UserDatabase.Initialize();
+        }
+
+        /// <summary>
+        /// Restores the content transitions after the first page is shown
+        /// </summary>
+        private void RootFrame_FirstNavigated(object sender, NavigationEventArgs e)
+        {
+            var rootFrame = sender as Frame;
+            rootFrame.ContentTransitions = this.transitions ?? new TransitionCollection() { new NavigationThemeTransition() };
+            rootFrame.Navigated -= this.RootFrame_FirstNavigated;
         }
 
         /// <summary>

@@ -103,7 +103,7 @@ namespace WinIPCamera
             folderPicker.PickFolderAndContinue();
         }
 
-        private async void btnReviewAppInStore_Click(object sender, RoutedEventArgs e)
+        private async void btRateReview_Click(object sender, RoutedEventArgs e)
         {
             bool result =
             await Utility.ShowConfirmationDialogAsync(XRUtils.GetString("rate_and_review"), XRUtils.GetString("thank_you_very_much_in_advance_for_taking_the_time_to_review_the_app_in_the_app_store_we_rely_on_only_genuine_users_like_you_to_review_our_apps_"), XRUtils.GetString("review"), XRUtils.GetString("cancel"));
@@ -118,7 +118,7 @@ namespace WinIPCamera
         /// <summary>
         /// Fills the list of video devices and selects the default one.
         /// </summary>
-        public async void EnumerateWebcamsAsync()
+        public async void EnumerateWebcamsBackCameraAsync()
         {
             await Utility.Lock(bEnumerateWebcamsAsync, async () =>
             {
@@ -140,7 +140,7 @@ namespace WinIPCamera
 
                         if (listVideoDevices.Count > 0)
                         {
-                            string sLastSectedDevice = Utility.GetOrSetDefaultSettingValue("LastSelectedDevice", string.Empty);
+                            string sLastSectedDevice = Utility.GetOrSetDefaultSettingValue(MyConst.AppSetting_CameraSelected, string.Empty);
                             DeviceItem InitialDevice;
                             InitialDevice = listVideoDevices
                                 .FirstOrDefault(r => r.ToString() == sLastSectedDevice);
@@ -158,7 +158,7 @@ namespace WinIPCamera
                 catch (Exception e)
                 {
                     if (uiEnumerateWebcamsAsyncTryCount++ <= 0)
-                        this.EnumerateWebcamsAsync();
+                        this.EnumerateWebcamsBackCameraAsync();
                     else
                     {
                         Utility.ShowMessageAsync(XRUtils.GetString("error_in_enumerating_webcams_") + e.Message);
@@ -178,7 +178,7 @@ namespace WinIPCamera
             });
         }
 
-        private async void MediaCapture_RecordLimitationExceeded(MediaCapture sender)
+        private async void mcCapture_RecordLimitationExceeded(MediaCapture sender)
         {
             Utility.ShowMessageAsync(XRUtils.GetString("video_capture_has_exceeded_the_limit_please_report_this_error_"));
             await CleanupMediaCaptureAsync(true);

@@ -1,9 +1,6 @@
 using ClassLibraryUniversal;
-using welsarel.Const;
-using welsarel.Globals;
 using Microsoft.Samples.SimpleCommunication;
 using PCLMellavan;
-using PCLMellavan.GeneralLogger;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -34,7 +31,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Navigation;
-using WinRTXamlToolkit.Controls.DataVisualization.Charting;
 using static ClassLibraryUniversal.XRUtils;
 
 namespace WinIPCamera
@@ -198,15 +194,6 @@ namespace WinIPCamera
         {
         }
 
-        private async Task CleanupMediaCaptureAsync(bool bAndEdit = true)
-        {
-            if (bAndEdit)
-            {
-                DeviceSelected = null;
-            }
-            Debug.WriteLine("mediaCapture cleaned");
-        }
-
         private void cePreview_Loaded(object sender, RoutedEventArgs e)
         {
         }
@@ -234,11 +221,12 @@ namespace WinIPCamera
                     await CleanupMediaCaptureAsync();
                 }
             }
-            else
+            else if (_server == null)
             {
                 //
                 // start web server
                 //
+                SwitchStreaming();
 
                 _server = new Microsoft.Samples.SimpleCommunication.StepServer(this);
 
@@ -246,7 +234,7 @@ namespace WinIPCamera
                 await _server.Start(iPort);
                 await Task.Run(async () =>
                 {
-                    List<string> sl = await Utility.GetIpAddressesAsync();
+                    List<string> sl = Utility.GetIpAddresses().ToList();
 
                     if (sl.Count == 0)
                     {
@@ -304,7 +292,7 @@ namespace WinIPCamera
         private async void abbTerminaConnections_Click(object sender, RoutedEventArgs e)
         {
             _server?.TerminateAllRemoteConnections();
-            await Helper.ShowMessageAsync(GetString("all_remote_connections_terminated"));
+            await Utility.ShowMessageAsync(GetString("all_remote_connections_terminated"));
         }
 
         private async Task RestartHTTPServer()
@@ -366,6 +354,9 @@ namespace WinIPCamera
 
         private void abbCopy_Click(object sender, RoutedEventArgs e)
         {
+            DataPackage dpURLs = new DataPackage();
+            dpURLs.SetText(sURL_LAN_Browser + Environment.NewLine + sURL_LAN_Apps + Environment.NewLine + sURL_WAN_Browser + Environment.NewLine + sURL_WAN_Apps);
+            Clipboard.SetContent(dpURLs);
         }
 
         private void btHelp_Click(object sender, RoutedEventArgs e)
@@ -413,8 +404,9 @@ namespace WinIPCamera
         {
         }
 
-        private void abbOpenSnapshotFolder_Click(object sender, RoutedEventArgs e)
+        private async void abbOpenSnapshotFolder_Click(object sender, RoutedEventArgs e)
         {
+            await LaunchFolderAsync(await GetMdiaFileSavingFolderMethod());
         }
 
         private void abbSnapshotInfo_Click(object sender, RoutedEventArgs e)
@@ -438,103 +430,7 @@ namespace WinIPCamera
                 await CleanupMediaCaptureAsync();
             }
 
-            await Locator.Billing.MakePurchase(e, this.Frame, BillingItemEnum.WinIPCameraPro);
-        }
-
-        protected override async void OnNavigatedTo(NavigationEventArgs e)
-        {
-            System.Diagnostics.Debug.WriteLine("Main_OnNavigatedTo");
-
-            if (e.NavigationMode != NavigationMode.New)
-            {
-                // we are back from other pages
-                UpdateNetworkStatus();
-            }
-        }
-
-        private async void CheckAccessLogFileAsync()
-        {
-            StorageFile storagefile = await ApplicationData.Current.LocalFolder.GetFileAsync(MyConst.MyAccessLogFileName);
-            var basicProp = await storagefile.GetBasicPropertiesAsync();
-
-            if (basicProp.Size > 16 * 1024 * 1024)
-            {
-                await storagefile.DeleteAsync();
-            }
-        }
-
-        protected override async void OnNavigatingFrom(NavigatingCancelEventArgs e)
-        {
-            try
-            {
-                //
-                // trigger the switch to SinkWriter
-                //
-                if (bStreamingOn)
-                {
-                    bool b = (bool)Utility.GetSettingValue(MyConst.UsingSinkWriter_push);
-                    Utility.SetSettingValue(MyConst.UsingSinkWriter_push, !b);
-                    Debug.WriteLine("SinkWriter Toggled to: " + !b);
-                }
-            }
-            catch (Exception ex)
-            {
-                Utility.LogMessageJsonExAsynch("Exception in Main OnNavigatingFrom: ", ex);
-            }
-        }
-
-        private async Task StartListeningToDiscovery()
-        {
-            await udpSocket.BindServiceNameAsync(MyConst.DiscoveryServiceName);
-            using (var statusUpdater = Device.GetAnnouncementListenerScope(this.Dispatcher, MyConst.HaveAnnouncedEvent, MyConst.DiscoveryServiceName))
-            {
-                // This is a *very* simple approach
-                // to detecting other devices running this app
-                while (true)
-                {
-                    // Keep listening to socket until we get an Announcement message
-                    // from another instance of this app
-                    await udpSocket.BindServiceNameAsync(MyConst.DiscoveryServiceName);
-
-                    // WITHOUT THIS LINE THE LISTENER WILL THROW
-                    udpSocket.EnableBroadcast = true;
-                    udpSocket.MessageReceived += Socket_MessageReceived;
-                    await Task.Delay(3000);
-
-                    if (Device.GetConnectedDevices(true).Count == 0)
-                    {
-                        // there is no remote device detected
-                        sStatusOtherDevice = GetString("multi_cam_view_monitor_use_an_ios_or_an_android_device");
-                    }
-
-                    try
-                    {
-                        udpSocket.MessageReceived -= Socket_MessageReceived;
-                    }
-                    catch { }
-                }
-            }
-        }
-
-        private async void Socket_MessageReceived(Windows.Networking.Sockets.DatagramSocket sender, Windows.Networking.Sockets.DatagramSocketMessageReceivedEventArgs args)
-        {
-            DataReader reader = args.GetDataReader();
-            uint len = reader.UnconsumedBufferLength;
-            string announcement = reader.ReadString(len);
-            sStatusOtherDevice = announcement;
-            CheckAnnouncement();
-        }
-
-        private async void CheckAnnouncement()
-        {
-            await Task.Delay(1500);
-
-            var devs = Device.GetConnectedDevices(true);
-            // update the ui
-            if (devs.Count > 0)
-            {
-                sStatusOtherDevice = GetString("multi_cam_view_monitor");
-            }
+            await Utility.PurchaseToken(App.sInAppTokenName, App.sAdFreeLicenseStatusKey, "Ad-free Pro Version Token", ManageAdDisplay, App.sProFeatures);
         }
 
         private async Task EnumerateWebcamsAsync()
@@ -565,7 +461,7 @@ namespace WinIPCamera
                 liDevices.Add(item);
             }
 
-            string sSelectedPrevious = await Utility.GetSettingsValueAsync(MyConst.AppSetting_CameraSelected);
+            string sSelectedPrevious = Utility.GetOrSetDefaultSettingValue<string>(MyConst.AppSetting_CameraSelected, string.Empty);
             if (sSelectedPrevious == null || sSelectedPrevious == "")
             {
                 cbEnumedDeviceList.SelectedIndex = 0;
@@ -612,7 +508,7 @@ namespace WinIPCamera
                 {
                     sStatus = selectedDevice.di.Name + "\r\n" + selectedDevice.di.Id;
                 }
-                Utility.SetSettingsValue(MyConst.AppSetting_CameraSelected, selectedDevice.Name);
+                Utility.SetSettingValue(MyConst.AppSetting_CameraSelected, selectedDevice.Name);
                 await UpdateResolutionsInfoAsync();
             }
         }
@@ -626,11 +522,16 @@ namespace WinIPCamera
                     if (mcCapture != null)
                     {
                         await mcCapture.VideoDeviceController.SetMediaStreamPropertiesAsync(MediaStreamType.VideoPreview,
-                                         (VideoEncodingProperties)cbResolutions.SelectedItem);
+                                         ((VideoEncodingPropertiesItem)cbResolutions.SelectedItem).vep);
                     }
 
-                    Utility.SetSettingsValue(MyConst.AppSetting_Resolution, ((VideoEncodingProperties)cbResolutions.SelectedItem).Width
-                        + "|" + ((VideoEncodingProperties)cbResolutions.SelectedItem).Height);
+                    Utility.SetSettingValue(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, ((VideoEncodingPropertiesItem)cbResolutions.SelectedItem).vep.Width
+                        + "|" + ((VideoEncodingPropertiesItem)cbResolutions.SelectedItem).vep.Height);
+                    if (bStreamingOn)
+                    {
+                        await CleanupMediaCaptureAsync();
+                        await InitializeCaptureAsync();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -649,7 +550,7 @@ namespace WinIPCamera
             if (this.cbResolutions.SelectedIndex != this.cbResolutions.Items.Count - 1)
             {
                 this.cbResolutions.SelectedIndex++;
-                string s = await Utility.GetSettingsValueAsync(MyConst.AppSetting_Resolution);
+                string s = Utility.GetOrSetDefaultSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
                 return s;
             }
             else
@@ -665,7 +566,7 @@ namespace WinIPCamera
                 if (this.cbResolutions.SelectedIndex != 0)
                 {
                     this.cbResolutions.SelectedIndex--;
-                    string s = await Utility.GetSettingsValueAsync(MyConst.AppSetting_Resolution);
+                    string s = Utility.GetOrSetDefaultSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
                     return s;
                 }
             }
@@ -750,14 +651,14 @@ namespace WinIPCamera
             return GetString("camera_not_ready_");
         }
 
-        private async Task InitializeCaptureWithSeparateAudioAsync()
+        private async Task InitializePreviewAsync()
         {
             while (DeviceSelected == null)
             {
                 //
                 // use device selected previously
                 //
-                string sSelectedPrevious = await Utility.GetSettingsValueAsync(MyConst.AppSetting_CameraSelected);
+                string sSelectedPrevious = Utility.GetOrSetDefaultSettingValue<string>(MyConst.AppSetting_CameraSelected, string.Empty);
 
                 if (sSelectedPrevious == null || sSelectedPrevious == "")
                 {
@@ -786,7 +687,7 @@ namespace WinIPCamera
 
             var _mc = await LoadCaptureAsync();
 
-            var sResSaved = await ClassLibraryUniversal.Utility.GetSettingsValueAsync(MyConst.AppSetting_Resolution) as string;
+            var sResSaved = ClassLibraryUniversal.Utility.GetSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution);
 
             if (sResSaved == null)
             {
@@ -868,12 +769,12 @@ namespace WinIPCamera
             {
                 try
                 {
-                    await Locator.MediaGalleryService.FillMediaList();
+                    await StartAudioCapture();
                     return;
                 }
                 catch
                 {
-                    if (++Global.Instance.GeneralRetryCount > 3)
+                    if (++iAudioInitializationRetryCount > 3)
                     {
                         await Utility.ShowMessageAsync(ClassLibraryUniversal.XRUtils.GetString("unable_to_list_music_files_"));
                         return;
@@ -881,29 +782,6 @@ namespace WinIPCamera
                     await Task.Delay(2000);
                 }
             }
-        }
-
-        private async Task StopAudioCaptureAsync()
-        {
-            try
-            {
-
-            }
-            catch (Exception ex)
-            {
-                if (ex.Message.Contains("This object needs to be initialized")
-                || ex.Message.Contains("The object has been closed")
-                )
-                {
-                    // this happens when the user set on NSP, then within the time threshold set off NSP, quite hapeen
-                    return;
-                }
-                Utility.LogMessageJsonExAsynch("Exception in StopAudioCaptureAsync:", ex);
-            }
-        }
-
-        void _mc_Failed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs)
-        {
         }
 
         private void UpdateNetworkStatus()
@@ -957,59 +835,6 @@ namespace WinIPCamera
                 sNetworkWarning = GetString("unable_to_determine_the_network_status_");
                 Utility.LogMessageJsonExAsynch("Exception in UpdateNetworkStatus():", ex);
             }
-        }
-
-        public async Task<byte[]> GetNewJPEGAsync(ulong ulSizePrevious)
-        {
-            TimeSpan ts = this.liOS.stopwatchOverhead.Elapsed;
-            if (this.liOS.stopwatchOverhead.IsRunning)
-            {
-                this.liOS.stopwatchOverhead.Stop();
-            }
-            else
-            {
-                this.liOS.stopwatchOverhead.Start();
-            }
-
-            Debug.WriteLine("last GetNewJpeg time: " + ts.TotalMilliseconds.ToString());
-
-            if (_sq != null)
-            {
-                int iWaitCount = 0;
-                while (iWaitCount++ < 40)
-                {
-                    byte[] data = null;
-                    long lTimeStamp = 0;
-                    bool bFound = false;
-                    try
-                    {
-                        if (_sq.TryDequeue(out data, out lTimeStamp) == true)
-                        {
-                            bFound = true;
-                        }
-                        else
-                        {
-                            await Task.Delay(50);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Utility.LogMessageJsonExAsynch("Exception in GetNewJPEGAsync:", ex);
-                        await Task.Delay(50);
-                    }
-
-                    if (bFound && (uint)data.Length != ulSizePrevious)
-                    {
-                        Debug.WriteLine(data.Length + "->" + ulSizePrevious);
-
-                        return data;
-                    }
-                    await Task.Delay(10);
-                }
-
-                return null;
-            }
-            return null;
         }
 
         private byte[] NV12toRGBA(byte[] abNV12, uint uiOffset, uint uiWidth, uint uiHeight)

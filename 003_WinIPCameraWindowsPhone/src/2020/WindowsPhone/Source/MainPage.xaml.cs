@@ -128,7 +128,7 @@ namespace WinIPCamera
                         iLastWorking = 11;
 
                         sStatus = XRUtils.GetString("determining_the_best_resolution_");
-                        uint iResolutionWanted = Utility.GetOrSetDefaultSettingValue(DeviceSelected.di.Name + XRUtils.GetString("resolution"), 0u);
+                        string sResolutionWanted = Utility.GetOrSetDefaultSettingValue(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
                         uint iWantedResolutionForApplications = 1280 * 720;
                         List<VideoEncodingPropertiesItem> veil = new List<VideoEncodingPropertiesItem>();
                         foreach (IMediaEncodingProperties pep in videoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview))
@@ -144,7 +144,7 @@ namespace WinIPCamera
                                 {
                                     veil.Add(vepi);
 
-                                    if (iResolutionWanted == 10 * (vepi.vep.Width) + (vepi.vep.Height))
+                                    if (sResolutionWanted == vepi.vep.Width + "|" + vepi.vep.Height)
                                     {
                                         vepiResolutionWanted = vepi;
                                     }
@@ -237,7 +237,7 @@ namespace WinIPCamera
 
             sStatus = XRUtils.GetString("turning_on_video_streaming_");
             bStreamingOn = true;
-            Utility.SetSettingValue(DeviceSelected.di.Name + "Resolution", 10 * (ResolutionSelected.vep.Width) + (ResolutionSelected.vep.Height));
+            Utility.SetSettingValue(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, ResolutionSelected.vep.Width + "|" + ResolutionSelected.vep.Height);
             await InitializeCaptureWithSeparateAudioAsync();
         }
 

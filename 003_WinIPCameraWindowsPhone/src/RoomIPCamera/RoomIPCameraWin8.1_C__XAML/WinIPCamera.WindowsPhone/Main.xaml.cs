@@ -29,11 +29,6 @@ namespace WinIPCamera
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public Main()
-        {
-            this.InitializeComponent();
-        }
-
         public async void StartStreamingMJPEG(Microsoft.Samples.SimpleCommunication.StspMediaSinkProxy smsp)
         {
             await ThreadPool.RunAsync(async (workItem) =>

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
-using WinIPCamera.Resources;
 using ClassLibraryUniversal;
 using Newtonsoft.Json;
 using Nito.AsyncEx;
@@ -57,6 +56,7 @@ namespace WinIPCamera
                 bDisplayActive = true;
 
                 ManageAdDisplay();
+                UpdateNetworkStatus();
 
 
                 CheckAnnouncement();

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using Windows.Storage;
+using Windows.UI.Xaml.Controls;
+
+namespace WinIPCamera.Common
+{
+    /// <summary>
+    /// Keeps the navigation state of the registered frames in the local folder when the app is suspended
+    /// </summary>
+    internal sealed class SuspensionManager
+    {
+        private const string sSessionStateFileName = "_sessionState.xml";
+        private static Dictionary<string, string> _dictSessionState = new Dictionary<string, string>();
+        private static List<KeyValuePair<WeakReference<Frame>, string>> _listRegisteredFrames = new List<KeyValuePair<WeakReference<Frame>, string>>();
+
+        public static Dictionary<string, string> SessionState
+        {
+            get { return (_dictSessionState); }
+        }
+
+        /// <summary>
+        /// Registers a frame so that its navigation history is saved under the given key
+        /// </summary>
+        public static void RegisterFrame(Frame frame, string sSessionStateKey)
+        {
+            _listRegisteredFrames.Add(new KeyValuePair<WeakReference<Frame>, string>(new WeakReference<Frame>(frame), sSessionStateKey));
+        }
+
+        /// <summary>
+        /// Saves the navigation state of each registered frame into the local folder
+        /// </summary>
+        public static async Task SaveAsync()
+        {
+            try
+            {
+                foreach (KeyValuePair<WeakReference<Frame>, string> kvp in _listRegisteredFrames)
+                {
+                    Frame frame;
+                    if (kvp.Key.TryGetTarget(out frame))
+                    {
+                        _dictSessionState[kvp.Value] = frame.GetNavigationState();
+                    }
+                }
+
+                MemoryStream msSessionData = new MemoryStream();
+                DataContractSerializer serializer = new DataContractSerializer(typeof(Dictionary<string, string>));
+                serializer.WriteObject(msSessionData, _dictSessionState);
+
+                StorageFile file = await ApplicationData.Current.LocalFolder.CreateFileAsync(sSessionStateFileName, CreationCollisionOption.ReplaceExisting);
+                using (Stream fileStream = await file.OpenStreamForWriteAsync())
+                {
+                    msSessionData.Seek(0, SeekOrigin.Begin);
+                    await msSessionData.CopyToAsync(fileStream);
+                }
+            }
+            catch (Exception ex)
+            {
+                ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in SuspensionManager.SaveAsync():", ex);
+            }
+        }
+    }
+}
