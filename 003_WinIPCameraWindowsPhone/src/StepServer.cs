@@ -211,7 +211,7 @@ namespace Microsoft.Samples.SimpleCommunication
             }
         }
 
-        async Task HandleRequestAsync(StreamSocket socket, string sAddress, Stream streamIn, Stream streamOut)
+        internal async Task HandleRequestAsync(StreamSocket socket, string sAddress, Stream streamIn, Stream streamOut)
         {
             //read up to the empty line; what follows it is the start of the body
             List<byte> listHead = new List<byte>();
