@@ -38,7 +38,7 @@ namespace WinIPCamera
 
         private async void InitializeCaptureWithSeparateAudio()
         {
-            if (DeviceSelected == null)
+            if (DeviceSelected == null || DeviceSelected.di == null)
             {
                 return;
             }
