@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using ClassLibraryUniversal;
 using WinIPCamera;
@@ -72,6 +74,45 @@ namespace Tests
             Assert.Equal("secret", UserDatabase.GetUser("alice").sPassword);
             Assert.Equal("changed", UserDatabase.GetUser("admin").sPassword);
             Assert.Null(UserDatabase.GetUser("viewer"));
+        }
+    }
+
+    /// <summary>
+    /// Listening: MediaCapture records WAV into AudioStream, which hands on the PCM samples only
+    /// </summary>
+    public class WinIPCameraAudioStreamTests
+    {
+        [Fact]
+        public async Task AudioStreamHandsOnThePcmWithoutTheWaveHeader()
+        {
+            AudioStream audioStream = new AudioStream();
+            List<byte[]> listRead = new List<byte[]>();
+            audioStream.DataReading += (abData) => listRead.Add(abData);
+
+            // RIFF/WAVE header with a "fmt " chunk of 16 bytes, then the "data" chunk's first two samples
+            List<byte> listHeader = new List<byte>();
+            listHeader.AddRange(System.Text.Encoding.ASCII.GetBytes("RIFF"));
+            listHeader.AddRange(BitConverter.GetBytes(0));
+            listHeader.AddRange(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
+            listHeader.AddRange(BitConverter.GetBytes(16));
+            listHeader.AddRange(new byte[16]);
+            listHeader.AddRange(System.Text.Encoding.ASCII.GetBytes("data"));
+            listHeader.AddRange(BitConverter.GetBytes(0));
+            byte[] abFirst = new byte[listHeader.Count + 4];
+            listHeader.CopyTo(abFirst);
+            abFirst[listHeader.Count] = 1;
+            abFirst[listHeader.Count + 3] = 4;
+
+            await audioStream.WriteAsync(abFirst.AsBuffer());
+            await audioStream.WriteAsync(new byte[] { 5, 6 }.AsBuffer());
+            // at the end the header is written again at the start, with its sizes: no samples in it
+            audioStream.Seek(0);
+            await audioStream.WriteAsync(listHeader.ToArray().AsBuffer());
+
+            Assert.Equal(2, listRead.Count);
+            Assert.Equal(new byte[] { 1, 0, 0, 4 }, listRead[0]);
+            Assert.Equal(new byte[] { 5, 6 }, listRead[1]);
+            Assert.Equal((ulong)(abFirst.Length + 2), audioStream.Size);
         }
     }
 }
