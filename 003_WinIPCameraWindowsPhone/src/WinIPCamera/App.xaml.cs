@@ -56,13 +56,12 @@ namespace WinIPCamera
         {
             this.InitializeComponent();
             this.Suspending += this.OnSuspending;
-            
+            InitializeXRUtils();
             sWelcome = XRUtils.GetString("thank_you_for_trying_win_ip_camera_to_turn_your_windows_phone_into_a_true_high_end_ip_camera_") +
                                     XRUtils.GetString("please_note_that_two_user_profiles_admin_admin_viewer_viewer_have_been_created_for_you_please_change_them_at_your_convenience_") +
                                     XRUtils.GetString("win_ip_camera_is_resource_intensive_it_may_have_difficulty_to_run_smoothly_on_low_end_windows_phone_devices_with_512mb_memory_") +
                                     XRUtils.GetString("you_could_use_lower_resolutions_to_improve_performance_on_these_devices_");
             this.UnhandledException += App_UnhandledException;
-            InitializeXRUtils();
             DBPath = System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, "Users.json");
         }
 
