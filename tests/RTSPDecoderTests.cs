@@ -19,6 +19,7 @@ namespace Tests
         public List<string> listSent = new List<string>();
         public List<List<byte>> listRTCP = new List<List<byte>>();
         public List<string> listStatus = new List<string>();
+        public List<MemoryStream> listJPEG = new List<MemoryStream>();
         public int iReconnectCount;
         public int iSetupMediaCount;
         private CircularByteBuffer cbbData = new CircularByteBuffer(65536);
@@ -30,7 +31,7 @@ namespace Tests
         protected override void LogMessage(string sMessage) { listStatus.Add(sMessage); }
         protected override void LogException(string sMessage, Exception ex) { listStatus.Add(sMessage + ex); }
         protected override void SendRTCPReport(List<byte> listData) { listRTCP.Add(listData); }
-        protected override void RenderJPEGAsync(MemoryStream msJPEG) { }
+        protected override void RenderJPEGAsync(MemoryStream msJPEG) { listJPEG.Add(msJPEG); }
         protected override void EstablishPOSTChannel() { }
         protected override string UDP_VideoRTPPort { get { return ("50000"); } }
         protected override string UDP_VideoRTCPPort { get { return ("50001"); } }
@@ -238,6 +239,39 @@ namespace Tests
             Assert.Equal(new byte[] { 0, 0, 0, 1, 0x26, 0x01, 0xAF, 0x01, 0x02 }, sd.getData());
             Assert.True(sd.bIDR);
             Assert.Equal(1, decoder.dictNALTypeCount[19]);
+        }
+
+        [Fact]
+        public async Task RtpJpeg_FragmentsGiveOneJFIFFrame()
+        {
+            RTSPDecoderUnderTest decoder = new RTSPDecoderUnderTest();
+            decoder.videoEncoding = VideoEncoding.JPEG;
+
+            // RFC 2435 main header: fragment offset, type 1 (4:2:0), Q 50 (the standard tables), 64x48
+            await decoder.PacketAsync(PackeType.RTP, Rtp(26, 1, 0, 0, 0, 0, 0, 1, 50, 8, 6, 0x11, 0x22));
+            await decoder.PacketAsync(PackeType.RTP, Rtp(26 | 0x80, 2, 0, 0, 0, 0, 2, 1, 50, 8, 6, 0x33));
+
+            byte[] abJPEG = Assert.Single(decoder.listJPEG).ToArray();
+            Dictionary<byte, List<byte[]>> dictSegment = new Dictionary<byte, List<byte[]>>();
+            int i = 2;
+            byte bMarker;
+            do
+            {
+                bMarker = abJPEG[i + 1];
+                int iLength = abJPEG[i + 2] << 8 | abJPEG[i + 3];
+                dictSegment.TryAdd(bMarker, new List<byte[]>());
+                dictSegment[bMarker].Add(abJPEG.Skip(i + 4).Take(iLength - 2).ToArray());
+                i += 2 + iLength;
+            }
+            while (bMarker != 0xDA);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, abJPEG.Take(2));
+            Assert.Equal(new byte[] { 0, 16, 11, 12, 14 }, dictSegment[0xDB][0].Take(5));
+            Assert.Equal(new byte[] { 1, 17, 18, 18, 24 }, dictSegment[0xDB][1].Take(5));
+            Assert.Equal(new byte[] { 8, 0, 48, 0, 64, 3, 0, 0x22, 0 }, dictSegment[0xC0][0].Take(9));
+            // Each Huffman table: as many symbols as its code counts say, none twice
+            Assert.Equal(new int[] { 12, 162, 12, 162 }, dictSegment[0xC4].Select(ab => ab.Length - 17));
+            Assert.All(dictSegment[0xC4], ab => Assert.Equal(ab.Skip(1).Take(16).Sum(b => b), ab.Skip(17).Distinct().Count()));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0xFF, 0xD9 }, abJPEG.Skip(i).ToArray());
         }
 
         [Theory]
