@@ -271,60 +271,68 @@ namespace PCLMellavan
                 cbbData.ReadToList(listBuffer, iLength);
             }
 
-            while (listBuffer.Count > 0)
+            int iStart = 0;     // the consumed bytes are removed once, at the end
+            try
             {
-                if (listBuffer[0] == (byte)'$')
+                while (iStart < listBuffer.Count)
                 {
-                    if (listBuffer.Count < 4)
+                    if (listBuffer[iStart] == (byte)'$')
                     {
-                        return;
+                        if (listBuffer.Count < iStart + 4)
+                        {
+                            return;
+                        }
+                        int iPacketLength = (listBuffer[iStart + 2] << 8) | listBuffer[iStart + 3];
+                        if (listBuffer.Count < iStart + 4 + iPacketLength)
+                        {
+                            return;
+                        }
+                        int iChannel = listBuffer[iStart + 1];
+                        byte[] abPacket = listBuffer.GetRange(iStart + 4, iPacketLength).ToArray();
+                        iStart += 4 + iPacketLength;
+                        if (iChannel <= (int)PackeType.RTCP_Audio)
+                        {
+                            await Process_RTP_RTCP_Packet((PackeType)iChannel, abPacket);
+                        }
                     }
-                    int iPacketLength = (listBuffer[2] << 8) | listBuffer[3];
-                    if (listBuffer.Count < 4 + iPacketLength)
+                    else if (listBuffer[iStart] < (byte)'A' || listBuffer[iStart] > (byte)'Z')
                     {
-                        return;
+                        // Out of step: skip to the next interleaved frame
+                        int iNext = listBuffer.IndexOf((byte)'$', iStart);
+                        iStart = (iNext < 0) ? listBuffer.Count : iNext;
                     }
-                    int iChannel = listBuffer[1];
-                    byte[] abPacket = listBuffer.GetRange(4, iPacketLength).ToArray();
-                    listBuffer.RemoveRange(0, 4 + iPacketLength);
-                    if (iChannel <= (int)PackeType.RTCP_Audio)
+                    else
                     {
-                        await Process_RTP_RTCP_Packet((PackeType)iChannel, abPacket);
+                        int iHeaderEnd = IndexOf(listBuffer, iStart, Encoding.UTF8.GetBytes("\r\n\r\n"));
+                        if (iHeaderEnd < 0)
+                        {
+                            return;
+                        }
+                        string sHeader = Encoding.UTF8.GetString(listBuffer.GetRange(iStart, iHeaderEnd + 4 - iStart).ToArray());
+                        int iContentLength = 0;
+                        if (!sHeader.StartsWith("HTTP/"))
+                        {
+                            int.TryParse(HeaderValue(sHeader, "Content-Length"), out iContentLength);
+                        }
+                        if (listBuffer.Count < iHeaderEnd + 4 + iContentLength)
+                        {
+                            return;
+                        }
+                        string sBody = Encoding.UTF8.GetString(listBuffer.GetRange(iHeaderEnd + 4, iContentLength).ToArray());
+                        iStart = iHeaderEnd + 4 + iContentLength;
+                        await ProcessResponse(sHeader, sBody);
                     }
                 }
-                else if (listBuffer[0] < (byte)'A' || listBuffer[0] > (byte)'Z')
-                {
-                    // Out of step: skip to the next interleaved frame
-                    int iNext = listBuffer.IndexOf((byte)'$');
-                    listBuffer.RemoveRange(0, (iNext < 0) ? listBuffer.Count : iNext);
-                }
-                else
-                {
-                    int iHeaderEnd = IndexOf(listBuffer, Encoding.UTF8.GetBytes("\r\n\r\n"));
-                    if (iHeaderEnd < 0)
-                    {
-                        return;
-                    }
-                    string sHeader = Encoding.UTF8.GetString(listBuffer.GetRange(0, iHeaderEnd + 4).ToArray());
-                    int iContentLength = 0;
-                    if (!sHeader.StartsWith("HTTP/"))
-                    {
-                        int.TryParse(HeaderValue(sHeader, "Content-Length"), out iContentLength);
-                    }
-                    if (listBuffer.Count < iHeaderEnd + 4 + iContentLength)
-                    {
-                        return;
-                    }
-                    string sBody = Encoding.UTF8.GetString(listBuffer.GetRange(iHeaderEnd + 4, iContentLength).ToArray());
-                    listBuffer.RemoveRange(0, iHeaderEnd + 4 + iContentLength);
-                    await ProcessResponse(sHeader, sBody);
-                }
+            }
+            finally
+            {
+                listBuffer.RemoveRange(0, iStart);
             }
         }
 
-        private static int IndexOf(List<byte> listData, byte[] abTarget)
+        private static int IndexOf(List<byte> listData, int iStart, byte[] abTarget)
         {
-            for (int i = 0; i <= listData.Count - abTarget.Length; i++)
+            for (int i = iStart; i <= listData.Count - abTarget.Length; i++)
             {
                 int j = 0;
                 while (j < abTarget.Length && listData[i + j] == abTarget[j])
