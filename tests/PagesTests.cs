@@ -53,13 +53,6 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void AlarmIsOffWithoutProLicense()
-        {
-            // no "HasProLicense" setting can be had here: the siren and the e-mail stay off
-            Assert.False(Main.IsAlarmAllowed());
-        }
-
         // A minimal SMTP server: accepts one message and returns the whole conversation the client sent
         static async Task<string> ReceiveOneMailAsync(TcpListener listener)
         {

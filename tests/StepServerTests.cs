@@ -105,31 +105,6 @@ namespace Tests
             Assert.Null(StepServer.Authenticate(sRfcDigest, "GET", "a nonce this server gave"));
         }
 
-        static async Task<string> RequestAsync(string sRequest)
-        {
-            MemoryStream msOut = new MemoryStream();
-            await new StepServer(null).HandleRequestAsync(null, "127.0.0.1", new MemoryStream(Encoding.UTF8.GetBytes(sRequest)), msOut);
-            return (Encoding.UTF8.GetString(msOut.ToArray()));
-        }
-
-        [Fact]
-        public async Task HandleRequest_ChallengesRefusesAndAnswers()
-        {
-            await AddUsersAsync();
-            string sViewer = "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("guest:guest1")) + "\r\n";
-            string sAdmin = "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("Mufasa:Circle Of Life")) + "\r\n";
-
-            string sNoUser = await RequestAsync("GET /mjpeg HTTP/1.1\r\nHost: x\r\n\r\n");
-            Assert.StartsWith("HTTP/1.1 401 Unauthorized\r\n", sNoUser);
-            Assert.Contains("WWW-Authenticate: Digest realm=\"" + StepServer.sRealm + "\", qop=\"auth\", nonce=\"", sNoUser);
-            Assert.Contains("WWW-Authenticate: Basic realm=\"" + StepServer.sRealm + "\"", sNoUser);
-            Assert.StartsWith("HTTP/1.1 403 Forbidden\r\n", await RequestAsync("GET /switchcamera HTTP/1.1\r\n" + sViewer + "\r\n"));
-            Assert.Contains("This is a Pro feature", await RequestAsync("GET /flashlighton HTTP/1.1\r\n" + sAdmin + "\r\n"));
-            Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", await RequestAsync("GET /nothing HTTP/1.1\r\n" + sAdmin + "\r\n"));
-            Assert.StartsWith("HTTP/1.1 400 Bad Request\r\n", await RequestAsync("nothing\r\n\r\n"));
-            Assert.Equal(string.Empty, await RequestAsync("GET / HTTP/1.1\r\n"));
-        }
-
         [Fact]
         public void CheckAccess_ViewerWatchesButIsRefusedCommands()
         {

@@ -14,18 +14,13 @@ namespace WinIPCamera
         //an alarm lasts as long as the siren plays, so that one alarm sends one e-mail
         bool bAlarmRunning = false;
 
-        //the siren and the alarm e-mail are Pro features
-        internal static bool IsAlarmAllowed()
-        {
-            return (Utility.GetOrSetDefaultSettingValue<bool>(App.sAdFreeLicenseStatusKey, false));
-        }
-
         // bAudioAlarmGoing has risen while tsAudioAlarm is on
         void StartAlarm()
         {
             try
             {
-                if (bAlarmRunning || IsAlarmAllowed() == false)
+                //the siren and the alarm e-mail are Pro features
+                if (bAlarmRunning || Utility.GetOrSetDefaultSettingValue<bool>(App.sAdFreeLicenseStatusKey, false) == false)
                     return;
 
                 bAlarmRunning = true;
