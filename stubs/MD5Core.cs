@@ -1,5 +1,5 @@
-// Stand-in for MD5Core, Microsoft's managed MD5 implementation (Reid Borsuk and Jenny Zheng), which
-// ClassLibraryUniversal's digest authentication (Utility.DigestAuthHeader) calls and which is not in the repo.
+// Stand-in for MD5Core, the portable MD5 class that ClassLibraryUniversal's digest authentication
+// (Utility.DigestAuthHeader) calls and which is not in the repo.
 // It hands the work on to .NET's MD5 and returns the hash as upper-case hex, as MD5Core does (its callers lower-case it).
 using System;
 using System.Security.Cryptography;

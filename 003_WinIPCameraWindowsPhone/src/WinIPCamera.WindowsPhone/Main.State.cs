@@ -332,7 +332,7 @@ namespace WinIPCamera
 
         void LogMessage(string sMessage)
         {
-            Debug.WriteLine(sMessage);
+            PCLUtility.AddLog(sMessage);
         }
 
         /// <summary>
