@@ -123,6 +123,13 @@ namespace Tests
             Assert.StartsWith("PLAY rtsp://127.0.0.1:554/live/ RTSP/1.0\r\nCSeq: 4\r\nRange: npt=0.000-\r\nSession: 6B8B4567\r\n", decoder.listSent[3]);
             Assert.Equal("6B8B4567", decoder.sSession);
             Assert.Single(decoder.qVideoSamples);
+
+            // The player is set up at the first key frame, before any audio has come; the first audio then sets up the audio player
+            await decoder.PacketAsync(PackeType.RTP, Rtp(96 | 0x80, 2, 4000, 0x65, 0x88));
+            Assert.Equal(1, decoder.iSetupMediaCount);
+            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(97, 1, 0, 0x00, 0x10, 0x00, 0x10, 0xA1, 0xA2));
+            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(97, 2, 1024, 0x00, 0x10, 0x00, 0x10, 0xA1, 0xA2));
+            Assert.Equal(2, decoder.iSetupMediaCount);
         }
 
         [Fact]
@@ -184,7 +191,6 @@ namespace Tests
         {
             RTSPDecoderUnderTest decoder = new RTSPDecoderUnderTest();
             decoder.videoEncoding = VideoEncoding.H264;
-            decoder.bRecording = true;
 
             await decoder.PacketAsync(PackeType.RTP, Rtp(96, 1, 90000, 0x78, 0, 4, 0x67, 0x42, 0, 0x1E, 0, 2, 0x68, 0xCE));
             await decoder.PacketAsync(PackeType.RTP, Rtp(96, 2, 93000, 0x7C, 0x85, 1, 2));

@@ -15,14 +15,9 @@ namespace PCLMellavan.NVT
 
             private BitStream _bs;
 
-            public byte nal_unit_type { get; set; }
-            public byte profile_idc { get; set; }
-            public byte level_idc { get; set; }
-            public UInt64 chroma_format_idc { get; set; }
             public UInt64 pic_width_in_mbs_minus1 { get; set; }
             public UInt64 pic_height_in_map_units_minus1 { get; set; }
             public bool frame_mbs_only_flag { get; set; }
-            public bool frame_cropping_flag { get; set; }
             public UInt64 frame_crop_left_offset { get; set; }
             public UInt64 frame_crop_right_offset { get; set; }
             public UInt64 frame_crop_top_offset { get; set; }
@@ -59,8 +54,7 @@ namespace PCLMellavan.NVT
                     throw new Exception("forbidden_zero_bit is not set to zero");
                 }
                 _bs.u(2);   // nal_ref_idc
-                nal_unit_type = (byte)_bs.u(5);
-                if (nal_unit_type != 7)
+                if (_bs.u(5) != 7)      // nal_unit_type
                 {
                     throw new Exception("Non SPS NAL for SPS processing");
                 }
@@ -72,11 +66,11 @@ namespace PCLMellavan.NVT
             /// </summary>
             private void seq_parameter_set_data()
             {
-                profile_idc = (byte)_bs.u(8);
+                byte profile_idc = (byte)_bs.u(8);
                 _bs.u(8);       // constraint_set0_flag .. constraint_set5_flag, reserved_zero_2bits
-                level_idc = (byte)_bs.u(8);
+                _bs.u(8);       // level_idc
                 _bs.ue();       // seq_parameter_set_id
-                chroma_format_idc = 1;
+                UInt64 chroma_format_idc = 1;
                 if (listHighProfile.Contains(profile_idc))
                 {
                     chroma_format_idc = _bs.ue();
@@ -126,8 +120,7 @@ namespace PCLMellavan.NVT
                     _bs.u(1);   // mb_adaptive_frame_field_flag
                 }
                 _bs.u(1);       // direct_8x8_inference_flag
-                frame_cropping_flag = (_bs.u(1) != 0);
-                if (frame_cropping_flag)
+                if (_bs.u(1) != 0)      // frame_cropping_flag
                 {
                     frame_crop_left_offset = _bs.ue();
                     frame_crop_right_offset = _bs.ue();

@@ -26,10 +26,6 @@ namespace PCLMellavan
         public bool bShowStatus;
         public bool bGetChannelEstablished;
         public bool bMuted;
-        /// <summary>
-        /// While true, the received samples are also collected in listSampleGroupsVideo/Audio for Utility.FinishRecording
-        /// </summary>
-        public bool bRecording;
         public string sHost;
         public string sURLBase;
         public string sguidRTSPx_sessioncookie;
@@ -68,6 +64,9 @@ namespace PCLMellavan
         /// Audio bit rate (bit/s) from the SDP b=AS line
         /// </summary>
         public uint bitrate;
+        /// <summary>
+        /// Every received sample since the last Utility.FinishRecording, which writes them to MP4 and clears the lists
+        /// </summary>
         public List<SampleGroup> listSampleGroupsVideo = new List<SampleGroup>();
         public List<SampleGroup> listSampleGroupsAudio = new List<SampleGroup>();
         public long fileSize;
@@ -122,6 +121,7 @@ namespace PCLMellavan
         private int iSessionTimeout = 60;
         private DateTime dtLastKeepAlive = DateTime.Now;
         private bool bMediaElementSetup;
+        private bool bAudioSamplesQueued;
         private bool bParameterSetsQueued;
         private SliceDataVideo sdFragmented;
         private int iFragmentedNALType;
@@ -153,6 +153,7 @@ namespace PCLMellavan
             sSessionControl = null;
             sSession = null;
             bMediaElementSetup = false;
+            bAudioSamplesQueued = false;
             bParameterSetsQueued = false;
             sdFragmented = null;
             listJPEG = null;
@@ -613,25 +614,18 @@ namespace PCLMellavan
                         sAudioEncodingCommonName = "AAC";
                         heaacwf = new HEAACWAVEFORMAT();
                         heaacwf.baAudioSpecificConfig = dictFmtp.ContainsKey("config") ? PCLUtility.StringToByteArray(dictFmtp["config"]) : new byte[0];
-                        heaacwf.wfInfo.wfx.FormatTag = 0x1610;    // WAVE_FORMAT_MPEG_HEAAC
                         heaacwf.wfInfo.wfx.Channels = (ushort)trackAudio.iChannels;
                         heaacwf.wfInfo.wfx.SamplesPerSec = (uint)trackAudio.iClockRate;
                         heaacwf.wfInfo.wfx.AvgBytesPerSec = bitrate / 8;
-                        heaacwf.wfInfo.wfx.BitsPerSample = 16;
-                        heaacwf.wfInfo.wfx.Size = (ushort)(12 + heaacwf.baAudioSpecificConfig.Length);
-                        heaacwf.wfInfo.wPayloadType = 0;           // raw AAC
-                        heaacwf.wfInfo.wAudioProfileLevelIndication = 0xFE;
                         break;
                     default:
                         bool bMuLaw = trackAudio.sEncodingName.ToUpper() == "PCMU";
                         sAudioEncodingName = bMuLaw ? "G.711 PCMU" : "G.711 PCMA";
                         sAudioEncodingCommonName = bMuLaw ? "G.711 \u00B5-law" : "G.711 A-law";
                         wfx = new WAVEFORMATEX();
-                        wfx.FormatTag = 1;    // PCM, as decoded
                         wfx.Channels = 1;
                         wfx.SamplesPerSec = (uint)trackAudio.iClockRate;
                         wfx.BitsPerSample = 16;
-                        wfx.BlockAlign = 2;
                         wfx.AvgBytesPerSec = wfx.SamplesPerSec * 2;
                         break;
                 }
@@ -1003,7 +997,7 @@ namespace PCLMellavan
             {
                 qVideoSamples.Enqueue(sd);
             }
-            if (bRecording && !bParameterSet)
+            if (!bParameterSet)
             {
                 // Video track time scale: microseconds
                 AddRecordingSample(listSampleGroupsVideo, ref sdPendingVideo, ref uiPendingVideoTimeStamp, sd, uiCurrentTimeStamp, 1000000, 90000);
@@ -1112,15 +1106,21 @@ namespace PCLMellavan
                 {
                     qAudioSamples.Enqueue(listSample[i]);
                 }
-                if (bRecording)
-                {
-                    // Audio track time scale: the RTP clock rate
-                    AddRecordingSample(listSampleGroupsAudio, ref sdPendingAudio, ref uiPendingAudioTimeStamp, listSample[i], uiSampleTimeStamp, 1, 1);
-                }
+                // Audio track time scale: the RTP clock rate
+                AddRecordingSample(listSampleGroupsAudio, ref sdPendingAudio, ref uiPendingAudioTimeStamp, listSample[i], uiSampleTimeStamp, 1, 1);
             }
-            if (listSample.Count > 0 && !listTrack.Any(t => t.sMedia == "video"))
+            if (listSample.Count > 0 && !bAudioSamplesQueued)
             {
-                await SetupMediaElementOnce();
+                bAudioSamplesQueued = true;
+                if (!listTrack.Any(t => t.sMedia == "video"))
+                {
+                    await SetupMediaElementOnce();
+                }
+                else if (bMediaElementSetup)
+                {
+                    // The video player was set up before any audio had come: its audio setup found none to play
+                    await SetupMediaElementAudioOnlyAsync();
+                }
             }
         }
 

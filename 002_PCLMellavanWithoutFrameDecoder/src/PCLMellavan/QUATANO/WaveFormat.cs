@@ -3,17 +3,14 @@ using System;
 namespace PCLMellavan
 {
     /// <summary>
-    /// WAVEFORMATEX: the format of a PCM or compressed audio stream
+    /// WAVEFORMATEX: the format of a PCM or compressed audio stream (the members the players read)
     /// </summary>
     public class WAVEFORMATEX
     {
-        public UInt16 FormatTag { get; set; }
         public UInt16 Channels { get; set; }
         public UInt32 SamplesPerSec { get; set; }
         public UInt32 AvgBytesPerSec { get; set; }
-        public UInt16 BlockAlign { get; set; }
         public UInt16 BitsPerSample { get; set; }
-        public UInt16 Size { get; set; }
     }
 
     /// <summary>
@@ -22,10 +19,6 @@ namespace PCLMellavan
     public class HEAACWAVEINFO
     {
         public WAVEFORMATEX wfx = new WAVEFORMATEX();
-        /// <summary>0: raw AAC (the RTP AU payload), 1: ADTS, 2: ADIF, 3: LOAS</summary>
-        public UInt16 wPayloadType { get; set; }
-        public UInt16 wAudioProfileLevelIndication { get; set; }
-        public UInt16 wStructType { get; set; }
     }
 
     /// <summary>

@@ -24,11 +24,6 @@ namespace PCLMellavan
 			set { _stream.Position = value; }
 		}
 
-		public long Length
-		{
-			get { return (_stream.Length); }
-		}
-
 		public byte[] ReadBytes(int iCount)
 		{
 			byte[] abData = new byte[iCount];
