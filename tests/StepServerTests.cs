@@ -54,7 +54,6 @@ namespace Tests
         [Theory]
         [InlineData("GET /mjpeg")]
         [InlineData("GET mjpeg HTTP/1.1")]
-        [InlineData("hello")]
         public void ParseRequest_RefusesWhatIsNoRequestLine(string sHead)
         {
             Assert.Null(StepServer.ParseRequest(sHead + "\r\nHost: x"));

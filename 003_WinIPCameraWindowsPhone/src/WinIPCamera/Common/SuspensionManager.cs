@@ -17,11 +17,6 @@ namespace WinIPCamera.Common
         private static Dictionary<string, string> _dictSessionState = new Dictionary<string, string>();
         private static List<KeyValuePair<WeakReference<Frame>, string>> _listRegisteredFrames = new List<KeyValuePair<WeakReference<Frame>, string>>();
 
-        public static Dictionary<string, string> SessionState
-        {
-            get { return (_dictSessionState); }
-        }
-
         /// <summary>
         /// Registers a frame so that its navigation history is saved under the given key
         /// </summary>
