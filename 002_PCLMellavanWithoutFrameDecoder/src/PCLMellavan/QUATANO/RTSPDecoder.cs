@@ -732,7 +732,6 @@ namespace PCLMellavan
                 {
                     return;
                 }
-                uiCurrentTimeStamp = uiTimeStamp;
 
                 if (packeType == PackeType.RTP)
                 {
@@ -753,6 +752,7 @@ namespace PCLMellavan
                         fFrameRate = 90000f / (uint)(uiTimeStamp - uiLastVideoTimeStamp);
                         uiLastVideoTimeStamp = uiTimeStamp;
                     }
+                    uiCurrentTimeStamp = uiTimeStamp;
                     uCurrentTick = (ulong)(uint)(uiTimeStamp - (uint)_ulTimeStamp) * 10000000UL / 90000UL;
                     switch (videoEncoding)
                     {
