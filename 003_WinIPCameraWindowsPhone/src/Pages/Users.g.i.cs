@@ -13,6 +13,8 @@ namespace WinIPCamera
         [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Windows.UI.Xaml.Build.Tasks", "4.0.0.0")]
         private global::Windows.UI.Xaml.Controls.ComboBox cbProfile;
         [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Windows.UI.Xaml.Build.Tasks", "4.0.0.0")]
+        private global::Windows.UI.Xaml.Controls.ToggleSwitch tsAllowAnonymous;
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Windows.UI.Xaml.Build.Tasks", "4.0.0.0")]
         private global::Windows.UI.Xaml.Controls.Button btAdd;
         [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Windows.UI.Xaml.Build.Tasks", "4.0.0.0")]
         private global::Windows.UI.Xaml.Controls.Button btChangePassword;
@@ -35,6 +37,7 @@ namespace WinIPCamera
             this.tbUserName = (global::Windows.UI.Xaml.Controls.TextBox)(this.FindName("tbUserName"));
             this.pbPassword = (global::Windows.UI.Xaml.Controls.PasswordBox)(this.FindName("pbPassword"));
             this.cbProfile = (global::Windows.UI.Xaml.Controls.ComboBox)(this.FindName("cbProfile"));
+            this.tsAllowAnonymous = (global::Windows.UI.Xaml.Controls.ToggleSwitch)(this.FindName("tsAllowAnonymous"));
             this.btAdd = (global::Windows.UI.Xaml.Controls.Button)(this.FindName("btAdd"));
             this.btChangePassword = (global::Windows.UI.Xaml.Controls.Button)(this.FindName("btChangePassword"));
             this.btRemove = (global::Windows.UI.Xaml.Controls.Button)(this.FindName("btRemove"));
@@ -52,17 +55,22 @@ namespace WinIPCamera
                     #line default
                     break;
                 case 2:
-                    #line 21 "Users.xaml"
-                    ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btAdd_Click;
+                    #line 19 "Users.xaml"
+                    ((global::Windows.UI.Xaml.Controls.ToggleSwitch)(target)).Toggled += this.tsAllowAnonymous_Toggled;
                     #line default
                     break;
                 case 3:
                     #line 22 "Users.xaml"
-                    ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btChangePassword_Click;
+                    ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btAdd_Click;
                     #line default
                     break;
                 case 4:
                     #line 23 "Users.xaml"
+                    ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btChangePassword_Click;
+                    #line default
+                    break;
+                case 5:
+                    #line 24 "Users.xaml"
                     ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btRemove_Click;
                     #line default
                     break;

@@ -37,6 +37,9 @@ namespace WinIPCamera
             cbProfile.Items.Add(UserDatabase.sAdminProfile);
             cbProfile.Items.Add(UserDatabase.sViewerProfile);
             cbProfile.SelectedIndex = 1;
+            //anonymous viewers are let in by the server only with Pro (App.sProFeatures)
+            tsAllowAnonymous.Header = XRUtils.GetString("allow_anonymous_user_");
+            tsAllowAnonymous.IsOn = Utility.GetOrSetDefaultSettingValue<bool>(App.sAllowAnonymousViewerKey, false);
 
             //the user has seen the user management, no more reminder of the default users
             Utility.SetSettingValue<bool>("CheckedUserManagement", true);
@@ -56,6 +59,11 @@ namespace WinIPCamera
                 e.Handled = true;
                 Frame.GoBack();
             }
+        }
+
+        private void tsAllowAnonymous_Toggled(object sender, RoutedEventArgs e)
+        {
+            Utility.SetSettingValue<bool>(App.sAllowAnonymousViewerKey, tsAllowAnonymous.IsOn);
         }
 
         private void ShowUsers()

@@ -266,6 +266,7 @@ namespace ClassLibraryUniversal
                     boxStsdAudio.entry_count = 1;
                     MP4BOX_MP4AudioSampleEntry aSampleEntry = new MP4BOX_MP4AudioSampleEntry();
                     aSampleEntry.data_reference_index = 1;
+                    aSampleEntry.samplerate = (uint) rtspDecoder.iClockRateAudio;
 
                     //Initially fill it with data for non AAC audio.  It needs to be changed for AAC.
                     aSampleEntry.esds.esDescriptor.streamPriority = 0;
