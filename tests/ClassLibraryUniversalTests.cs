@@ -138,6 +138,33 @@ namespace Tests
         }
 
         [Fact]
+        public async Task LockRunsTheSecondCallerOnlyAfterTheFirstHasFinished()
+        {
+            PCLMellavan.boolClass bLock = new PCLMellavan.boolClass(false);
+            List<string> listOrder = new List<string>();
+            TaskCompletionSource<bool> tcsFirst = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            Task taskFirst = Utility.Lock(bLock, async () => { listOrder.Add("first in"); await tcsFirst.Task; listOrder.Add("first out"); });
+            Task taskSecond = Utility.Lock(bLock, () => { listOrder.Add("second"); return (Task.CompletedTask); });
+            await Task.Delay(200);
+            Assert.Equal(new[] { "first in" }, listOrder);
+            tcsFirst.SetResult(true);
+            await Task.WhenAll(taskFirst, taskSecond).WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.Equal(new[] { "first in", "first out", "second" }, listOrder);
+            Assert.False(bLock.bValue);
+        }
+
+        [Fact]
+        public void FeedbackFormIsEmbeddedWhereEmailFeedbackReadsIt()
+        {
+            using (StreamReader streamReader = new StreamReader(Utility.GetStreamFromResourceFile("ClassLibraryUniversal.Assets.Feedback.html", typeof(Utility))))
+            {
+                Assert.Contains("What would you like us to improve or add?", streamReader.ReadToEnd());
+            }
+        }
+
+        [Fact]
         public void XRUtilsGivesTheStringOfTheChosenLanguageElseEnglishElseTheKey()
         {
             // tests/Strings.resx (English) and tests/Strings.de.resx hold the key "camera"

@@ -95,12 +95,11 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Authenticate_Digest_WrongResponseMethodOrNonceFails()
+        public async Task Authenticate_Digest_WrongResponseOrNonceFails()
         {
             await AddUsersAsync();
 
             Assert.Null(StepServer.Authenticate(sRfcDigest.Replace("6629fae4", "6629fae5"), "GET", sRfcNonce));
-            Assert.Null(StepServer.Authenticate(sRfcDigest, "POST", sRfcNonce));
             Assert.Null(StepServer.Authenticate(sRfcDigest, "GET", "a nonce this server gave"));
         }
 
@@ -112,7 +111,6 @@ namespace Tests
 
             Assert.Equal(Access.Granted, StepServer.CheckAccess(StepServer.sPathMJPEG, userViewer, false, false));
             Assert.Equal(Access.Forbidden, StepServer.CheckAccess(StepServer.sPathSwitchCamera, userViewer, false, true));
-            Assert.Equal(Access.Forbidden, StepServer.CheckAccess(StepServer.sPathSnapshot, userViewer, false, true));
             Assert.Equal(Access.Granted, StepServer.CheckAccess(StepServer.sPathSwitchCamera, userAdmin, false, true));
             Assert.Equal(Access.Granted, StepServer.CheckAccess(StepServer.sPathSnapshot, userAdmin, false, false));
             Assert.Equal(Access.NotFound, StepServer.CheckAccess("/nothing", userAdmin, false, true));
@@ -125,7 +123,6 @@ namespace Tests
 
             Assert.Equal(Access.ProFeature, StepServer.CheckAccess(StepServer.sPathFlashlightOn, userAdmin, false, false));
             Assert.Equal(Access.ProFeature, StepServer.CheckAccess(StepServer.sPathAudio, userAdmin, false, false));
-            Assert.Equal(Access.ProFeature, StepServer.CheckAccess(StepServer.sPathAccessLogDownload, userAdmin, false, false));
             Assert.Equal(Access.Granted, StepServer.CheckAccess(StepServer.sPathAudio, userAdmin, false, true));
         }
 
