@@ -37,7 +37,7 @@ namespace Tests
         public void ParseRequest_ReadsRequestLinePathQueryAndHeaders()
         {
             byte[] abHead = Encoding.ASCII.GetBytes("GET /SnapShot?seconds=2.5&x=1 HTTP/1.1\r\nHost: 127.0.0.1:8080\r\nauthorization:  Basic abc \r\n\r\nBODY");
-            int iEnd = StepServer.IndexOfHeadEnd(abHead.ToList());
+            int iEnd = PCLMellavan.Extensions.IndexOf(abHead, Encoding.ASCII.GetBytes("\r\n\r\n"));
             Assert.Equal(abHead.Length - 8, iEnd);
 
             StepServer.StepRequest request = StepServer.ParseRequest(Encoding.ASCII.GetString(abHead, 0, iEnd));
@@ -57,12 +57,6 @@ namespace Tests
         public void ParseRequest_RefusesWhatIsNoRequestLine(string sHead)
         {
             Assert.Null(StepServer.ParseRequest(sHead + "\r\nHost: x"));
-        }
-
-        [Fact]
-        public void IndexOfHeadEnd_WaitsForTheEmptyLine()
-        {
-            Assert.Equal(-1, StepServer.IndexOfHeadEnd(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\n").ToList()));
         }
 
         [Fact]

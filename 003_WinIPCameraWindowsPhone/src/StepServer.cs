@@ -217,7 +217,7 @@ namespace Microsoft.Samples.SimpleCommunication
             List<byte> listHead = new List<byte>();
             byte[] abBuffer = new byte[4096];
             int iHeadEnd;
-            while ((iHeadEnd = IndexOfHeadEnd(listHead)) < 0)
+            while ((iHeadEnd = listHead.IndexOf(Encoding.ASCII.GetBytes("\r\n\r\n"), 0u)) < 0)
             {
                 int iRead = await streamIn.ReadAsync(abBuffer, 0, abBuffer.Length);
                 if (iRead == 0)
@@ -436,21 +436,6 @@ namespace Microsoft.Samples.SimpleCommunication
         #endregion
 
         #region Request handling without WinRT
-
-        /// <summary>
-        /// Position of the empty line (CR LF CR LF) that ends the request head, -1 when not there yet
-        /// </summary>
-        internal static int IndexOfHeadEnd(List<byte> listHead)
-        {
-            for (int i = 0; i + 3 < listHead.Count; i++)
-            {
-                if (listHead[i] == '\r' && listHead[i + 1] == '\n' && listHead[i + 2] == '\r' && listHead[i + 3] == '\n')
-                {
-                    return (i);
-                }
-            }
-            return (-1);
-        }
 
         /// <summary>
         /// Parses the request line ("GET /path?query HTTP/1.1") and the header lines; null when the request line is not one

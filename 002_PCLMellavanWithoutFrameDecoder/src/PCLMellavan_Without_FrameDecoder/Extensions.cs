@@ -19,15 +19,15 @@ namespace PCLMellavan
         }
 
         /// <summary>
-        /// The index of the first occurrence of aTarget in aSelf at or after uiStartIndex, -1 if there is none
+        /// The index of the first occurrence of aTarget in listSelf (an array or a list) at or after uiStartIndex, -1 if there is none
         /// </summary>
-        public static int IndexOf<T>(this T[] aSelf, T[] aTarget, uint uiStartIndex)
+        public static int IndexOf<T>(this IList<T> listSelf, T[] aTarget, uint uiStartIndex)
         {
             EqualityComparer<T> comparer = EqualityComparer<T>.Default;
-            for (int i = (int)uiStartIndex; i <= aSelf.Length - aTarget.Length; i++)
+            for (int i = (int)uiStartIndex; i <= listSelf.Count - aTarget.Length; i++)
             {
                 int j = 0;
-                while (j < aTarget.Length && comparer.Equals(aSelf[i + j], aTarget[j]))
+                while (j < aTarget.Length && comparer.Equals(listSelf[i + j], aTarget[j]))
                 {
                     j++;
                 }

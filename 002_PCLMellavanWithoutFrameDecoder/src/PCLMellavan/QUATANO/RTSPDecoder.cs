@@ -304,7 +304,7 @@ namespace PCLMellavan
                     }
                     else
                     {
-                        int iHeaderEnd = IndexOf(listBuffer, iStart, Encoding.UTF8.GetBytes("\r\n\r\n"));
+                        int iHeaderEnd = listBuffer.IndexOf(Encoding.UTF8.GetBytes("\r\n\r\n"), (uint)iStart);
                         if (iHeaderEnd < 0)
                         {
                             return;
@@ -329,23 +329,6 @@ namespace PCLMellavan
             {
                 listBuffer.RemoveRange(0, iStart);
             }
-        }
-
-        private static int IndexOf(List<byte> listData, int iStart, byte[] abTarget)
-        {
-            for (int i = iStart; i <= listData.Count - abTarget.Length; i++)
-            {
-                int j = 0;
-                while (j < abTarget.Length && listData[i + j] == abTarget[j])
-                {
-                    j++;
-                }
-                if (j == abTarget.Length)
-                {
-                    return (i);
-                }
-            }
-            return (-1);
         }
 
         /// <summary>
