@@ -13,7 +13,7 @@ namespace ClassLibraryUniversal
 {
     /// <summary>
     /// The app's localisation helper.  Each assembly keeps its strings in a Strings .resx (English, with a Strings.xx.resx per other language),
-    /// read with a ResourceManager; the primary assembly is asked first.  Plus the folder, path and dispatcher helpers the app calls.
+    /// read with a ResourceManager; the primary assembly is asked first.  Plus the folder and dispatcher helpers the app calls.
     /// </summary>
     public static class XRUtils
     {
@@ -91,15 +91,6 @@ namespace ClassLibraryUniversal
                 Utility.LogMessageJsonExAsynch("Exception in XRUtils.LaunchFolderAsync():", ex);
                 return (false);
             }
-        }
-
-        /// <summary>
-        /// The path without its last part (the file name): "C:\a\b.txt" gives "C:\a".
-        /// </summary>
-        public static string RemoveFileName(string sPath)
-        {
-            int iLastSeparator = sPath.LastIndexOfAny(new char[] { '\\', '/' });
-            return (iLastSeparator < 0 ? string.Empty : sPath.Substring(0, iLastSeparator));
         }
 
         /// <summary>
