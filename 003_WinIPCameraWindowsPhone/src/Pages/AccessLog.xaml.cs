@@ -1,6 +1,5 @@
 using ClassLibraryUniversal;
 using System;
-using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
@@ -20,7 +19,6 @@ namespace WinIPCamera
         protected override async void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            SystemNavigationManager.GetForCurrentView().BackRequested += Page_BackRequested;
 
             tbTitle.Text = XRUtils.GetString("access_log");
             btClear.Content = XRUtils.GetString("clear_log");
@@ -29,21 +27,6 @@ namespace WinIPCamera
             tbLog.Text = await Utility.GetLogAsync(App.sAccessLogFileName) ?? string.Empty;
             svLog.UpdateLayout();
             svLog.ChangeView(null, svLog.ScrollableHeight, null);
-        }
-
-        protected override void OnNavigatedFrom(NavigationEventArgs e)
-        {
-            SystemNavigationManager.GetForCurrentView().BackRequested -= Page_BackRequested;
-            base.OnNavigatedFrom(e);
-        }
-
-        private void Page_BackRequested(object sender, BackRequestedEventArgs e)
-        {
-            if (Frame.CanGoBack)
-            {
-                e.Handled = true;
-                Frame.GoBack();
-            }
         }
 
         private void btClear_Click(object sender, RoutedEventArgs e)

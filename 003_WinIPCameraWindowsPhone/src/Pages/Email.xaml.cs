@@ -1,6 +1,5 @@
 using ClassLibraryUniversal;
 using System;
-using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
@@ -27,7 +26,6 @@ namespace WinIPCamera
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            SystemNavigationManager.GetForCurrentView().BackRequested += Page_BackRequested;
 
             tbTitle.Text = XRUtils.GetString("alarm_email");
             tbRecipient.Header = XRUtils.GetString("recipient_email_address");
@@ -42,21 +40,6 @@ namespace WinIPCamera
             tbSmtpPort.Text = Utility.GetOrSetDefaultSettingValue<int>(sSmtpPortKey, iSmtpPortDefault).ToString();
             tbUserName.Text = Utility.GetOrSetDefaultSettingValue<string>(sSmtpUserNameKey, string.Empty);
             pbPassword.Password = Utility.GetOrSetDefaultSettingValue<string>(sSmtpPasswordKey, string.Empty);
-        }
-
-        protected override void OnNavigatedFrom(NavigationEventArgs e)
-        {
-            SystemNavigationManager.GetForCurrentView().BackRequested -= Page_BackRequested;
-            base.OnNavigatedFrom(e);
-        }
-
-        private void Page_BackRequested(object sender, BackRequestedEventArgs e)
-        {
-            if (Frame.CanGoBack)
-            {
-                e.Handled = true;
-                Frame.GoBack();
-            }
         }
 
         private void btSave_Click(object sender, RoutedEventArgs e)

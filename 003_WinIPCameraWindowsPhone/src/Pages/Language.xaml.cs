@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Resources;
-using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
 
@@ -58,7 +57,6 @@ namespace WinIPCamera
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            SystemNavigationManager.GetForCurrentView().BackRequested += Page_BackRequested;
 
             tbTitle.Text = XRUtils.GetString("language");
 
@@ -71,21 +69,6 @@ namespace WinIPCamera
                 lvLanguages.Items.Add(ci.NativeName);
             }
             lvLanguages.SelectedIndex = listLanguageCodes.IndexOf(Utility.GetOrSetDefaultSettingValue<string>(PCLUtility.sLanguageCodeKey, string.Empty));
-        }
-
-        protected override void OnNavigatedFrom(NavigationEventArgs e)
-        {
-            SystemNavigationManager.GetForCurrentView().BackRequested -= Page_BackRequested;
-            base.OnNavigatedFrom(e);
-        }
-
-        private void Page_BackRequested(object sender, BackRequestedEventArgs e)
-        {
-            if (Frame.CanGoBack)
-            {
-                e.Handled = true;
-                Frame.GoBack();
-            }
         }
 
         private void lvLanguages_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -1,7 +1,6 @@
 using ClassLibraryUniversal;
 using System;
 using System.Collections.Generic;
-using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
@@ -24,7 +23,6 @@ namespace WinIPCamera
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            SystemNavigationManager.GetForCurrentView().BackRequested += Page_BackRequested;
 
             tbTitle.Text = XRUtils.GetString("users");
             tbUserName.Header = XRUtils.GetString("user_name");
@@ -44,21 +42,6 @@ namespace WinIPCamera
             //the user has seen the user management, no more reminder of the default users
             Utility.SetSettingValue<bool>("CheckedUserManagement", true);
             ShowUsers();
-        }
-
-        protected override void OnNavigatedFrom(NavigationEventArgs e)
-        {
-            SystemNavigationManager.GetForCurrentView().BackRequested -= Page_BackRequested;
-            base.OnNavigatedFrom(e);
-        }
-
-        private void Page_BackRequested(object sender, BackRequestedEventArgs e)
-        {
-            if (Frame.CanGoBack)
-            {
-                e.Handled = true;
-                Frame.GoBack();
-            }
         }
 
         private void tsAllowAnonymous_Toggled(object sender, RoutedEventArgs e)

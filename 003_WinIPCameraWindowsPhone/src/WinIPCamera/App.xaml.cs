@@ -169,6 +169,9 @@ namespace WinIPCamera
 
                 // Place the frame in the current Window
                 Window.Current.Content = rootFrame;
+
+                // the back button leaves the pages opened from Main (Users, AccessLog, Email, Language)
+                SystemNavigationManager.GetForCurrentView().BackRequested += App_BackRequested;
             }
             if (rootFrame.Content == null)
             {
@@ -201,6 +204,16 @@ namespace WinIPCamera
                 Utility.ShowMessageAsync(sWelcome);
             }
             await UserDatabase.Initialize();
+        }
+
+        private void App_BackRequested(object sender, BackRequestedEventArgs e)
+        {
+            Frame rootFrame = Window.Current.Content as Frame;
+            if (rootFrame != null && rootFrame.CanGoBack)
+            {
+                e.Handled = true;
+                rootFrame.GoBack();
+            }
         }
 
         /// <summary>
