@@ -80,6 +80,37 @@ namespace ClassLibraryUniversal
             return (sKey);
         }
 
+        /// <summary>
+        /// The languages of the loaded Strings resources (the app's language page lists them): English (the neutral resources) and each Strings.xx.resx
+        /// </summary>
+        public static List<CultureInfo> GetLanguages()
+        {
+            List<CultureInfo> listLanguages = new List<CultureInfo>() { new CultureInfo("en") };
+            List<ResourceManager> listResourceManagers;
+            lock (listStrings)
+            {
+                listResourceManagers = listStrings.Select(kv => kv.Value).ToList();
+            }
+            foreach (ResourceManager resourceManager in listResourceManagers)
+            {
+                foreach (CultureInfo ci in CultureInfo.GetCultures(CultureTypes.AllCultures))
+                {
+                    if (ci.Equals(CultureInfo.InvariantCulture) || listLanguages.Contains(ci))
+                        continue;
+                    try
+                    {
+                        if (resourceManager.GetResourceSet(ci, true, false) != null)
+                            listLanguages.Add(ci);
+                    }
+                    catch (Exception)
+                    {
+                        //no resources in this language
+                    }
+                }
+            }
+            return (listLanguages);
+        }
+
         public static async Task<bool> LaunchFolderAsync(StorageFolder sfFolder)
         {
             try
