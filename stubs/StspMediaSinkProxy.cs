@@ -1,7 +1,7 @@
 // Stand-in for StspMediaSinkProxy, the media sink of Microsoft's "Real-time communication" sample
 // (Microsoft.Samples.SimpleCommunication, a native C++/CX WinRT component), in the fork this app calls:
 // InitializeAsync(audio, video, callback), GetVideoFrameJPEG, GetAudioData, StopStreaming, Dispose.
-// The native sink can't be had or built here; this plain stand-in keeps what it is given and has no frames
+// The native sink can't be had or built here; this plain stand-in has no frames
 // and no audio to hand out (GetVideoFrameJPEG returns null, GetAudioData an empty array), as a sink before
 // its first sample. Only the members the app calls.
 using System;
@@ -17,17 +17,8 @@ namespace Microsoft.Samples.SimpleCommunication
 
     public sealed class StspMediaSinkProxy : IDisposable
     {
-        IMediaEncodingProperties mepAudio;
-        IMediaEncodingProperties mepVideo;
-        SampleCallback callback;
-        bool bStreaming;
-
         public Task<IMediaExtension> InitializeAsync(IMediaEncodingProperties audio, IMediaEncodingProperties video, SampleCallback sampleCallback)
         {
-            mepAudio = audio;
-            mepVideo = video;
-            callback = sampleCallback;
-            bStreaming = true;
             return (Task.FromResult<IMediaExtension>(new SinkExtension()));
         }
 
@@ -43,22 +34,16 @@ namespace Microsoft.Samples.SimpleCommunication
 
         public void StopStreaming()
         {
-            bStreaming = false;
         }
 
         public void Dispose()
         {
-            bStreaming = false;
-            callback = null;
         }
 
         sealed partial class SinkExtension : IMediaExtension
         {
-            IPropertySet psConfiguration;
-
             public void SetProperties(IPropertySet configuration)
             {
-                psConfiguration = configuration;
             }
         }
     }
