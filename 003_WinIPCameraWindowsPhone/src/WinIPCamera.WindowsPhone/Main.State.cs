@@ -157,7 +157,7 @@ namespace WinIPCamera
         ulong ulFramesPerSecond = 0;
         int iLastJPEGRequestTimeMS = 0;
         int iAudioUIUpdateLastTimeMS = 0;
-        public int iAudioAlarmVolumeThreshold = 50;
+        int iAudioAlarmVolumeThreshold = 50;
         // snapshots are saved until this time (set by the server's snapshot command)
         public DateTime dtSnapshotEndTime = DateTime.MinValue;
         DateTime dtSnapshotPreviousTime = DateTime.MinValue;
