@@ -434,16 +434,12 @@ namespace PCLMellavan
                     string sSessionHeader = HeaderValue(sHeader, "Session");
                     if (!String.IsNullOrEmpty(sSessionHeader))
                     {
-                        string[] asSession = sSessionHeader.Split(';');
-                        sSession = asSession[0].Trim();
-                        foreach (string sPart in asSession.Skip(1))
+                        sSession = sSessionHeader.Split(';')[0].Trim();
+                        string sTimeout;
+                        int iTimeout;
+                        if (ParseFmtp(sSessionHeader).TryGetValue("timeout", out sTimeout) && int.TryParse(sTimeout, out iTimeout) && iTimeout > 0)
                         {
-                            string[] asPair = sPart.Split('=');
-                            int iTimeout;
-                            if (asPair.Length == 2 && asPair[0].Trim().ToLower() == "timeout" && int.TryParse(asPair[1].Trim(), out iTimeout) && iTimeout > 0)
-                            {
-                                iSessionTimeout = iTimeout;
-                            }
+                            iSessionTimeout = iTimeout;
                         }
                     }
                     await SetupNextTrack();
@@ -616,6 +612,9 @@ namespace PCLMellavan
             }
         }
 
+        /// <summary>
+        /// The name=value parameters of a ';'-separated list (an SDP fmtp, a Session header), names in any case
+        /// </summary>
         private static Dictionary<string, string> ParseFmtp(string sFmtp)
         {
             Dictionary<string, string> dictParam = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
