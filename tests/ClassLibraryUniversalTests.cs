@@ -122,7 +122,7 @@ namespace Tests
             Assert.Equal(0xD8, await unbufferedStreamReader.ReadAsync());
             Assert.Equal(0xFF, await unbufferedStreamReader.ReadAsync());
             Assert.Equal(0xD9, await unbufferedStreamReader.ReadAsync());
-            await Assert.ThrowsAsync<IOException>(() => unbufferedStreamReader.ReadAsync());
+            await Assert.ThrowsAsync<IOException>(() => unbufferedStreamReader.ReadAsync().WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
@@ -178,6 +178,15 @@ namespace Tests
 
             XRUtils.Initialize(typeof(ClassLibraryUniversalTests), true, "fr");
             Assert.Equal("Camera", XRUtils.GetString("camera"));
+        }
+
+        [Fact]
+        public void LanguagesAreEnglishAndEachStringsSatellite()
+        {
+            // What the Language page lists: tests/Strings.resx and tests/Strings.de.resx
+            XRUtils.Initialize(typeof(ClassLibraryUniversalTests), true, "de");
+
+            Assert.Equal(new[] { "en", "de" }, XRUtils.GetLanguages().Select(ci => ci.Name));
         }
     }
 }
