@@ -7,7 +7,7 @@ using System.Text;
 
 namespace ClassLibraryUniversal
 {
-    internal static class MD5Core
+    public static class MD5Core
     {
         public static string GetHashString(string sInput)
         {

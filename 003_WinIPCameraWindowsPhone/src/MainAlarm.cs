@@ -56,9 +56,9 @@ namespace WinIPCamera
                 if (string.IsNullOrEmpty(sRecipient) || string.IsNullOrEmpty(sSmtpServer))
                     return;
 
-                MimeMessage message = CreateAlarmMessage(sRecipient, sUserName, sTitle + ": " + sAlarm,
+                MimeMessage mmAlarm = CreateAlarmMessage(sRecipient, sUserName, sTitle + ": " + sAlarm,
                     sAlarm + Environment.NewLine + sURL_LAN_Browser + Environment.NewLine + sURL_WAN_Browser);
-                await SendEmailAsync(message, sSmtpServer, iSmtpPort, sUserName, sPassword);
+                await SendEmailAsync(mmAlarm, sSmtpServer, iSmtpPort, sUserName, sPassword);
             }
             catch (Exception ex)
             {
@@ -69,26 +69,26 @@ namespace WinIPCamera
         //the sender is the SMTP user when it is an address, else the (first) recipient
         internal static MimeMessage CreateAlarmMessage(string sRecipient, string sUserName, string sSubject, string sBody)
         {
-            MimeMessage message = new MimeMessage();
-            message.To.AddRange(InternetAddressList.Parse(sRecipient));
+            MimeMessage mmAlarm = new MimeMessage();
+            mmAlarm.To.AddRange(InternetAddressList.Parse(sRecipient));
             if (sUserName != null && sUserName.Contains("@"))
-                message.From.Add(MailboxAddress.Parse(sUserName));
+                mmAlarm.From.Add(MailboxAddress.Parse(sUserName));
             else
-                message.From.Add(message.To.Mailboxes.First());
-            message.Subject = sSubject;
-            message.Body = new TextPart("plain") { Text = sBody };
-            return (message);
+                mmAlarm.From.Add(mmAlarm.To.Mailboxes.First());
+            mmAlarm.Subject = sSubject;
+            mmAlarm.Body = new TextPart("plain") { Text = sBody };
+            return mmAlarm;
         }
 
-        internal static async Task SendEmailAsync(MimeMessage message, string sSmtpServer, int iSmtpPort, string sUserName, string sPassword)
+        internal static async Task SendEmailAsync(MimeMessage mmEmail, string sSmtpServer, int iSmtpPort, string sUserName, string sPassword)
         {
-            using (SmtpClient smtpClient = new SmtpClient())
+            using (SmtpClient oSmtpClient = new SmtpClient())
             {
-                await smtpClient.ConnectAsync(sSmtpServer, iSmtpPort, SecureSocketOptions.Auto);
+                await oSmtpClient.ConnectAsync(sSmtpServer, iSmtpPort, SecureSocketOptions.Auto);
                 if (string.IsNullOrEmpty(sUserName) == false)
-                    await smtpClient.AuthenticateAsync(sUserName, sPassword);
-                await smtpClient.SendAsync(message);
-                await smtpClient.DisconnectAsync(true);
+                    await oSmtpClient.AuthenticateAsync(sUserName, sPassword);
+                await oSmtpClient.SendAsync(mmEmail);
+                await oSmtpClient.DisconnectAsync(true);
             }
         }
     }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Windows.Networking.Sockets;
@@ -78,13 +77,13 @@ namespace Microsoft.Samples.SimpleCommunication
             public string GetHeader(string sName)
             {
                 string sValue;
-                return (dictHeaders.TryGetValue(sName, out sValue) ? sValue : string.Empty);
+                return dictHeaders.TryGetValue(sName, out sValue) ? sValue : string.Empty;
             }
         }
 
         public event DataRequestHandler DataReq;
 
-        Main mainPage;
+        Main oMainPage;
         StreamSocketListener sslListener;
         int iServerPort;
         bool bRunning;
@@ -94,7 +93,7 @@ namespace Microsoft.Samples.SimpleCommunication
 
         public StepServer(Main main)
         {
-            mainPage = main;
+            oMainPage = main;
         }
 
         #region Start and stop
@@ -126,7 +125,7 @@ namespace Microsoft.Samples.SimpleCommunication
         /// </summary>
         public Task Start()
         {
-            return (Start(iServerPort));
+            return Start(iServerPort);
         }
 
         public void Stop()
@@ -150,12 +149,12 @@ namespace Microsoft.Samples.SimpleCommunication
         /// </summary>
         public void TerminateAllRemoteConnections()
         {
-            foreach (StreamSocket socket in cdConnections.Keys.ToList())
+            foreach (StreamSocket ssConnection in cdConnections.Keys.ToList())
             {
                 string sAddress;
-                if (cdConnections.TryRemove(socket, out sAddress))
+                if (cdConnections.TryRemove(ssConnection, out sAddress))
                 {
-                    socket.Dispose();
+                    ssConnection.Dispose();
                 }
             }
             UpdateConnectionCount();
@@ -171,7 +170,7 @@ namespace Microsoft.Samples.SimpleCommunication
 
         void UpdateConnectionCount()
         {
-            mainPage.iConnectionCount = cdConnections.Count;
+            oMainPage.iConnectionCount = cdConnections.Count;
         }
 
         #endregion
@@ -180,22 +179,22 @@ namespace Microsoft.Samples.SimpleCommunication
 
         async void Listener_ConnectionReceived(StreamSocketListener sender, StreamSocketListenerConnectionReceivedEventArgs args)
         {
-            StreamSocket socket = args.Socket;
-            string sAddress = socket.Information.RemoteAddress.CanonicalName;
-            cdConnections[socket] = sAddress;
+            StreamSocket ssConnection = args.Socket;
+            string sAddress = ssConnection.Information.RemoteAddress.CanonicalName;
+            cdConnections[ssConnection] = sAddress;
             UpdateConnectionCount();
             try
             {
-                using (Stream streamIn = socket.InputStream.AsStreamForRead())
-                using (Stream streamOut = socket.OutputStream.AsStreamForWrite())
+                using (Stream streamIn = ssConnection.InputStream.AsStreamForRead())
+                using (Stream streamOut = ssConnection.OutputStream.AsStreamForWrite())
                 {
-                    await HandleRequestAsync(socket, sAddress, streamIn, streamOut);
+                    await HandleRequestAsync(ssConnection, sAddress, streamIn, streamOut);
                 }
             }
             catch (Exception ex)
             {
                 //a viewer that leaves or a terminated connection ends here too
-                if (bRunning && cdConnections.ContainsKey(socket) && !(ex is IOException) && !(ex is ObjectDisposedException))
+                if (bRunning && cdConnections.ContainsKey(ssConnection) && !(ex is IOException) && !(ex is ObjectDisposedException))
                 {
                     Utility.LogMessageJsonExAsynch("Exception in StepServer connection from " + sAddress + ":", ex);
                 }
@@ -203,15 +202,15 @@ namespace Microsoft.Samples.SimpleCommunication
             finally
             {
                 string sRemoved;
-                if (cdConnections.TryRemove(socket, out sRemoved))
+                if (cdConnections.TryRemove(ssConnection, out sRemoved))
                 {
-                    socket.Dispose();
+                    ssConnection.Dispose();
                 }
                 UpdateConnectionCount();
             }
         }
 
-        internal async Task HandleRequestAsync(StreamSocket socket, string sAddress, Stream streamIn, Stream streamOut)
+        internal async Task HandleRequestAsync(StreamSocket ssConnection, string sAddress, Stream streamIn, Stream streamOut)
         {
             //read up to the empty line; what follows it is the start of the body
             List<byte> listHead = new List<byte>();
@@ -227,20 +226,20 @@ namespace Microsoft.Samples.SimpleCommunication
                 listHead.AddRange(abBuffer.Take(iRead));
             }
             byte[] abBodyStart = listHead.Skip(iHeadEnd + 4).ToArray();
-            StepRequest request = ParseRequest(Encoding.UTF8.GetString(listHead.ToArray(), 0, iHeadEnd));
-            if (request == null)
+            StepRequest reqHttp = ParseRequest(Encoding.UTF8.GetString(listHead.ToArray(), 0, iHeadEnd));
+            if (reqHttp == null)
             {
                 await WriteTextAsync(streamOut, "400 Bad Request", "Bad request");
                 return;
             }
 
-            User user = Authenticate(request.GetHeader("Authorization"), request.sMethod, sNonce);
-            string sUserName = user == null ? sAnonymous : user.sUserName;
-            Utility.AddLogAsync(App.sAccessLogFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + sAddress + " " + sUserName + " " + request.sTarget);
+            User oUser = Authenticate(reqHttp.GetHeader("Authorization"), reqHttp.sMethod, sNonce);
+            string sUserName = oUser == null ? sAnonymous : oUser.sUserName;
+            Utility.AddLogAsync(App.sAccessLogFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + sAddress + " " + sUserName + " " + reqHttp.sTarget);
 
             bool bPro = Utility.GetOrSetDefaultSettingValue<bool>(App.sAdFreeLicenseStatusKey, false);
             bool bAllowAnonymous = Utility.GetOrSetDefaultSettingValue<bool>(App.sAllowAnonymousViewerKey, false);
-            switch (CheckAccess(request.sPath, user, bAllowAnonymous, bPro))
+            switch (CheckAccess(reqHttp.sPath, oUser, bAllowAnonymous, bPro))
             {
                 case Access.Unauthorized:
                     await WriteTextAsync(streamOut, "401 Unauthorized", "Please log in with a user name and password of Win IP Camera.",
@@ -254,18 +253,18 @@ namespace Microsoft.Samples.SimpleCommunication
                     await WriteTextAsync(streamOut, "403 Forbidden", "This is a Pro feature of Win IP Camera. " + App.sProFeatures);
                     return;
                 case Access.NotFound:
-                    await WriteTextAsync(streamOut, "404 Not Found", "Not found: " + request.sPath);
+                    await WriteTextAsync(streamOut, "404 Not Found", "Not found: " + reqHttp.sPath);
                     return;
             }
 
-            switch (request.sPath)
+            switch (reqHttp.sPath)
             {
                 case sPathPage:
                     await WriteResponseAsync(streamOut, "200 OK", "text/html; charset=utf-8",
-                        Encoding.UTF8.GetBytes(await GetPageAsync(sUserName, request.GetHeader("Host"))));
+                        Encoding.UTF8.GetBytes(await GetPageAsync(sUserName, reqHttp.GetHeader("Host"))));
                     break;
                 case sPathMJPEG:
-                    await StreamMJPEGAsync(socket, streamOut);
+                    await StreamMJPEGAsync(ssConnection, streamOut);
                     break;
                 case sPathMessage:
                     string sMessage;
@@ -273,19 +272,19 @@ namespace Microsoft.Samples.SimpleCommunication
                     break;
                 case sPathSnapshot:
                     double dSeconds;
-                    if (!double.TryParse(GetQueryValue(request.sQuery, "seconds"), System.Globalization.NumberStyles.Float,
+                    if (!double.TryParse(GetQueryValue(reqHttp.sQuery, "seconds"), System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out dSeconds))
                     {
                         dSeconds = 1;
                     }
-                    mainPage.dtSnapshotEndTime = DateTime.Now.AddSeconds(dSeconds);
+                    oMainPage.dtSnapshotEndTime = DateTime.Now.AddSeconds(dSeconds);
                     await WriteTextAsync(streamOut, "200 OK", "Saving snapshots to the album WinIPCamera for " + dSeconds + " seconds.");
                     break;
                 case sPathAudio:
-                    await StreamAudioAsync(socket, streamOut);
+                    await StreamAudioAsync(ssConnection, streamOut);
                     break;
                 case sPathTalk:
-                    await PlayTalkAsync(request, abBodyStart, streamIn);
+                    await PlayTalkAsync(reqHttp, abBodyStart, streamIn);
                     await WriteTextAsync(streamOut, "200 OK", "Playing.");
                     break;
                 case sPathTerminateConnections:
@@ -296,10 +295,10 @@ namespace Microsoft.Samples.SimpleCommunication
                 case sPathAccessLogDownload:
                     string sLog = await Utility.GetLogAsync(App.sAccessLogFileName) ?? string.Empty;
                     await WriteResponseAsync(streamOut, "200 OK", "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(sLog),
-                        request.sPath == sPathAccessLogDownload ? "Content-Disposition: attachment; filename=\"" + App.sAccessLogFileName + "\"\r\n" : null);
+                        reqHttp.sPath == sPathAccessLogDownload ? "Content-Disposition: attachment; filename=\"" + App.sAccessLogFileName + "\"\r\n" : null);
                     break;
                 default:
-                    await WriteTextAsync(streamOut, "200 OK", await RunCommandAsync(request.sPath));
+                    await WriteTextAsync(streamOut, "200 OK", await RunCommandAsync(reqHttp.sPath));
                     break;
             }
         }
@@ -309,41 +308,41 @@ namespace Microsoft.Samples.SimpleCommunication
         /// </summary>
         async Task<string> RunCommandAsync(string sCommand)
         {
-            DataRequestHandler handler = DataReq;
-            if (handler == null)
+            DataRequestHandler drhHandler = DataReq;
+            if (drhHandler == null)
             {
-                return (string.Empty);
+                return string.Empty;
             }
             TaskCompletionSource<string> tcsResult = new TaskCompletionSource<string>();
-            await mainPage.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            await oMainPage.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
             {
                 try
                 {
-                    tcsResult.SetResult(await handler(this, sCommand));
+                    tcsResult.SetResult(await drhHandler(this, sCommand));
                 }
                 catch (Exception ex)
                 {
                     tcsResult.SetException(ex);
                 }
             });
-            return (await tcsResult.Task ?? string.Empty);
+            return await tcsResult.Task ?? string.Empty;
         }
 
         async Task<string> GetPageAsync(string sUserName, string sHost)
         {
-            StorageFile file = await StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///HTML/Default.html"));
-            string sHtml = await FileIO.ReadTextAsync(file);
+            StorageFile sfPage = await StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///HTML/Default.html"));
+            string sHtml = await FileIO.ReadTextAsync(sfPage);
             Windows.Security.ExchangeActiveSyncProvisioning.EasClientDeviceInformation deviceInfo = new Windows.Security.ExchangeActiveSyncProvisioning.EasClientDeviceInformation();
-            return (sHtml.Replace("[user]", sUserName).Replace("DeviceName", deviceInfo.FriendlyName).Replace("[myip]", sHost));
+            return sHtml.Replace("[user]", sUserName).Replace("DeviceName", deviceInfo.FriendlyName).Replace("[myip]", sHost);
         }
 
-        async Task StreamMJPEGAsync(StreamSocket socket, Stream streamOut)
+        async Task StreamMJPEGAsync(StreamSocket ssConnection, Stream streamOut)
         {
             await WriteAsync(streamOut, BuildResponseHead("200 OK", "multipart/x-mixed-replace; boundary=" + sBoundary, -1, null));
             ulong ulSizePrevious = 0;
-            while (bRunning && cdConnections.ContainsKey(socket) && mainPage.bStreamingOn)
+            while (bRunning && cdConnections.ContainsKey(ssConnection) && oMainPage.bStreamingOn)
             {
-                byte[] abJPEG = await mainPage.GetNewJPEGAsync(ulSizePrevious);
+                byte[] abJPEG = await oMainPage.GetNewJPEGAsync(ulSizePrevious);
                 if (abJPEG == null)
                 {
                     continue;
@@ -356,15 +355,15 @@ namespace Microsoft.Samples.SimpleCommunication
         /// <summary>
         /// Listening: the audio the app captures, from this listener's own queue in cdAudioDataQueue, G.711 mu-law encoded
         /// </summary>
-        async Task StreamAudioAsync(StreamSocket socket, Stream streamOut)
+        async Task StreamAudioAsync(StreamSocket ssConnection, Stream streamOut)
         {
             string sKey = Guid.NewGuid().ToString("N");
             ConcurrentQueue<short[]> cqAudio = new ConcurrentQueue<short[]>();
-            mainPage.cdAudioDataQueue[sKey] = cqAudio;
+            oMainPage.cdAudioDataQueue[sKey] = cqAudio;
             try
             {
                 await WriteAsync(streamOut, BuildResponseHead("200 OK", "audio/basic", -1, null));
-                while (bRunning && cdConnections.ContainsKey(socket))
+                while (bRunning && cdConnections.ContainsKey(ssConnection))
                 {
                     short[] asiAudio;
                     if (cqAudio.TryDequeue(out asiAudio))
@@ -379,17 +378,17 @@ namespace Microsoft.Samples.SimpleCommunication
             }
             finally
             {
-                mainPage.cdAudioDataQueue.TryRemove(sKey, out cqAudio);
+                oMainPage.cdAudioDataQueue.TryRemove(sKey, out cqAudio);
             }
         }
 
         /// <summary>
         /// Talking: the G.711 mu-law audio a viewer sends, played on a MediaElement on the page that RemoveTalkMediaElement removes when it ends
         /// </summary>
-        async Task PlayTalkAsync(StepRequest request, byte[] abBodyStart, Stream streamIn)
+        async Task PlayTalkAsync(StepRequest reqHttp, byte[] abBodyStart, Stream streamIn)
         {
             long lLength;
-            if (!long.TryParse(request.GetHeader("Content-Length"), out lLength))
+            if (!long.TryParse(reqHttp.GetHeader("Content-Length"), out lLength))
             {
                 lLength = long.MaxValue;
             }
@@ -412,23 +411,23 @@ namespace Microsoft.Samples.SimpleCommunication
             }
             byte[] abWave = BuildWave(G711.DecodeG711MuLawBytes(abMuLaw, 0, abMuLaw.Length));
 
-            MediaElement me = await mainPage.CreateSirenMediaElementOnUIThread();
-            await mainPage.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            MediaElement meTalk = await oMainPage.CreateSirenMediaElementOnUIThread();
+            await oMainPage.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
             {
                 try
                 {
                     InMemoryRandomAccessStream imras = new InMemoryRandomAccessStream();
                     await imras.WriteAsync(abWave.AsBuffer());
                     imras.Seek(0);
-                    me.MediaEnded += (s, e) => mainPage.RemoveTalkMediaElement(me);
-                    me.MediaFailed += (s, e) => mainPage.RemoveTalkMediaElement(me);
-                    me.SetSource(imras, "audio/wav");
-                    me.Play();
+                    meTalk.MediaEnded += (s, e) => oMainPage.RemoveTalkMediaElement(meTalk);
+                    meTalk.MediaFailed += (s, e) => oMainPage.RemoveTalkMediaElement(meTalk);
+                    meTalk.SetSource(imras, "audio/wav");
+                    meTalk.Play();
                 }
                 catch (Exception ex)
                 {
                     Utility.LogMessageJsonExAsynch("Exception in StepServer.PlayTalkAsync():", ex);
-                    mainPage.RemoveTalkMediaElement(me);
+                    oMainPage.RemoveTalkMediaElement(meTalk);
                 }
             });
         }
@@ -446,23 +445,23 @@ namespace Microsoft.Samples.SimpleCommunication
             string[] asRequestLine = asLines[0].Split(' ');
             if (asRequestLine.Length != 3 || !asRequestLine[2].StartsWith("HTTP/") || !asRequestLine[1].StartsWith("/"))
             {
-                return (null);
+                return null;
             }
-            StepRequest request = new StepRequest();
-            request.sMethod = asRequestLine[0];
-            request.sTarget = asRequestLine[1];
-            int iQuestion = request.sTarget.IndexOf('?');
-            request.sPath = Uri.UnescapeDataString(iQuestion < 0 ? request.sTarget : request.sTarget.Substring(0, iQuestion)).ToLowerInvariant();
-            request.sQuery = iQuestion < 0 ? string.Empty : request.sTarget.Substring(iQuestion + 1);
+            StepRequest reqHttp = new StepRequest();
+            reqHttp.sMethod = asRequestLine[0];
+            reqHttp.sTarget = asRequestLine[1];
+            int iQuestion = reqHttp.sTarget.IndexOf('?');
+            reqHttp.sPath = Uri.UnescapeDataString(iQuestion < 0 ? reqHttp.sTarget : reqHttp.sTarget.Substring(0, iQuestion)).ToLowerInvariant();
+            reqHttp.sQuery = iQuestion < 0 ? string.Empty : reqHttp.sTarget.Substring(iQuestion + 1);
             for (int i = 1; i < asLines.Length; i++)
             {
                 int iColon = asLines[i].IndexOf(':');
                 if (iColon > 0)
                 {
-                    request.dictHeaders[asLines[i].Substring(0, iColon).Trim()] = asLines[i].Substring(iColon + 1).Trim();
+                    reqHttp.dictHeaders[asLines[i].Substring(0, iColon).Trim()] = asLines[i].Substring(iColon + 1).Trim();
                 }
             }
-            return (request);
+            return reqHttp;
         }
 
         internal static string GetQueryValue(string sQuery, string sName)
@@ -472,10 +471,10 @@ namespace Microsoft.Samples.SimpleCommunication
                 int iEqual = sPair.IndexOf('=');
                 if (iEqual > 0 && string.Equals(sPair.Substring(0, iEqual), sName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return (Uri.UnescapeDataString(sPair.Substring(iEqual + 1)));
+                    return Uri.UnescapeDataString(sPair.Substring(iEqual + 1));
                 }
             }
-            return (string.Empty);
+            return string.Empty;
         }
 
         /// <summary>
@@ -485,7 +484,7 @@ namespace Microsoft.Samples.SimpleCommunication
         {
             if (string.IsNullOrEmpty(sAuthorization))
             {
-                return (null);
+                return null;
             }
             if (sAuthorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
             {
@@ -496,11 +495,11 @@ namespace Microsoft.Samples.SimpleCommunication
                 }
                 catch (FormatException)
                 {
-                    return (null);
+                    return null;
                 }
                 int iColon = sCredentials.IndexOf(':');
                 User userBasic = iColon < 0 ? null : UserDatabase.GetUser(sCredentials.Substring(0, iColon));
-                return (userBasic != null && userBasic.sPassword == sCredentials.Substring(iColon + 1) ? userBasic : null);
+                return userBasic != null && userBasic.sPassword == sCredentials.Substring(iColon + 1) ? userBasic : null;
             }
             if (sAuthorization.StartsWith("Digest ", StringComparison.OrdinalIgnoreCase))
             {
@@ -510,7 +509,7 @@ namespace Microsoft.Samples.SimpleCommunication
                 User userDigest = UserDatabase.GetUser(sUserName);
                 if (userDigest == null || sNonceGiven != sNonce)
                 {
-                    return (null);
+                    return null;
                 }
                 string sHA1 = MD5Hex(sUserName + ":" + PCLUtility.getParamValue(sAuthorization, "realm") + ":" + userDigest.sPassword);
                 string sHA2 = MD5Hex(sMethod + ":" + PCLUtility.getParamValue(sAuthorization, "uri"));
@@ -518,39 +517,39 @@ namespace Microsoft.Samples.SimpleCommunication
                     ? MD5Hex(sHA1 + ":" + sNonceGiven + ":" + sHA2)
                     : MD5Hex(sHA1 + ":" + sNonceGiven + ":" + PCLUtility.getParamValue(sAuthorization, "nc") + ":" +
                         PCLUtility.getParamValue(sAuthorization, "cnonce") + ":" + sQop + ":" + sHA2);
-                return (sExpected == PCLUtility.getParamValue(sAuthorization, "response").ToLowerInvariant() ? userDigest : null);
+                return sExpected == PCLUtility.getParamValue(sAuthorization, "response").ToLowerInvariant() ? userDigest : null;
             }
-            return (null);
+            return null;
         }
 
         static string MD5Hex(string s)
         {
-            return (Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(s))).ToLowerInvariant());
+            return MD5Core.GetHashString(s).ToLower();
         }
 
         /// <summary>
         /// Who may have a path: anonymous viewers only where allowed (a Pro feature), commands only admin profiles, Pro paths only with Pro
         /// </summary>
-        internal static Access CheckAccess(string sPath, User user, bool bAllowAnonymous, bool bPro)
+        internal static Access CheckAccess(string sPath, User oUser, bool bAllowAnonymous, bool bPro)
         {
             bool bViewerPath = asViewerPaths.Contains(sPath);
             if (!bViewerPath && !asAdminPaths.Contains(sPath))
             {
-                return (Access.NotFound);
+                return Access.NotFound;
             }
-            if (user == null && !(bAllowAnonymous && bPro))
+            if (oUser == null && !(bAllowAnonymous && bPro))
             {
-                return (Access.Unauthorized);
+                return Access.Unauthorized;
             }
-            if (!bViewerPath && (user == null || user.sProfile != UserDatabase.sAdminProfile))
+            if (!bViewerPath && (oUser == null || oUser.sProfile != UserDatabase.sAdminProfile))
             {
-                return (Access.Forbidden);
+                return Access.Forbidden;
             }
             if (!bPro && asProPaths.Contains(sPath))
             {
-                return (Access.ProFeature);
+                return Access.ProFeature;
             }
-            return (Access.Granted);
+            return Access.Granted;
         }
 
         /// <summary>
@@ -564,7 +563,7 @@ namespace Microsoft.Samples.SimpleCommunication
             Array.Copy(abJPEG, 0, abFrame, abHead.Length, abJPEG.Length);
             abFrame[abFrame.Length - 2] = (byte)'\r';
             abFrame[abFrame.Length - 1] = (byte)'\n';
-            return (abFrame);
+            return abFrame;
         }
 
         /// <summary>
@@ -572,9 +571,9 @@ namespace Microsoft.Samples.SimpleCommunication
         /// </summary>
         internal static byte[] BuildResponseHead(string sStatus, string sContentType, long lLength, string sExtraHeaders)
         {
-            return (Encoding.ASCII.GetBytes("HTTP/1.1 " + sStatus + "\r\nContent-Type: " + sContentType + "\r\n" +
+            return Encoding.ASCII.GetBytes("HTTP/1.1 " + sStatus + "\r\nContent-Type: " + sContentType + "\r\n" +
                 (lLength >= 0 ? "Content-Length: " + lLength + "\r\n" : "Cache-Control: no-cache\r\n") +
-                (sExtraHeaders ?? string.Empty) + "Connection: close\r\n\r\n"));
+                (sExtraHeaders ?? string.Empty) + "Connection: close\r\n\r\n");
         }
 
         /// <summary>
@@ -582,23 +581,23 @@ namespace Microsoft.Samples.SimpleCommunication
         /// </summary>
         internal static byte[] BuildWave(byte[] abPCM)
         {
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter bw = new BinaryWriter(ms);
-            bw.Write(Encoding.ASCII.GetBytes("RIFF"));
-            bw.Write(36 + abPCM.Length);
-            bw.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            bw.Write(16);
-            bw.Write((short)1);
-            bw.Write((short)1);
-            bw.Write(8000);
-            bw.Write(16000);
-            bw.Write((short)2);
-            bw.Write((short)16);
-            bw.Write(Encoding.ASCII.GetBytes("data"));
-            bw.Write(abPCM.Length);
-            bw.Write(abPCM);
-            bw.Flush();
-            return (ms.ToArray());
+            MemoryStream msWave = new MemoryStream();
+            BinaryWriter bwWave = new BinaryWriter(msWave);
+            bwWave.Write(Encoding.ASCII.GetBytes("RIFF"));
+            bwWave.Write(36 + abPCM.Length);
+            bwWave.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            bwWave.Write(16);
+            bwWave.Write((short)1);
+            bwWave.Write((short)1);
+            bwWave.Write(8000);
+            bwWave.Write(16000);
+            bwWave.Write((short)2);
+            bwWave.Write((short)16);
+            bwWave.Write(Encoding.ASCII.GetBytes("data"));
+            bwWave.Write(abPCM.Length);
+            bwWave.Write(abPCM);
+            bwWave.Flush();
+            return msWave.ToArray();
         }
 
         static async Task WriteAsync(Stream streamOut, byte[] abData)
@@ -614,7 +613,7 @@ namespace Microsoft.Samples.SimpleCommunication
 
         static Task WriteTextAsync(Stream streamOut, string sStatus, string sText, string sExtraHeaders = null)
         {
-            return (WriteResponseAsync(streamOut, sStatus, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(sText ?? string.Empty), sExtraHeaders));
+            return WriteResponseAsync(streamOut, sStatus, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(sText ?? string.Empty), sExtraHeaders);
         }
 
         #endregion

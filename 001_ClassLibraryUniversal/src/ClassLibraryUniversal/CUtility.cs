@@ -21,7 +21,7 @@ namespace ClassLibraryUniversal
             {
                 throw new FormatException("URL format is incorrect: " + sURL);
             }
-            return (sReturn);
+            return sReturn;
         }
     }
 }

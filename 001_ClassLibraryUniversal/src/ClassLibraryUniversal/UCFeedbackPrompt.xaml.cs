@@ -75,7 +75,7 @@ namespace ClassLibraryUniversal
             }
             else
             {
-                var _ = Dispatcher.RunAsync(CoreDispatcherPriority.Normal, dispatchedHandler);
+                Dispatcher.RunAsync(CoreDispatcherPriority.Normal, dispatchedHandler);
             }
         }
 

@@ -27,15 +27,15 @@ namespace ClassLibraryUniversal
         {
             try
             {
-                Assembly assembly = typeResourceOwner.GetTypeInfo().Assembly;
-                string sResourceName = assembly.GetManifestResourceNames().FirstOrDefault(s => s == "Strings.resources" || s.EndsWith(".Strings.resources"));
+                Assembly asmResourceOwner = typeResourceOwner.GetTypeInfo().Assembly;
+                string sResourceName = asmResourceOwner.GetManifestResourceNames().FirstOrDefault(s => s == "Strings.resources" || s.EndsWith(".Strings.resources"));
                 lock (listStrings)
                 {
-                    listStrings.RemoveAll(kv => kv.Key == assembly);
+                    listStrings.RemoveAll(kv => kv.Key == asmResourceOwner);
                     if (sResourceName != null)
                     {
-                        var kvStrings = new KeyValuePair<Assembly, ResourceManager>(assembly,
-                            new ResourceManager(sResourceName.Substring(0, sResourceName.Length - ".resources".Length), assembly));
+                        var kvStrings = new KeyValuePair<Assembly, ResourceManager>(asmResourceOwner,
+                            new ResourceManager(sResourceName.Substring(0, sResourceName.Length - ".resources".Length), asmResourceOwner));
                         if (bPrimary)
                             listStrings.Insert(0, kvStrings);
                         else
@@ -67,7 +67,7 @@ namespace ClassLibraryUniversal
                         {
                             string sValue = kvStrings.Value.GetResourceSet(ci, true, false)?.GetString(sKey);
                             if (sValue != null)
-                                return (sValue);
+                                return sValue;
                         }
                         catch (MissingManifestResourceException)
                         {
@@ -77,7 +77,7 @@ namespace ClassLibraryUniversal
                         break;
                 }
             }
-            return (sKey);
+            return sKey;
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace ClassLibraryUniversal
             {
                 listResourceManagers = listStrings.Select(kv => kv.Value).ToList();
             }
-            foreach (ResourceManager resourceManager in listResourceManagers)
+            foreach (ResourceManager rmAssemblyStrings in listResourceManagers)
             {
                 foreach (CultureInfo ci in CultureInfo.GetCultures(CultureTypes.AllCultures))
                 {
@@ -99,7 +99,7 @@ namespace ClassLibraryUniversal
                         continue;
                     try
                     {
-                        if (resourceManager.GetResourceSet(ci, true, false) != null)
+                        if (rmAssemblyStrings.GetResourceSet(ci, true, false) != null)
                             listLanguages.Add(ci);
                     }
                     catch (Exception)
@@ -108,19 +108,19 @@ namespace ClassLibraryUniversal
                     }
                 }
             }
-            return (listLanguages);
+            return listLanguages;
         }
 
         public static async Task<bool> LaunchFolderAsync(StorageFolder sfFolder)
         {
             try
             {
-                return (await Launcher.LaunchFolderAsync(sfFolder));
+                return await Launcher.LaunchFolderAsync(sfFolder);
             }
             catch (Exception ex)
             {
                 Utility.LogMessageJsonExAsynch("Exception in XRUtils.LaunchFolderAsync():", ex);
-                return (false);
+                return false;
             }
         }
 

@@ -44,8 +44,8 @@ namespace PCLMellavan
         /// </summary>
         public Int64 se()
         {
-            UInt64 k = ue();
-            return ((k % 2 == 1) ? (Int64)((k + 1) / 2) : -(Int64)(k / 2));
+            UInt64 ulCodeNum = ue();
+            return ((ulCodeNum % 2 == 1) ? (Int64)((ulCodeNum + 1) / 2) : -(Int64)(ulCodeNum / 2));
         }
     }
 }

@@ -53,9 +53,9 @@ namespace WinIPCamera
         {
             listUsers = UserDatabase.GetUsers();
             lvUsers.Items.Clear();
-            foreach (User user in listUsers)
+            foreach (User oUser in listUsers)
             {
-                lvUsers.Items.Add(user.sUserName + " (" + user.sProfile + ")");
+                lvUsers.Items.Add(oUser.sUserName + " (" + oUser.sProfile + ")");
             }
         }
 
@@ -63,9 +63,9 @@ namespace WinIPCamera
         {
             if (lvUsers.SelectedIndex >= 0)
             {
-                User user = listUsers[lvUsers.SelectedIndex];
-                tbUserName.Text = user.sUserName;
-                cbProfile.SelectedItem = user.sProfile;
+                User oUserSelected = listUsers[lvUsers.SelectedIndex];
+                tbUserName.Text = oUserSelected.sUserName;
+                cbProfile.SelectedItem = oUserSelected.sProfile;
                 pbPassword.Password = string.Empty;
             }
         }
@@ -98,8 +98,8 @@ namespace WinIPCamera
                     Utility.ShowMessageAsync(XRUtils.GetString("please_select_a_user_and_enter_the_new_password_"));
                     return;
                 }
-                User user = listUsers[lvUsers.SelectedIndex];
-                await UserDatabase.AddOrUpdateUserAsync(new User() { sUserName = user.sUserName, sPassword = pbPassword.Password, sProfile = user.sProfile });
+                User oUserSelected = listUsers[lvUsers.SelectedIndex];
+                await UserDatabase.AddOrUpdateUserAsync(new User() { sUserName = oUserSelected.sUserName, sPassword = pbPassword.Password, sProfile = oUserSelected.sProfile });
                 pbPassword.Password = string.Empty;
                 ShowUsers();
                 Utility.ShowMessageAsync(XRUtils.GetString("password_changed_"));

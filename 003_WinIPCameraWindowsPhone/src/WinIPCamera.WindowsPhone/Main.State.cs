@@ -31,41 +31,41 @@ namespace WinIPCamera
         #region Bound state
 
         string _sStatus = string.Empty;
-        public string sStatus { get { return (_sStatus); } set { _sStatus = value; NotifyPropertyChanged("sStatus"); } }
+        public string sStatus { get { return _sStatus; } set { _sStatus = value; NotifyPropertyChanged("sStatus"); } }
         string _sStatus2 = string.Empty;
-        public string sStatus2 { get { return (_sStatus2); } set { _sStatus2 = value; NotifyPropertyChanged("sStatus2"); } }
+        public string sStatus2 { get { return _sStatus2; } set { _sStatus2 = value; NotifyPropertyChanged("sStatus2"); } }
         string _sWarning = string.Empty;
-        public string sWarning { get { return (_sWarning); } set { _sWarning = value; NotifyPropertyChanged("sWarning"); } }
+        public string sWarning { get { return _sWarning; } set { _sWarning = value; NotifyPropertyChanged("sWarning"); } }
         string _sCaptureError = string.Empty;
-        public string sCaptureError { get { return (_sCaptureError); } set { _sCaptureError = value; NotifyPropertyChanged("sCaptureError"); } }
+        public string sCaptureError { get { return _sCaptureError; } set { _sCaptureError = value; NotifyPropertyChanged("sCaptureError"); } }
         string _sTitle = string.Empty;
-        public string sTitle { get { return (_sTitle); } set { _sTitle = value; NotifyPropertyChanged("sTitle"); } }
+        public string sTitle { get { return _sTitle; } set { _sTitle = value; NotifyPropertyChanged("sTitle"); } }
         string _sVer = string.Empty;
-        public string sVer { get { return (_sVer); } set { _sVer = value; NotifyPropertyChanged("sVer"); } }
+        public string sVer { get { return _sVer; } set { _sVer = value; NotifyPropertyChanged("sVer"); } }
         string _sIPAddress = string.Empty;
-        public string sIPAddress { get { return (_sIPAddress); } set { _sIPAddress = value; NotifyPropertyChanged("sIPAddress"); } }
+        public string sIPAddress { get { return _sIPAddress; } set { _sIPAddress = value; NotifyPropertyChanged("sIPAddress"); } }
         string _sDefaultIPAddress = string.Empty;
-        public string sDefaultIPAddress { get { return (_sDefaultIPAddress); } set { _sDefaultIPAddress = value; NotifyPropertyChanged("sDefaultIPAddress"); } }
+        public string sDefaultIPAddress { get { return _sDefaultIPAddress; } set { _sDefaultIPAddress = value; NotifyPropertyChanged("sDefaultIPAddress"); } }
         bool _bNetworkWarning = false;
-        public bool bNetworkWarning { get { return (_bNetworkWarning); } set { _bNetworkWarning = value; NotifyPropertyChanged("bNetworkWarning"); } }
+        public bool bNetworkWarning { get { return _bNetworkWarning; } set { _bNetworkWarning = value; NotifyPropertyChanged("bNetworkWarning"); } }
         string _sNetworkWarning = string.Empty;
-        public string sNetworkWarning { get { return (_sNetworkWarning); } set { _sNetworkWarning = value; NotifyPropertyChanged("sNetworkWarning"); } }
+        public string sNetworkWarning { get { return _sNetworkWarning; } set { _sNetworkWarning = value; NotifyPropertyChanged("sNetworkWarning"); } }
         string _sNetWorkStatus = string.Empty;
-        public string sNetWorkStatus { get { return (_sNetWorkStatus); } set { _sNetWorkStatus = value; NotifyPropertyChanged("sNetWorkStatus"); } }
+        public string sNetWorkStatus { get { return _sNetWorkStatus; } set { _sNetWorkStatus = value; NotifyPropertyChanged("sNetWorkStatus"); } }
         string _sURL_LAN_Browser = string.Empty;
-        public string sURL_LAN_Browser { get { return (_sURL_LAN_Browser); } set { _sURL_LAN_Browser = value; NotifyPropertyChanged("sURL_LAN_Browser"); } }
+        public string sURL_LAN_Browser { get { return _sURL_LAN_Browser; } set { _sURL_LAN_Browser = value; NotifyPropertyChanged("sURL_LAN_Browser"); } }
         string _sURL_LAN_Apps = string.Empty;
-        public string sURL_LAN_Apps { get { return (_sURL_LAN_Apps); } set { _sURL_LAN_Apps = value; NotifyPropertyChanged("sURL_LAN_Apps"); } }
+        public string sURL_LAN_Apps { get { return _sURL_LAN_Apps; } set { _sURL_LAN_Apps = value; NotifyPropertyChanged("sURL_LAN_Apps"); } }
         string _sURL_WAN_Browser = string.Empty;
-        public string sURL_WAN_Browser { get { return (_sURL_WAN_Browser); } set { _sURL_WAN_Browser = value; NotifyPropertyChanged("sURL_WAN_Browser"); } }
+        public string sURL_WAN_Browser { get { return _sURL_WAN_Browser; } set { _sURL_WAN_Browser = value; NotifyPropertyChanged("sURL_WAN_Browser"); } }
         string _sURL_WAN_Apps = string.Empty;
-        public string sURL_WAN_Apps { get { return (_sURL_WAN_Apps); } set { _sURL_WAN_Apps = value; NotifyPropertyChanged("sURL_WAN_Apps"); } }
+        public string sURL_WAN_Apps { get { return _sURL_WAN_Apps; } set { _sURL_WAN_Apps = value; NotifyPropertyChanged("sURL_WAN_Apps"); } }
 
         // the master switch: tsStreaming (both) is bound to it, and tsStreaming_Toggled starts or stops the server and the capture
         bool _bStreamingOn = false;
         public bool bStreamingOn
         {
-            get { return (_bStreamingOn); }
+            get { return _bStreamingOn; }
             set
             {
                 if (_bStreamingOn != value)
@@ -76,24 +76,24 @@ namespace WinIPCamera
             }
         }
         bool _bFlashlight = false;
-        public bool bFlashlight { get { return (_bFlashlight); } set { _bFlashlight = value; NotifyPropertyChanged("bFlashlight"); } }
+        public bool bFlashlight { get { return _bFlashlight; } set { _bFlashlight = value; NotifyPropertyChanged("bFlashlight"); } }
         bool _bAudioOn = false;
-        public bool bAudioOn { get { return (_bAudioOn); } set { _bAudioOn = value; NotifyPropertyChanged("bAudioOn"); } }
-        bool bAudio { get { return (bAudioOn); } set { bAudioOn = value; } }
+        public bool bAudioOn { get { return _bAudioOn; } set { _bAudioOn = value; NotifyPropertyChanged("bAudioOn"); } }
+        bool bAudio { get { return bAudioOn; } set { bAudioOn = value; } }
         bool _bAudioAlarmOn = false;
-        public bool bAudioAlarmOn { get { return (_bAudioAlarmOn); } set { _bAudioAlarmOn = value; NotifyPropertyChanged("bAudioAlarmOn"); } }
+        public bool bAudioAlarmOn { get { return _bAudioAlarmOn; } set { _bAudioAlarmOn = value; NotifyPropertyChanged("bAudioAlarmOn"); } }
         bool _bAudioAlarmGoing = false;
-        public bool bAudioAlarmGoing { get { return (_bAudioAlarmGoing); } set { _bAudioAlarmGoing = value; NotifyPropertyChanged("bAudioAlarmGoing"); } }
+        public bool bAudioAlarmGoing { get { return _bAudioAlarmGoing; } set { _bAudioAlarmGoing = value; NotifyPropertyChanged("bAudioAlarmGoing"); } }
         int _iAudioVolume = 0;
-        public int iAudioVolume { get { return (_iAudioVolume); } set { _iAudioVolume = value; NotifyPropertyChanged("iAudioVolume"); } }
+        public int iAudioVolume { get { return _iAudioVolume; } set { _iAudioVolume = value; NotifyPropertyChanged("iAudioVolume"); } }
         int _iAudioPeak = 0;
-        public int iAudioPeak { get { return (_iAudioPeak); } set { _iAudioPeak = value; NotifyPropertyChanged("iAudioPeak"); } }
+        public int iAudioPeak { get { return _iAudioPeak; } set { _iAudioPeak = value; NotifyPropertyChanged("iAudioPeak"); } }
         bool _bNoAudioWarning = false;
-        public bool bNoAudioWarning { get { return (_bNoAudioWarning); } set { _bNoAudioWarning = value; NotifyPropertyChanged("bNoAudioWarning"); } }
+        public bool bNoAudioWarning { get { return _bNoAudioWarning; } set { _bNoAudioWarning = value; NotifyPropertyChanged("bNoAudioWarning"); } }
         bool _bPowerSaving = false;
         public bool bPowerSaving
         {
-            get { return (_bPowerSaving); }
+            get { return _bPowerSaving; }
             set
             {
                 _bPowerSaving = value;
@@ -105,32 +105,32 @@ namespace WinIPCamera
             }
         }
         bool _bProVersion = false;
-        public bool bProVersion { get { return (_bProVersion); } set { _bProVersion = value; NotifyPropertyChanged("bProVersion"); } }
+        public bool bProVersion { get { return _bProVersion; } set { _bProVersion = value; NotifyPropertyChanged("bProVersion"); } }
         bool _bPositiveExperience = false;
-        public bool bPositiveExperience { get { return (_bPositiveExperience); } set { _bPositiveExperience = value; NotifyPropertyChanged("bPositiveExperience"); } }
+        public bool bPositiveExperience { get { return _bPositiveExperience; } set { _bPositiveExperience = value; NotifyPropertyChanged("bPositiveExperience"); } }
         bool _bShowDefaultUsers = false;
-        public bool bShowDefaultUsers { get { return (_bShowDefaultUsers); } set { _bShowDefaultUsers = value; NotifyPropertyChanged("bShowDefaultUsers"); } }
+        public bool bShowDefaultUsers { get { return _bShowDefaultUsers; } set { _bShowDefaultUsers = value; NotifyPropertyChanged("bShowDefaultUsers"); } }
         bool _bShowPreview = true;
-        public bool bShowPreview { get { return (_bShowPreview); } set { _bShowPreview = value; NotifyPropertyChanged("bShowPreview"); } }
+        public bool bShowPreview { get { return _bShowPreview; } set { _bShowPreview = value; NotifyPropertyChanged("bShowPreview"); } }
         double _dPreviewScrollViewerWidth = 0;
-        public double dPreviewScrollViewerWidth { get { return (_dPreviewScrollViewerWidth); } set { _dPreviewScrollViewerWidth = value; NotifyPropertyChanged("dPreviewScrollViewerWidth"); } }
+        public double dPreviewScrollViewerWidth { get { return _dPreviewScrollViewerWidth; } set { _dPreviewScrollViewerWidth = value; NotifyPropertyChanged("dPreviewScrollViewerWidth"); } }
         BitmapImage _biJPEG = null;
         int _iPort = 0;
-        public int iPort { get { return (_iPort); } set { _iPort = value; NotifyPropertyChanged("iPort"); } }
+        public int iPort { get { return _iPort; } set { _iPort = value; NotifyPropertyChanged("iPort"); } }
         int _iConnectionCount = 0;
-        public int iConnectionCount { get { return (_iConnectionCount); } set { _iConnectionCount = value; NotifyPropertyChanged("iConnectionCount"); } }
+        public int iConnectionCount { get { return _iConnectionCount; } set { _iConnectionCount = value; NotifyPropertyChanged("iConnectionCount"); } }
 
         // SelectedItem of cbEnumedDeviceList (two-way): a change reaches cbEnumedDeviceList_SelectionChanged
         DeviceItem _DeviceSelected = null;
-        public DeviceItem DeviceSelected { get { return (_DeviceSelected); } set { _DeviceSelected = value; NotifyPropertyChanged("DeviceSelected"); } }
+        public DeviceItem DeviceSelected { get { return _DeviceSelected; } set { _DeviceSelected = value; NotifyPropertyChanged("DeviceSelected"); } }
         public ObservableCollection<DeviceItem> liDevices { get; } = new ObservableCollection<DeviceItem>();
-        ObservableCollection<DeviceItem> listVideoDevices { get { return (liDevices); } }
+        ObservableCollection<DeviceItem> listVideoDevices { get { return liDevices; } }
 
         // ItemsSource and SelectedItem (two-way) of cbResolutions: a change reaches cbResolutions_SelectionChanged
         ObservableCollection<VideoEncodingPropertiesItem> _Resolutions = new ObservableCollection<VideoEncodingPropertiesItem>();
-        public ObservableCollection<VideoEncodingPropertiesItem> Resolutions { get { return (_Resolutions); } set { _Resolutions = value; NotifyPropertyChanged("Resolutions"); } }
+        public ObservableCollection<VideoEncodingPropertiesItem> Resolutions { get { return _Resolutions; } set { _Resolutions = value; NotifyPropertyChanged("Resolutions"); } }
         VideoEncodingPropertiesItem _ResolutionSelected = null;
-        public VideoEncodingPropertiesItem ResolutionSelected { get { return (_ResolutionSelected); } set { _ResolutionSelected = value; NotifyPropertyChanged("ResolutionSelected"); } }
+        public VideoEncodingPropertiesItem ResolutionSelected { get { return _ResolutionSelected; } set { _ResolutionSelected = value; NotifyPropertyChanged("ResolutionSelected"); } }
 
         #endregion
 
@@ -244,7 +244,7 @@ namespace WinIPCamera
             }
             else
             {
-                var _ = Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+                Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                 {
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(sPropertyName));
                 });
@@ -285,7 +285,7 @@ namespace WinIPCamera
         bool bSwitchStreaming(bool bOn)
         {
             bStreamingOn = bOn;
-            return (bStreamingOn);
+            return bStreamingOn;
         }
 
         /// <summary>
@@ -310,23 +310,23 @@ namespace WinIPCamera
 
         InMemoryRandomAccessStream GetT()
         {
-            return (_smsp.GetVideoFrameJPEG(_uiWidth, _uiHeight));
+            return _smsp.GetVideoFrameJPEG(_uiWidth, _uiHeight);
         }
 
         static string getLocationMoniker(DeviceInformation di)
         {
             if (di.EnclosureLocation == null)
             {
-                return (string.Empty);
+                return string.Empty;
             }
             switch (di.EnclosureLocation.Panel)
             {
                 case Windows.Devices.Enumeration.Panel.Front:
-                    return (" (Front)");
+                    return " (Front)";
                 case Windows.Devices.Enumeration.Panel.Back:
-                    return (" (Back)");
+                    return " (Back)";
                 default:
-                    return (string.Empty);
+                    return string.Empty;
             }
         }
 
@@ -340,15 +340,15 @@ namespace WinIPCamera
         /// </summary>
         async Task<MediaCapture> LoadCaptureAsync()
         {
-            MediaCapture mc = new MediaCapture();
-            MediaCaptureInitializationSettings settings = new MediaCaptureInitializationSettings();
-            settings.VideoDeviceId = DeviceSelected.di.Id;
-            settings.StreamingCaptureMode = StreamingCaptureMode.Video;
-            await mc.InitializeAsync(settings);
-            mc.Failed += mcCapture_Failed;
-            mcCapture = mc;
+            MediaCapture mcPreview = new MediaCapture();
+            MediaCaptureInitializationSettings mcisPreview = new MediaCaptureInitializationSettings();
+            mcisPreview.VideoDeviceId = DeviceSelected.di.Id;
+            mcisPreview.StreamingCaptureMode = StreamingCaptureMode.Video;
+            await mcPreview.InitializeAsync(mcisPreview);
+            mcPreview.Failed += mcCapture_Failed;
+            mcCapture = mcPreview;
             SetrRotation();
-            return (mc);
+            return mcPreview;
         }
 
         private async void tsAudio_Toggled(object sender, RoutedEventArgs e)

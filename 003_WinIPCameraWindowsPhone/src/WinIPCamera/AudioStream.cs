@@ -18,10 +18,10 @@ namespace WinIPCamera
         ulong _ulPosition = 0;
         ulong _ulSize = 0;
 
-        public bool CanRead { get { return (false); } }
-        public bool CanWrite { get { return (true); } }
-        public ulong Position { get { return (_ulPosition); } }
-        public ulong Size { get { return (_ulSize); } set { _ulSize = value; } }
+        public bool CanRead { get { return false; } }
+        public bool CanWrite { get { return true; } }
+        public ulong Position { get { return _ulPosition; } }
+        public ulong Size { get { return _ulSize; } set { _ulSize = value; } }
 
         public IRandomAccessStream CloneStream()
         {
@@ -31,13 +31,13 @@ namespace WinIPCamera
         public IInputStream GetInputStreamAt(ulong position)
         {
             Seek(position);
-            return (this);
+            return this;
         }
 
         public IOutputStream GetOutputStreamAt(ulong position)
         {
             Seek(position);
-            return (this);
+            return this;
         }
 
         public void Seek(ulong position)
@@ -47,7 +47,7 @@ namespace WinIPCamera
 
         public IAsyncOperationWithProgress<IBuffer, uint> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
         {
-            return (AsyncInfo.Run<IBuffer, uint>((token, progress) => Task.FromResult<IBuffer>(new Windows.Storage.Streams.Buffer(0))));
+            return AsyncInfo.Run<IBuffer, uint>((token, progress) => Task.FromResult<IBuffer>(new Windows.Storage.Streams.Buffer(0)));
         }
 
         public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer)
@@ -64,12 +64,12 @@ namespace WinIPCamera
                 Array.Copy(abData, iHeaderLength, abPCM, 0, abPCM.Length);
                 DataReading(abPCM);
             }
-            return (AsyncInfo.Run<uint, uint>((token, progress) => Task.FromResult((uint)abData.Length)));
+            return AsyncInfo.Run<uint, uint>((token, progress) => Task.FromResult((uint)abData.Length));
         }
 
         public IAsyncOperation<bool> FlushAsync()
         {
-            return (Task.FromResult(true).AsAsyncOperation());
+            return Task.FromResult(true).AsAsyncOperation();
         }
 
         public void Dispose()
@@ -83,7 +83,7 @@ namespace WinIPCamera
         {
             if (abData.Length < 12 || abData[0] != 'R' || abData[1] != 'I' || abData[2] != 'F' || abData[3] != 'F')
             {
-                return (0);
+                return 0;
             }
             int i = 12;
             while (i + 8 <= abData.Length)
@@ -91,11 +91,11 @@ namespace WinIPCamera
                 int iChunkSize = BitConverter.ToInt32(abData, i + 4);
                 if (abData[i] == 'd' && abData[i + 1] == 'a' && abData[i + 2] == 't' && abData[i + 3] == 'a')
                 {
-                    return (i + 8);
+                    return i + 8;
                 }
                 i += 8 + iChunkSize;
             }
-            return (abData.Length);
+            return abData.Length;
         }
     }
 }

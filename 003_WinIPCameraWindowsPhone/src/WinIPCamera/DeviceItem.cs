@@ -14,9 +14,9 @@ namespace WinIPCamera
         {
             if (string.IsNullOrEmpty(Name) && di != null)
             {
-                return (di.Name);
+                return di.Name;
             }
-            return (Name);
+            return Name;
         }
     }
 }

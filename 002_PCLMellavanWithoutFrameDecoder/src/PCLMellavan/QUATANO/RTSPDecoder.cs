@@ -468,19 +468,19 @@ namespace PCLMellavan
             string sDigest = listChallenge.FirstOrDefault(s => s.StartsWith("Digest", StringComparison.OrdinalIgnoreCase));
             if (sDigest != null)
             {
-                DigestAuthenticationHeader dah = new DigestAuthenticationHeader();
-                dah.realm = PCLUtility.getParamValue(sDigest, "realm");
-                dah.domain = PCLUtility.getParamValue(sDigest, "domain");
-                dah.nonce = PCLUtility.getParamValue(sDigest, "nonce");
-                dah.opaque = PCLUtility.getParamValue(sDigest, "opaque");
-                dah.stale = PCLUtility.getParamValue(sDigest, "stale");
-                dah.algorithm = PCLUtility.getParamValue(sDigest, "algorithm");
-                dah.qop = PCLUtility.getParamValue(sDigest, "qop");
-                if (dah.qop.Split(',').Select(s => s.Trim()).Contains("auth"))
+                DigestAuthenticationHeader dahHTTP = new DigestAuthenticationHeader();
+                dahHTTP.realm = PCLUtility.getParamValue(sDigest, "realm");
+                dahHTTP.domain = PCLUtility.getParamValue(sDigest, "domain");
+                dahHTTP.nonce = PCLUtility.getParamValue(sDigest, "nonce");
+                dahHTTP.opaque = PCLUtility.getParamValue(sDigest, "opaque");
+                dahHTTP.stale = PCLUtility.getParamValue(sDigest, "stale");
+                dahHTTP.algorithm = PCLUtility.getParamValue(sDigest, "algorithm");
+                dahHTTP.qop = PCLUtility.getParamValue(sDigest, "qop");
+                if (dahHTTP.qop.Split(',').Select(s => s.Trim()).Contains("auth"))
                 {
-                    dah.qop = "auth";
+                    dahHTTP.qop = "auth";
                 }
-                digestAuthenticationHeaderHTTP = dah;
+                digestAuthenticationHeaderHTTP = dahHTTP;
                 HTTPAuthenticationMethod = AuthenticationMethod.DIGEST;
                 _nc = 1;
                 return (true);
@@ -499,53 +499,53 @@ namespace PCLMellavan
         private void ParseSDP(string sSDP)
         {
             List<MediaTrack> listAll = new List<MediaTrack>();
-            MediaTrack track = null;
+            MediaTrack mtParsed = null;
             foreach (string sRawLine in sSDP.Split('\n'))
             {
                 string sLine = sRawLine.Trim();
                 if (sLine.StartsWith("m="))
                 {
                     string[] asPart = sLine.Substring(2).Split(' ');
-                    track = new MediaTrack();
-                    track.sMedia = asPart[0];
-                    int.TryParse(asPart.Length > 3 ? asPart[3] : "-1", out track.iPayloadType);
+                    mtParsed = new MediaTrack();
+                    mtParsed.sMedia = asPart[0];
+                    int.TryParse(asPart.Length > 3 ? asPart[3] : "-1", out mtParsed.iPayloadType);
                     // Static payload types, RFC 3551
-                    switch (track.iPayloadType)
+                    switch (mtParsed.iPayloadType)
                     {
-                        case 0: track.sEncodingName = "PCMU"; track.iClockRate = 8000; break;
-                        case 8: track.sEncodingName = "PCMA"; track.iClockRate = 8000; break;
-                        case 26: track.sEncodingName = "JPEG"; track.iClockRate = 90000; break;
+                        case 0: mtParsed.sEncodingName = "PCMU"; mtParsed.iClockRate = 8000; break;
+                        case 8: mtParsed.sEncodingName = "PCMA"; mtParsed.iClockRate = 8000; break;
+                        case 26: mtParsed.sEncodingName = "JPEG"; mtParsed.iClockRate = 90000; break;
                     }
-                    listAll.Add(track);
+                    listAll.Add(mtParsed);
                 }
                 else if (sLine.StartsWith("a=control:"))
                 {
-                    if (track == null)
+                    if (mtParsed == null)
                     {
                         sSessionControl = sLine.Substring(10).Trim();
                     }
                     else
                     {
-                        track.sControl = sLine.Substring(10).Trim();
+                        mtParsed.sControl = sLine.Substring(10).Trim();
                     }
                 }
-                else if (sLine.StartsWith("a=rtpmap:" + track?.iPayloadType + " "))
+                else if (sLine.StartsWith("a=rtpmap:" + mtParsed?.iPayloadType + " "))
                 {
                     string[] asMap = sLine.Substring(sLine.IndexOf(' ') + 1).Split('/');
-                    track.sEncodingName = asMap[0].Trim();
-                    int.TryParse(asMap.Length > 1 ? asMap[1] : "0", out track.iClockRate);
+                    mtParsed.sEncodingName = asMap[0].Trim();
+                    int.TryParse(asMap.Length > 1 ? asMap[1] : "0", out mtParsed.iClockRate);
                     if (asMap.Length > 2)
                     {
-                        int.TryParse(asMap[2], out track.iChannels);
+                        int.TryParse(asMap[2], out mtParsed.iChannels);
                     }
                 }
-                else if (sLine.StartsWith("a=fmtp:" + track?.iPayloadType + " "))
+                else if (sLine.StartsWith("a=fmtp:" + mtParsed?.iPayloadType + " "))
                 {
-                    track.sFmtp = sLine.Substring(sLine.IndexOf(' ') + 1);
+                    mtParsed.sFmtp = sLine.Substring(sLine.IndexOf(' ') + 1);
                 }
-                else if (sLine.StartsWith("b=AS:") && track != null)
+                else if (sLine.StartsWith("b=AS:") && mtParsed != null)
                 {
-                    uint.TryParse(sLine.Substring(5), out track.uiBandwidth);
+                    uint.TryParse(sLine.Substring(5), out mtParsed.uiBandwidth);
                 }
             }
 
@@ -649,8 +649,8 @@ namespace PCLMellavan
         {
             if (iTrackSetupIndex < listTrack.Count)
             {
-                MediaTrack track = listTrack[iTrackSetupIndex++];
-                bool bVideo = track.sMedia == "video";
+                MediaTrack mtSetup = listTrack[iTrackSetupIndex++];
+                bool bVideo = mtSetup.sMedia == "video";
                 string sTransport;
                 if (transportProtocol == TransportProtocol.UDP)
                 {
@@ -660,7 +660,7 @@ namespace PCLMellavan
                 {
                     sTransport = "RTP/AVP/TCP;unicast;interleaved=" + (bVideo ? "0-1" : "2-3");
                 }
-                string sCommand = "SETUP " + ControlURL(track.sControl) + " RTSP/1.0\r\nCSeq: " + icSeq++ + "\r\nTransport: " + sTransport;
+                string sCommand = "SETUP " + ControlURL(mtSetup.sControl) + " RTSP/1.0\r\nCSeq: " + icSeq++ + "\r\nTransport: " + sTransport;
                 await SendRTSPCommand(sCommand, "SETUP");
             }
             else
@@ -769,30 +769,30 @@ namespace PCLMellavan
         /// <summary>
         /// RFC 3550 A.1 sequence bookkeeping; returns the number of packets missing before this one
         /// </summary>
-        private static uint UpdateSequence(RTPSource source, byte[] abData, ushort usSeq)
+        private static uint UpdateSequence(RTPSource rtpStream, byte[] abData, ushort usSeq)
         {
             uint uiLost = 0;
-            source.uiSSRC = ReadUInt32BigEndian(abData, 8);
-            if (!source.bStarted)
+            rtpStream.uiSSRC = ReadUInt32BigEndian(abData, 8);
+            if (!rtpStream.bStarted)
             {
-                source.bStarted = true;
-                source.usBaseSeq = usSeq;
-                source.usMaxSeq = usSeq;
+                rtpStream.bStarted = true;
+                rtpStream.usBaseSeq = usSeq;
+                rtpStream.usMaxSeq = usSeq;
             }
             else
             {
-                ushort usDelta = (ushort)(usSeq - source.usMaxSeq);
+                ushort usDelta = (ushort)(usSeq - rtpStream.usMaxSeq);
                 if (usDelta > 0 && usDelta < 0x8000)
                 {
                     uiLost = (uint)(usDelta - 1);
-                    if (usSeq < source.usMaxSeq)
+                    if (usSeq < rtpStream.usMaxSeq)
                     {
-                        source.uiCycles += 0x10000;
+                        rtpStream.uiCycles += 0x10000;
                     }
-                    source.usMaxSeq = usSeq;
+                    rtpStream.usMaxSeq = usSeq;
                 }
             }
-            source.uiReceived++;
+            rtpStream.uiReceived++;
             return (uiLost);
         }
 
@@ -806,8 +806,8 @@ namespace PCLMellavan
                 {
                     // Sender report: answer with a receiver report on the same stream
                     uint uiLSR = ReadUInt32BigEndian(abData, i + 10);    // middle 32 bits of the NTP time stamp
-                    RTPSource source = (packeType == PackeType.RTCP) ? rtpVideo : rtpAudio;
-                    SendRTCPReport(ReceiverReport(source, ReadUInt32BigEndian(abData, i + 4), uiLSR));
+                    RTPSource rtpStream = (packeType == PackeType.RTCP) ? rtpVideo : rtpAudio;
+                    SendRTCPReport(ReceiverReport(rtpStream, ReadUInt32BigEndian(abData, i + 4), uiLSR));
                 }
                 i += iLength;
             }
@@ -816,15 +816,15 @@ namespace PCLMellavan
         /// <summary>
         /// RTCP receiver report with one report block, RFC 3550 6.4.2
         /// </summary>
-        private List<byte> ReceiverReport(RTPSource source, uint uiSenderSSRC, uint uiLSR)
+        private List<byte> ReceiverReport(RTPSource rtpStream, uint uiSenderSSRC, uint uiLSR)
         {
-            uint uiExtendedMax = source.uiCycles + source.usMaxSeq;
-            uint uiExpected = source.bStarted ? uiExtendedMax - source.usBaseSeq + 1 : 0;
-            int iLost = (int)(uiExpected - source.uiReceived);
-            int iExpectedInterval = (int)(uiExpected - source.uiExpectedPrior);
-            int iLostInterval = iExpectedInterval - (int)(source.uiReceived - source.uiReceivedPrior);
-            source.uiExpectedPrior = uiExpected;
-            source.uiReceivedPrior = source.uiReceived;
+            uint uiExtendedMax = rtpStream.uiCycles + rtpStream.usMaxSeq;
+            uint uiExpected = rtpStream.bStarted ? uiExtendedMax - rtpStream.usBaseSeq + 1 : 0;
+            int iLost = (int)(uiExpected - rtpStream.uiReceived);
+            int iExpectedInterval = (int)(uiExpected - rtpStream.uiExpectedPrior);
+            int iLostInterval = iExpectedInterval - (int)(rtpStream.uiReceived - rtpStream.uiReceivedPrior);
+            rtpStream.uiExpectedPrior = uiExpected;
+            rtpStream.uiReceivedPrior = rtpStream.uiReceived;
             byte bFraction = (byte)((iExpectedInterval <= 0 || iLostInterval <= 0) ? 0 : Math.Min(255, (iLostInterval << 8) / iExpectedInterval));
 
             List<byte> listReport = new List<byte>() { 0x81, 201, 0, 7 };
@@ -1016,14 +1016,14 @@ namespace PCLMellavan
             if (sdPending != null)
             {
                 uint uiDelta = (uint)((ulong)(uint)(uiTimeStamp - uiPendingTimeStamp) * ulScale / ulClockRate);
-                SampleGroup sg = listGroups.LastOrDefault();
-                if (sg == null || sg.uiDeltaTime != uiDelta)
+                SampleGroup sgCurrent = listGroups.LastOrDefault();
+                if (sgCurrent == null || sgCurrent.uiDeltaTime != uiDelta)
                 {
-                    sg = new SampleGroup();
-                    sg.uiDeltaTime = uiDelta;
-                    listGroups.Add(sg);
+                    sgCurrent = new SampleGroup();
+                    sgCurrent.uiDeltaTime = uiDelta;
+                    listGroups.Add(sgCurrent);
                 }
-                sg.listSamples.Add(sdPending);
+                sgCurrent.listSamples.Add(sdPending);
             }
             sdPending = sd;
             uiPendingTimeStamp = uiTimeStamp;
@@ -1040,14 +1040,14 @@ namespace PCLMellavan
             {
                 int iHeaderBits = abData[iOffset] << 8 | abData[iOffset + 1];
                 int iHeaderBytes = (iHeaderBits + 7) / 8;
-                BitStream bs = new BitStream(abData.Skip(iOffset + 2).Take(iHeaderBytes).ToList());
+                BitStream bsAUHeaders = new BitStream(abData.Skip(iOffset + 2).Take(iHeaderBytes).ToList());
                 int iData = iOffset + 2 + iHeaderBytes;
                 int iBitsRead = 0;
                 while (iAACSizeLength > 0 && iBitsRead + iAACSizeLength <= iHeaderBits)
                 {
-                    int iSize = (int)bs.u(iAACSizeLength);
+                    int iSize = (int)bsAUHeaders.u(iAACSizeLength);
                     int iIndexLength = (listSample.Count == 0) ? iAACIndexLength : iAACIndexDeltaLength;
-                    bs.u(iIndexLength);
+                    bsAUHeaders.u(iIndexLength);
                     iBitsRead += iAACSizeLength + iIndexLength;
                     if (iData + iSize > iEnd)
                     {

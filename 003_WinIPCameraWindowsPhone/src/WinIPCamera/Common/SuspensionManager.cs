@@ -20,9 +20,9 @@ namespace WinIPCamera.Common
         /// <summary>
         /// Registers a frame so that its navigation history is saved under the given key
         /// </summary>
-        public static void RegisterFrame(Frame frame, string sSessionStateKey)
+        public static void RegisterFrame(Frame frmRegistered, string sSessionStateKey)
         {
-            _listRegisteredFrames.Add(new KeyValuePair<WeakReference<Frame>, string>(new WeakReference<Frame>(frame), sSessionStateKey));
+            _listRegisteredFrames.Add(new KeyValuePair<WeakReference<Frame>, string>(new WeakReference<Frame>(frmRegistered), sSessionStateKey));
         }
 
         /// <summary>
@@ -34,19 +34,19 @@ namespace WinIPCamera.Common
             {
                 foreach (KeyValuePair<WeakReference<Frame>, string> kvp in _listRegisteredFrames)
                 {
-                    Frame frame;
-                    if (kvp.Key.TryGetTarget(out frame))
+                    Frame frmRegistered;
+                    if (kvp.Key.TryGetTarget(out frmRegistered))
                     {
-                        _dictSessionState[kvp.Value] = frame.GetNavigationState();
+                        _dictSessionState[kvp.Value] = frmRegistered.GetNavigationState();
                     }
                 }
 
                 MemoryStream msSessionData = new MemoryStream();
-                DataContractSerializer serializer = new DataContractSerializer(typeof(Dictionary<string, string>));
-                serializer.WriteObject(msSessionData, _dictSessionState);
+                DataContractSerializer dcsSessionState = new DataContractSerializer(typeof(Dictionary<string, string>));
+                dcsSessionState.WriteObject(msSessionData, _dictSessionState);
 
-                StorageFile file = await ApplicationData.Current.LocalFolder.CreateFileAsync(sSessionStateFileName, CreationCollisionOption.ReplaceExisting);
-                using (Stream fileStream = await file.OpenStreamForWriteAsync())
+                StorageFile sfSessionState = await ApplicationData.Current.LocalFolder.CreateFileAsync(sSessionStateFileName, CreationCollisionOption.ReplaceExisting);
+                using (Stream fileStream = await sfSessionState.OpenStreamForWriteAsync())
                 {
                     msSessionData.Seek(0, SeekOrigin.Begin);
                     await msSessionData.CopyToAsync(fileStream);

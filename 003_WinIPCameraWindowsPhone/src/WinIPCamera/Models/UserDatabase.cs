@@ -55,7 +55,7 @@ namespace WinIPCamera.Models
         {
             lock (_oLock)
             {
-                return (_listUsers.Select(u => new User { sUserName = u.sUserName, sPassword = u.sPassword, sProfile = u.sProfile }).ToList());
+                return _listUsers.Select(u => new User { sUserName = u.sUserName, sPassword = u.sPassword, sProfile = u.sProfile }).ToList();
             }
         }
 
@@ -63,27 +63,27 @@ namespace WinIPCamera.Models
         {
             lock (_oLock)
             {
-                User user = _listUsers.FirstOrDefault(u => u.sUserName == sUserName);
-                return (user == null ? null : new User { sUserName = user.sUserName, sPassword = user.sPassword, sProfile = user.sProfile });
+                User oUser = _listUsers.FirstOrDefault(u => u.sUserName == sUserName);
+                return oUser == null ? null : new User { sUserName = oUser.sUserName, sPassword = oUser.sPassword, sProfile = oUser.sProfile };
             }
         }
 
         /// <summary>
         /// Adds the user, or replaces the password and profile of the user of the same name; saves
         /// </summary>
-        public static async Task AddOrUpdateUserAsync(User user)
+        public static async Task AddOrUpdateUserAsync(User oUser)
         {
             lock (_oLock)
             {
-                User userExisting = _listUsers.FirstOrDefault(u => u.sUserName == user.sUserName);
-                if (userExisting == null)
+                User oUserExisting = _listUsers.FirstOrDefault(u => u.sUserName == oUser.sUserName);
+                if (oUserExisting == null)
                 {
-                    _listUsers.Add(new User { sUserName = user.sUserName, sPassword = user.sPassword, sProfile = user.sProfile });
+                    _listUsers.Add(new User { sUserName = oUser.sUserName, sPassword = oUser.sPassword, sProfile = oUser.sProfile });
                 }
                 else
                 {
-                    userExisting.sPassword = user.sPassword;
-                    userExisting.sProfile = user.sProfile;
+                    oUserExisting.sPassword = oUser.sPassword;
+                    oUserExisting.sProfile = oUser.sProfile;
                 }
             }
             await SaveAsync();

@@ -126,24 +126,24 @@ namespace WinIPCamera
             switch (sCommand)
             {
                 case StepServer.sPathIncreaseResolution:
-                    return (await IncreaseResolution());
+                    return await IncreaseResolution();
                 case StepServer.sPathDecreaseResolution:
-                    return (await DecreaseResolution());
+                    return await DecreaseResolution();
                 case StepServer.sPathSwitchCamera:
-                    return (await SwitchCamera());
+                    return await SwitchCamera();
                 case StepServer.sPathFlashlightOn:
-                    return (await SwitchOnFlashlight());
+                    return await SwitchOnFlashlight();
                 case StepServer.sPathFlashlightOff:
-                    return (await SwitchOffFlashlight());
+                    return await SwitchOffFlashlight();
                 case StepServer.sPathStreamingOn:
                     bStreamingOn = true;
-                    return ("Streaming on");
+                    return "Streaming on";
                 case StepServer.sPathStreamingOff:
                     //after the answer has gone: streaming off shuts the server down
-                    var _ = Dispatcher.RunAsync(CoreDispatcherPriority.Low, () => bStreamingOn = false);
-                    return ("Streaming off");
+                    Dispatcher.RunAsync(CoreDispatcherPriority.Low, () => bStreamingOn = false);
+                    return "Streaming off";
             }
-            return (string.Empty);
+            return string.Empty;
         }
 
         /// <summary>

@@ -83,21 +83,21 @@ namespace PCLMellavan
 				lSize = _stream.Length - lOffset;
 			}
 
-			MP4Box box;
+			MP4Box boxCurrent;
 			switch (sType)
 			{
 				case "ftyp":
-					box = new FileTypeBox();
+					boxCurrent = new FileTypeBox();
 					break;
 				case "mdat":
-					box = new MediaDataBox();
+					boxCurrent = new MediaDataBox();
 					break;
 				default:
-					box = new MP4Box(sType);
+					boxCurrent = new MP4Box(sType);
 					break;
 			}
-			box.SetPlace(lOffset, lSize, iHeaderSize);
-			return (box);
+			boxCurrent.SetPlace(lOffset, lSize, iHeaderSize);
+			return (boxCurrent);
 		}
 	}
 

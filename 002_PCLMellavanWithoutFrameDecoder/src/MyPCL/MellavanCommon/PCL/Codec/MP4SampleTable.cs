@@ -259,14 +259,14 @@ namespace PCLMellavan
 		public override void PopulateData()
 		{
 			base.PopulateData();
-			DecoderConfigDescriptor dcd = esDescriptor.decConfigDescr;
+			DecoderConfigDescriptor dcdConfig = esDescriptor.decConfigDescr;
 			List<byte> listDecoderConfig = new List<byte>();
-			listDecoderConfig.Add(dcd.objectTypeIndication);
-			listDecoderConfig.Add((byte)((dcd.streamType << 2) | (dcd.upStream ? 2 : 0) | 1));
-			listDecoderConfig.AddRange(PCLUtility.GetByteArrayBigEndian(dcd.bufferSizeDB).Skip(1));
-			listDecoderConfig.AddRange(PCLUtility.GetByteArrayBigEndian(dcd.maxBitrate));
-			listDecoderConfig.AddRange(PCLUtility.GetByteArrayBigEndian(dcd.avgBitrate));
-			foreach (DecoderSpecificInfo dsi in dcd.listDecoderSpecificInfo)
+			listDecoderConfig.Add(dcdConfig.objectTypeIndication);
+			listDecoderConfig.Add((byte)((dcdConfig.streamType << 2) | (dcdConfig.upStream ? 2 : 0) | 1));
+			listDecoderConfig.AddRange(PCLUtility.GetByteArrayBigEndian(dcdConfig.bufferSizeDB).Skip(1));
+			listDecoderConfig.AddRange(PCLUtility.GetByteArrayBigEndian(dcdConfig.maxBitrate));
+			listDecoderConfig.AddRange(PCLUtility.GetByteArrayBigEndian(dcdConfig.avgBitrate));
+			foreach (DecoderSpecificInfo dsi in dcdConfig.listDecoderSpecificInfo)
 			{
 				AddDescriptor(listDecoderConfig, 0x05, dsi.listInfo);
 			}
