@@ -115,4 +115,24 @@ namespace Tests
             Assert.Equal((ulong)(abFirst.Length + 2), audioStream.Size);
         }
     }
+
+    /// <summary>
+    /// The XAML type information through which the runtime creates the pages that Frame.Navigate is given
+    /// </summary>
+    public class WinIPCameraXamlTypeInfoTests
+    {
+        [Fact]
+        public void ProviderKnowsMainAsAPageAndNoUnknownName()
+        {
+            WinIPCamera.WinIPCamera_XamlTypeInfo.XamlTypeInfoProvider provider = new WinIPCamera.WinIPCamera_XamlTypeInfo.XamlTypeInfoProvider();
+
+            Windows.UI.Xaml.Markup.IXamlType xtMain = provider.GetXamlTypeByType(typeof(Main));
+            Assert.Equal("WinIPCamera.Main", xtMain.FullName);
+            Assert.True(xtMain.IsConstructible);
+            Assert.Equal("Windows.UI.Xaml.Controls.Page", xtMain.BaseType.FullName);
+            Assert.Same(xtMain, provider.GetXamlTypeByName("WinIPCamera.Main"));
+            Assert.Equal("Windows.UI.Xaml.Controls.UserControl", provider.GetXamlTypeByName("ClassLibraryUniversal.UCFeedbackPrompt").BaseType.FullName);
+            Assert.Null(provider.GetXamlTypeByName("WinIPCamera.NoSuchPage"));
+        }
+    }
 }

@@ -26,7 +26,7 @@ namespace ClassLibraryUniversal
             switch (connectionId)
             {
                 case 1:
-                    #line 6 "UCFeedbackPrompt.xaml"
+                    #line 1 "UCFeedbackPrompt.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.UserControl_Tapped;
                     #line default
                     break;

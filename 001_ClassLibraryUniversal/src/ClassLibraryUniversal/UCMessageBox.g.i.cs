@@ -26,7 +26,7 @@ namespace ClassLibraryUniversal
             switch (connectionId)
             {
                 case 1:
-                    #line 5 "UCMessageBox.xaml"
+                    #line 1 "UCMessageBox.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.UserControl_Tapped;
                     #line default
                     break;

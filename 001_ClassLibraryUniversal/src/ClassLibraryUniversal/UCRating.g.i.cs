@@ -26,57 +26,57 @@ namespace ClassLibraryUniversal
             switch (connectionId)
             {
                 case 1:
-                    #line 15 "UCRating.xaml"
+                    #line 14 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerEntered += this.TextBlock_PointerEntered;
                     #line default
-                    #line 15 "UCRating.xaml"
+                    #line 14 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerExited += this.TextBlock_PointerExited;
                     #line default
-                    #line 15 "UCRating.xaml"
+                    #line 14 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.TextBlock_Tapped;
                     #line default
                     break;
                 case 2:
-                    #line 17 "UCRating.xaml"
+                    #line 15 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerEntered += this.TextBlock_PointerEntered;
                     #line default
-                    #line 17 "UCRating.xaml"
+                    #line 15 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerExited += this.TextBlock_PointerExited;
                     #line default
-                    #line 17 "UCRating.xaml"
+                    #line 15 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.TextBlock_Tapped;
                     #line default
                     break;
                 case 3:
-                    #line 19 "UCRating.xaml"
+                    #line 16 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerEntered += this.TextBlock_PointerEntered;
                     #line default
-                    #line 19 "UCRating.xaml"
+                    #line 16 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerExited += this.TextBlock_PointerExited;
                     #line default
-                    #line 19 "UCRating.xaml"
+                    #line 16 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.TextBlock_Tapped;
                     #line default
                     break;
                 case 4:
-                    #line 21 "UCRating.xaml"
+                    #line 17 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerEntered += this.TextBlock_PointerEntered;
                     #line default
-                    #line 21 "UCRating.xaml"
+                    #line 17 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerExited += this.TextBlock_PointerExited;
                     #line default
-                    #line 21 "UCRating.xaml"
+                    #line 17 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.TextBlock_Tapped;
                     #line default
                     break;
                 case 5:
-                    #line 23 "UCRating.xaml"
+                    #line 18 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerEntered += this.TextBlock_PointerEntered;
                     #line default
-                    #line 23 "UCRating.xaml"
+                    #line 18 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).PointerExited += this.TextBlock_PointerExited;
                     #line default
-                    #line 23 "UCRating.xaml"
+                    #line 18 "UCRating.xaml"
                     ((global::Windows.UI.Xaml.UIElement)(target)).Tapped += this.TextBlock_Tapped;
                     #line default
                     break;

@@ -26,7 +26,7 @@ namespace ClassLibraryUniversal
             switch (connectionId)
             {
                 case 1:
-                    #line 5 "UserControlGIFPlayer.xaml"
+                    #line 1 "UserControlGIFPlayer.xaml"
                     ((global::Windows.UI.Xaml.FrameworkElement)(target)).Unloaded += this.ed;
                     #line default
                     break;

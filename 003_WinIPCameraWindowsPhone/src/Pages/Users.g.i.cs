@@ -60,17 +60,17 @@ namespace WinIPCamera
                     #line default
                     break;
                 case 3:
-                    #line 22 "Users.xaml"
+                    #line 21 "Users.xaml"
                     ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btAdd_Click;
                     #line default
                     break;
                 case 4:
-                    #line 23 "Users.xaml"
+                    #line 22 "Users.xaml"
                     ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btChangePassword_Click;
                     #line default
                     break;
                 case 5:
-                    #line 24 "Users.xaml"
+                    #line 23 "Users.xaml"
                     ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.btRemove_Click;
                     #line default
                     break;

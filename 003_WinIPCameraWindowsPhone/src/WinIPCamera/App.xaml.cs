@@ -128,9 +128,8 @@ namespace WinIPCamera
         protected override async void OnLaunched(LaunchActivatedEventArgs e)
         {
             Frame rootFrame = Window.Current.Content as Frame;
-            // what ClassLibraryUniversal needs of the app: the UI thread (dialogs, fly-outs); not a .NET Framework app (the back end keeps its default)
+            // what ClassLibraryUniversal needs of the app: the UI thread (dialogs, fly-outs)
             ClassLibraryUniversal.App.uiSyncContext = System.Threading.SynchronizationContext.Current;
-            ClassLibraryUniversal.App.boolIsNetFramework = false;
             // Check for license changes and notify user
             try
             {
@@ -172,6 +171,7 @@ namespace WinIPCamera
 
                 // the back button leaves the pages opened from Main (Users, AccessLog, Email, Language)
                 SystemNavigationManager.GetForCurrentView().BackRequested += App_BackRequested;
+                rootFrame.Navigated += RootFrame_Navigated;
             }
             if (rootFrame.Content == null)
             {
@@ -214,6 +214,14 @@ namespace WinIPCamera
                 e.Handled = true;
                 rootFrame.GoBack();
             }
+        }
+
+        /// <summary>
+        /// Shows the title-bar back button (a Windows 10 PC has no hardware one) while the frame can go back
+        /// </summary>
+        private void RootFrame_Navigated(object sender, NavigationEventArgs e)
+        {
+            SystemNavigationManager.GetForCurrentView().AppViewBackButtonVisibility = ((Frame)sender).CanGoBack ? AppViewBackButtonVisibility.Visible : AppViewBackButtonVisibility.Collapsed;
         }
 
         /// <summary>
