@@ -127,8 +127,8 @@ namespace Tests
         public void CheckAccess_AnonymousViewerOnlyWithTheSetting(bool bAllowAnonymous, bool bPro, Access accessExpected)
         {
             Assert.Equal(accessExpected, StepServer.CheckAccess(StepServer.sPathPage, null, bAllowAnonymous, bPro));
-            Assert.Equal(bAllowAnonymous && bPro ? Access.Forbidden : Access.Unauthorized,
-                StepServer.CheckAccess(StepServer.sPathStreamingOff, null, bAllowAnonymous, bPro));
+            // a command without credentials gets the challenge, also while anonymous viewers are let in, so that an admin can log in
+            Assert.Equal(Access.Unauthorized, StepServer.CheckAccess(StepServer.sPathStreamingOff, null, bAllowAnonymous, bPro));
         }
 
         [Fact]

@@ -382,7 +382,7 @@ namespace WinIPCamera
 
         bool _bPreviouslyLaunched = false;
 
-        bool bBatteryMode
+        public bool bBatteryMode
         {
             get { return sBatteryMode == "battery"; }
             set

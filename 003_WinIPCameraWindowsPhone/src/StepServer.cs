@@ -340,7 +340,7 @@ namespace Microsoft.Samples.SimpleCommunication
         {
             await WriteAsync(streamOut, BuildResponseHead("200 OK", "multipart/x-mixed-replace; boundary=" + sBoundary, -1, null));
             ulong ulSizePrevious = 0;
-            while (bRunning && cdConnections.ContainsKey(ssConnection) && oMainPage.bStreamingOn)
+            while (bRunning && cdConnections.ContainsKey(ssConnection) && (oMainPage.bStreamingOn || oMainPage.bBatteryMode))
             {
                 byte[] abJPEG = await oMainPage.GetNewJPEGAsync(ulSizePrevious);
                 if (abJPEG == null)
@@ -537,7 +537,7 @@ namespace Microsoft.Samples.SimpleCommunication
             {
                 return Access.NotFound;
             }
-            if (oUser == null && !(bAllowAnonymous && bPro))
+            if (oUser == null && !(bAllowAnonymous && bPro && bViewerPath))
             {
                 return Access.Unauthorized;
             }

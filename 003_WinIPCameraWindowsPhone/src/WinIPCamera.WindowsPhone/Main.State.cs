@@ -175,6 +175,8 @@ namespace WinIPCamera
         bool bNavigatedAway = false;
         bool bDisplayActive = false;
         bool bRecording = false;
+        // set by the battery-mode stop (BringUp): the server keeps listening and the next JPEG request starts the capture again
+        bool bStoppedByBatteryMode = false;
         int iAudioInitializationRetryCount = 0;
         int safe2close = 0;
 
@@ -216,6 +218,7 @@ namespace WinIPCamera
         {
             DataContext = this;
             iPort = Utility.GetOrSetDefaultSettingValue<int>("iPort", 8080);
+            _sBatteryMode = Utility.GetOrSetDefaultSettingValue<string>(SettingNames.sBatteryMode, "plugged");
             bLowMemoryDevice = Windows.System.MemoryManager.AppMemoryUsageLimit < 300 * 1000000ul;
 
             App.OnLicenseChange += App_OnLicenseChange;
@@ -274,6 +277,7 @@ namespace WinIPCamera
         /// </summary>
         void BringUp()
         {
+            bStoppedByBatteryMode = true;
             StreamingDeselected();
         }
 

@@ -203,7 +203,7 @@ namespace WinIPCamera
 #if !LITE
             if (bStreamingOn == false)
             {
-                if (_server != null)
+                if (_server != null && !bStoppedByBatteryMode)
                 {
                     _server.Shutdown();
                     _server = null;
@@ -252,6 +252,12 @@ namespace WinIPCamera
                         sStatus2 = sStatus2.Trim(',');
                     }
                 });
+            }
+            else if (bStoppedByBatteryMode)
+            {
+                // woken by a request in battery mode: the server has kept listening, the capture starts again
+                bStoppedByBatteryMode = false;
+                SwitchStreaming();
             }
 #endif
         }
