@@ -204,7 +204,7 @@ namespace WinIPCamera
                     {
                         if (icp.NetworkAdapter != null)
                         {
-                            IPHostName = NetworkInformation.GetHostNames().SingleOrDefault(
+                            IPHostName = NetworkInformation.GetHostNames().FirstOrDefault(
                             e =>
                             e.IPInformation != null &&
                             e.IPInformation.NetworkAdapter != null &&
@@ -217,7 +217,7 @@ namespace WinIPCamera
                 else
                 {//else internet is not available, so just use the first one
 
-                    IPHostName = NetworkInformation.GetHostNames().SingleOrDefault(
+                    IPHostName = NetworkInformation.GetHostNames().FirstOrDefault(
                         e =>
                         e.GetHashCode() != 0 &&
                         e.Type == HostNameType.Ipv4
@@ -463,8 +463,8 @@ namespace WinIPCamera
                     this.bStreamingOn = false;
                     StorageFile file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///HTML/Default.html"));
                     iLastWorkingPosition = 1;
-                    IRandomAccessStreamWithContentType stream1 = await file.OpenReadAsync();
-                    StreamReader reader = new StreamReader(stream1.AsStream());
+                    using IRandomAccessStreamWithContentType stream1 = await file.OpenReadAsync();
+                    using StreamReader reader = new StreamReader(stream1.AsStream());
                     sHtml = await reader.ReadToEndAsync(); //html
                     string sBody = sHtml;
                     iLastWorkingPosition = 2;
@@ -486,8 +486,11 @@ namespace WinIPCamera
 
                     iLastWorkingPosition = 4;
                     DataTransferManager dataTransferManager = DataTransferManager.GetForCurrentView();
-                    dataTransferManager.DataRequested += delegate (DataTransferManager senderShare, DataRequestedEventArgs eShare)
+                    TypedEventHandler<DataTransferManager, DataRequestedEventArgs> tehDataRequested = null;
+                    tehDataRequested = delegate (DataTransferManager senderShare, DataRequestedEventArgs eShare)
                     {
+                        // removed at its one request, so repeated clicks do not pile up handlers
+                        dataTransferManager.DataRequested -= tehDataRequested;
                         var request = eShare.Request;
 
                         // Share Html        
@@ -499,6 +502,7 @@ namespace WinIPCamera
 
                         request.Data.Properties.ContentSourceApplicationLink = ClassLibraryUniversal.Utility.GetAppUri();
                     };
+                    dataTransferManager.DataRequested += tehDataRequested;
 
                     //Show share ui        
                     DataTransferManager.ShowShareUI();

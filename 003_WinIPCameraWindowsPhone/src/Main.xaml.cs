@@ -92,7 +92,6 @@ namespace WinIPCamera
                 if (mcAudio != null)
                 {
                     await mcAudio.StopRecordAsync();
-                    mcAudio.Dispose();
                 }
             }
             catch (Exception e)
@@ -101,6 +100,7 @@ namespace WinIPCamera
             }
             finally
             {
+                mcAudio?.Dispose();
                 mcAudio = null;
             }
         }
@@ -247,7 +247,7 @@ namespace WinIPCamera
                 abData = new byte[imras.Size];
                 using (var inputStream = imras.GetInputStreamAt(0))
                 {
-                    await inputStream.AsStreamForRead().ReadAsync(abData, 0, (int)imras.Size);
+                    await inputStream.AsStreamForRead().ReadExactlyAsync(abData, 0, (int)imras.Size);
                 }
             }
             catch(OutOfMemoryException )

@@ -348,7 +348,15 @@ namespace WinIPCamera
             MediaCaptureInitializationSettings mcisPreview = new MediaCaptureInitializationSettings();
             mcisPreview.VideoDeviceId = DeviceSelected.di.Id;
             mcisPreview.StreamingCaptureMode = StreamingCaptureMode.Video;
-            await mcPreview.InitializeAsync(mcisPreview);
+            try
+            {
+                await mcPreview.InitializeAsync(mcisPreview);
+            }
+            catch
+            {
+                mcPreview.Dispose();
+                throw;
+            }
             mcPreview.Failed += mcCapture_Failed;
             mcCapture = mcPreview;
             SetrRotation();

@@ -99,6 +99,7 @@ namespace WinIPCamera
             if (e.Exception.Message != null)
             {
                 Utility.LogMessageJsonExAsynch("Unhandled exception: ", e.Exception);
+                e.Handled = true;
                 try
                 {
                     await Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>
@@ -110,7 +111,6 @@ namespace WinIPCamera
                 {
                     Utility.LogMessageJsonExAsynch("Exception in Application_UnhandledException(): ", ex);
                 }
-                e.Handled = true;
             }
 
             if (Debugger.IsAttached)

@@ -26,8 +26,8 @@ namespace WinIPCamera
             try
             {
                 StorageFile storage = await StorageFile.GetFileFromApplicationUriAsync(new Uri(@"ms-appx:///HTML/Default.html"));
-                var streamas = await storage.OpenReadAsync();
-                var sReader = new StreamReader(streamas.AsStream());
+                using var streamas = await storage.OpenReadAsync();
+                using var sReader = new StreamReader(streamas.AsStream());
                 String fileContentas = await sReader.ReadToEndAsync();
 
                 var myHtml = fileContentas;

@@ -328,12 +328,13 @@ namespace WinIPCamera
             }
             else
             {
-                iPort = tbPort.Text.ToInt();
-                if (iPort > 65535)
+                int iPortNew = tbPort.Text.ToInt();
+                if (iPortNew > 65535 || iPortNew < 1)
                 {
                     await Utility.ShowMessageAsync(GetString("invalid_port_number_the_maximum_port_number_is_65535_"));
                     return;
                 }
+                iPort = iPortNew;
                 UpdateNetworkStatus();
                 Utility.SetSettingValue("iPort", iPort);
                 if (bStreamingOn)
@@ -659,7 +660,7 @@ namespace WinIPCamera
 
         private async Task InitializePreviewAsync()
         {
-            while (DeviceSelected == null)
+            while (DeviceSelected == null || DeviceSelected.di == null)
             {
                 //
                 // use device selected previously
@@ -678,11 +679,15 @@ namespace WinIPCamera
                 }
                 foreach (DeviceItem di in liDevices)
                 {
-                    if (di.Name == sSelectedPrevious)
+                    if (di.Name == sSelectedPrevious && di.di != null)
                     {
                         DeviceSelected = di;
                         break;
                     }
+                }
+                if (DeviceSelected == null || DeviceSelected.di == null)
+                {
+                    await Task.Delay(500);
                 }
             }
 
@@ -752,7 +757,7 @@ namespace WinIPCamera
             var all = from r in res2
                       orderby ((VideoEncodingProperties)r).Width descending
                       where ((VideoEncodingProperties)r).Subtype == "NV12" && ((float)((VideoEncodingProperties)r).Width / ((VideoEncodingProperties)r).Height == 4f / 3f)
-                      select ((VideoEncodingProperties)r).Width.ToString() + "x" + ((VideoEncodingProperties)r).Height.ToString() + "  " + ((float)((VideoEncodingProperties)r).FrameRate.Numerator / (float)((VideoEncodingProperties)r).FrameRate.Denominator).ToString("#0.#") + " fps";
+                      select new VideoEncodingPropertiesItem() { vep = (VideoEncodingProperties)r };
 
             await CoreApplication.MainView.Dispatcher.RunAsync(CoreDispatcherPriority.Normal,
                 () =>
@@ -793,6 +798,7 @@ namespace WinIPCamera
         private void UpdateNetworkStatus()
         {
             sIPAddress = string.Empty;
+            sDefaultIPAddress = string.Empty;
 
             try
             {

@@ -30,13 +30,15 @@ namespace WinIPCamera
     {
         private async Task InitializeCaptureWithSeparateAudioAsync()
         {
+            Task tInitialize = null;
             await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
             {
-                InitializeCaptureWithSeparateAudio();
+                tInitialize = InitializeCaptureWithSeparateAudio();
             });
+            await tInitialize;
         }
 
-        private async void InitializeCaptureWithSeparateAudio()
+        private async Task InitializeCaptureWithSeparateAudio()
         {
             if (DeviceSelected == null || DeviceSelected.di == null)
             {

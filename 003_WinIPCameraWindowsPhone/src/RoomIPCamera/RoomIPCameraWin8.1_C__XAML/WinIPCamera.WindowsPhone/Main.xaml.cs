@@ -99,7 +99,7 @@ namespace WinIPCamera
                                 {
                                     return smsp.GetVideoFrameJPEG(_uiWidth, _uiHeight);
                                 }
-                                catch
+                                catch (Exception e) when (!(e is OutOfMemoryException))
                                 {
                                     return null;
                                 }
@@ -177,7 +177,7 @@ namespace WinIPCamera
                                        {
                                            this.sStatus = XRUtils.GetString("low_frame_rate_due_to_no_streaming_connections_");
                                        }
-                                       else if (this.bStreamingOn)
+                                       else if (this.bBatteryMode)
                                        {
                                            this.sStatus = XRUtils.GetString("video_streaming_is_off_due_to_no_streaming_connections_with_the_battery_mode_on_");
                                        }

@@ -167,7 +167,7 @@ namespace WinIPCamera
                         };
                         var message1 = JObject.FromObject(wn);
 
-                        var socket = new DatagramSocket();
+                        using var socket = new DatagramSocket();
 
                         using (var output = await socket.GetOutputStreamAsync(new HostName(args.RemoteAddress.CanonicalName), args.RemotePort))
                         {
@@ -182,8 +182,6 @@ namespace WinIPCamera
                                 });
                             }
                         }
-
-                        socket.Dispose();
                     }
                 }
                 catch (Exception ex)
