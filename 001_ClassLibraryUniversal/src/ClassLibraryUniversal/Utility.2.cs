@@ -82,7 +82,7 @@ namespace ClassLibraryUniversal
 							serializer.WriteObject(memoryStream, message);
 							var jsonArray = memoryStream.ToArray();
 							var res = Encoding.UTF8.GetString(jsonArray, 0, jsonArray.Length);
-							var httpClient = new HttpClient();
+							using var httpClient = new HttpClient();
 							var url = PCLMellavan.PCLUtility.sIPCENTCOMURLBase + "/Home/ErrorReport/WindowsStore";
 							const String sMediaType = "application/json";
 							httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(sMediaType));
@@ -113,6 +113,7 @@ namespace ClassLibraryUniversal
 					}
 					catch(Exception)
 					{
+						throw;
 					}
 				}
 			}
@@ -130,7 +131,7 @@ namespace ClassLibraryUniversal
 
 		public static async Task ReportErrorAsync(Exception ex, string sErrorMessage)
 		{
-			async void reportError()
+			async Task reportError()
 			{
 				try
 				{
@@ -150,18 +151,18 @@ namespace ClassLibraryUniversal
 
 					if(await Utility.ShowConfirmationDialogAsync("Error Report", " Error: " + sErrorMessage + " We apologize for this inconvenience. Could you kindly report this error to us via email?", "Yes", "No"))
 					{
-						var sBody = sErrorMessage + WebUtility.UrlEncode(Environment.NewLine) +
+						var sBody = sErrorMessage + Environment.NewLine +
 								 " Stack trace: " +
 								 PCLMellavan.PCLUtility.RetrieveStackTrace(ex) +
-								 WebUtility.UrlEncode(Environment.NewLine) + "Brief description of the action leading to this error:";
+								 Environment.NewLine + "Brief description of the action leading to this error:";
 
-						sBody = WebUtility.HtmlEncode(sBody);
+						sBody = Uri.EscapeDataString(sBody);
 						var packageId = Package.Current.Id;
 						var v = packageId.Version;
 						var sAppName = packageId.Name;
 						var s = $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
 						var sSubj = "Error report for " + sAppName + " " + s;
-						sSubj = WebUtility.HtmlEncode(sSubj);
+						sSubj = Uri.EscapeDataString(sSubj);
 
 						if(!await Launcher.LaunchUriAsync(new Uri("mailto:?to=tech@vendor.example&subject=" + sSubj + "&body=" + sBody)))
 						{
@@ -177,7 +178,9 @@ namespace ClassLibraryUniversal
 				}
 			}
 
-			await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, reportError);
+			Task taskReportError = null;
+			await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => taskReportError = reportError());
+			await taskReportError;
 		}
 
 		/// <summary>

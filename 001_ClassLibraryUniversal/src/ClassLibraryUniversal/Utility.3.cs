@@ -98,10 +98,11 @@ namespace ClassLibraryUniversal
                     md.Commands.Add(new UICommand(sTrue));
                     md.Commands.Add(new UICommand(sFalse));
                     md.DefaultCommandIndex = 1;
-                    var mdr = await md.ShowAsync();
+                    asyncCommandMesssageBox = md.ShowAsync();
+                    var mdr = await asyncCommandMesssageBox;
                     if (null == mdr)
                     {
-                        LogMessageJsonAsync("await md.ShowAsync() returned null for ShowConfirmationDialog.  " + mdr.Label);
+                        LogMessageJsonAsync("await md.ShowAsync() returned null for ShowConfirmationDialog. Title:" + sTitle);
                     }
                     else
                     {
@@ -150,7 +151,7 @@ namespace ClassLibraryUniversal
                 sty.TargetType = typeof(FlyoutPresenter);
                 sty.Setters.Add(new Setter(FlyoutPresenter.MinWidthProperty, (gridRoot.ActualWidth).ToString()));
                 sty.Setters.Add(new Setter(FlyoutPresenter.MaxHeightProperty, (gridRoot.ActualHeight * 0.7).ToString()));
-                sty.Setters.Add(new Setter(FlyoutPresenter.HeightProperty, (tb.ActualHeight).ToString()));
+                sty.Setters.Add(new Setter(FlyoutPresenter.HeightProperty, (tb.DesiredSize.Height).ToString()));
                 sty.Setters.Add(new Setter(FlyoutPresenter.BackgroundProperty, ("#ee003300")));
                 sty.Setters.Add(new Setter(FlyoutPresenter.ForegroundProperty, ("#dddddd")));
                 mdFlyout.FlyoutPresenterStyle = sty;

@@ -77,16 +77,24 @@ namespace ClassLibraryUniversal
         }
 
         /// <summary>
-        /// Provides synchronization using lock-free constructs.
+        /// Provides synchronization on a boolClass flag: one caller at a time runs its function, the others poll until it is free.
         /// </summary>
         public static async Task Lock(boolClass bLock, LockedFunc func)
         {
             try
             {
-                while (bLock.bValue)
+                while (true)
+                {
+                    lock (bLock)
+                    {
+                        if (!bLock.bValue)
+                        {
+                            bLock.bValue = true;
+                            break;
+                        }
+                    }
                     await Task.Delay(TimeSpan.FromMilliseconds(50));
-
-                bLock.bValue = true;
+                }
                 await func();
             }
             catch (Exception e)
@@ -132,13 +140,13 @@ namespace ClassLibraryUniversal
                 PackageId packageId = package.Id;
                 PackageVersion version = packageId.Version;
 
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Add("Accept", "application/json;odata=verbose");
                 httpClient.DefaultRequestHeaders.Add("password", "<service-password>");
 
                 string sURI = "https://www.appvendor.example/WcfDataServicePM.svc";
 
-                sURI += "/tblAppAnnouncements?$filter=" + "Time gt datetimeoffset'" + dtLast60Days.ToString("yyyy-MM-ddTHH:mm:ssZ") + "'"
+                sURI += "/tblAppAnnouncements?$filter=" + "Time gt datetimeoffset'" + dtLast60Days.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "'"
                     + " and RecordID gt " + nLastAnnouncementRecordID + " and ApplicationName eq '" + packageId.Name + "'"
                     + "&$orderby=Time";
 
@@ -196,9 +204,13 @@ namespace ClassLibraryUniversal
             {
                 HttpClient httpClient = new HttpClient(new HttpClientHandler() { Credentials = new NetworkCredential(sUserName, sPassword) });
                 if (sUserName == null)
+                {
+                    httpClient.Dispose();
                     httpClient = new HttpClient();
+                }
 
-                sResult = await httpClient.GetStringAsync(sURL);
+                using (httpClient)
+                    sResult = await httpClient.GetStringAsync(sURL);
             }
             catch (Exception e)
             {

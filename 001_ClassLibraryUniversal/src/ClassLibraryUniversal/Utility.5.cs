@@ -17,10 +17,13 @@ namespace ClassLibraryUniversal
     {
         public static void PresentSharingUI(string sAdFreeLicenseStatusKey, string seMailAddress)
         {
-            string sBody = new StreamReader(GetStreamFromResourceFile("ClassLibraryUniversal.Assets.Feedback.html", typeof(Utility))).ReadToEnd();
+            using StreamReader streamReader = new StreamReader(GetStreamFromResourceFile("ClassLibraryUniversal.Assets.Feedback.html", typeof(Utility)));
+            string sBody = streamReader.ReadToEnd();
 
-            DataTransferManager.GetForCurrentView().DataRequested += (sender, e) =>
+            DataTransferManager.GetForCurrentView().DataRequested -= tehDataRequested;
+            DataTransferManager.GetForCurrentView().DataRequested += tehDataRequested = (sender, e) =>
             {
+                sender.DataRequested -= tehDataRequested;
                 DataRequest request = e.Request;
                 request.Data.Properties.Title = "Feedback for " + Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                 if (String.IsNullOrEmpty(seMailAddress))
@@ -37,8 +40,9 @@ namespace ClassLibraryUniversal
                 request.Data.Properties.ApplicationName = Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                 request.Data.Properties.ContentSourceApplicationLink = Utility.GetAppUri();
 
-                sender.DataRequested += (dtm, dre) =>
+                sender.DataRequested += tehDataRequested = (dtm, dre) =>
                 {
+                    dtm.DataRequested -= tehDataRequested;
                     request = dre.Request;
                     request.Data.Properties.Title = Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                     request.Data.Properties.Description = "I'd like to share this app with you.";
@@ -68,7 +72,7 @@ namespace ClassLibraryUniversal
             {
                 Uri uri = new Uri(sURL);
 
-                Windows.Networking.Sockets.StreamSocket streamSocket = new Windows.Networking.Sockets.StreamSocket();
+                using Windows.Networking.Sockets.StreamSocket streamSocket = new Windows.Networking.Sockets.StreamSocket();
 
                 // An invalid port return number is fine.
                 await streamSocket.ConnectAsync(new Windows.Networking.HostName(uri.Host), uri.Port.ToString());

@@ -229,7 +229,7 @@ namespace ClassLibraryUniversal
                         //default use as backup
                         Return = DefaultValue;
 
-                        if (typeof(T).GetTypeInfo().IsEnum)
+                        if (typeof(T).GetTypeInfo().IsEnum || typeof(T) == typeof(DateTime))
                         {
                             localSettings.Values[sKey] = DefaultValue.ToString();
                         }
@@ -245,7 +245,7 @@ namespace ClassLibraryUniversal
                     //no value exist, use default while adding default back to settings
                     Return = DefaultValue;
 
-                    if (typeof(T).GetTypeInfo().IsEnum)
+                    if (typeof(T).GetTypeInfo().IsEnum || typeof(T) == typeof(DateTime))
                     {
                         localSettings.Values[sKey] = DefaultValue.ToString();
                     }
@@ -333,7 +333,8 @@ namespace ClassLibraryUniversal
         {
             await Task.Run(() =>
             {
-                SetSettingValue(sPositiveExperienceCountKey, Utility.GetPositiveExperienceCount() + 1);
+                lock (bLocalSettingsLock)
+                    SetSettingValue(sPositiveExperienceCountKey, Utility.GetPositiveExperienceCount() + 1);
             });
         }
         public static int GetPositiveExperienceCount()

@@ -421,6 +421,7 @@ namespace ClassLibraryUniversal
             {
                 Utility.LogMessageJsonExAsynch(
                     "Exception in FinishRecording(): ", ex);
+                throw;
             }
         }
     }

@@ -45,6 +45,8 @@ namespace ClassLibraryUniversal
         private static int iLogFileAccessingCount = 0;
         private static int iLogFileAccessCountTotal = 0;
         private static Windows.Foundation.IAsyncOperation<IUICommand> asyncCommandMesssageBox = null;
+        // The share handler subscribed last: each call that shares removes it before subscribing its own, and each handler removes itself once it has run
+        private static Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs> tehDataRequested = null;
 
         /// <summary>
         /// Getting the public IP address
@@ -223,8 +225,10 @@ namespace ClassLibraryUniversal
                 // https://msdn.microsoft.com/en-us/library/windows/apps/xaml/windows.applicationmodel.datatransfer.datatransfermanager.aspx
                 DataTransferManager dataTransferManager = DataTransferManager.GetForCurrentView();
 
-                dataTransferManager.DataRequested += new Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>((sender, e) =>
+                dataTransferManager.DataRequested -= tehDataRequested;
+                dataTransferManager.DataRequested += tehDataRequested = new Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>((sender, e) =>
                 {
+                    sender.DataRequested -= tehDataRequested;
 
                     // set up the email message
                     e.Request.Data.Properties.Title = sSubject;
@@ -249,9 +253,9 @@ namespace ClassLibraryUniversal
                             catch (Exception ex)
                             {
                                 LogMessageJsonExAsynch("Exception in EmailText():", ex);
-                                request.Data.SetText("Sorry, failed in setting the email body text. Please review the log message below.");
-                                request.Data.SetText(ex.Message);
-                                request.Data.SetText(ex.StackTrace);
+                                request.Data.SetText("Sorry, failed in setting the email body text. Please review the log message below." + Environment.NewLine
+                                    + ex.Message + Environment.NewLine
+                                    + ex.StackTrace);
                             }
                         }
                         else
@@ -285,8 +289,10 @@ namespace ClassLibraryUniversal
                     sBody = streamReader.ReadToEnd();
                     DataTransferManager dataTransferManager = DataTransferManager.GetForCurrentView();
 
-                    dataTransferManager.DataRequested += new Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>((sender, e) =>
+                    dataTransferManager.DataRequested -= tehDataRequested;
+                    dataTransferManager.DataRequested += tehDataRequested = new Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>((sender, e) =>
                     {
+                        sender.DataRequested -= tehDataRequested;
 
                         DataRequest request = e.Request;
                         request.Data.Properties.Title = "Feedback for " + Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
@@ -300,10 +306,11 @@ namespace ClassLibraryUniversal
                         request.Data.Properties.ApplicationName = Utility.GetAppNameVer(sAdFreeLicenseStatusKey);
                         request.Data.Properties.ContentSourceApplicationLink = GetAppUri();
 
-                        dataTransferManager.DataRequested += new Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>(
+                        dataTransferManager.DataRequested += tehDataRequested = new Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>(
                         // Don't know why there's <DataTransferManager, DataRequestedEventArgs> after TypedEventHandler, it's not added automatically
                         (dtm, dre) =>
                         {
+                            dtm.DataRequested -= tehDataRequested;
                             request = dre.Request;
                             request.Data.Properties.Title = Utility.GetAppNameVer(sAdFreeLicenseStatusKey); ;
                             request.Data.Properties.Description = "I'd like to share this app with you.";
@@ -354,7 +361,7 @@ namespace ClassLibraryUniversal
         }
         public static IBuffer EncryptSymetric(String dataToEncrypt, string sKey)
         {
-            // The key has to have a certain length. In this case, I'm using 128 bytes.
+            // The key has to have a certain length. In this case, I'm using 32 bytes.
             BinaryStringEncoding encoding = BinaryStringEncoding.Utf8;
 
             // Encoding the string (plaintext) which we want to encrypt.
@@ -365,7 +372,7 @@ namespace ClassLibraryUniversal
             SymmetricKeyAlgorithmProvider objAlg = SymmetricKeyAlgorithmProvider.OpenAlgorithm
                                                                         (SymmetricAlgorithmNames.AesEcbPkcs7);
 
-            while (sKey.Length < 128)
+            while (sKey.Length < 32)
             {
                 sKey += "3";
             }
@@ -381,7 +388,7 @@ namespace ClassLibraryUniversal
             SymmetricKeyAlgorithmProvider objAlg = SymmetricKeyAlgorithmProvider.OpenAlgorithm
                                                                         (SymmetricAlgorithmNames.AesEcbPkcs7);
             BinaryStringEncoding encoding = BinaryStringEncoding.Utf8;
-            while (sKey.Length < 128)
+            while (sKey.Length < 32)
             {                
                     sKey += "3";                
 

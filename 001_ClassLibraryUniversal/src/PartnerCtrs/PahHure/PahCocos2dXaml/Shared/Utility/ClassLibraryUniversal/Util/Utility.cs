@@ -101,8 +101,8 @@ namespace ClassLibraryUniversal
                             {
                                 sContent = await oStreamReader.ReadToEndAsync();
                             }
-                            sContent = sContent.Substring((int)(ulSize - ulMaxSize));
-                            sContent = sContent.Substring(sContent.IndexOf(Environment.NewLine));
+                            sContent = sContent.Substring(Math.Max(0, sContent.Length - (int)ulMaxSize));
+                            sContent = sContent.Substring(Math.Max(0, sContent.IndexOf(Environment.NewLine)));
 
                             UpdateLogAsync(sLogFileName, sContent);
                         }
@@ -141,9 +141,9 @@ namespace ClassLibraryUniversal
                     string sJsonBody = Encoding.UTF8.GetString(arrBytes, 0, arrBytes.Length);
                     string uri = PCLUtility.sIPCENTCOMURLBase + "/Home/DeviceReport/NVT";
 
-                    HttpClient oHttpClient = new HttpClient();
+                    using HttpClient oHttpClient = new HttpClient();
                     oHttpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-                    _ = await oHttpClient.PostAsync(uri, new StringContent(sJsonBody));
+                    using HttpResponseMessage oHttpResponseMessage = await oHttpClient.PostAsync(uri, new StringContent(sJsonBody));
                 }
             }
             catch (Exception ex)
@@ -166,9 +166,13 @@ namespace ClassLibraryUniversal
             {
                 try
                 {
-                    int iPositiveExperienceCount = Utility.GetOrSetDefaultSettingValue<int>(sPositiveExperienceCountKey, 0);
-                    iPositiveExperienceCount += 1;
-                    Utility.SetSettingValue<int>(sPositiveExperienceCountKey, iPositiveExperienceCount);
+                    int iPositiveExperienceCount;
+                    lock (bLocalSettingsLock)
+                    {
+                        iPositiveExperienceCount = Utility.GetOrSetDefaultSettingValue<int>(sPositiveExperienceCountKey, 0);
+                        iPositiveExperienceCount += 1;
+                        Utility.SetSettingValue<int>(sPositiveExperienceCountKey, iPositiveExperienceCount);
+                    }
                     bool bResult = false;
                     if (iPositiveExperienceCount < iPositiveExperienceThresholdDefault)
                     {
