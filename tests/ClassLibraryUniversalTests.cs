@@ -126,6 +126,17 @@ namespace Tests
         }
 
         [Fact]
+        public async Task UnbufferedStreamReaderHandsOutTheBytesBeforeTheMarkThenTheMark()
+        {
+            byte[] abHeader = Encoding.ASCII.GetBytes("Content-Type: image/jpeg");
+            UnbufferedStreamReader unbufferedStreamReader = await ReaderOf(abHeader.Concat(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }).ToArray());
+
+            Assert.Equal("Content-Type: image/jpeg", await unbufferedStreamReader.ReadLineOrMarkAsync(0xFF));
+            Assert.Equal(Encoding.UTF8.GetString(new byte[] { 0xFF }), await unbufferedStreamReader.ReadLineOrMarkAsync(0xFF));
+            Assert.Equal(0xD8, await unbufferedStreamReader.ReadAsync());
+        }
+
+        [Fact]
         public async Task UnbufferedStreamReaderHandsOutWhatIsBufferedAfterTheStreamEndedThenMinusOne()
         {
             UnbufferedStreamReader unbufferedStreamReader = await ReaderOf(Encoding.ASCII.GetBytes("Content-Length: 4\r\nABCD"));

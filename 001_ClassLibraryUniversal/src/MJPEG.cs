@@ -53,7 +53,9 @@ namespace ClassLibraryUniversal.QUATANO
 
                         HttpClientHandler httpClientHandler = new HttpClientHandler();
                         httpClientHandler.Credentials = new NetworkCredential(sUserName, sPassword);
+                        httpClient.Dispose();
                         httpClient = new HttpClient(httpClientHandler);
+                        httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                         PCLMellavan.PCLUtility.AddLog("Finished creating HttpClient with authentication handler for: " + sURL);
                     }
@@ -63,6 +65,7 @@ namespace ClassLibraryUniversal.QUATANO
                     string sAuth = sUserName + ":" + sPassword;
                     httpClient.DefaultRequestHeaders.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(sAuth)));
 
+                    using (httpClient)
                     using (Stream stream = await httpClient.GetStreamAsync(sURL))
                     {
                         PCLMellavan.PCLUtility.AddLog("Stream obtained for " + sURL);
@@ -172,7 +175,7 @@ namespace ClassLibraryUniversal.QUATANO
 
                                             ProcessJPEGDataAsync(abData, callBack, lTotalReadBytes, unbufferedStreamReader);
 
-                                            iDecodedImageCount++;
+                                            System.Threading.Interlocked.Increment(ref iDecodedImageCount);
                                             dateTimeLastReceive = DateTime.Now;
                                         }
                                         else
@@ -220,7 +223,7 @@ namespace ClassLibraryUniversal.QUATANO
 
                                             ProcessJPEGDataAsync(abProcess, callBack, lTotalReadBytes, unbufferedStreamReader);
 
-                                            iDecodedImageCount++;
+                                            System.Threading.Interlocked.Increment(ref iDecodedImageCount);
                                             dateTimeLastReceive = DateTime.Now;
                                             break;
                                         }
@@ -315,7 +318,7 @@ namespace ClassLibraryUniversal.QUATANO
                           }
                           finally
                           {
-                              iCountDisplayed++;
+                              System.Threading.Interlocked.Increment(ref iCountDisplayed);
 
                               if (iCountDisplayed % 100 == 0)
                               {
@@ -328,12 +331,12 @@ namespace ClassLibraryUniversal.QUATANO
                 }
                 else
                 {
-                    iCountDisplayed++;
+                    System.Threading.Interlocked.Increment(ref iCountDisplayed);
                 }
             }
             catch (Exception exc)
             {
-                iCountDisplayed++;
+                System.Threading.Interlocked.Increment(ref iCountDisplayed);
                 PCLMellavan.PCLUtility.AddLog(exc.Message);
             }
         }

@@ -17,6 +17,7 @@ namespace ClassLibraryUniversal
         public const uint uiDefaultDealyMS = 100;
 
         private BitmapDecoder _bd;
+        private IRandomAccessStreamWithContentType _streamBD;     // _bd reads its frames from this stream, so it stays open until the next InitializeAsync() or Clean()
 
         public string sVersion { get; set; }
         public LogicalScreenDescriptor LogicalDescriptor { get; set; }
@@ -44,6 +45,8 @@ namespace ClassLibraryUniversal
             {
                 if (_sfCache != null && sfCachedFile != null)
                 {
+                    if (_streamBD != null)
+                        _streamBD.Dispose();
                     await sfCachedFile.DeleteAsync();
 
                     IReadOnlyList<StorageFile> sfList = await _sfCache.GetFilesAsync();
@@ -107,7 +110,10 @@ namespace ClassLibraryUniversal
                         GC.Collect();
                         Utility.LogMessageJsonAsync("OutOfMemoryException from opening streams in RetrieveData().");
                     }
-                    catch (UnauthorizedAccessException) { }
+                    catch (UnauthorizedAccessException)
+                    {
+                        sError = "Unauthorized access.";
+                    }
                     catch (Exception ex)
                     {
                         sError = "The file may be too large to be handled by this computer";
@@ -288,7 +294,12 @@ namespace ClassLibraryUniversal
                 }
                 else
                 {
-                    sError = "The file does not appear to be a GIF.";
+                    if (sr != null)
+                        sr.Dispose();
+                    if (sw != null)
+                        sw.Dispose();
+                    if (string.IsNullOrEmpty(sError))
+                        sError = "The file does not appear to be a GIF.";
                 }
 
                 clrTransparent = new Color();
@@ -316,16 +327,16 @@ namespace ClassLibraryUniversal
             {
                 if (sfCachedFile != null)
                 {
-                    using (IRandomAccessStreamWithContentType stream = await sfCachedFile.OpenReadAsync())
-                    {
-                        _bd = await BitmapDecoder.CreateAsync(BitmapDecoder.GifDecoderId, stream);
-                        abImage = new byte[LogicalDescriptor.usLogicalScreenWidth * LogicalDescriptor.usLogicalScreenHeight * 4];
-                        restoreArea = null;
-                        gifgcePrevious = null;
-                        abPreviousFrame = null;
-                        this.InitializeImageFrame(abImage);
-                        uiCurrentFrameIndex = 0;
-                    }
+                    if (_streamBD != null)
+                        _streamBD.Dispose();
+                    _streamBD = await sfCachedFile.OpenReadAsync();
+                    _bd = await BitmapDecoder.CreateAsync(BitmapDecoder.GifDecoderId, _streamBD);
+                    abImage = new byte[LogicalDescriptor.usLogicalScreenWidth * LogicalDescriptor.usLogicalScreenHeight * 4];
+                    restoreArea = null;
+                    gifgcePrevious = null;
+                    abPreviousFrame = null;
+                    this.InitializeImageFrame(abImage);
+                    uiCurrentFrameIndex = 0;
                 }
                 else                
                     sError = "Unable to cache the GIF file for processing";
@@ -436,7 +447,7 @@ namespace ClassLibraryUniversal
                 GraphicControlExtension gce = idCurrentFrameImageData.graphicalControlExtension;
                 uiLastWorkingPoint = 4;
 
-                if (gce == null || gifgcePrevious == null)
+                if (gifgcePrevious == null)
                 {
                     uiLastWorkingPoint = 41;
                     this.DrawFrame(abImage, bFrameBuffer, idCurrentFrameImageData);

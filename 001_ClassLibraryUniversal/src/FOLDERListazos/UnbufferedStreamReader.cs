@@ -135,7 +135,7 @@ namespace ClassLibraryUniversal
                     }
                 }
 
-                if (bMarkRead)
+                if (bMarkRead && listAllRead.Count == 0)
                 {
                     sReadLine = Encoding.UTF8.GetString(new Byte[] { bMark }, 0, 1);
                     listReadAlready.Clear();

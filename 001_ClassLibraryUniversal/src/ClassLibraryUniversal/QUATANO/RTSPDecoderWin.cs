@@ -119,19 +119,26 @@ namespace ClassLibraryUniversal.QUATANO
 
             protected override async void SendRTCPReport(List<byte> listData)
             {
-                if (iosVideoRTCP != null)
+                try
                 {
-                    using (Windows.Storage.Streams.DataWriter dw = new Windows.Storage.Streams.DataWriter(iosVideoRTCP))
+                    if (iosVideoRTCP != null)
                     {
-                        // https://msdn.microsoft.com/zh-cn/library/windows/apps/windows.storage.streams.datawriter
-                        dw.WriteBytes(listData.ToArray());
+                        using (Windows.Storage.Streams.DataWriter dw = new Windows.Storage.Streams.DataWriter(iosVideoRTCP))
+                        {
+                            // https://msdn.microsoft.com/zh-cn/library/windows/apps/windows.storage.streams.datawriter
+                            dw.WriteBytes(listData.ToArray());
 
-                        await dw.StoreAsync();
-                        await dw.FlushAsync();
+                            await dw.StoreAsync();
+                            await dw.FlushAsync();
 
-                        // In order to prolong the lifetime of the stream, detach it from the DataWriter
-                        dw.DetachStream();
+                            // In order to prolong the lifetime of the stream, detach it from the DataWriter
+                            dw.DetachStream();
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    Utility.LogMessageJsonExAsynch("Exception in SendRTCPReport():", ex);
                 }
             }
 
@@ -185,7 +192,8 @@ namespace ClassLibraryUniversal.QUATANO
                 {
                     PCLUtility.AddLog("Provided streaming URL: " + sURL);
 
-                    sURL = sURL.Replace("http:", "rtsp:");
+                    if (sURL != null)
+                        sURL = sURL.Replace("http:", "rtsp:");
 
                     if (String.IsNullOrEmpty(sURL))
                     {
@@ -468,6 +476,7 @@ namespace ClassLibraryUniversal.QUATANO
                     while (listSockets.Count > 0)
                     {
                         // Ensure that the previous sockets are disposed.
+                        await CloseAsync();
                         await Task.Delay(100);
                     }
 
@@ -541,10 +550,12 @@ namespace ClassLibraryUniversal.QUATANO
                             closeUDPSocket(dsRTPVideo);
 
                             closeUDPSocket(dsRTCPVideo);
+                            dsRTCPVideo = null;
 
                             closeUDPSocket(dsRTPAudio);
 
                             closeUDPSocket(dsRTCPAudio);
+                            dsRTCPAudio = null;
 
 
                             ShowStatus("Creating video data UDP channels...");
@@ -578,6 +589,7 @@ namespace ClassLibraryUniversal.QUATANO
                                     }
                                     catch (Exception)
                                     {
+                                        dsRTCPVideo = null;
                                     }
                                 }
 
@@ -608,6 +620,7 @@ namespace ClassLibraryUniversal.QUATANO
                                     }
                                     catch (Exception)
                                     {
+                                        dsRTCPAudio = null;
                                     }
                                 }
 

@@ -287,7 +287,7 @@ namespace ClassLibraryUniversal.QUATANO
 
                     if (qAudioSamples.Count > 10)
                     {
-                        var tsEstimated = (qAudioSamples.Last().uTimeStampTick - sd.uTimeStampTick) / 10000000;
+                        var tsEstimated = ((long)qAudioSamples.Last().uTimeStampTick - (long)sd.uTimeStampTick) / 10000000;
                         if (tsEstimated > 2)
                         {
                             if (sd.uTimeStampTick < ulTimeStampPreAudio)
@@ -349,14 +349,14 @@ namespace ClassLibraryUniversal.QUATANO
                 lock (qVideoSamples)
                 {
                     sd = qVideoSamples.Dequeue() as SliceDataVideo;
-                    if (Math.Abs((sd.uTimeStampTick - ulTimeStampPreVideo) / 10000000.0) > 100)
+                    if (iVideoSampleCount > 0 && Math.Abs(((long)sd.uTimeStampTick - (long)ulTimeStampPreVideo) / 10000000.0) > 100)
                     {
                         sd.uTimeStampTick = ulTimeStampPreVideo;
                     }
 
                     if (qVideoSamples.Count > 20 && tsVideoTimeStampAdjustment.TotalSeconds < 10)
                     {
-                        var tsEstimated = (qVideoSamples.Last().uTimeStampTick - sd.uTimeStampTick)/10000000;
+                        var tsEstimated = ((long)qVideoSamples.Last().uTimeStampTick - (long)sd.uTimeStampTick)/10000000;
                         if (tsEstimated > 2 && qAudioSamples.Count == 0)
                         {
                             if (sd.uTimeStampTick < ulTimeStampPreVideo)
@@ -380,7 +380,7 @@ namespace ClassLibraryUniversal.QUATANO
                         _lStartTickVideo = (long)uiTimeStampTick;
                         dtStart = DateTime.Now;
                     }
-                    _currentTimeVideo = Math.Max(0, ((long)uiTimeStampTick - _lStartTickVideo - iVideoRenderingDelay));
+                    _currentTimeVideo = Math.Max(0, ((long)uiTimeStampTick - _lStartTickVideo - iVideoRenderingDelay * 10000L));
                     if (_currentTimeVideo < 0)
                     {
                         _currentTimeVideo = 0;

@@ -92,6 +92,7 @@ namespace ClassLibraryUniversal.QUATANO
 				{
 					iImageSizePre /= 2;
 					string sMsg = ex.Message;
+					Utility.LogMessageJsonExAsynch("Exception in rendering an MJPEG frame:", ex);
 				}
 			},
 						bCallerDisposed);
