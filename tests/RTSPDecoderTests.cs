@@ -61,6 +61,7 @@ namespace Tests
         public Task SendAsync(string sCommand, string sMethod) { return (SendRTSPCommand(sCommand, sMethod)); }
         public string HTTPGetRequest() { return (GetHTTPGetRequest()); }
         public Task PacketAsync(PackeType packeType, byte[] abData) { return (Process_RTP_RTCP_Packet(packeType, abData)); }
+        public void Reconnect() { InitializeParams(); }
 
         public async Task ReceiveAsync(string sData)
         {
@@ -230,6 +231,12 @@ namespace Tests
             Assert.Equal(new byte[] { 0, 0, 1 }, listRR.Skip(13).Take(3));                        // cumulative lost
             Assert.Equal(new byte[] { 0, 0, 0, 8 }, listRR.Skip(16).Take(4));                     // highest sequence
             Assert.Equal(new byte[] { 3, 4, 5, 6 }, listRR.Skip(24).Take(4));                     // LSR
+
+            // A new session counts its video time from its own first packet, as the audio does
+            decoder.Reconnect();
+            decoder.qVideoSamples.Clear();
+            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 1, 500000, 0x41, 9));
+            Assert.Equal(0UL, decoder.qVideoSamples.Cast<SliceDataVideo>().Single().uTimeStampTick);
         }
 
         [Fact]

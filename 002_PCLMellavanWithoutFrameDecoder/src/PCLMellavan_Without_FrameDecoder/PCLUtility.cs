@@ -49,8 +49,11 @@ namespace PCLMellavan
             {
                 try
                 {
-                    PCLUtility.sLog.AppendLine(ex.Message);
-                    PCLUtility.sLog.AppendLine(RetrieveStackTrace(ex));
+                    lock (PCLUtility.oLogLock)
+                    {
+                        PCLUtility.sLog.AppendLine(ex.Message);
+                        PCLUtility.sLog.AppendLine(RetrieveStackTrace(ex));
+                    }
                 }
                 catch
                 { }
@@ -231,11 +234,12 @@ namespace PCLMellavan
 
         public static UInt32 ToUIntBigEndian(Byte[] ba, Int32 iIndex)
         {
+            ba = ba.Skip(iIndex).Take(4).ToArray();
             if (BitConverter.IsLittleEndian)
             {
                 Array.Reverse(ba);
             }
-            return (BitConverter.ToUInt32(ba, iIndex));
+            return (BitConverter.ToUInt32(ba, 0));
         }
 
         public static byte[] GetByteArrayBigEndian(Int32 i)

@@ -103,6 +103,7 @@ namespace PCLMellavan
             catch (Exception ex)
             {
                 String sError = ex.Message;
+                throw;
             }
             return (bRead);
         }
@@ -116,12 +117,13 @@ namespace PCLMellavan
                 // Ask the BR to read the bytes into the buffer. 
                 //
                 iBytesRead = br.Read(abBuffer, 0, abBuffer.Length);
+                if (iBytesRead == 0) break; // the stream has ended
                 //
                 // Ask the BR to write to the buffer, which takes the job realy quick
                 // 
                 base.AddRange(abBuffer.Take(iBytesRead));
             }
-            IEnumerable<byte> ber = this.Take(iReadCount);
+            IEnumerable<byte> ber = this.Take(iReadCount).ToList();
             base.RemoveRange(0, iReadCount);
             return (ber);
         }
@@ -138,6 +140,7 @@ namespace PCLMellavan
                 // Ask the BR to read the bytes into the buffer. 
                 //
                 iBytesRead = br.Read(abBuffer, 0, abBuffer.Length);
+                if (iBytesRead == 0) break; // the stream has ended
                 //
                 // Ask the BR to write to the buffer, which takes the job realy quick
                 // 

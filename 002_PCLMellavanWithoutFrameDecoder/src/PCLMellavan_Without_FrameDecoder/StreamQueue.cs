@@ -105,6 +105,7 @@ namespace PCLMellavan
             catch (Exception ex)
             {
                 String sError = ex.Message;
+                throw;
             }
             return (bRead);
         }

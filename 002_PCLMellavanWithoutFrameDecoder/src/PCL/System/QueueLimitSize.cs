@@ -12,9 +12,9 @@ namespace PCLMellavan
 
 		public void Enqueue(T obj)
 		{
-			base.Enqueue(obj);
 			lock (syncObject)
 			{
+				base.Enqueue(obj);
 				while (base.Count > Size)
 				{
 					base.Dequeue();

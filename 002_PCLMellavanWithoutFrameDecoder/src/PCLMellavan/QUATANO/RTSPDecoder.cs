@@ -160,6 +160,7 @@ namespace PCLMellavan
             abVPS = null;
             abSPS = null;
             abPPS = null;
+            _ulTimeStamp = ulong.MaxValue;
             _ulTimeStampAudio = ulong.MaxValue;
             rtpVideo = new RTPSource();
             rtpAudio = new RTPSource();

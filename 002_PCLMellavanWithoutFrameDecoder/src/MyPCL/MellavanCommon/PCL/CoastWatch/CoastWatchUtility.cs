@@ -26,7 +26,7 @@ namespace PCLMellavan
         { 
             get
             {
-                return _Params_Reported.Replace(",", ", ");
+                return _Params_Reported?.Replace(",", ", ");
             }
             set
             {
@@ -53,7 +53,7 @@ namespace PCLMellavan
 			List<StationInfo> listItems;
 			{
 				listItems = new List<StationInfo>();
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				client.DefaultRequestHeaders.Accept.
 					Add(new MediaTypeWithQualityHeaderValue("application/json"));
 				var response = await client.GetStringAsync(sCoastWatchURLBase + "/CoastWatch/api/NERRS/GetStationCodes");
@@ -68,7 +68,7 @@ namespace PCLMellavan
             try
             {
                 List<Datum> listDescriptors = new List<Datum>();
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Accept.
                         Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 string path = sCoastWatchURLBase + "/CoastWatch/api/NERRS/SingleParam/" + Station_Code + "/1/" + sParamName;
@@ -90,7 +90,7 @@ namespace PCLMellavan
 			List<Datum> listDescriptors = new List<Datum>();
 			try
 			{
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				client.DefaultRequestHeaders.Accept.
 						Add(new MediaTypeWithQualityHeaderValue("application/json"));
 				string path = sCoastWatchURLBase + "/CoastWatch/api/NERRS/SingleParamRange/" + Station_Code +

@@ -305,7 +305,7 @@ namespace PCLMellavan
 		{ 
 			get
 			{
-				return System.Text.UTF8Encoding.UTF8.GetString(BitConverter.GetBytes(handler_type), 0, 4);
+				return System.Text.UTF8Encoding.UTF8.GetString(PCLUtility.GetByteArrayBigEndian(handler_type), 0, 4);
 			}
 			set
 			{
