@@ -180,10 +180,10 @@ namespace PCLMellavan
 				{
 					bWriteFront = _bWriteFront;
 				}
-                Result = abBuffer[_iReadStartIndex++];
-				if (_iReadStartIndex == abBuffer.Length)
+                Result = abBuffer[_iReadStartIndex];
+				lock (this)
 				{
-					lock (this)
+					if (++_iReadStartIndex == abBuffer.Length)
 					{
 						_iReadStartIndex = 0;
 						_bWriteFront = true;
@@ -394,7 +394,7 @@ namespace PCLMellavan
 				{
 					lock (this)
 					{
-						_iReadStartIndex = _iWriteStartIndex;
+						_iReadStartIndex = 0;
 						_bWriteFront = true;
 					}
 				}
@@ -467,7 +467,7 @@ namespace PCLMellavan
 				{
 					lock (this)
 					{
-						_iReadStartIndex = _iWriteStartIndex;
+						_iReadStartIndex = 0;
 						_bWriteFront = true;
 					}
 				}
@@ -528,18 +528,21 @@ namespace PCLMellavan
 						else
 						{
 							iTotalBytesReceived += Result;
+							bool bWrapped;
 							lock (this)
 							{
 								_iWriteStartIndex += Result;
-							}
-							bNewDataAvailable = true;
-							if (_iWriteStartIndex == abBuffer.Length)
-							{
-								lock (this)
+								// wrapped in the same step, so a reader never sees the write index at the end
+								bWrapped = _iWriteStartIndex == abBuffer.Length;
+								if (bWrapped)
 								{
 									_iWriteStartIndex = 0;
 									_bWriteFront = false;
 								}
+							}
+							bNewDataAvailable = true;
+							if (bWrapped)
+							{
 								int res = await WriteFromStreamAsync(stream);
 								if (res < 0)
 									Result = res;
