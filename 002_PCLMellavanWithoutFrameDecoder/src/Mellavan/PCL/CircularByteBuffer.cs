@@ -196,6 +196,7 @@ namespace PCLMellavan
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			return Result;
 		}
@@ -256,7 +257,7 @@ namespace PCLMellavan
 			}
 			catch (Exception)
 			{
-
+				throw;
 			}
 		}
 
@@ -394,7 +395,7 @@ namespace PCLMellavan
 				{
 					lock (this)
 					{
-						_iReadStartIndex = 0;
+						_iReadStartIndex = _iWriteStartIndex;
 						_bWriteFront = true;
 					}
 				}
@@ -467,7 +468,7 @@ namespace PCLMellavan
 				{
 					lock (this)
 					{
-						_iReadStartIndex = 0;
+						_iReadStartIndex = _iWriteStartIndex;
 						_bWriteFront = true;
 					}
 				}
@@ -528,20 +529,17 @@ namespace PCLMellavan
 						else
 						{
 							iTotalBytesReceived += Result;
-							bool bWrapped;
 							lock (this)
 							{
 								_iWriteStartIndex += Result;
-								// wrapped in the same step, so a reader never sees the write index at the end
-								bWrapped = _iWriteStartIndex == abBuffer.Length;
-								if (bWrapped)
+								if (_iWriteStartIndex == abBuffer.Length)
 								{
 									_iWriteStartIndex = 0;
 									_bWriteFront = false;
 								}
 							}
 							bNewDataAvailable = true;
-							if (bWrapped)
+							if (_iWriteStartIndex == 0)
 							{
 								int res = await WriteFromStreamAsync(stream);
 								if (res < 0)
@@ -560,9 +558,14 @@ namespace PCLMellavan
 					}
 					else
 					{
-						if (_iWriteStartIndex < _iReadStartIndex)
+						int iReadStartIndex;
+						lock (this)
 						{
-							int iAvailable = _iReadStartIndex - _iWriteStartIndex;
+							iReadStartIndex = _iReadStartIndex;
+						}
+						if (_iWriteStartIndex < iReadStartIndex)
+						{
+							int iAvailable = iReadStartIndex - _iWriteStartIndex;
 							int iCapacity = Math.Min(iDataBufferSize, iAvailable);
                             bBusy = true;
                             int iBuffered = stream.Read(abBuffer, _iWriteStartIndex, iCapacity);
