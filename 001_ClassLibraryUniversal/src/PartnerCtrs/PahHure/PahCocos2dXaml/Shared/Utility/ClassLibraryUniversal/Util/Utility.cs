@@ -104,7 +104,7 @@ namespace ClassLibraryUniversal
                             sContent = sContent.Substring(Math.Max(0, sContent.Length - (int)ulMaxSize));
                             sContent = sContent.Substring(Math.Max(0, sContent.IndexOf(Environment.NewLine)));
 
-                            UpdateLogAsync(sLogFileName, sContent);
+                            await FileIO.WriteTextAsync(oStorageFile, sContent);
                         }
                     }
                 }
