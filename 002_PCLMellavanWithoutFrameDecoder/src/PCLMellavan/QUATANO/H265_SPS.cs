@@ -17,7 +17,7 @@ namespace PCLMellavan.NVT
             ///  110 High 4:4:4 10 profile
             ///  122 High 4:4:4 12 profile
             /// </summary>
-            static List<byte> listSpecialGoud;
+            static List<byte> listSpecialGroup;
 
             static SPS()
             {
@@ -28,7 +28,7 @@ namespace PCLMellavan.NVT
                 specialGroup.Add(86); specialGroup.Add(118);
                 specialGroup.Add(128);
 
-                listSpecialGoud = specialGroup;
+                listSpecialGroup = specialGroup;
             }
 
             public SPS(List<byte> listNALData)
@@ -50,7 +50,7 @@ namespace PCLMellavan.NVT
 
                 if (listNALData.Count > 4)
                 {
-                    if (listNALData[0] == (byte)0 && listNALData[1] == (byte)0 && listNALData[2] == (byte)0 && listNALData[3] == (byte)1)
+                    if (listNALData[0] == 0 && listNALData[1] == 0 && listNALData[2] == 0 && listNALData[3] == 1)
                     {
                         listNALData.RemoveRange(0, 4);
                     }
@@ -58,7 +58,7 @@ namespace PCLMellavan.NVT
 
                 for (int i = 2; i < listNALData.Count - 2; i++)
                 {
-                    if (listNALData[i + 0] == (byte)0 && listNALData[i + 1] == (byte)0 && listNALData[i + 2] == (byte)0x03)
+                    if (listNALData[i + 0] == 0 && listNALData[i + 1] == 0 && listNALData[i + 2] == 0x03)
                     {
                         listNALData.RemoveAt(i + 2);   // #2
                         i += 1;
