@@ -135,7 +135,7 @@ namespace PCLMellavan
             {
                 if (bitsTarget[i] == true)
                 {
-                    bRet |= (byte)(((int)0x01) << i);
+                    bRet |= (byte)(0x01 << i);
                 }
             }
             return (bRet);
@@ -154,10 +154,10 @@ namespace PCLMellavan
             return ((byte)(((byte)(b << usStart)) >> (8 - usCount)));
         }
 
-        public static UInt32 ReadData(StreamQueue sq, ref UInt32 uiHeaderLength, byte bytePackeLengthType)
+        public static UInt32 ReadData(StreamQueue sq, ref UInt32 uiHeaderLength, byte bytePacketLengthType)
         {
             UInt32 uiLength = 0;
-            switch (bytePackeLengthType)
+            switch (bytePacketLengthType)
             {
                 case 1:
                     uiLength = sq.DequeueByte();
@@ -340,9 +340,9 @@ namespace PCLMellavan
                 {
                     sIPAddress = new Uri(sIPAddress).Host;
                 }
-                String[] abSplits = sIPAddress.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                String[] asSplits = sIPAddress.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                 int[] aiSplits = new int[] { 
-                        int.Parse(abSplits[0]), int.Parse(abSplits[1]), int.Parse(abSplits[2]), int.Parse(abSplits[3]) };
+                        int.Parse(asSplits[0]), int.Parse(asSplits[1]), int.Parse(asSplits[2]), int.Parse(asSplits[3]) };
                 if ((aiSplits[0] == 10) ||
                     (aiSplits[0] == 192 && aiSplits[1] == 168) ||
                     (aiSplits[0] == 172 && (aiSplits[1] >= 16 && aiSplits[1] <= 31)))

@@ -7,7 +7,7 @@ namespace PCLMellavan
 	{
 		public static Int16 DecodeG711MuLawByte(byte b)
 		{
-			byte bComplemented = (byte)(~(int)b);
+			byte bComplemented = (byte)(~b);
 			byte exponents = PCLUtility.GetBigEndianBits(bComplemented, 1, 3);
 			byte mantissa = PCLUtility.GetBigEndianBits(bComplemented, 4, 4);
 			bool bSign = (bComplemented & 0x80) > 0;
@@ -28,9 +28,9 @@ namespace PCLMellavan
 				abSample = new byte[iCount * 2];
 				for (int i = 0; i < iCount; i++)
 				{
-					byte[] abData2 = BitConverter.GetBytes(G711.DecodeG711MuLawByte(abData[i + iOffset]));
-					abSample[i * 2] = abData2[0];
-					abSample[i * 2 + 1] = abData2[1];
+					byte[] abDecoded = BitConverter.GetBytes(G711.DecodeG711MuLawByte(abData[i + iOffset]));
+					abSample[i * 2] = abDecoded[0];
+					abSample[i * 2 + 1] = abDecoded[1];
 				}
 			}
 			return abSample;
