@@ -10,11 +10,11 @@ namespace PCLMellavan
 
 		public QueueLimitSize(int size) { Size = size; }
 
-		public void Enqueue(T obj)
+		public void Enqueue(T item)
 		{
 			lock (syncObject)
 			{
-				base.Enqueue(obj);
+				base.Enqueue(item);
 				while (base.Count > Size)
 				{
 					base.Dequeue();

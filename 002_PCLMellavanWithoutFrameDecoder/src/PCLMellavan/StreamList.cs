@@ -123,9 +123,9 @@ namespace PCLMellavan
                 // 
                 base.AddRange(abBuffer.Take(iBytesRead));
             }
-            IEnumerable<byte> ber = this.Take(iReadCount).ToList();
+            IEnumerable<byte> listRead = this.Take(iReadCount).ToList();
             base.RemoveRange(0, iReadCount);
-            return (ber);
+            return (listRead);
         }
 
         //

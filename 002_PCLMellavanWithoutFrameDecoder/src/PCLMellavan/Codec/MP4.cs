@@ -226,7 +226,7 @@ namespace PCLMellavan
 		public uint creation_time { get; set; }
 		public uint modification_time { get; set; }
 		public uint track_ID { get; set; }
-		private uint reserveed;
+		private uint reserved;
 		public uint duration { get; set; }
 		private uint[] aui_reserved = new uint[2];
 		private short layer;
@@ -243,7 +243,7 @@ namespace PCLMellavan
 			listData.AddRange(BitConverter.GetBytes(creation_time).Reverse());
 			listData.AddRange(BitConverter.GetBytes(modification_time).Reverse());
 			listData.AddRange(BitConverter.GetBytes(track_ID).Reverse());
-			listData.AddRange(BitConverter.GetBytes(reserveed).Reverse());
+			listData.AddRange(BitConverter.GetBytes(reserved).Reverse());
 			listData.AddRange(BitConverter.GetBytes(duration).Reverse());
 			foreach (uint i in aui_reserved)
 			{
