@@ -57,8 +57,7 @@ namespace PCLMellavan
 				client.DefaultRequestHeaders.Accept.
 					Add(new MediaTypeWithQualityHeaderValue("application/json"));
 				var response = await client.GetStringAsync(sCoastWatchURLBase + "/CoastWatch/api/NERRS/GetStationCodes");
-				var t = JsonConvert.DeserializeObject<List<StationInfo>>(response);
-				return t;
+				return JsonConvert.DeserializeObject<List<StationInfo>>(response);
 			}
 		}
 
@@ -67,16 +66,16 @@ namespace PCLMellavan
             Datum returnValue = null;
             try
             {
-                List<Datum> listDescriptors = new List<Datum>();
+                List<Datum> listData = new List<Datum>();
                 using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Accept.
                         Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 string path = sCoastWatchURLBase + "/CoastWatch/api/NERRS/SingleParam/" + Station_Code + "/1/" + sParamName;
                 string response = await client.GetStringAsync(path);
-                listDescriptors = JsonConvert.DeserializeObject<List<Datum>>(response);
-                if(listDescriptors.Count==1)
+                listData = JsonConvert.DeserializeObject<List<Datum>>(response);
+                if(listData.Count==1)
                 {
-                    returnValue = listDescriptors[0];
+                    returnValue = listData[0];
                 }
             }
             catch (Exception)
@@ -87,7 +86,7 @@ namespace PCLMellavan
 
 		public async static Task<List<Datum>> GetLatestSingleParamRangeAsync(string Station_Code, DateTime mindate, DateTime maxdate, string sParamName)
 		{
-			List<Datum> listDescriptors = new List<Datum>();
+			List<Datum> listData = new List<Datum>();
 			try
 			{
 				using HttpClient client = new HttpClient();
@@ -96,12 +95,12 @@ namespace PCLMellavan
 				string path = sCoastWatchURLBase + "/CoastWatch/api/NERRS/SingleParamRange/" + Station_Code +
 					"/" + mindate.ToString("yyyy-MM-dd HHmmss") + "/" + maxdate.ToString("yyyy-MM-dd HHmmss") + "/" + sParamName;
 				string response = await client.GetStringAsync(path);
-				listDescriptors = JsonConvert.DeserializeObject<List<Datum>>(response);
+				listData = JsonConvert.DeserializeObject<List<Datum>>(response);
 			}
 			catch (Exception)
 			{
 			}
-			return listDescriptors;
+			return listData;
 		}
 	}
 }
