@@ -732,11 +732,11 @@ namespace PCLMellavan
                     }
                     if (uiTimeStamp != uiLastVideoTimeStamp)
                     {
-                        fFrameRate = 90000f / (uint)(uiTimeStamp - uiLastVideoTimeStamp);
+                        fFrameRate = 90000f / (uiTimeStamp - uiLastVideoTimeStamp);
                         uiLastVideoTimeStamp = uiTimeStamp;
                     }
                     uiCurrentTimeStamp = uiTimeStamp;
-                    uCurrentTick = (ulong)(uint)(uiTimeStamp - (uint)_ulTimeStamp) * 10000000UL / 90000UL;
+                    uCurrentTick = (ulong)(uiTimeStamp - (uint)_ulTimeStamp) * 10000000UL / 90000UL;
                     switch (videoEncoding)
                     {
                         case VideoEncoding.H264:
@@ -1016,7 +1016,7 @@ namespace PCLMellavan
         {
             if (sdPending != null)
             {
-                uint uiDelta = (uint)((ulong)(uint)(uiTimeStamp - uiPendingTimeStamp) * ulScale / ulClockRate);
+                uint uiDelta = (uint)((ulong)(uiTimeStamp - uiPendingTimeStamp) * ulScale / ulClockRate);
                 SampleGroup sgCurrent = listGroups.LastOrDefault();
                 if (sgCurrent == null || sgCurrent.uiDeltaTime != uiDelta)
                 {
@@ -1084,7 +1084,7 @@ namespace PCLMellavan
             {
                 // An AAC access unit holds 1024 samples
                 uint uiSampleTimeStamp = (uint)(uiTimeStamp + i * 1024);
-                listSample[i].uTimeStampTick = (ulong)(uint)(uiSampleTimeStamp - (uint)_ulTimeStampAudio) * 10000000UL / (ulong)iClockRate;
+                listSample[i].uTimeStampTick = (ulong)(uiSampleTimeStamp - (uint)_ulTimeStampAudio) * 10000000UL / (ulong)iClockRate;
                 lock (qAudioSamples)
                 {
                     qAudioSamples.Enqueue(listSample[i]);
