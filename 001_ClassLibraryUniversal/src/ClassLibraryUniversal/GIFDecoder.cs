@@ -14,7 +14,7 @@ namespace ClassLibraryUniversal
     public class GIFDecoder
     {
         public Color[] aGlobalColorTable;
-        public const uint uiDefaultDealyMS = 100;
+        public const uint uiDefaultDelayMS = 100;
 
         private BitmapDecoder _bd;
         private IRandomAccessStreamWithContentType _streamBD;     // _bd reads its frames from this stream, so it stays open until the next InitializeAsync() or Clean()
@@ -125,7 +125,7 @@ namespace ClassLibraryUniversal
 
                 if(sr != null && sw != null && GIFUtility.IsGIFFile(sr) == true)
                 {
-                    int iLastWorkingPositing = 0;
+                    int iLastWorkingPosition = 0;
                     try
                     {
                         using (sw)
@@ -142,13 +142,13 @@ namespace ClassLibraryUniversal
                             sVersion = sVersion + "  GIF Version: " + _version;
 
                             LogicalScreenDescriptor.Parse(sr, this);
-                            iLastWorkingPositing = 1;
+                            iLastWorkingPosition = 1;
 
 
                             long lPostLogicalScrDesc = 0;
                             if (LogicalDescriptor.bGlobalColorTableFlag)
                             {
-                                iLastWorkingPositing = 2;
+                                iLastWorkingPosition = 2;
                                 lPostLogicalScrDesc = sr.Position;
                                 ushort usColorTableSize = (ushort)(1 << (LogicalDescriptor.byteGCLSize + 1));
                                 aGlobalColorTable = new Color[usColorTableSize];
@@ -159,11 +159,11 @@ namespace ClassLibraryUniversal
 
                                 clrBackgroundGlobal = aGlobalColorTable[Math.Min(LogicalDescriptor.byteBackgroundColorIndex, usColorTableSize - 1)];
                             }
-                            iLastWorkingPositing = 3;
+                            iLastWorkingPosition = 3;
 
                             bool bRun = true;
                             ImageData imageData = new ImageData();
-                            iLastWorkingPositing = 4;
+                            iLastWorkingPosition = 4;
 
                             while (bRun)
                             {
@@ -171,7 +171,7 @@ namespace ClassLibraryUniversal
                                 switch (iByte)
                                 {
                                     case 0x2C:
-                                        iLastWorkingPositing = 5;
+                                        iLastWorkingPosition = 5;
                                         ImageDescriptor.Parse(sr, ref imageData);
                                         if (imageData.imageDescriptor.bLocalColorTable == true)
                                         {
@@ -180,8 +180,8 @@ namespace ClassLibraryUniversal
                                             if (imageData.graphicalControlExtension != null && imageData.graphicalControlExtension.bTransparentColor == true)
                                             {
                                                 imageData.clrTransparent = clrTransparent;
-                                                long ltemMoved = lPos + imageData.graphicalControlExtension.byteTransparentColorIndex * 3;
-                                                sw.Seek(ltemMoved, SeekOrigin.Begin);
+                                                long lLocalTransparentColorPos = lPos + imageData.graphicalControlExtension.byteTransparentColorIndex * 3;
+                                                sw.Seek(lLocalTransparentColorPos, SeekOrigin.Begin);
                                                 sw.WriteByte(clrTransparent.R);
                                                 sw.WriteByte(clrTransparent.G);
                                                 sw.WriteByte(clrTransparent.B);
@@ -202,7 +202,7 @@ namespace ClassLibraryUniversal
                                         imageData = new ImageData();
                                         break;
                                     case 0x21:
-                                        iLastWorkingPositing = 6;
+                                        iLastWorkingPosition = 6;
                                         iByte = sr.ReadByte();
                                         switch (iByte)
                                         {
@@ -226,21 +226,21 @@ namespace ClassLibraryUniversal
                                         bRun = false;
                                         break;
                                     default:
-                                        iLastWorkingPositing = 7;
+                                        iLastWorkingPosition = 7;
                                         sError = "Unknown starter of a block.";
                                         Utility.LogMessageJsonAsync("Unknown starter of a block.");
                                         bRun = false;
                                         break;
                                 }
                             }
-                            iLastWorkingPositing = 8;
+                            iLastWorkingPosition = 8;
 
                             bool bAllTransparentColorTableSame = true;
                             bool bFoundOne = false;
                             GraphicControlExtension gceTemp = null;
                             foreach (var v in listImageData)
                             {
-                                iLastWorkingPositing = 9;
+                                iLastWorkingPosition = 9;
                                 if (v.graphicalControlExtension != null && v.graphicalControlExtension.bTransparentColor == true)
                                 {
                                     if (v.imageDescriptor.bLocalColorTable == false)
@@ -257,12 +257,12 @@ namespace ClassLibraryUniversal
                                 }
                             }
 
-                            iLastWorkingPositing = 10;
+                            iLastWorkingPosition = 10;
                             if (bFoundOne && bAllTransparentColorTableSame)
                             {
-                                iLastWorkingPositing = 11;
-                                long lTemp = lPostLogicalScrDesc + gceTemp.byteTransparentColorIndex * 3;
-                                sw.Seek(lTemp, SeekOrigin.Begin);
+                                iLastWorkingPosition = 11;
+                                long lGlobalTransparentColorPos = lPostLogicalScrDesc + gceTemp.byteTransparentColorIndex * 3;
+                                sw.Seek(lGlobalTransparentColorPos, SeekOrigin.Begin);
                                 sw.WriteByte(clrTransparent.R);
                                 sw.WriteByte(clrTransparent.G);
                                 sw.WriteByte(clrTransparent.B);
@@ -288,7 +288,7 @@ namespace ClassLibraryUniversal
                     }
                     catch (Exception ex)
                     {
-                        Utility.LogMessageJsonExAsynch("Exception in RetrieveGIFDataAsync(). iLastWorkingPositing: " + iLastWorkingPositing + System.Environment.NewLine, ex);
+                        Utility.LogMessageJsonExAsynch("Exception in RetrieveGIFDataAsync(). iLastWorkingPositing: " + iLastWorkingPosition + System.Environment.NewLine, ex);
                         sError = "Error in decoding the GIF file:" + ex.Message;
                     }
                 }
@@ -398,7 +398,7 @@ namespace ClassLibraryUniversal
             }
         }
 
-        internal async Task<GIFrame> foo()
+        internal async Task<GIFrame> GetEmptyFrameAsync()
         {
             var gifRet = new GIFrame();
             return gifRet;
@@ -534,8 +534,8 @@ namespace ClassLibraryUniversal
 
                 if (fScale != 1.0f)
                 {
-                    bitmapEncoder.BitmapTransform.ScaledHeight = (uint)((float)LogicalDescriptor.usLogicalScreenHeight * fScale);
-                    bitmapEncoder.BitmapTransform.ScaledWidth = (uint)((float)LogicalDescriptor.usLogicalScreenWidth * fScale);
+                    bitmapEncoder.BitmapTransform.ScaledHeight = (uint)(LogicalDescriptor.usLogicalScreenHeight * fScale);
+                    bitmapEncoder.BitmapTransform.ScaledWidth = (uint)(LogicalDescriptor.usLogicalScreenWidth * fScale);
                 }
              
                 bitmapEncoder.SetPixelData(BitmapPixelFormat.Rgba8, BitmapAlphaMode.Straight, LogicalDescriptor.usLogicalScreenWidth, LogicalDescriptor.usLogicalScreenHeight, 96d, 96d, abImage);
@@ -590,16 +590,16 @@ namespace ClassLibraryUniversal
 
                 var transparentColor = imageData.clrTransparent;
 
-                for (uint ux = 0; ux < height; ux++)
+                for (uint uiRow = 0; uiRow < height; uiRow++)
                 {
-                    for (uint uy = 0; uy < width; uy++)
+                    for (uint uiColumn = 0; uiColumn < width; uiColumn++)
                     {
-                        uint uiLocationInFrameX = uy + dx;
-                        uint uiLocationInFrameY = (ux + dy) * logW + uiLocationInFrameX;
-                        uint pos = uiLocationInFrameY * 4;
+                        uint uiLocationInFrameX = uiColumn + dx;
+                        uint uiPixelIndexInFrame = (uiRow + dy) * logW + uiLocationInFrameX;
+                        uint pos = uiPixelIndexInFrame * 4;
                         try
                         {
-                            uint rectPos = (ux * width + uy) * 4;
+                            uint rectPos = (uiRow * width + uiColumn) * 4;
 
                             if (bTransparent == false || abFrame[rectPos] != transparentColor.R || abFrame[rectPos+1] != transparentColor.G || abFrame[rectPos+2] != transparentColor.B)
                             {

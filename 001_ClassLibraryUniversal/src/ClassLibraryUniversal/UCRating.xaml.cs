@@ -13,7 +13,7 @@ namespace ClassLibraryUniversal
 {
     public sealed partial class UCRating : UserControl
     {
-        private const uint uiStartCount = 5;
+        private const uint uiStarCount = 5;
 
         public int Value { get; set; }
 
@@ -26,7 +26,7 @@ namespace ClassLibraryUniversal
         {
             var count = uint.Parse((sender as TextBlock).Tag as string);
 
-            for (uint i = 1; i <= uiStartCount; i++)
+            for (uint i = 1; i <= uiStarCount; i++)
             {
                 if (i <= count)
                     (Utility.FindElementByTagExhaustive(girdRoot, i.ToString()) as TextBlock).Text = "\uE0B4";
@@ -37,7 +37,7 @@ namespace ClassLibraryUniversal
 
         private void TextBlock_PointerExited(object sender, PointerRoutedEventArgs e)
         {
-            for (uint i = 1; i <= uiStartCount; i++)
+            for (uint i = 1; i <= uiStarCount; i++)
             {
                 if (i <= Value)
                     (Utility.FindElementByTagExhaustive(girdRoot, i.ToString()) as TextBlock).Text = "\uE0B4";

@@ -34,7 +34,7 @@ namespace ClassLibraryUniversal
         public byte byteColorResolution { get; set; }
         public bool bSortFlag { get; set; }
         public byte byteGCLSize { get; set; }
-        internal static void Parse(System.IO.Stream stream, GIFDecoder gIFData)
+        internal static void Parse(System.IO.Stream stream, GIFDecoder gifDecoder)
         {
             LogicalScreenDescriptor logicalScreenDescriptor = new LogicalScreenDescriptor();
             logicalScreenDescriptor.usLogicalScreenWidth = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
@@ -50,7 +50,7 @@ namespace ClassLibraryUniversal
 
             logicalScreenDescriptor.byteBackgroundColorIndex = (byte)stream.ReadByte();
             logicalScreenDescriptor.bytePixelAspectRatio = (byte)stream.ReadByte();
-            gIFData.LogicalDescriptor = logicalScreenDescriptor;
+            gifDecoder.LogicalDescriptor = logicalScreenDescriptor;
         }
     };
     #endregion
@@ -60,7 +60,7 @@ namespace ClassLibraryUniversal
     {
         public GraphicControlExtension graphicalControlExtension { get; set; }
         public CommentExtension commentExtension { get; set; }
-        public PlainTextExtension plainTextExtention { get; set; }
+        public PlainTextExtension plainTextExtension { get; set; }
         internal ApplicationExtension applicationExtension { get; set; }
         public ImageDescriptor imageDescriptor { get; set; }
         public Color[] aLocalColorTable { get; set; }
@@ -107,7 +107,7 @@ namespace ClassLibraryUniversal
     /// </summary>
     public class GraphicControlExtension
     {
-        public byte bPacketFiels { get; set; }
+        public byte bPacketFields { get; set; }
         public byte bReserved { get; set; }
         public byte byteDisposalMethod { get; set; }
         public byte bUserInput { get; set; }
@@ -160,7 +160,7 @@ namespace ClassLibraryUniversal
         ushort usGridLeft { get; set; }
         ushort usGridTop { get; set; }
         ushort usGridWidth { get; set; }
-        ushort usGirdHeight { get; set; }
+        ushort usGridHeight { get; set; }
         byte byteCharacterCellWidth { get; set; }
         byte byteCharacterCellHeight { get; set; }
         byte byteForegroundColorIndex { get; set; }
@@ -179,7 +179,7 @@ namespace ClassLibraryUniversal
             plainTextData.usGridLeft = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
             plainTextData.usGridTop = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
             plainTextData.usGridWidth = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
-            plainTextData.usGirdHeight = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
+            plainTextData.usGridHeight = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
             plainTextData.byteCharacterCellWidth = (byte)stream.ReadByte();
             plainTextData.byteCharacterCellHeight = (byte)stream.ReadByte();
             plainTextData.byteForegroundColorIndex = (byte)stream.ReadByte();
@@ -187,7 +187,7 @@ namespace ClassLibraryUniversal
             List<byte> listText = new List<byte>();
             await GIFUtility.ReadDataBlock(stream, listText);
             plainTextData.sText = UTF8Encoding.UTF8.GetString(listText.ToArray(), 0, listText.Count);
-            imageData.plainTextExtention = plainTextData;
+            imageData.plainTextExtension = plainTextData;
         }
     };
     internal class ApplicationExtension
