@@ -92,8 +92,7 @@ namespace ClassLibraryUniversal.QUATANO
                switch (sWindowsVersion)
                {
                    default:
-                       var swindowsVersion = await WindowsStoreSystemInfo.GetWindowsVersionAsync();
-                       sWindowsVersion = swindowsVersion;
+                       sWindowsVersion = await WindowsStoreSystemInfo.GetWindowsVersionAsync();
                        break;
                }
            }
@@ -125,8 +124,7 @@ namespace ClassLibraryUniversal.QUATANO
                switch (sWindowsVersion)
                {
                    default:
-                       var swindowsVersion = await WindowsStoreSystemInfo.GetWindowsVersionAsync();
-                       sWindowsVersion = swindowsVersion;
+                       sWindowsVersion = await WindowsStoreSystemInfo.GetWindowsVersionAsync();
                        break;
                }
            }
@@ -162,15 +160,15 @@ namespace ClassLibraryUniversal.QUATANO
                 switch (sStreamType)
                 {
                     case "video":
-                        var def3 = args.Request.GetDeferral();
-                        uint uiSampleProgress3 = 0;
-                        args.Request.ReportSampleProgress(uiSampleProgress3);
+                        var defVideo = args.Request.GetDeferral();
+                        uint uiSampleProgressVideo = 0;
+                        args.Request.ReportSampleProgress(uiSampleProgressVideo);
                         while (qVideoSamples.Count < 2 && !bDisposed)
                         {
                             await Task.Delay(50);
-                            if ((++uiSampleProgress3) % 10 == 0)
+                            if ((++uiSampleProgressVideo) % 10 == 0)
                             {
-                                args.Request.ReportSampleProgress(uiSampleProgress3 % 100);//uiSampleProgress3: progess count(0~99) to prevent timeout
+                                args.Request.ReportSampleProgress(uiSampleProgressVideo % 100);//uiSampleProgressVideo: progess count(0~99) to prevent timeout
                             }
                         }
                         if (qVideoSamples.Count >= 2 )
@@ -185,7 +183,7 @@ namespace ClassLibraryUniversal.QUATANO
                             }
                         }
                         args.Request.ReportSampleProgress(100);
-                        def3.Complete();
+                        defVideo.Complete();
                         break;
                     case "audio":
                         if (qAudioSamples.Count < 1)
@@ -233,7 +231,7 @@ namespace ClassLibraryUniversal.QUATANO
 
         async void mediaStreamSourceAudio_SampleRequested(MediaStreamSource sender, MediaStreamSourceSampleRequestedEventArgs args)
         {
-            var def3 = args.Request.GetDeferral();
+            var defAudio = args.Request.GetDeferral();
             try
             {
                 if (args.Request.StreamDescriptor is VideoStreamDescriptor)
@@ -242,10 +240,10 @@ namespace ClassLibraryUniversal.QUATANO
                 }
                 else
                 {
-                    uint uiSampleProgress3 = 0;
+                    uint uiSampleProgressAudio = 0;
                     while (qAudioSamples.Count == 0 && !bDisposed)
                     {
-                        args.Request.ReportSampleProgress(++uiSampleProgress3);
+                        args.Request.ReportSampleProgress(++uiSampleProgressAudio);
                         await Task.Delay(500);
 
                     }
@@ -260,7 +258,7 @@ namespace ClassLibraryUniversal.QUATANO
             {
                 Utility.LogMessageJsonExAsynch("Exception in mediaStreamSource_SampleRequested():", ex);
             }
-            def3.Complete();
+            defAudio.Complete();
         }
 
         private MediaStreamSample ReportAudioSample()
@@ -368,7 +366,7 @@ namespace ClassLibraryUniversal.QUATANO
                     }
                     else 
                     {
-                        var i = qVideoSamples.Count;
+                        var iQueuedVideoSamples = qVideoSamples.Count;
                     }
                     ulTimeStampPreVideo = sd.uTimeStampTick;
 
@@ -388,7 +386,7 @@ namespace ClassLibraryUniversal.QUATANO
                     }
                     if (_currentTimeVideo % 10 == 0)
                     {
-                        var lll = _currentTimeVideo / 10000000;
+                        var lCurrentTimeVideoSeconds = _currentTimeVideo / 10000000;
                     }
                     dtLastVideoSampleReport = System.DateTime.Now;
                 }

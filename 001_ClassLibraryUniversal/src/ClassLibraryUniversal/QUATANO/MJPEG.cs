@@ -75,8 +75,8 @@ namespace ClassLibraryUniversal.QUATANO
                             PCLMellavan.PCLUtility.AddLog("UnbufferedStreamReader created for " + sURL);
 
                             byte[] abJPEGData = null;
-                            byte[] abContentLength = null;
-                            List<byte> lst = new List<byte>();
+                            byte[] abBoundary = null;
+                            List<byte> listFrameData = new List<byte>();
                             PCLMellavan.StreamQueue reader = new PCLMellavan.StreamQueue(stream);
                             byte bSentinelHeader = 0xff;
                             DateTime dateTimeLastReceive = DateTime.Now;
@@ -120,12 +120,12 @@ namespace ClassLibraryUniversal.QUATANO
                                         PCLMellavan.PCLUtility.AddLog("Entered the second while loop. " + sURL);
                                     }
 
-                                    if (abContentLength == null)
+                                    if (abBoundary == null)
                                     {
                                         sLine = await unbufferedStreamReader.ReadLineAsync();
 
                                         if (sLine.StartsWith("--"))
-                                            abContentLength = Encoding.UTF8.GetBytes(sLine);
+                                            abBoundary = Encoding.UTF8.GetBytes(sLine);
 
                                         continue;
                                     }
@@ -189,24 +189,24 @@ namespace ClassLibraryUniversal.QUATANO
                                 }
                                 else if (bEndHeader)
                                 {
-                                    lst.Clear();
-                                    lst.Add(bSentinelHeader);
+                                    listFrameData.Clear();
+                                    listFrameData.Add(bSentinelHeader);
 
                                     while (!bClose.bValue)
                                     {
-                                        lst.Add((byte)await unbufferedStreamReader.ReadAsync());
+                                        listFrameData.Add((byte)await unbufferedStreamReader.ReadAsync());
 
                                         bool bEnd = false;
 
-                                        if (lst.Count < abContentLength.Length)
+                                        if (listFrameData.Count < abBoundary.Length)
                                             bEnd = false;
                                         else
                                         {
                                             bEnd = true;
 
-                                            for (int i = 0; i < abContentLength.Length; i++)
+                                            for (int i = 0; i < abBoundary.Length; i++)
                                             {
-                                                if (lst[lst.Count - abContentLength.Length + i] != abContentLength[i])
+                                                if (listFrameData[listFrameData.Count - abBoundary.Length + i] != abBoundary[i])
                                                 {
                                                     bEnd = false;
                                                     break;
@@ -216,10 +216,10 @@ namespace ClassLibraryUniversal.QUATANO
 
                                         if (bEnd)
                                         {
-                                            byte[] abProcess = new byte[lst.Count - abContentLength.Length];
+                                            byte[] abProcess = new byte[listFrameData.Count - abBoundary.Length];
                                             lTotalReadBytes += abProcess.Length;
 
-                                            Array.Copy(lst.ToArray(), abProcess, abProcess.Length);
+                                            Array.Copy(listFrameData.ToArray(), abProcess, abProcess.Length);
 
                                             ProcessJPEGDataAsync(abProcess, callBack, lTotalReadBytes, unbufferedStreamReader);
 
@@ -233,8 +233,8 @@ namespace ClassLibraryUniversal.QUATANO
                                 match = null;
                             }
 
-                            abContentLength = null;
-                            lst = null;
+                            abBoundary = null;
+                            listFrameData = null;
                         }
                         PCLMellavan.PCLUtility.AddLog("unbufferedStreamReader has been disposed for " + sURL);
                     }

@@ -341,9 +341,9 @@ namespace ClassLibraryUniversal.QUATANO
                                     case AuthenticationMethod.NONE:
                                         break;
                                     case AuthenticationMethod.BASIC:
-                                        string heady = sUserName + ":" + sPassword;
+                                        string sCredentials = sUserName + ":" + sPassword;
                                         POSTRequest +=
-                                            "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(heady)) +
+                                            "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(sCredentials)) +
                                             "\r\n";
                                         break;
                                     case AuthenticationMethod.DIGEST:
@@ -653,7 +653,7 @@ namespace ClassLibraryUniversal.QUATANO
                        (workItem) =>
                        {
                            System.IO.Stream s = streamSocketGet.InputStream.AsStreamForRead(
-                               (int)iReceiveBufferSize);
+                               iReceiveBufferSize);
 
                            ReadData(cbbData,
                                iCurrentSocketID,
@@ -751,12 +751,12 @@ namespace ClassLibraryUniversal.QUATANO
 
                                 using (Windows.Storage.Streams.DataReader dataReader = args.GetDataReader())
                                 {
-                                    uint currentDataCheckPoint = dataReader.UnconsumedBufferLength;
-                                    if (currentDataCheckPoint != 0)
+                                    uint uiDataLength = dataReader.UnconsumedBufferLength;
+                                    if (uiDataLength != 0)
                                     {
                                         dtLastSocketActivity = DateTime.Now;
 
-                                        byte[] abData = dataReader.ReadBuffer(currentDataCheckPoint).ToArray();
+                                        byte[] abData = dataReader.ReadBuffer(uiDataLength).ToArray();
                                         await Process_RTP_RTCP_Packet(pt, abData);
                                     }
                                 }
