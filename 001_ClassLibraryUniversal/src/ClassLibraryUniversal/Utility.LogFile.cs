@@ -92,8 +92,8 @@ namespace ClassLibraryUniversal
                     if (await DoesFileExistAsync(ApplicationData.Current.LocalFolder, sLogFileName))
                     {
                         StorageFile oStorageFile = await ApplicationData.Current.LocalFolder.GetFileAsync(sLogFileName);
-                        BasicProperties oBasicPropery = await oStorageFile.GetBasicPropertiesAsync();
-                        ulong ulSize = oBasicPropery.Size;
+                        BasicProperties oBasicProperty = await oStorageFile.GetBasicPropertiesAsync();
+                        ulong ulSize = oBasicProperty.Size;
                         if (ulSize > ulMaxSize)
                         {
                             string sContent;

@@ -81,13 +81,13 @@ namespace ClassLibraryUniversal
 
 							serializer.WriteObject(memoryStream, message);
 							var jsonArray = memoryStream.ToArray();
-							var res = Encoding.UTF8.GetString(jsonArray, 0, jsonArray.Length);
+							var sJson = Encoding.UTF8.GetString(jsonArray, 0, jsonArray.Length);
 							using var httpClient = new HttpClient();
 							var url = PCLMellavan.PCLUtility.sIPCENTCOMURLBase + "/Home/ErrorReport/WindowsStore";
 							const String sMediaType = "application/json";
 							httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(sMediaType));
 
-							var response = await httpClient.PostAsync(url, new StringContent(res));
+							var response = await httpClient.PostAsync(url, new StringContent(sJson));
 
 							//Keep the last 15 logs in settings
 							while(listLoggedMessages.Count > 15)
@@ -160,15 +160,15 @@ namespace ClassLibraryUniversal
 						var packageId = Package.Current.Id;
 						var v = packageId.Version;
 						var sAppName = packageId.Name;
-						var s = $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
-						var sSubj = "Error report for " + sAppName + " " + s;
+						var sVersion = $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
+						var sSubj = "Error report for " + sAppName + " " + sVersion;
 						sSubj = Uri.EscapeDataString(sSubj);
 
 						if(!await Launcher.LaunchUriAsync(new Uri("mailto:?to=tech@vendor.example&subject=" + sSubj + "&body=" + sBody)))
 						{
-							const String msgstemp = "Failed to launch the default email application to send the error report.";
-							Utility.ShowMessageAsync(msgstemp);
-							Utility.LogMessageJsonAsync(msgstemp);
+							const String sLaunchFailedMessage = "Failed to launch the default email application to send the error report.";
+							Utility.ShowMessageAsync(sLaunchFailedMessage);
+							Utility.LogMessageJsonAsync(sLaunchFailedMessage);
 						}
 					}
 				}

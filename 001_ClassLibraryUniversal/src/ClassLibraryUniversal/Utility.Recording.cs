@@ -34,8 +34,8 @@ namespace ClassLibraryUniversal
                 */
 
                 AVCSampleEntry sampleEntry = new AVCSampleEntry();
-                byte[] abSPS = (byte[])rtspDecoder.abSPS;
-                byte[] abPPS = (byte[])rtspDecoder.abPPS;
+                byte[] abSPS = rtspDecoder.abSPS;
+                byte[] abPPS = rtspDecoder.abPPS;
 
                 sampleEntry.config.AVCConfig.AVCProfileIndication = abSPS[1];
                 sampleEntry.config.AVCConfig.AVCLevelIndication = abSPS[3];
@@ -286,7 +286,7 @@ namespace ClassLibraryUniversal
 
                             aSampleEntry.esds.esDescriptor.decConfigDescr.avgBitrate = rtspDecoder.bitrate;
                             DecoderSpecificInfo dsInfo = new DecoderSpecificInfo();
-                            dsInfo.AddData((byte[])rtspDecoder.heaacwf.baAudioSpecificConfig);
+                            dsInfo.AddData(rtspDecoder.heaacwf.baAudioSpecificConfig);
                             aSampleEntry.esds.esDescriptor.decConfigDescr.listDecoderSpecificInfo.Add(dsInfo);
                             break;
 
@@ -295,7 +295,7 @@ namespace ClassLibraryUniversal
                             aSampleEntry.esds.esDescriptor.decConfigDescr.avgBitrate = 64000;
 
                             dsInfo = new DecoderSpecificInfo();
-                            dsInfo.AddData((byte[])( new byte[] { 0x05, 0x88 } ));
+                            dsInfo.AddData(new byte[] { 0x05, 0x88 });
                             aSampleEntry.esds.esDescriptor.decConfigDescr.listDecoderSpecificInfo.Add(dsInfo);
                             break;
 

@@ -154,9 +154,9 @@ namespace ClassLibraryUniversal
 
                 JObject jobj = JObject.Parse(stringResult);
                 List<tblAppAnnouncement> lsAnnouncement = new List<tblAppAnnouncement>();
-                foreach (JObject va in (from p in (JToken)jobj.First.First select p))
+                foreach (JObject joAnnouncement in (from p in jobj.First.First select p))
                 {
-                    lsAnnouncement.Add((tblAppAnnouncement)va.ToObject<tblAppAnnouncement>());
+                    lsAnnouncement.Add(joAnnouncement.ToObject<tblAppAnnouncement>());
                 }
                 if (lsAnnouncement.Count > 0)
                 {

@@ -382,11 +382,11 @@ namespace ClassLibraryUniversal
             try
             {
                 
-                int iPEnum = Utility.GetOrSetDefaultSettingValue(sPositiveExperienceCountKey, 0);
+                int iPositiveExperienceCount = Utility.GetOrSetDefaultSettingValue(sPositiveExperienceCountKey, 0);
                 int iThreshold = Utility.GetOrSetDefaultSettingValue(sPositiveExperienceThresholdKey, iPositiveExperienceThresholdDefault);
                 long lLastRequestTime = Utility.GetOrSetDefaultSettingValue("LastRequestTime", (long)0);
 
-                if (iPEnum > iThreshold)
+                if (iPositiveExperienceCount > iThreshold)
                 {
                     if ((DateTime.Now.Ticks / 10000) - lLastRequestTime
                         > 2 * 24 * 60 * 60 * 1000) //wait 2 days for next request
