@@ -81,8 +81,7 @@ namespace ClassLibraryUniversal
             Stream sw = null;
             try
             {
-                float fFileSize = (await sfCurrent.GetBasicPropertiesAsync()).Size;
-                uiFileSize = fFileSize;
+                uiFileSize = (await sfCurrent.GetBasicPropertiesAsync()).Size;
                 if (uiFileSize == 0)
                 {
                     sError = "The GIF file is empty.";

@@ -130,7 +130,7 @@ namespace ClassLibraryUniversal
                             bitmapimage.SetSource(gframe.imrs);
                             image.Source = bitmapimage;             // set the source of the image
 
-                            TimeSpan tsDelay = TimeSpan.FromMilliseconds(100);      // 100 ms default
+                            TimeSpan tsDelay = TimeSpan.FromMilliseconds(GIFDecoder.uiDefaultDelayMS);      // 100 ms default
                             if (gd.listImageData[iFrame].graphicalControlExtension!=null) {       // should always be non-null
                                 tsDelay = TimeSpan.FromMilliseconds(gd.listImageData[iFrame].graphicalControlExtension.usDelay*10);
                                                     // usDelay is in 10 ms increments

@@ -236,12 +236,10 @@ namespace ClassLibraryUniversal
 
         private async Task<int> ReadData(Byte[] buffer, int offset, int iByteToRead)
         {
-            DateTime dtstart = DateTime.Now;
-            long lStart = dtstart.Ticks / TimeSpan.TicksPerMillisecond;
+            long lStart = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             while (cbb.getDataLength() == 0 && !_bDispose && !cbb.IsDisposed)
             {
-                DateTime dtnow = DateTime.Now;
-                long lCurrent = dtnow.Ticks / TimeSpan.TicksPerMillisecond;
+                long lCurrent = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 if (lCurrent - lStart > 6000)
                     return -1;
                 await Task.Delay(10);

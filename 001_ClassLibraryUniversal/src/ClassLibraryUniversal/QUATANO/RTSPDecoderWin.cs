@@ -957,10 +957,10 @@ namespace ClassLibraryUniversal.QUATANO
                         InstantiateDataReceivingSocketAsync();
                         bool bShowStatus = true;
 
-                        string s = "Restarted video due to latency. ";
+                        string sMessage = "Restarted video due to latency. ";
 
-                        ShowStatus(s, bShowStatus);
-                        Utility.LogMessageJsonAsync(s);
+                        ShowStatus(sMessage, bShowStatus);
+                        Utility.LogMessageJsonAsync(sMessage);
                     }
                 }
                 catch (InvalidOperationException) // COM object that has been separated from its underlying RCW cannot be used
