@@ -60,7 +60,7 @@ namespace Tests
 
         public Task SendAsync(string sCommand, string sMethod) { return (SendRTSPCommand(sCommand, sMethod)); }
         public string HTTPGetRequest() { return (GetHTTPGetRequest()); }
-        public Task PacketAsync(PackeType packeType, byte[] abData) { return (Process_RTP_RTCP_Packet(packeType, abData)); }
+        public Task PacketAsync(PacketType packetType, byte[] abData) { return (Process_RTP_RTCP_Packet(packetType, abData)); }
         public void Reconnect() { InitializeParams(); }
 
         public async Task ReceiveAsync(string sData)
@@ -126,10 +126,10 @@ namespace Tests
             Assert.Single(decoder.qVideoSamples);
 
             // The player is set up at the first key frame, before any audio has come; the first audio then sets up the audio player
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96 | 0x80, 2, 4000, 0x65, 0x88));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96 | 0x80, 2, 4000, 0x65, 0x88));
             Assert.Equal(1, decoder.iSetupMediaCount);
-            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(97, 1, 0, 0x00, 0x10, 0x00, 0x10, 0xA1, 0xA2));
-            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(97, 2, 1024, 0x00, 0x10, 0x00, 0x10, 0xA1, 0xA2));
+            await decoder.PacketAsync(PacketType.RTP_Audio, Rtp(97, 1, 0, 0x00, 0x10, 0x00, 0x10, 0xA1, 0xA2));
+            await decoder.PacketAsync(PacketType.RTP_Audio, Rtp(97, 2, 1024, 0x00, 0x10, 0x00, 0x10, 0xA1, 0xA2));
             Assert.Equal(2, decoder.iSetupMediaCount);
         }
 
@@ -193,11 +193,11 @@ namespace Tests
             RTSPDecoderUnderTest decoder = new RTSPDecoderUnderTest();
             decoder.videoEncoding = VideoEncoding.H264;
 
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 1, 90000, 0x78, 0, 4, 0x67, 0x42, 0, 0x1E, 0, 2, 0x68, 0xCE));
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 2, 93000, 0x7C, 0x85, 1, 2));
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 3, 93000, 0x7C, 0x05, 3, 4));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96, 1, 90000, 0x78, 0, 4, 0x67, 0x42, 0, 0x1E, 0, 2, 0x68, 0xCE));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96, 2, 93000, 0x7C, 0x85, 1, 2));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96, 3, 93000, 0x7C, 0x05, 3, 4));
             Assert.Equal(2, decoder.qVideoSamples.Count);
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96 | 0x80, 4, 93000, 0x7C, 0x45, 5));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96 | 0x80, 4, 93000, 0x7C, 0x45, 5));
 
             SliceDataVideo[] asd = decoder.qVideoSamples.Cast<SliceDataVideo>().ToArray();
             Assert.Equal(3, asd.Length);
@@ -212,18 +212,18 @@ namespace Tests
             Assert.Equal(1, decoder.iSetupMediaCount);
 
             // Packet 6 is lost: the fragments around it make no NAL
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 5, 96000, 0x7C, 0x81, 1));
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96 | 0x80, 7, 96000, 0x7C, 0x41, 3));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96, 5, 96000, 0x7C, 0x81, 1));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96 | 0x80, 7, 96000, 0x7C, 0x41, 3));
             Assert.Equal(3, decoder.qVideoSamples.Count);
             // The next NAL closes the recorded IDR with the 6000-tick (66666 us) step to it
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 8, 99000, 0x41, 9));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96, 8, 99000, 0x41, 9));
             Assert.Equal(66666u, decoder.listSampleGroupsVideo.Last().uiDeltaTime);
             Assert.Same(asd[2], decoder.listSampleGroupsVideo.Last().listSamples.Last());
 
             // Sender report: answered with a receiver report for the stream
             byte[] abSR = new byte[28];
             new byte[] { 0x80, 200, 0, 6, 0xAA, 0xBB, 0xCC, 0xDD, 1, 2, 3, 4, 5, 6, 7, 8 }.CopyTo(abSR, 0);
-            await decoder.PacketAsync(PackeType.RTCP, abSR);
+            await decoder.PacketAsync(PacketType.RTCP, abSR);
             List<byte> listRR = Assert.Single(decoder.listRTCP);
             Assert.Equal(32, listRR.Count);
             Assert.Equal(new byte[] { 0x81, 201, 0, 7 }, listRR.Take(4));
@@ -235,7 +235,7 @@ namespace Tests
             // A new session counts its video time from its own first packet, as the audio does
             decoder.Reconnect();
             decoder.qVideoSamples.Clear();
-            await decoder.PacketAsync(PackeType.RTP, Rtp(96, 1, 500000, 0x41, 9));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(96, 1, 500000, 0x41, 9));
             Assert.Equal(0UL, decoder.qVideoSamples.Cast<SliceDataVideo>().Single().uTimeStampTick);
         }
 
@@ -245,8 +245,8 @@ namespace Tests
             RTSPDecoderUnderTest decoder = new RTSPDecoderUnderTest();
             decoder.videoEncoding = VideoEncoding.H265;
 
-            await decoder.PacketAsync(PackeType.RTP, Rtp(98, 1, 0, 0x62, 0x01, 0x93, 0xAF, 0x01));
-            await decoder.PacketAsync(PackeType.RTP, Rtp(98 | 0x80, 2, 0, 0x62, 0x01, 0x53, 0x02));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(98, 1, 0, 0x62, 0x01, 0x93, 0xAF, 0x01));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(98 | 0x80, 2, 0, 0x62, 0x01, 0x53, 0x02));
 
             SliceDataVideo sd = (SliceDataVideo)Assert.Single(decoder.qVideoSamples);
             Assert.Equal(new byte[] { 0, 0, 0, 1, 0x26, 0x01, 0xAF, 0x01, 0x02 }, sd.getData());
@@ -261,8 +261,8 @@ namespace Tests
             decoder.videoEncoding = VideoEncoding.JPEG;
 
             // RFC 2435 main header: fragment offset, type 1 (4:2:0), Q 50 (the standard tables), 64x48
-            await decoder.PacketAsync(PackeType.RTP, Rtp(26, 1, 0, 0, 0, 0, 0, 1, 50, 8, 6, 0x11, 0x22));
-            await decoder.PacketAsync(PackeType.RTP, Rtp(26 | 0x80, 2, 0, 0, 0, 0, 2, 1, 50, 8, 6, 0x33));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(26, 1, 0, 0, 0, 0, 0, 1, 50, 8, 6, 0x11, 0x22));
+            await decoder.PacketAsync(PacketType.RTP, Rtp(26 | 0x80, 2, 0, 0, 0, 0, 2, 1, 50, 8, 6, 0x33));
 
             byte[] abJPEG = Assert.Single(decoder.listJPEG).ToArray();
             Dictionary<byte, List<byte[]>> dictSegment = new Dictionary<byte, List<byte[]>>();
@@ -298,8 +298,8 @@ namespace Tests
             decoder.iClockRateAudio = 8000;
             byte[] abG711 = new byte[] { 0xFF, 0x7F, 0x80, 0x00, 0xD5 };
 
-            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(0, 1, 1000, abG711));
-            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(0, 2, 1160, abG711));
+            await decoder.PacketAsync(PacketType.RTP_Audio, Rtp(0, 1, 1000, abG711));
+            await decoder.PacketAsync(PacketType.RTP_Audio, Rtp(0, 2, 1160, abG711));
 
             SliceData[] asd = decoder.qAudioSamples.ToArray();
             Assert.Equal(2, asd.Length);
@@ -316,7 +316,7 @@ namespace Tests
             decoder.iClockRateAudio = 16000;
 
             // AU-headers-length 32 bits: AU sizes 2 and 3 (13-bit size, 3-bit index)
-            await decoder.PacketAsync(PackeType.RTP_Audio, Rtp(97, 1, 0, 0x00, 0x20, 0x00, 0x10, 0x00, 0x18, 0xA1, 0xA2, 0xB1, 0xB2, 0xB3));
+            await decoder.PacketAsync(PacketType.RTP_Audio, Rtp(97, 1, 0, 0x00, 0x20, 0x00, 0x10, 0x00, 0x18, 0xA1, 0xA2, 0xB1, 0xB2, 0xB3));
 
             SliceData[] asd = decoder.qAudioSamples.ToArray();
             Assert.Equal(2, asd.Length);

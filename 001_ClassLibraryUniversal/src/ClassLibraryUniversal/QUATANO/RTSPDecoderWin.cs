@@ -564,7 +564,7 @@ namespace ClassLibraryUniversal.QUATANO
                             {
                                 dsRTPVideo = new Windows.Networking.Sockets.DatagramSocket();
                                 listSockets.Add(dsRTPVideo);
-                                receiveUDPData(dsRTPVideo, PackeType.RTP);
+                                receiveUDPData(dsRTPVideo, PacketType.RTP);
                                 await dsRTPVideo.BindServiceNameAsync(String.Empty);
 
                                 int iPort = 1;
@@ -583,7 +583,7 @@ namespace ClassLibraryUniversal.QUATANO
                                     {
                                         dsRTCPVideo = new Windows.Networking.Sockets.DatagramSocket();
                                         listSockets.Add(dsRTCPVideo);
-                                        receiveUDPData(dsRTCPVideo, PackeType.RTCP);
+                                        receiveUDPData(dsRTCPVideo, PacketType.RTCP);
                                         await dsRTCPVideo.BindServiceNameAsync((iPort + 1).ToString());
                                         break;
                                     }
@@ -603,7 +603,7 @@ namespace ClassLibraryUniversal.QUATANO
                             {
                                 dsRTPAudio = new Windows.Networking.Sockets.DatagramSocket();
                                 listSockets.Add(dsRTPAudio);
-                                receiveUDPData(dsRTPAudio, PackeType.RTP_Audio);
+                                receiveUDPData(dsRTPAudio, PacketType.RTP_Audio);
                                 await dsRTPAudio.BindServiceNameAsync(String.Empty);
 
                                 int iPort = int.Parse(dsRTPAudio.Information.LocalPort);
@@ -614,7 +614,7 @@ namespace ClassLibraryUniversal.QUATANO
                                     {
                                         dsRTCPAudio = new Windows.Networking.Sockets.DatagramSocket();
                                         listSockets.Add(dsRTCPAudio);
-                                        receiveUDPData(dsRTCPAudio, PackeType.RTCP_Audio);
+                                        receiveUDPData(dsRTCPAudio, PacketType.RTCP_Audio);
                                         await dsRTCPAudio.BindServiceNameAsync((iPort + 1).ToString());
                                         break;
                                     }
@@ -729,7 +729,7 @@ namespace ClassLibraryUniversal.QUATANO
                 }
             }
 
-            private void receiveUDPData(Windows.Networking.Sockets.DatagramSocket datagramSocket, PackeType pt)
+            private void receiveUDPData(Windows.Networking.Sockets.DatagramSocket datagramSocket, PacketType pt)
             {
                 try
                 {
@@ -743,7 +743,7 @@ namespace ClassLibraryUniversal.QUATANO
 
                             try
                             {
-                                if ((pt == PackeType.RTCP) && (iosVideoRTCP == null))
+                                if ((pt == PacketType.RTCP) && (iosVideoRTCP == null))
                                 {
                                     iosVideoRTCP = await datagramSocket.GetOutputStreamAsync(args.RemoteAddress, args.RemotePort);
                                     ShowStatus("Remote address: " + args.RemoteAddress + " UDP Port: " + args.RemotePort, true);

@@ -11,7 +11,7 @@ namespace PCLMellavan
     /// <summary>
     /// Kind of a received packet; the value is also the RTSP interleaved channel (RFC 2326 10.12) set up for it
     /// </summary>
-    public enum PackeType { RTP, RTCP, RTP_Audio, RTCP_Audio }
+    public enum PacketType { RTP, RTCP, RTP_Audio, RTCP_Audio }
 
     public enum AuthenticationMethod { NONE, BASIC, DIGEST }
 
@@ -292,9 +292,9 @@ namespace PCLMellavan
                         int iChannel = listBuffer[iStart + 1];
                         byte[] abPacket = listBuffer.GetRange(iStart + 4, iPacketLength).ToArray();
                         iStart += 4 + iPacketLength;
-                        if (iChannel <= (int)PackeType.RTCP_Audio)
+                        if (iChannel <= (int)PacketType.RTCP_Audio)
                         {
-                            await Process_RTP_RTCP_Packet((PackeType)iChannel, abPacket);
+                            await Process_RTP_RTCP_Packet((PacketType)iChannel, abPacket);
                         }
                     }
                     else if (listBuffer[iStart] < (byte)'A' || listBuffer[iStart] > (byte)'Z')
@@ -680,7 +680,7 @@ namespace PCLMellavan
         /// <summary>
         /// Handles one RTP or RTCP packet (RFC 3550): RTP is depacketised into qVideoSamples/qAudioSamples, an RTCP sender report is answered with a receiver report
         /// </summary>
-        protected async Task Process_RTP_RTCP_Packet(PackeType packeType, byte[] abData)
+        protected async Task Process_RTP_RTCP_Packet(PacketType packetType, byte[] abData)
         {
             try
             {
@@ -692,9 +692,9 @@ namespace PCLMellavan
                     await SendRTSPCommand("OPTIONS " + sURLBase + " RTSP/1.0\r\nCSeq: " + icSeq++, "OPTIONS");
                 }
 
-                if (packeType == PackeType.RTCP || packeType == PackeType.RTCP_Audio)
+                if (packetType == PacketType.RTCP || packetType == PacketType.RTCP_Audio)
                 {
-                    ProcessRTCP(packeType, abData);
+                    ProcessRTCP(packetType, abData);
                     return;
                 }
                 if (abData.Length < 12 || (abData[0] >> 6) != 2)
@@ -716,7 +716,7 @@ namespace PCLMellavan
                     return;
                 }
 
-                if (packeType == PackeType.RTP)
+                if (packetType == PacketType.RTP)
                 {
                     uint uiLost = UpdateSequence(rtpVideo, abData, usSeq);
                     if (uiLost > 0)
@@ -797,7 +797,7 @@ namespace PCLMellavan
             return (uiLost);
         }
 
-        private void ProcessRTCP(PackeType packeType, byte[] abData)
+        private void ProcessRTCP(PacketType packetType, byte[] abData)
         {
             int i = 0;
             while (i + 8 <= abData.Length)
@@ -807,7 +807,7 @@ namespace PCLMellavan
                 {
                     // Sender report: answer with a receiver report on the same stream
                     uint uiLSR = ReadUInt32BigEndian(abData, i + 10);    // middle 32 bits of the NTP time stamp
-                    RTPSource rtpStream = (packeType == PackeType.RTCP) ? rtpVideo : rtpAudio;
+                    RTPSource rtpStream = (packetType == PacketType.RTCP) ? rtpVideo : rtpAudio;
                     SendRTCPReport(ReceiverReport(rtpStream, ReadUInt32BigEndian(abData, i + 4), uiLSR));
                 }
                 i += iLength;
