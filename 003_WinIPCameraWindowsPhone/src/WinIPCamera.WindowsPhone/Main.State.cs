@@ -233,7 +233,7 @@ namespace WinIPCamera
         }
 
         /// <summary>
-        /// Raises PropertyChanged (declared in the RoomIPCamera part) on the UI thread
+        /// Raises PropertyChanged (declared in Main.Streaming.cs) on the UI thread
         /// </summary>
         void NotifyPropertyChanged(string sPropertyName)
         {
