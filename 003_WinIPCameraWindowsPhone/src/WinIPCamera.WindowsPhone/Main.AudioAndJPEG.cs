@@ -58,7 +58,7 @@ namespace WinIPCamera
 
                 await mcAudio.InitializeAsync(settings);
 
-                mcAudio.Failed += _mc_Failed;
+                mcAudio.Failed += mcAudio_Failed;
 
                 AudioStream audioStream = new AudioStream();
                 audioStream.DataReading += AudioStream_DataReading;
@@ -105,7 +105,7 @@ namespace WinIPCamera
             }
         }
 
-        private void _mc_Failed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs)
+        private void mcAudio_Failed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs)
         {
             Utility.LogMessageJsonAsync("MediaCapture error:" + errorEventArgs.Message + "/MediaCapture_Failed(), audio capture stopped, thread ID:" + System.Threading.Thread.CurrentThread.ManagedThreadId);
             Utility.LogMessageJsonAsync(JsonConvert.SerializeObject(errorEventArgs));

@@ -78,7 +78,7 @@ namespace WinIPCamera
 
         private async Task InitializeCaptureAsync()
         {
-            using (var releaser = await alInitalizeCapture.LockAsync())
+            using (var releaser = await alInitializeCapture.LockAsync())
             {
                 if (!bIsPreviewing)
                 {
@@ -137,7 +137,7 @@ namespace WinIPCamera
                                 iLastWorkingPosition = 5;
                                 sCaptureError = string.Empty;
                                 bIsPreviewing = true;
-                                SetrRotation();
+                                SetRotation();
                                 if (mcCapture != null && mcCapture.VideoDeviceController != null)
                                 {
                                     iLastWorkingPosition = 1;

@@ -72,7 +72,7 @@ namespace WinIPCamera
                     {
                         Windows.Storage.Streams.InMemoryRandomAccessStream imras = null;
                         try
-                        { imras = await Task.Run(() => GetT()); }
+                        { imras = await Task.Run(() => GetVideoFrameJPEG()); }
                         catch (OutOfMemoryException) { bOutofMemoryException = true; }
 
                         int iTime6 = Environment.TickCount - iTickCount0;

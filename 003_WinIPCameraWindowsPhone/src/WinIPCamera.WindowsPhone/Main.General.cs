@@ -140,10 +140,10 @@ namespace WinIPCamera
 
                         if (listVideoDevices.Count > 0)
                         {
-                            string sLastSectedDevice = Utility.GetOrSetDefaultSettingValue(MyConst.AppSetting_CameraSelected, string.Empty);
+                            string sLastSelectedDevice = Utility.GetOrSetDefaultSettingValue(MyConst.AppSetting_CameraSelected, string.Empty);
                             DeviceItem InitialDevice;
                             InitialDevice = listVideoDevices
-                                .FirstOrDefault(r => r.ToString() == sLastSectedDevice);
+                                .FirstOrDefault(r => r.ToString() == sLastSelectedDevice);
                             if (InitialDevice == null)
                             {
                                 InitialDevice = listVideoDevices

@@ -39,10 +39,10 @@ namespace WinIPCamera
     {
         private void Main_OrientationChanged(DisplayInformation sender, object args)
         {
-            SetrRotation();
+            SetRotation();
         }
 
-        private void SetrRotation()
+        private void SetRotation()
         {
             try
             {
@@ -413,7 +413,7 @@ namespace WinIPCamera
 
         private async void abbOpenSnapshotFolder_Click(object sender, RoutedEventArgs e)
         {
-            await LaunchFolderAsync(await GetMdiaFileSavingFolderMethod());
+            await LaunchFolderAsync(await GetMediaFileSavingFolderAsync());
         }
 
         private void abbSnapshotInfo_Click(object sender, RoutedEventArgs e)

@@ -119,7 +119,7 @@ namespace WinIPCamera
             sp.Children.Add(tbPort);
 
             Button btnSetPort = new Button() { Content = "Set port", HorizontalAlignment = Windows.UI.Xaml.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            btnSetPort.Click += btnSetPort_Click2;
+            btnSetPort.Click += btnSetPort_Click;
             sp.Children.Add(btnSetPort);
 
             var viewbox = new Viewbox();
@@ -142,7 +142,7 @@ namespace WinIPCamera
 
         }
 
-        void btnSetPort_Click2(object sender, RoutedEventArgs e)
+        void btnSetPort_Click(object sender, RoutedEventArgs e)
         {
             UpdatePort();
         }
@@ -291,7 +291,7 @@ namespace WinIPCamera
 
         async Task CleanupMediaCaptureAsync(bool bReinitalizeCameraSettings = true)
         {
-            var imcStopping = await alInitalizeCapture.LockAsync();
+            var imcStopping = await alInitializeCapture.LockAsync();
 
             using (imcStopping)
             {
@@ -370,7 +370,7 @@ namespace WinIPCamera
 
 
 
-        async void OnWindowVisibilityChanged9102(object sender, VisibilityChangedEventArgs args)
+        async void OnWindowVisibilityChanged(object sender, VisibilityChangedEventArgs args)
         {
             _bAppVisible = args.Visible;
             if (mcCapture != null)
@@ -407,7 +407,7 @@ namespace WinIPCamera
             gAd.Visibility = Visibility.Collapsed;
         }
 
-        void INIT3()
+        void InitializeAdAndEmailControls()
         {
             int iWidthWindow = (int)Windows.UI.Xaml.Window.Current.CoreWindow.Bounds.Width;
             int iHeightWindow = (int)Windows.UI.Xaml.Window.Current.CoreWindow.Bounds.Height;

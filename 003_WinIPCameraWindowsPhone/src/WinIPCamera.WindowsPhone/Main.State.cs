@@ -198,7 +198,7 @@ namespace WinIPCamera
         // taken in tbPort_Loaded (it sits in a hub section's template)
         TextBox tbPort = null;
 
-        // the controls of the panel built in code (AddCameraControls) and of the ad and e-mail server settings (INIT3): not in Main.xaml
+        // the controls of the panel built in code (AddCameraControls) and of the ad and e-mail server settings (InitializeAdAndEmailControls): not in Main.xaml
         ComboBox cbVideoCaptureDevices = null;
         Windows.UI.Xaml.Controls.Panel gridControlPanel = null;
         TextBlock tbSettingsIPAdd = null;
@@ -224,7 +224,7 @@ namespace WinIPCamera
             App.OnLicenseChange += App_OnLicenseChange;
             DisplayInformation.GetForCurrentView().OrientationChanged += Main_OrientationChanged;
             Application.Current.Suspending += Current_Suspending;
-            Window.Current.VisibilityChanged += OnWindowVisibilityChanged9102;
+            Window.Current.VisibilityChanged += OnWindowVisibilityChanged;
 
             tMainTick = new DispatcherTimer();
             tMainTick.Interval = TimeSpan.FromSeconds(1);
@@ -312,7 +312,7 @@ namespace WinIPCamera
             StartStreamingMJPEG(smsp);
         }
 
-        InMemoryRandomAccessStream GetT()
+        InMemoryRandomAccessStream GetVideoFrameJPEG()
         {
             return _smsp.GetVideoFrameJPEG(_uiWidth, _uiHeight);
         }
@@ -359,7 +359,7 @@ namespace WinIPCamera
             }
             mcPreview.Failed += mcCapture_Failed;
             mcCapture = mcPreview;
-            SetrRotation();
+            SetRotation();
             return mcPreview;
         }
 

@@ -136,7 +136,7 @@ namespace WinIPCamera
                                 {
                                     this.dtSnapshotPreviousTime = dtNow;
 
-                                    var folder = await GetMdiaFileSavingFolderMethod();
+                                    var folder = await GetMediaFileSavingFolderAsync();
 
                                     StorageFile fileSave = await folder.CreateFileAsync("WIC " + dtNow.ToString("yyMMdd HHmmss fff") + ".jpg", CreationCollisionOption.ReplaceExisting);
 
@@ -240,7 +240,7 @@ namespace WinIPCamera
             });
         }
 
-        public static async Task<StorageFolder> GetMdiaFileSavingFolderMethod()
+        public static async Task<StorageFolder> GetMediaFileSavingFolderAsync()
         {
             StorageFolder folderResult = await KnownFolders.PicturesLibrary.CreateFolderAsync("WinIPCamera", CreationCollisionOption.OpenIfExists);
 

@@ -22,18 +22,18 @@ namespace WinIPCamera
 {
     public sealed partial class Main : Page, System.ComponentModel.INotifyPropertyChanged, Windows.UI.Xaml.Markup.IComponentConnector
     {
-        private static AsyncLock alInitalizeCapture = new AsyncLock();
+        private static AsyncLock alInitializeCapture = new AsyncLock();
 
         async private void btMediaFileLocation_Click(object sender, RoutedEventArgs e)
         {
-            await XRUtils.LaunchFolderAsync(await GetMdiaFileSavingFolderMethod());
+            await XRUtils.LaunchFolderAsync(await GetMediaFileSavingFolderAsync());
         }
 
         async private void abbClearSnapshots_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                StorageFolder sfSnapshots = await GetMdiaFileSavingFolderMethod();
+                StorageFolder sfSnapshots = await GetMediaFileSavingFolderAsync();
                 if (await Utility.ShowConfirmationDialogAsync(XRUtils.GetString("clear_snapshots"), XRUtils.GetString("do_you_realy_want_delete_folder_with_snapshots").Replace("SNAPSHOT_PATH", sfSnapshots.Path), "OK", "Cancel"))
                 {
                     foreach (StorageFile sfSnapshot in await sfSnapshots.GetFilesAsync())
