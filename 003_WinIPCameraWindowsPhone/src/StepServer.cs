@@ -411,7 +411,7 @@ namespace Microsoft.Samples.SimpleCommunication
             }
             byte[] abWave = BuildWave(G711.DecodeG711MuLawBytes(abMuLaw, 0, abMuLaw.Length));
 
-            MediaElement meTalk = await oMainPage.CreateSirenMediaElementOnUIThread();
+            MediaElement meTalk = await oMainPage.CreateTalkMediaElementOnUIThread();
             await oMainPage.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
             {
                 try

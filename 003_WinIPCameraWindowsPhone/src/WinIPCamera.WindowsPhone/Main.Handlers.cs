@@ -823,15 +823,15 @@ namespace WinIPCamera
                     sURL_WAN_Browser = "http://[MyDDNSIP]:[fwd_port]";
                     sURL_WAN_Apps = "http://[MyDDNSIP]:[fwd_port]/mjpeg";
 
-                    var connections = NetworkInformation.GetInternetConnectionProfile();
-                    if (connections == null)
+                    var icp = NetworkInformation.GetInternetConnectionProfile();
+                    if (icp == null)
                     {
                         // no internet connection though local connection is ok
                         bNetworkWarning = true;
                         sNetworkWarning = GetString("no_network_connection_");
                     }
-                    else if (connections.NetworkAdapter.IanaInterfaceType == 71
-                            || connections.NetworkAdapter.IanaInterfaceType == 6)
+                    else if (icp.NetworkAdapter.IanaInterfaceType == 71
+                            || icp.NetworkAdapter.IanaInterfaceType == 6)
                     {
                         bNetworkWarning = false;
                     }

@@ -245,7 +245,7 @@ namespace WinIPCamera
 
         private async Task<string> IncreaseResolutionImpl()
         {
-            string sStatus2 = XRUtils.GetString("increasing_video_resolution_failed_");
+            string sResult = XRUtils.GetString("increasing_video_resolution_failed_");
             try
             {
                 if (Resolutions.Count > 1)
@@ -258,32 +258,32 @@ namespace WinIPCamera
                             ResolutionSelected = Resolutions[iResolutionIndex + 1];
                         });
 
-                        sStatus2 = XRUtils.GetString("resolution_has_been_increased_to_") + ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sStatus2);
+                        sResult = XRUtils.GetString("resolution_has_been_increased_to_") + ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
+                        Utility.AddLogAsync("Access.log", sResult);
                     }
                     else
                     {
-                        sStatus2 = XRUtils.GetString("unable_to_increase_the_resolution_because_the_current_resolution_is_the_maximum_") +
+                        sResult = XRUtils.GetString("unable_to_increase_the_resolution_because_the_current_resolution_is_the_maximum_") +
                           ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sStatus2);
+                        Utility.AddLogAsync("Access.log", sResult);
                     }
                 }
                 else
                 {
-                    sStatus2 = XRUtils.GetString("there_is_only_one_resolution_");
+                    sResult = XRUtils.GetString("there_is_only_one_resolution_");
                     Utility.AddLogAsync("Access.log", "Requested to increase resolution, but there is only one camera");
                 }
             }
             catch (Exception ex)
             {
-                sStatus2 = XRUtils.GetString("operation_failed_please_report_this_error_") + ex.Message;
+                sResult = XRUtils.GetString("operation_failed_please_report_this_error_") + ex.Message;
             }
-            return sStatus2;
+            return sResult;
         }
 
         private async Task<string> DecreaseResolutionImpl()
         {
-            string sStatus2 = XRUtils.GetString("decreasing_video_resolution_failed_");
+            string sResult = XRUtils.GetString("decreasing_video_resolution_failed_");
             try
             {
                 if (Resolutions.Count > 1)
@@ -296,32 +296,32 @@ namespace WinIPCamera
                             ResolutionSelected = Resolutions[iResolutionIndex - 1];
                         });
 
-                        sStatus2 = XRUtils.GetString("resolution_has_been_decreased_to_") + ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sStatus2);
+                        sResult = XRUtils.GetString("resolution_has_been_decreased_to_") + ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
+                        Utility.AddLogAsync("Access.log", sResult);
                     }
                     else
                     {
-                        sStatus2 = XRUtils.GetString("unable_to_decrease_the_resolution_because_the_current_resolution_is_the_minimum_") + 
+                        sResult = XRUtils.GetString("unable_to_decrease_the_resolution_because_the_current_resolution_is_the_minimum_") + 
                           ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sStatus2);
+                        Utility.AddLogAsync("Access.log", sResult);
                     }
                 }
                 else
                 {
-                    sStatus2 = XRUtils.GetString("there_is_only_one_resolution_");
+                    sResult = XRUtils.GetString("there_is_only_one_resolution_");
                     Utility.AddLogAsync("Access.log", "Requested to increase resolution, but there is only one camera");
                 }
             }
             catch (Exception ex)
             {
-                sStatus2 = XRUtils.GetString("operation_failed_please_report_this_error_") + ex.Message;
+                sResult = XRUtils.GetString("operation_failed_please_report_this_error_") + ex.Message;
             }
-            return sStatus2;
+            return sResult;
         }
 
-        private async Task<string> ButtonSwitchCamera_Click()
+        private async Task<string> SwitchCameraImpl()
         {
-            string sStatus2 = XRUtils.GetString("switching_camera_failed_");
+            string sResult = XRUtils.GetString("switching_camera_failed_");
 
             if (listVideoDevices.Count > 1)
             {
@@ -335,17 +335,17 @@ namespace WinIPCamera
                 {
                     DeviceSelected = diNew;
                 });
-                sStatus2 = XRUtils.GetString("camera_has_been_switched_to_") + diNew;
+                sResult = XRUtils.GetString("camera_has_been_switched_to_") + diNew;
                 await Task.Delay(1000);
 
-                Utility.AddLogAsync("Access.log", sStatus2);
+                Utility.AddLogAsync("Access.log", sResult);
             }
             else
             {
-                sStatus2 = XRUtils.GetString("unable_to_switch_camera_because_there_is_only_one_camera_available_");
-                Utility.AddLogAsync("Access.log", sStatus2);
+                sResult = XRUtils.GetString("unable_to_switch_camera_because_there_is_only_one_camera_available_");
+                Utility.AddLogAsync("Access.log", sResult);
             }
-            return sStatus2;
+            return sResult;
         }
     }
 }

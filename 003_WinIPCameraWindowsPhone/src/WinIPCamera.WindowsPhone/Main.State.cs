@@ -175,7 +175,7 @@ namespace WinIPCamera
         bool bNavigatedAway = false;
         bool bDisplayActive = false;
         bool bRecording = false;
-        // set by the battery-mode stop (BringUp): the server keeps listening and the next JPEG request starts the capture again
+        // set by the battery-mode stop (StopStreamingForBatteryMode): the server keeps listening and the next JPEG request starts the capture again
         bool bStoppedByBatteryMode = false;
         int iAudioInitializationRetryCount = 0;
         int safe2close = 0;
@@ -275,7 +275,7 @@ namespace WinIPCamera
         /// <summary>
         /// Battery mode: no JPEG has been asked for in 10 seconds, so the streaming stops
         /// </summary>
-        void BringUp()
+        void StopStreamingForBatteryMode()
         {
             bStoppedByBatteryMode = true;
             StreamingDeselected();

@@ -41,16 +41,16 @@ namespace WinIPCamera
 
                     bool bOutOfMemoryException = false;
 
-                    int uiDelay = 10;
+                    int iDelaySteps = 10;
 
                     if (!this.bAudioAlarmOn)
                     {
-                        uiDelay = 47;
+                        iDelaySteps = 47;
                     }
 
                     DateTime dtBefore = DateTime.Now;
 
-                    for (int i = 0; i < uiDelay && this.qIMRAS.Count >= 4; i++)
+                    for (int i = 0; i < iDelaySteps && this.qIMRAS.Count >= 4; i++)
                     {
                         int iLoopStarted = Environment.TickCount - iStarted;
                         await Task.Delay(10).ConfigureAwait(false);
@@ -230,7 +230,7 @@ namespace WinIPCamera
 
                     if (Environment.TickCount - this.iLastJPEGRequestTimeMS > 10000 && this.bBatteryMode)
                     {
-                        await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => { this.BringUp(); });
+                        await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => { this.StopStreamingForBatteryMode(); });
                     }
                     else if (bOutOfMemoryException)
                     {

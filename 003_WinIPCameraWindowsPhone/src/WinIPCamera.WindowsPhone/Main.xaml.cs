@@ -239,7 +239,7 @@ namespace WinIPCamera
             }
         }
 
-        internal async Task<MediaElement> CreateSirenMediaElementOnUIThread()
+        internal async Task<MediaElement> CreateTalkMediaElementOnUIThread()
         {
             MediaElement me = null;
             await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>
