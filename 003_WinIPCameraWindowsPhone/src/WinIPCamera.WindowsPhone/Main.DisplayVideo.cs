@@ -86,16 +86,16 @@ namespace WinIPCamera
                                 if (qIMRAS.Count > 4)
                                     qIMRAS.Dequeue();
 
-                                DateTime t = DateTime.Now;
-                                if (t < dtSnapshotEndTime && t > dtSnapshotPreviousTime + TimeSpan.FromMilliseconds(300))
+                                DateTime dtNow = DateTime.Now;
+                                if (dtNow < dtSnapshotEndTime && dtNow > dtSnapshotPreviousTime + TimeSpan.FromMilliseconds(300))
                                 {
-                                    dtSnapshotPreviousTime = t;
+                                    dtSnapshotPreviousTime = dtNow;
 
                                     StorageFolder sfPictureFolder = await (KnownFolders.PicturesLibrary.CreateFolderAsync
                                                                           ("WinIPCamera", CreationCollisionOption.OpenIfExists));
 
 
-                                    StorageFile sfSeqFile = await sfPictureFolder.CreateFileAsync("WIC " + t.ToString("yyMMdd HHmmss fff") + ".jpg",
+                                    StorageFile sfSeqFile = await sfPictureFolder.CreateFileAsync("WIC " + dtNow.ToString("yyMMdd HHmmss fff") + ".jpg",
                                                                   CreationCollisionOption.ReplaceExisting);
                                     using (Stream sqfileStream = await sfSeqFile.OpenStreamForWriteAsync())
                                         await Windows.Storage.Streams.RandomAccessStream.CopyAndCloseAsync(imras.GetInputStreamAt(0), sqfileStream.AsOutputStream());
@@ -143,9 +143,8 @@ namespace WinIPCamera
                     catch (OutOfMemoryException) { bOutofMemoryException = true; }
                     catch (Exception ex)
                     {
-                        Exception ex1 = ex;
                         await Task.Delay(300);
-                        ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in encoding JPEG.  ", ex1);
+                        ClassLibraryUniversal.Utility.LogMessageJsonExAsynch("Exception in encoding JPEG.  ", ex);
                     }
 
                     if (Environment.TickCount - iLastJPEGRequestTimeMS > 10 * 1000 && bBatteryMode)
@@ -197,10 +196,10 @@ namespace WinIPCamera
 
                         byte[] ba = new byte[iBytes];
                         int i = 0;
-                        foreach (byte[] x in cqAudioFromDevice)
+                        foreach (byte[] baChunk in cqAudioFromDevice)
                         {
-                            Array.Copy(x, 0, ba, i, x.Length);
-                            i += x.Length;
+                            Array.Copy(baChunk, 0, ba, i, baChunk.Length);
+                            i += baChunk.Length;
                         }
 
                         short[] asiAudio = new short[ba.Length / 2];
@@ -209,19 +208,19 @@ namespace WinIPCamera
                         if (Environment.TickCount - iAudioUIUpdateLastTimeMS > 300)
                             await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async delegate
                             {
-                                int n = 0;
+                                int iPeak = 0;
                                 foreach (short s in asiAudio)
-                                    n = Math.Max(n, Math.Abs((int)s));
+                                    iPeak = Math.Max(iPeak, Math.Abs((int)s));
 
-                                iAudioPeak = n;
+                                iAudioPeak = iPeak;
                             });
 
                         foreach (var q in cdAudioDataQueue.Values)
                         {
                             while (q.Count > 20)
                             {
-                                short[] tb;
-                                q.TryDequeue(out tb);
+                                short[] asiDropped;
+                                q.TryDequeue(out asiDropped);
                             }
                             q.Enqueue(asiAudio);
                         }

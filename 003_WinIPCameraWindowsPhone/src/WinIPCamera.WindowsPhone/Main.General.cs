@@ -26,11 +26,11 @@ namespace WinIPCamera
             try
             {
                 StorageFile storage = await StorageFile.GetFileFromApplicationUriAsync(new Uri(@"ms-appx:///HTML/Default.html"));
-                using var streamas = await storage.OpenReadAsync();
-                using var sReader = new StreamReader(streamas.AsStream());
-                String fileContentas = await sReader.ReadToEndAsync();
+                using var stream = await storage.OpenReadAsync();
+                using var sReader = new StreamReader(stream.AsStream());
+                String fileContent = await sReader.ReadToEndAsync();
 
-                var myHtml = fileContentas;
+                var myHtml = fileContent;
                 var easClientDeviceInformation = new EasClientDeviceInformation();
                 myHtml = myHtml.Replace("User:[user]", "");
                 myHtml = myHtml.Replace("DeviceName", easClientDeviceInformation.FriendlyName);
@@ -75,10 +75,10 @@ namespace WinIPCamera
         {
             if (bAudioOn && bLowMemoryDevice)
             {
-                bool r = await Utility.ShowConfirmationDialogAsync(XRUtils.GetString("audio"), XRUtils.GetString("your_phone_appears_to_be_a_lower_memory_device_audio_requires_additional_resources_") +
+                bool bConfirmed = await Utility.ShowConfirmationDialogAsync(XRUtils.GetString("audio"), XRUtils.GetString("your_phone_appears_to_be_a_lower_memory_device_audio_requires_additional_resources_") +
                     XRUtils.GetString("it_may_cause_instability_if_the_device_is_running_out_of_resources_do_you_want_to_try_it_"),
                     "Yes", "No");
-                if (r)
+                if (bConfirmed)
                     bAudioOn = true;
                 else
                     bAudioOn = false;

@@ -234,16 +234,16 @@ namespace WinIPCamera
                 await _server.Start(iPort);
                 await Task.Run(async () =>
                 {
-                    List<string> sl = Utility.GetIpAddresses().ToList();
+                    List<string> listIPAddresses = Utility.GetIpAddresses().ToList();
 
-                    if (sl.Count == 0)
+                    if (listIPAddresses.Count == 0)
                     {
                         sStatus = "Web server started";
                     }
                     else
                     {
                         sStatus = "Web server started, access it at ";
-                        foreach (string s in sl)
+                        foreach (string s in listIPAddresses)
                         {
                             sStatus += "http://" + s + ":" + iPort + ",";
                             sStatus2 = "http://" + s + ":" + iPort + "/mjpeg";
@@ -696,14 +696,14 @@ namespace WinIPCamera
                 await CleanupMediaCaptureAsync();
             }
 
-            var _mc = await LoadCaptureAsync();
+            var mcPreview = await LoadCaptureAsync();
 
             var sResSaved = ClassLibraryUniversal.Utility.GetSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution);
 
             if (sResSaved == null)
             {
                 IReadOnlyList<IMediaEncodingProperties> res =
-                         _mc.VideoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview);
+                         mcPreview.VideoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview);
                 var allresolutions = from r in res
                                 where ((VideoEncodingProperties)r).Subtype == "NV12" && ((float)((VideoEncodingProperties)r).Width / ((VideoEncodingProperties)r).Height == 4f/3f)
                                 select r;
@@ -731,7 +731,7 @@ namespace WinIPCamera
             LogMessage("calling StartPreviewAsync");
             try
             {
-                await _mc.StartPreviewAsync();
+                await mcPreview.StartPreviewAsync();
             }
             catch (Exception ex)
             {
@@ -753,7 +753,7 @@ namespace WinIPCamera
                 LogMessage("done calling StartPreviewAsync");
             }
 
-            IReadOnlyList<IMediaEncodingProperties> res2 = _mc.VideoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview);
+            IReadOnlyList<IMediaEncodingProperties> res2 = mcPreview.VideoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview);
             var all = from r in res2
                       orderby ((VideoEncodingProperties)r).Width descending
                       where ((VideoEncodingProperties)r).Subtype == "NV12" && ((float)((VideoEncodingProperties)r).Width / ((VideoEncodingProperties)r).Height == 4f / 3f)

@@ -81,11 +81,11 @@ namespace WinIPCamera
                     var file = await ApplicationData.Current.LocalFolder.GetFileAsync("Access.log");
 
                     var prop = await file.GetBasicPropertiesAsync();
-                    ulong ul = prop.Size;
-                    if (ul > 1024 * 1024 * 1024)
+                    ulong ulSize = prop.Size;
+                    if (ulSize > 1024 * 1024 * 1024)
                     {
-                        string sizeLog = (ul / 1024 / 1024).ToString("n0") + " MB";
-                        LogMessageJsonAsync("Large access log file: " + ul + ". Pro:" + bProVersion.ToString());
+                        string sizeLog = (ulSize / 1024 / 1024).ToString("n0") + " MB";
+                        LogMessageJsonAsync("Large access log file: " + ulSize + ". Pro:" + bProVersion.ToString());
                         if (bProVersion == true)
                         {
                             LogMessageJsonAsync("Large access log file: " + sizeLog);
@@ -158,14 +158,14 @@ namespace WinIPCamera
                     if (message.Contains("discovery"))
                     {
                         var easpDeviceInfo = new EasClientDeviceInformation();
-                        PCLMellavan.NVT.WinIPCamera wn = new PCLMellavan.NVT.WinIPCamera
+                        PCLMellavan.NVT.WinIPCamera wicResponse = new PCLMellavan.NVT.WinIPCamera
                         {
                             Type = sTitle,
                             Ver = sVer,
                             DeviceName = easpDeviceInfo.FriendlyName,
                             IP = sDefaultIPAddress + ":" + iPort
                         };
-                        var message1 = JObject.FromObject(wn);
+                        var joResponse = JObject.FromObject(wicResponse);
 
                         using var socket = new DatagramSocket();
 
@@ -173,7 +173,7 @@ namespace WinIPCamera
                         {
                             using (var writer = new DataWriter(output))
                             {
-                                writer.WriteString(message1.ToString());
+                                writer.WriteString(joResponse.ToString());
                                 await writer.StoreAsync();
 
                                 await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>

@@ -86,7 +86,7 @@ namespace WinIPCamera
             {
                 try
                 {
-                    bool bToggleSwitch = bSwitchStreaming(ssbStreaming.IsOn);
+                    bSwitchStreaming(ssbStreaming.IsOn);
                 }
                 catch (Exception ee)
                 {
@@ -463,8 +463,8 @@ namespace WinIPCamera
                     this.bStreamingOn = false;
                     StorageFile file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///HTML/Default.html"));
                     iLastWorkingPosition = 1;
-                    using IRandomAccessStreamWithContentType stream1 = await file.OpenReadAsync();
-                    using StreamReader reader = new StreamReader(stream1.AsStream());
+                    using IRandomAccessStreamWithContentType stream = await file.OpenReadAsync();
+                    using StreamReader reader = new StreamReader(stream.AsStream());
                     sHtml = await reader.ReadToEndAsync(); //html
                     string sBody = sHtml;
                     iLastWorkingPosition = 2;
@@ -480,9 +480,9 @@ namespace WinIPCamera
                     sBody = Regex.Replace(sBody, "</button>", "");
 
                     sBody = Regex.Replace(sBody, "<script.+?</script>", "", RegexOptions.Singleline);
-                    StorageFile imageFile = await Windows.Storage.ApplicationData.Current.LocalFolder.CreateFileAsync("WinIPCameraReference.html", Windows.Storage.CreationCollisionOption.ReplaceExisting);
+                    StorageFile htmlFile = await Windows.Storage.ApplicationData.Current.LocalFolder.CreateFileAsync("WinIPCameraReference.html", Windows.Storage.CreationCollisionOption.ReplaceExisting);
                     iLastWorkingPosition = 3;
-                    await FileIO.WriteTextAsync(imageFile, sBody);
+                    await FileIO.WriteTextAsync(htmlFile, sBody);
 
                     iLastWorkingPosition = 4;
                     DataTransferManager dataTransferManager = DataTransferManager.GetForCurrentView();

@@ -75,7 +75,7 @@ namespace WinIPCamera
 
                     bool bRetry = true;
                     int iRetry = 0;
-                    Exception ex2 = null;
+                    Exception exLast = null;
                     while (iRetry < 3 && bRetry == true)
                     {
                         try
@@ -88,11 +88,11 @@ namespace WinIPCamera
                         {
                             sStatus = XRUtils.GetString("access_to_the_camera_is_denied_please_try_switching_the_camera_restarting_the_app_or_rebooting_your_windows_device_");
                             bRetry = true;
-                            ex2 = ex1;
+                            exLast = ex1;
                         }
                         catch (Exception ex3)
                         {
-                            ex2 = ex3;
+                            exLast = ex3;
                             if (ex3.Message.Contains("0xE8010001") ||
                                 ex3.Message.Contains("0xE8010014") ||
                                 ex3.Message.Contains("0x8007001F") || // ERROR_GEN_FAILURE
@@ -132,7 +132,7 @@ namespace WinIPCamera
                         sStatus = XRUtils.GetString("determining_the_best_resolution_");
                         string sResolutionWanted = Utility.GetOrSetDefaultSettingValue(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
                         uint iWantedResolutionForApplications = 1280 * 720;
-                        List<VideoEncodingPropertiesItem> veil = new List<VideoEncodingPropertiesItem>();
+                        List<VideoEncodingPropertiesItem> listResolutions = new List<VideoEncodingPropertiesItem>();
                         foreach (IMediaEncodingProperties pep in videoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview))
                         {
                             if (pep.GetType() == typeof(VideoEncodingProperties))
@@ -142,9 +142,9 @@ namespace WinIPCamera
                                     vep = pep as VideoEncodingProperties
                                 };
 
-                                if (vepi.vep.Subtype != "Unknown" && veil.Where(r => r.vep.Width == vepi.vep.Width && r.vep.Height == vepi.vep.Height).Count() == 0)
+                                if (vepi.vep.Subtype != "Unknown" && listResolutions.Where(r => r.vep.Width == vepi.vep.Width && r.vep.Height == vepi.vep.Height).Count() == 0)
                                 {
-                                    veil.Add(vepi);
+                                    listResolutions.Add(vepi);
 
                                     if (sResolutionWanted == vepi.vep.Width + "|" + vepi.vep.Height)
                                     {
@@ -172,8 +172,7 @@ namespace WinIPCamera
                             }
                         }
 
-                        var veil2 = veil.OrderBy(r => r.vep.Width * r.vep.Height);
-                        Resolutions = new ObservableCollection<VideoEncodingPropertiesItem>(veil2);
+                        Resolutions = new ObservableCollection<VideoEncodingPropertiesItem>(listResolutions.OrderBy(r => r.vep.Width * r.vep.Height));
 
 
                         if (vepiResolutionWanted == null)
@@ -187,9 +186,9 @@ namespace WinIPCamera
                     }
                     else
                     {
-                        if (ex2 != null)
+                        if (exLast != null)
                         {
-                            Utility.LogMessageJsonExAsynch("Initialization failed after multiple tries.", ex2);
+                            Utility.LogMessageJsonExAsynch("Initialization failed after multiple tries.", exLast);
                         }
                         if (bRetry)
                         {

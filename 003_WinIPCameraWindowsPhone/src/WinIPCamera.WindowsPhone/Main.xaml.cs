@@ -307,25 +307,25 @@ namespace WinIPCamera
                 await Task.Delay(3000);
 
                 // Find out if we have any audio input at all
-                DeviceInformationCollection id = null;
+                DeviceInformationCollection dicAudioCapture = null;
                 await XRUtils.RunAndWaitSafeWithRetries(Dispatcher, async () =>
                 {
-                    id = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture);
+                    dicAudioCapture = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture);
                 }, 500, 3);
 
                 // If the device list is null, the framework failed to enumerate, stop here and return
-                if (id == null)
+                if (dicAudioCapture == null)
                     return;
 
                 var capturefilter = Utility.GetOrSetDefaultSettingValue<string>("uapAVCaptureFilter", string.Empty);
 
                 // if we have no capture device or if we're taking the input from the lineIn, give ourselves a second chance to capture
-                if ((id.Count == 0) || ((id.Count > 0) && (capturefilter == "LineIn")))
+                if ((dicAudioCapture.Count == 0) || ((dicAudioCapture.Count > 0) && (capturefilter == "LineIn")))
                 {
                     // Check to see if we've captured any samples, if not, emit an error message
                     if (ulFramesPerSecond == 0)
                     {
-                        if (id.Count == 0)
+                        if (dicAudioCapture.Count == 0)
                         {
                             ucFeedbackPrompt.sPrompt = XRUtils.GetString("no_default_audio_device_detected");
                             Utility.LogMessageJsonAsync("EmitCaptureAudioError()  Found no audio input device at all. If this is a mistake, restart the tablet.");
@@ -335,7 +335,7 @@ namespace WinIPCamera
                             ucFeedbackPrompt.sPrompt = XRUtils.GetString("unable_to_capture_audio");
                             await XRUtils.TaskRunAndWaitWithTimeout(Dispatcher, () =>
                             {
-                                foreach (var item in id)
+                                foreach (var item in dicAudioCapture)
                                 {
                                     Utility.LogMessageJsonAsync("EmitCaptureAudioError()  Device Name: " + item.Name + ", Device Id: " + item.Id);
                                 }
