@@ -557,8 +557,7 @@ namespace WinIPCamera
             if (this.cbResolutions.SelectedIndex != this.cbResolutions.Items.Count - 1)
             {
                 this.cbResolutions.SelectedIndex++;
-                string s = Utility.GetOrSetDefaultSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
-                return s;
+                return Utility.GetOrSetDefaultSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
             }
             else
             {
@@ -573,8 +572,7 @@ namespace WinIPCamera
                 if (this.cbResolutions.SelectedIndex != 0)
                 {
                     this.cbResolutions.SelectedIndex--;
-                    string s = Utility.GetOrSetDefaultSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
-                    return s;
+                    return Utility.GetOrSetDefaultSettingValue<string>(DeviceSelected.di.Name + MyConst.AppSetting_Resolution, string.Empty);
                 }
             }
 

@@ -291,9 +291,7 @@ namespace WinIPCamera
 
         async Task CleanupMediaCaptureAsync(bool bReinitalizeCameraSettings = true)
         {
-            var imcStopping = await alInitializeCapture.LockAsync();
-
-            using (imcStopping)
+            using (await alInitializeCapture.LockAsync())
             {
                 this.sStatus = ClassLibraryUniversal.XRUtils.GetString("video_capture_device_cleaning_has_started_");
                 try
