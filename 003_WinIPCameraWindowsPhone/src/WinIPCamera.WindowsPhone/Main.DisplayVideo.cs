@@ -21,32 +21,32 @@ namespace WinIPCamera
         {
             await Windows.System.Threading.ThreadPool.RunAsync(async delegate
             {
-                int iTickCount, iTickCount0;
+                int iLastFrameTicks, iStarted;
                 bool bOutofMemoryException;
-                iTickCount = Environment.TickCount;
+                iLastFrameTicks = Environment.TickCount;
 
                 if (bAudioAvailable && bAudioOn)
                     RunSampleAudioDataAsync(smsp) ;
 
                 while (smsp == _smsp && bIsPreviewing)
                 {
-                    iTickCount0 = Environment.TickCount;
+                    iStarted = Environment.TickCount;
                     bOutofMemoryException = false;
                     int iTotalTime = bAudioAlarmOn ? 10 : 47;
-                    DateTime t0 = DateTime.Now;
+                    DateTime dtBefore = DateTime.Now;
                     for (int iTime = 0; iTime < iTotalTime; ++iTime)
                     {
                         if (qIMRAS.Count < 4)
                             break;
 
-                        int iTime0 = Environment.TickCount - iTickCount0;
+                        int iLoopStarted = Environment.TickCount - iStarted;
 
                         await Task.Delay(10).ConfigureAwait(false);
 
-                        int iTime1 = Environment.TickCount - iTickCount0;
+                        int iDelayElapsed = Environment.TickCount - iStarted;
                     }
                      
-                    int iTime4 = Environment.TickCount - iTickCount0;    
+                    int iBeforeRASCount = Environment.TickCount - iStarted;    
 
                     if (_uiRASCount % 30 == 0)
                     {
@@ -66,7 +66,7 @@ namespace WinIPCamera
                         }
                     }
 
-                    int iTime5 = Environment.TickCount - iTickCount0;
+                    int iBeforeFrame = Environment.TickCount - iStarted;
                     int iLastWorkingPosition = 0;
                     try
                     {
@@ -75,7 +75,7 @@ namespace WinIPCamera
                         { imras = await Task.Run(() => GetVideoFrameJPEG()); }
                         catch (OutOfMemoryException) { bOutofMemoryException = true; }
 
-                        int iTime6 = Environment.TickCount - iTickCount0;
+                        int iAfterFrame = Environment.TickCount - iStarted;
                         if (imras != null && imras.Size > 0)
                         {
                             iLastWorkingPosition = 0;
@@ -101,11 +101,11 @@ namespace WinIPCamera
                                         await Windows.Storage.Streams.RandomAccessStream.CopyAndCloseAsync(imras.GetInputStreamAt(0), sqfileStream.AsOutputStream());
                                 }
 
-                                int iTime10 = Environment.TickCount - iTickCount0;
+                                int iAfterSnapshot = Environment.TickCount - iStarted;
                                 uiFrameInterval = (uint)
-                                      (uiFrameInterval * 0.9 + (Environment.TickCount - iTickCount) * 0.1);
-                                iTickCount = Environment.TickCount;
-                                int iTime11 = Environment.TickCount - iTickCount0;
+                                      (uiFrameInterval * 0.9 + (Environment.TickCount - iLastFrameTicks) * 0.1);
+                                iLastFrameTicks = Environment.TickCount;
+                                int iBeforePreview = Environment.TickCount - iStarted;
 
                                 await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async delegate
                                 {
@@ -130,7 +130,7 @@ namespace WinIPCamera
                                     }
                                 });
 
-                                int iTime20 = Environment.TickCount - iTickCount0;
+                                int iAfterPreview = Environment.TickCount - iStarted;
                             }
                             catch (OutOfMemoryException) { bOutofMemoryException = true; }
                             catch (Exception ex)
