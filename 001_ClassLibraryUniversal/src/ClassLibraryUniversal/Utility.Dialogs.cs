@@ -31,9 +31,9 @@ namespace ClassLibraryUniversal
                     try
                     {
                         // First await this:
-                        while (null != asyncCommandMesssageBox && AsyncStatus.Started == asyncCommandMesssageBox.Status && (DateTime.Now - dt).TotalSeconds < 30)
+                        while (null != asyncCommandMessageBox && AsyncStatus.Started == asyncCommandMessageBox.Status && (DateTime.Now - dt).TotalSeconds < 30)
                             await Task.Delay(300);
-                        if (null != asyncCommandMesssageBox && AsyncStatus.Started == asyncCommandMesssageBox.Status)
+                        if (null != asyncCommandMessageBox && AsyncStatus.Started == asyncCommandMessageBox.Status)
                         {
                             LogMessageJsonAsync("Showing dialog has timed out after 30 seconds.  Message needs to be shown: " + sMessage);
                         }
@@ -41,8 +41,8 @@ namespace ClassLibraryUniversal
                         {
                             var md = new MessageDialog(sMessage);
                             md.DefaultCommandIndex = 1;
-                            asyncCommandMesssageBox = md.ShowAsync();
-                            if (null == asyncCommandMesssageBox)
+                            asyncCommandMessageBox = md.ShowAsync();
+                            if (null == asyncCommandMessageBox)
                             {
                                 LogMessageJsonAsync("md.ShowAsync() returned null");
                             }
@@ -53,7 +53,7 @@ namespace ClassLibraryUniversal
                         if (Window.Current.Visible)
                         {
                             LogMessageJsonExAsynch("Exception by ShowAsync() within ShowMessageAsync(). " + Environment.NewLine
-                                + "asyncCommandMesssageBox status: " + Environment.NewLine + (null == asyncCommandMesssageBox ? "null" : asyncCommandMesssageBox.Status.ToString())
+                                + "asyncCommandMessageBox status: " + Environment.NewLine + (null == asyncCommandMessageBox ? "null" : asyncCommandMessageBox.Status.ToString())
                                 + Environment.NewLine + "Message needs to be shown:" + sMessage
                                 + Environment.NewLine + "Elapsed time (s):" + (DateTime.Now - dt).TotalSeconds
                                 + Environment.NewLine + "Application window visible:" + Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Visible, ex);
@@ -61,7 +61,7 @@ namespace ClassLibraryUniversal
                         else
                         {
                             LogMessageJsonExAsynch("Invisible windows exception by ShowAsync() within ShowMessageAsync(). "
-                                + "asyncCommandMesssageBox status: " + (null == asyncCommandMesssageBox ? "null" : asyncCommandMesssageBox.Status.ToString())
+                                + "asyncCommandMessageBox status: " + (null == asyncCommandMessageBox ? "null" : asyncCommandMessageBox.Status.ToString())
                                 + " Message needs to be shown:" + sMessage, ex);
                         }
                     }
@@ -86,9 +86,9 @@ namespace ClassLibraryUniversal
             {
                 var dt = DateTime.Now;
                 // First await this:
-                while (null != asyncCommandMesssageBox && AsyncStatus.Started == asyncCommandMesssageBox.Status && (DateTime.Now - dt).TotalSeconds < 30)
+                while (null != asyncCommandMessageBox && AsyncStatus.Started == asyncCommandMessageBox.Status && (DateTime.Now - dt).TotalSeconds < 30)
                     await Task.Delay(300);
-                if (null != asyncCommandMesssageBox && AsyncStatus.Started == asyncCommandMesssageBox.Status)
+                if (null != asyncCommandMessageBox && AsyncStatus.Started == asyncCommandMessageBox.Status)
                 {
                     LogMessageJsonAsync("Showing dialog has timed out after 30 seconds.  Message needs to be shown: " + sMessage);
                 }
@@ -98,8 +98,8 @@ namespace ClassLibraryUniversal
                     md.Commands.Add(new UICommand(sTrue));
                     md.Commands.Add(new UICommand(sFalse));
                     md.DefaultCommandIndex = 1;
-                    asyncCommandMesssageBox = md.ShowAsync();
-                    var mdr = await asyncCommandMesssageBox;
+                    asyncCommandMessageBox = md.ShowAsync();
+                    var mdr = await asyncCommandMessageBox;
                     if (null == mdr)
                     {
                         LogMessageJsonAsync("await md.ShowAsync() returned null for ShowConfirmationDialog. Title:" + sTitle);

@@ -44,7 +44,7 @@ namespace ClassLibraryUniversal
         private static AsyncLock alLogFile = new AsyncLock();
         private static int iLogFileAccessingCount = 0;
         private static int iLogFileAccessCountTotal = 0;
-        private static Windows.Foundation.IAsyncOperation<IUICommand> asyncCommandMesssageBox = null;
+        private static Windows.Foundation.IAsyncOperation<IUICommand> asyncCommandMessageBox = null;
         // The share handler subscribed last: each call that shares removes it before subscribing its own, and each handler removes itself once it has run
         private static Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs> tehDataRequested = null;
 
@@ -359,7 +359,7 @@ namespace ClassLibraryUniversal
             }
             return sContent;
         }
-        public static IBuffer EncryptSymetric(String dataToEncrypt, string sKey)
+        public static IBuffer EncryptSymmetric(String dataToEncrypt, string sKey)
         {
             // The key has to have a certain length. In this case, I'm using 32 bytes.
             BinaryStringEncoding encoding = BinaryStringEncoding.Utf8;
@@ -382,7 +382,7 @@ namespace ClassLibraryUniversal
             CryptographicKey cryptoKey = objAlg.CreateSymmetricKey(buffKeyMaterial);
             return CryptographicEngine.Encrypt(cryptoKey, buffPlainText, null);
         }
-        public static string DecryptSymetric(IBuffer buffEncrypt, string sKey)
+        public static string DecryptSymmetric(IBuffer buffEncrypt, string sKey)
         {
             IBuffer buffDecrypt;
             SymmetricKeyAlgorithmProvider objAlg = SymmetricKeyAlgorithmProvider.OpenAlgorithm
@@ -399,7 +399,7 @@ namespace ClassLibraryUniversal
             return CryptographicBuffer.ConvertBinaryToString(encoding, buffDecrypt);
 
         }
-        public static async Task<Tuple<bool, string>> ValidateAutorityAsync(string sAuthority)
+        public static async Task<Tuple<bool, string>> ValidateAuthorityAsync(string sAuthority)
         {
             // First prepare the URL to the same form as the CameraInfo.HttpURL.  
             string sURL = CUtility.PrepareURLRemoveSchemeAndValidate(sAuthority);

@@ -295,7 +295,7 @@ namespace WinIPCamera
         {
         }
 
-        private async void abbTerminaConnections_Click(object sender, RoutedEventArgs e)
+        private async void abbTerminateConnections_Click(object sender, RoutedEventArgs e)
         {
             _server?.TerminateAllRemoteConnections();
             await Utility.ShowMessageAsync(GetString("all_remote_connections_terminated"));

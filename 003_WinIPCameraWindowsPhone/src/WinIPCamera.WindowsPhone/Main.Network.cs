@@ -185,7 +185,7 @@ namespace WinIPCamera
                     sDefaultIPAddress = GetIP_3G_Wifi_Ethernet();
                     try
                     {
-                        this.sNetWorkStatus = icp.GetNetworkConnectivityLevel().ToString();
+                        this.sNetworkStatus = icp.GetNetworkConnectivityLevel().ToString();
                     }
                     catch (Exception ee)
                     {
@@ -228,7 +228,7 @@ namespace WinIPCamera
                     }
                     else
                         sDefaultIPAddress = IPHostName.DisplayName;
-                    this.sNetWorkStatus = "No internet access.";
+                    this.sNetworkStatus = "No internet access.";
 
                     sDefaultIPAddress = GetIP_3G_Wifi_Ethernet();
 

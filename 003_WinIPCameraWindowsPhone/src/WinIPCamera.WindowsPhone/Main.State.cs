@@ -50,8 +50,8 @@ namespace WinIPCamera
         public bool bNetworkWarning { get { return _bNetworkWarning; } set { _bNetworkWarning = value; NotifyPropertyChanged("bNetworkWarning"); } }
         string _sNetworkWarning = string.Empty;
         public string sNetworkWarning { get { return _sNetworkWarning; } set { _sNetworkWarning = value; NotifyPropertyChanged("sNetworkWarning"); } }
-        string _sNetWorkStatus = string.Empty;
-        public string sNetWorkStatus { get { return _sNetWorkStatus; } set { _sNetWorkStatus = value; NotifyPropertyChanged("sNetWorkStatus"); } }
+        string _sNetworkStatus = string.Empty;
+        public string sNetworkStatus { get { return _sNetworkStatus; } set { _sNetworkStatus = value; NotifyPropertyChanged("sNetworkStatus"); } }
         string _sURL_LAN_Browser = string.Empty;
         public string sURL_LAN_Browser { get { return _sURL_LAN_Browser; } set { _sURL_LAN_Browser = value; NotifyPropertyChanged("sURL_LAN_Browser"); } }
         string _sURL_LAN_Apps = string.Empty;

@@ -193,7 +193,7 @@ namespace WinIPCamera
                     break;
                 case 23:
                     #line 268 "Main.xaml"
-                    ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.abbTerminaConnections_Click;
+                    ((global::Windows.UI.Xaml.Controls.Primitives.ButtonBase)(target)).Click += this.abbTerminateConnections_Click;
                     #line default
                     break;
                 case 24:

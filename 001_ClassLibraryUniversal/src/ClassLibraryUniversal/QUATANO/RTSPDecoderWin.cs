@@ -681,7 +681,7 @@ namespace ClassLibraryUniversal.QUATANO
                     // when "close video" button pressed?
                     if (bCallerDisposed.bValue)
                     {
-                        if (uireceivedPacketCount > 100)
+                        if (uiReceivedPacketCount > 100)
                         {
                             Utility.IncreasePositiveExperience();
                         }

@@ -36,7 +36,7 @@ namespace PCLMellavan
         public DateTime dtLastSocketActivity = DateTime.Now;
         public DateTime _dtVideoStart;
         public uint _uiRTP_RTCP_PacketCount;
-        public uint uireceivedPacketCount;
+        public uint uiReceivedPacketCount;
         public uint uiDroppedAudioPacketsCount;
         public uint _nc = 1;
         public int _iTCPDataCount;
@@ -701,7 +701,7 @@ namespace PCLMellavan
                 {
                     return;
                 }
-                uireceivedPacketCount++;
+                uiReceivedPacketCount++;
                 bool bMarker = (abData[1] & 0x80) != 0;
                 ushort usSeq = (ushort)(abData[2] << 8 | abData[3]);
                 uint uiTimeStamp = ReadUInt32BigEndian(abData, 4);
