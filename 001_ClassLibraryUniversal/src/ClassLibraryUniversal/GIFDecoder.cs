@@ -385,14 +385,14 @@ namespace ClassLibraryUniversal
             else
                 clrColor = Windows.UI.Colors.Transparent;
 
-            for (uint ui = 0; ui < LogicalDescriptor.usLogicalScreenHeight; ui++)
+            for (uint uiRow = 0; uiRow < LogicalDescriptor.usLogicalScreenHeight; uiRow++)
             {
-                for (uint ui1 = 0; ui1 < LogicalDescriptor.usLogicalScreenWidth; ui1++)
+                for (uint uiColumn = 0; uiColumn < LogicalDescriptor.usLogicalScreenWidth; uiColumn++)
                 {
-                    abFrame[(ui * LogicalDescriptor.usLogicalScreenWidth + ui1) * 4] = clrColor.R;
-                    abFrame[(ui * LogicalDescriptor.usLogicalScreenWidth + ui1) * 4 + 1] = clrColor.G;
-                    abFrame[(ui * LogicalDescriptor.usLogicalScreenWidth + ui1) * 4 + 2] = clrColor.B;
-                    abFrame[(ui * LogicalDescriptor.usLogicalScreenWidth + ui1) * 4 + 3] = clrColor.A;
+                    abFrame[(uiRow * LogicalDescriptor.usLogicalScreenWidth + uiColumn) * 4] = clrColor.R;
+                    abFrame[(uiRow * LogicalDescriptor.usLogicalScreenWidth + uiColumn) * 4 + 1] = clrColor.G;
+                    abFrame[(uiRow * LogicalDescriptor.usLogicalScreenWidth + uiColumn) * 4 + 2] = clrColor.B;
+                    abFrame[(uiRow * LogicalDescriptor.usLogicalScreenWidth + uiColumn) * 4 + 3] = clrColor.A;
                 }
             }
         }
@@ -464,12 +464,12 @@ namespace ClassLibraryUniversal
                                     _clrColor = Windows.UI.Colors.Transparent;
                                     if (clrBackgroundGlobal != null)
                                         _clrColor = clrBackgroundGlobal;
-                                    for (uint ui = 0; ui < restoreArea.usHeight; ui++)
+                                    for (uint uiRow = 0; uiRow < restoreArea.usHeight; uiRow++)
                                     {
-                                        for (uint ui1 = 0; ui1 < restoreArea.usWidth; ui1++)
+                                        for (uint uiColumn = 0; uiColumn < restoreArea.usWidth; uiColumn++)
                                         {
-                                            uint uiX = ui1 + restoreArea.usX;
-                                            uint uiY = ui + restoreArea.usY;
+                                            uint uiX = uiColumn + restoreArea.usX;
+                                            uint uiY = uiRow + restoreArea.usY;
 
                                             if (restoreArea != null)
                                             {
@@ -488,12 +488,12 @@ namespace ClassLibraryUniversal
                                 {
                                     if (restoreArea != null)
                                     {
-                                        for (uint ui = 0; ui < restoreArea.usHeight; ui++)
+                                        for (uint uiRow = 0; uiRow < restoreArea.usHeight; uiRow++)
                                         {
-                                            for (uint ui1 = 0; ui1 < restoreArea.usWidth; ui1++)
+                                            for (uint uiColumn = 0; uiColumn < restoreArea.usWidth; uiColumn++)
                                             {
-                                                uint uiX = ui1 + restoreArea.usX;
-                                                uint uiY = ui + restoreArea.usY;
+                                                uint uiX = uiColumn + restoreArea.usX;
+                                                uint uiY = uiRow + restoreArea.usY;
 
                                                 if (restoreArea != null)
                                                 {

@@ -751,8 +751,8 @@ namespace WinIPCamera
                 LogMessage("done calling StartPreviewAsync");
             }
 
-            IReadOnlyList<IMediaEncodingProperties> res2 = mcPreview.VideoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview);
-            var all = from r in res2
+            IReadOnlyList<IMediaEncodingProperties> listPreviewProperties = mcPreview.VideoDeviceController.GetAvailableMediaStreamProperties(MediaStreamType.VideoPreview);
+            var all = from r in listPreviewProperties
                       orderby ((VideoEncodingProperties)r).Width descending
                       where ((VideoEncodingProperties)r).Subtype == "NV12" && ((float)((VideoEncodingProperties)r).Width / ((VideoEncodingProperties)r).Height == 4f / 3f)
                       select new VideoEncodingPropertiesItem() { vep = (VideoEncodingProperties)r };
