@@ -10,16 +10,16 @@ namespace PCLMellavan
     /// </summary>
     public class BitQueue : Queue<bool>
     {
-        public BitQueue(byte[] bytea, int iStartIndex, int iCount)
+        public BitQueue(byte[] abData, int iStartIndex, int iCount)
         {
-            if (bytea.Length < iStartIndex + iCount)
+            if (abData.Length < iStartIndex + iCount)
             {
                 throw new Exception("byte array used to construct a BitQueue is not long enough.");
             }
 
             for (int j = 0; j < iCount; j++)
             {
-                byte item = bytea[iStartIndex + j];
+                byte item = abData[iStartIndex + j];
                 for (int i = 0; i < 8; i++)
                 {
                     Enqueue((item & (1 << (7 - i))) > 0);

@@ -541,16 +541,16 @@ namespace PCLMellavan
 							bNewDataAvailable = true;
 							if (_iWriteStartIndex == 0)
 							{
-								int res = await WriteFromStreamAsync(stream);
-								if (res < 0)
-									Result = res;
-								else if (res == 0)
+								int iResultAfterWrap = await WriteFromStreamAsync(stream);
+								if (iResultAfterWrap < 0)
+									Result = iResultAfterWrap;
+								else if (iResultAfterWrap == 0)
 								{
 									await Task.Delay(100);
 								}
 								else
 								{
-									Result += res;
+									Result += iResultAfterWrap;
 									bNewDataAvailable = true;
 								}
 							}

@@ -188,24 +188,24 @@ namespace PCLMellavan
             }
             else
             {
-                char[] abContent = bigEndianString.ToCharArray();   // i.e. 6d64000000000100
-                int iChars = abContent.Length;
+                char[] acContent = bigEndianString.ToCharArray();   // i.e. 6d64000000000100
+                int iChars = acContent.Length;
                 if (iChars % 2 != 0) // never expected
                 {
                     return ("");
                 }
                 for (int i = 0; i < iChars / 2; i += 2)
                 {
-                    char tmp1 = abContent[i];
-                    char tmp2 = abContent[i + 1];
-                    char tmp3 = abContent[iChars - 2 - i];
-                    char tmp4 = abContent[iChars - 1 - i];
-                    abContent[iChars - 2 - i] = tmp1;
-                    abContent[iChars - 1 - i] = tmp2;
-                    abContent[i] = tmp3;
-                    abContent[i + 1] = tmp4;
+                    char cFrontHigh = acContent[i];
+                    char cFrontLow = acContent[i + 1];
+                    char cBackHigh = acContent[iChars - 2 - i];
+                    char cBackLow = acContent[iChars - 1 - i];
+                    acContent[iChars - 2 - i] = cFrontHigh;
+                    acContent[iChars - 1 - i] = cFrontLow;
+                    acContent[i] = cBackHigh;
+                    acContent[i + 1] = cBackLow;
                 }
-                return (new String(abContent));
+                return (new String(acContent));
             }
         }
 
