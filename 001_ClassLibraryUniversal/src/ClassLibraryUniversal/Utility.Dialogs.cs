@@ -53,7 +53,7 @@ namespace ClassLibraryUniversal
                         if (Window.Current.Visible)
                         {
                             LogMessageJsonExAsynch("Exception by ShowAsync() within ShowMessageAsync(). " + Environment.NewLine
-                                + "asyncCommandMessageBox status: " + Environment.NewLine + (null == asyncCommandMessageBox ? "null" : asyncCommandMessageBox.Status.ToString())
+                                + "asyncCommandMesssageBox status: " + Environment.NewLine + (null == asyncCommandMessageBox ? "null" : asyncCommandMessageBox.Status.ToString())
                                 + Environment.NewLine + "Message needs to be shown:" + sMessage
                                 + Environment.NewLine + "Elapsed time (s):" + (DateTime.Now - dt).TotalSeconds
                                 + Environment.NewLine + "Application window visible:" + Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Visible, ex);
@@ -61,7 +61,7 @@ namespace ClassLibraryUniversal
                         else
                         {
                             LogMessageJsonExAsynch("Invisible windows exception by ShowAsync() within ShowMessageAsync(). "
-                                + "asyncCommandMessageBox status: " + (null == asyncCommandMessageBox ? "null" : asyncCommandMessageBox.Status.ToString())
+                                + "asyncCommandMesssageBox status: " + (null == asyncCommandMessageBox ? "null" : asyncCommandMessageBox.Status.ToString())
                                 + " Message needs to be shown:" + sMessage, ex);
                         }
                     }
