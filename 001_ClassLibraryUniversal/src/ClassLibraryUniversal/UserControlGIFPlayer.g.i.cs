@@ -27,7 +27,7 @@ namespace ClassLibraryUniversal
             {
                 case 1:
                     #line 1 "UserControlGIFPlayer.xaml"
-                    ((global::Windows.UI.Xaml.FrameworkElement)(target)).Unloaded += this.ed;
+                    ((global::Windows.UI.Xaml.FrameworkElement)(target)).Unloaded += this.UserControl_Unloaded;
                     #line default
                     break;
             }

@@ -52,7 +52,7 @@ namespace ClassLibraryUniversal
             }
         }
 
-        private void ed(object sender, RoutedEventArgs e)
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             bDisposed.bValue = true;
         }
