@@ -28,7 +28,7 @@ namespace ClassLibraryUniversal
 
         public string sError { get; set; }
 
-        public float uiFileSize { get; set; }
+        public float fFileSize { get; set; }
         public static uint uiDecoderCount = 0;
 
         public GIFDecoder()
@@ -81,8 +81,8 @@ namespace ClassLibraryUniversal
             Stream sw = null;
             try
             {
-                uiFileSize = (await sfCurrent.GetBasicPropertiesAsync()).Size;
-                if (uiFileSize == 0)
+                fFileSize = (await sfCurrent.GetBasicPropertiesAsync()).Size;
+                if (fFileSize == 0)
                 {
                     sError = "The GIF file is empty.";
                 }

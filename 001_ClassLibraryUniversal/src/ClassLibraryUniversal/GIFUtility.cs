@@ -301,13 +301,13 @@ namespace ClassLibraryUniversal
                     while (!bDisposed.bValue) {
 
                         inStream.Seek(0, SeekOrigin.Begin);
-                        for (int iImageSize=0; iImageSize<thumbGIFData.listImageSize.Count; iImageSize++) {
+                        for (int iFrame=0; iFrame<thumbGIFData.listImageSize.Count; iFrame++) {
                             try {       // try-catching so that we can continuing within a do-while loop
                                 DateTime dtStart = DateTime.Now;
 
                                 InMemoryRandomAccessStream imrs = new InMemoryRandomAccessStream();
-                                byte[] abFrameData = new byte[(int)thumbGIFData.listImageSize[iImageSize]];
-                                await inStream.ReadAsync(abFrameData, 0, (int)thumbGIFData.listImageSize[iImageSize]);
+                                byte[] abFrameData = new byte[(int)thumbGIFData.listImageSize[iFrame]];
+                                await inStream.ReadAsync(abFrameData, 0, (int)thumbGIFData.listImageSize[iFrame]);
                                 await imrs.GetOutputStreamAt(0).WriteAsync(abFrameData.AsBuffer());
 
                                 // Display image
@@ -322,7 +322,7 @@ namespace ClassLibraryUniversal
                                 if (bDisposed.bValue)
                                     return;
 
-                                TimeSpan tsDelay = TimeSpan.FromMilliseconds(thumbGIFData.listDelay[iImageSize]*10);
+                                TimeSpan tsDelay = TimeSpan.FromMilliseconds(thumbGIFData.listDelay[iFrame]*10);
                                                 // listDelay is in 10 ms increments
                                 
                                 TimeSpan ts = DateTime.Now - dtStart;

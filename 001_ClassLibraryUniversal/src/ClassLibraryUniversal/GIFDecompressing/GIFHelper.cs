@@ -123,12 +123,12 @@ namespace ClassLibraryUniversal
                 Utility.LogMessageJsonAsync("GCE block size is not 4 :" +byteBlockSize);
             }
             GraphicControlExtension graphicControlExtension = new GraphicControlExtension();
-            byte value = (byte)stream.ReadByte();
-            graphicControlExtension.bReserved = PCLUtility.GetBigEndianBits(value, 0, 3);
-            graphicControlExtension.byteDisposalMethod = PCLUtility.GetBigEndianBits(value, 3, 3);
-            graphicControlExtension.bUserInput = PCLUtility.GetBigEndianBits(value, 6, 1);
+            byte packedBitfield = (byte)stream.ReadByte();
+            graphicControlExtension.bReserved = PCLUtility.GetBigEndianBits(packedBitfield, 0, 3);
+            graphicControlExtension.byteDisposalMethod = PCLUtility.GetBigEndianBits(packedBitfield, 3, 3);
+            graphicControlExtension.bUserInput = PCLUtility.GetBigEndianBits(packedBitfield, 6, 1);
             graphicControlExtension.bTransparentColor
-                = (PCLUtility.GetBigEndianBits(value, 7, 1) == 0 ? false : true);
+                = (PCLUtility.GetBigEndianBits(packedBitfield, 7, 1) == 0 ? false : true);
 
             graphicControlExtension.uiDelayIndex = (UInt32)stream.Position;
             graphicControlExtension.usDelay = (UInt16)(stream.ReadByte() + (stream.ReadByte() << 8));
