@@ -110,7 +110,7 @@ namespace ClassLibraryUniversal.QUATANO
 
                                 while (!bEndHeader)
                                 {
-                                    match = System.Text.RegularExpressions.Regex.Match(sLine, @"Content-Length:\s*(?<content_lenth>\d+)", RegexOptions.IgnoreCase);
+                                    match = System.Text.RegularExpressions.Regex.Match(sLine, @"Content-Length:\s*(?<content_length>\d+)", RegexOptions.IgnoreCase);
 
                                     if (match.Success || bClose.bValue)
                                         break;
@@ -143,7 +143,7 @@ namespace ClassLibraryUniversal.QUATANO
                                         PCLMellavan.PCLUtility.AddLog("Content-Length found. " + sURL);
                                     }
 
-                                    int iContentLength = int.Parse(match.Groups["content_lenth"].Captures[0].Value);
+                                    int iContentLength = int.Parse(match.Groups["content_length"].Captures[0].Value);
 
                                     abJPEGData = new byte[iContentLength];
 
