@@ -84,7 +84,7 @@ namespace ClassLibraryUniversal
                 // First read the DataSubBlocks
                 byte bLengthSubBlock = (byte)stream.ReadByte();   // read the number of data bytes in the sub-block
                 while (bLengthSubBlock>0) {
-                    byte[] abDataSubBlock = new byte[(int)bLengthSubBlock];
+                    byte[] abDataSubBlock = new byte[bLengthSubBlock];
                     if (await stream.ReadAsync(abDataSubBlock, 0, bLengthSubBlock) == bLengthSubBlock) {
 
                         // Add each byte to the list of bytes

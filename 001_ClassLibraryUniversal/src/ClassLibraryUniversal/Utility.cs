@@ -719,7 +719,6 @@ namespace ClassLibraryUniversal
 
         public static void ShowNewAnnouncement(string sAnnouncement, Grid gridRoot)
         {
-            const string sAnnouncementKey = "Announcement";
             ApplicationDataContainer localSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
 
             if(localSettings.Values[sAnnouncementKey] == null)
@@ -880,7 +879,7 @@ namespace ClassLibraryUniversal
 
 
                 if (Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.Entries.Count >=
-                (long)Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.MaximumItemsAllowed)
+                Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.MaximumItemsAllowed)
                 {
                     Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.Remove(Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.Entries.Last().Token);
                 }

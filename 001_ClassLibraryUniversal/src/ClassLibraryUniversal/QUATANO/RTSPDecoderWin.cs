@@ -955,11 +955,10 @@ namespace ClassLibraryUniversal.QUATANO
                     if (sCommand.ToLower().Contains("options") && _mediaSourceVideo != null && (_mediaSourceVideo.tsActual.TotalMilliseconds - _mediaSourceVideo.iCurrentVideoPresentationTimeMS) > 10000)
                     {
                         InstantiateDataReceivingSocketAsync();
-                        bool bShowStatus = true;
 
                         string sMessage = "Restarted video due to latency. ";
 
-                        ShowStatus(sMessage, bShowStatus);
+                        ShowStatus(sMessage, true);
                         Utility.LogMessageJsonAsync(sMessage);
                     }
                 }
@@ -1080,9 +1079,9 @@ namespace ClassLibraryUniversal.QUATANO
                         else
                         {
                             audioStreamDescriptor = new AudioStreamDescriptor(Windows.Media.MediaProperties.AudioEncodingProperties.CreateAac(
-                                (uint)heaacwf.wfInfo.wfx.SamplesPerSec,
-                                (uint)heaacwf.wfInfo.wfx.Channels,
-                                (uint)heaacwf.wfInfo.wfx.AvgBytesPerSec
+                                heaacwf.wfInfo.wfx.SamplesPerSec,
+                                heaacwf.wfInfo.wfx.Channels,
+                                heaacwf.wfInfo.wfx.AvgBytesPerSec
                                 ));
                             audioStreamDescriptor.Name = "audio";
                         }
@@ -1101,9 +1100,9 @@ namespace ClassLibraryUniversal.QUATANO
                         else
                         {
                             audioStreamDescriptor = new AudioStreamDescriptor(Windows.Media.MediaProperties.AudioEncodingProperties.CreatePcm(
-                                (uint)wfx.SamplesPerSec,
-                                (uint)wfx.Channels,
-                                (uint)wfx.BitsPerSample
+                                wfx.SamplesPerSec,
+                                wfx.Channels,
+                                wfx.BitsPerSample
                                 ));
                             audioStreamDescriptor.Name = "audio";
                         }
