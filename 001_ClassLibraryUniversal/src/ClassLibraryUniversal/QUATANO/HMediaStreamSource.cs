@@ -285,8 +285,8 @@ namespace ClassLibraryUniversal.QUATANO
 
                     if (qAudioSamples.Count > 10)
                     {
-                        var tsEstimated = ((long)qAudioSamples.Last().uTimeStampTick - (long)sd.uTimeStampTick) / 10000000;
-                        if (tsEstimated > 2)
+                        var lQueuedSeconds = ((long)qAudioSamples.Last().uTimeStampTick - (long)sd.uTimeStampTick) / 10000000;
+                        if (lQueuedSeconds > 2)
                         {
                             if (sd.uTimeStampTick < ulTimeStampPreAudio)
                             {
@@ -354,8 +354,8 @@ namespace ClassLibraryUniversal.QUATANO
 
                     if (qVideoSamples.Count > 20 && tsVideoTimeStampAdjustment.TotalSeconds < 10)
                     {
-                        var tsEstimated = ((long)qVideoSamples.Last().uTimeStampTick - (long)sd.uTimeStampTick)/10000000;
-                        if (tsEstimated > 2 && qAudioSamples.Count == 0)
+                        var lQueuedSeconds = ((long)qVideoSamples.Last().uTimeStampTick - (long)sd.uTimeStampTick)/10000000;
+                        if (lQueuedSeconds > 2 && qAudioSamples.Count == 0)
                         {
                             if (sd.uTimeStampTick < ulTimeStampPreVideo)
                             {

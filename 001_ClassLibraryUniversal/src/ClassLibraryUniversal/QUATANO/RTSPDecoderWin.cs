@@ -652,12 +652,12 @@ namespace ClassLibraryUniversal.QUATANO
                     Windows.System.Threading.ThreadPool.RunAsync(
                        (workItem) =>
                        {
-                           System.IO.Stream s = streamSocketGet.InputStream.AsStreamForRead(
+                           System.IO.Stream streamInput = streamSocketGet.InputStream.AsStreamForRead(
                                iReceiveBufferSize);
 
                            ReadData(cbbData,
                                iCurrentSocketID,
-                               s);
+                               streamInput);
                        }
                    );
 
