@@ -22,7 +22,7 @@ namespace WinIPCamera
             await Windows.System.Threading.ThreadPool.RunAsync(async delegate
             {
                 int iLastFrameTicks, iStarted;
-                bool bOutofMemoryException;
+                bool bOutOfMemoryException;
                 iLastFrameTicks = Environment.TickCount;
 
                 if (bAudioAvailable && bAudioOn)
@@ -31,10 +31,10 @@ namespace WinIPCamera
                 while (smsp == _smsp && bIsPreviewing)
                 {
                     iStarted = Environment.TickCount;
-                    bOutofMemoryException = false;
-                    int iTotalTime = bAudioAlarmOn ? 10 : 47;
+                    bOutOfMemoryException = false;
+                    int iDelaySteps = bAudioAlarmOn ? 10 : 47;
                     DateTime dtBefore = DateTime.Now;
-                    for (int iTime = 0; iTime < iTotalTime; ++iTime)
+                    for (int iTime = 0; iTime < iDelaySteps; ++iTime)
                     {
                         if (qIMRAS.Count < 4)
                             break;
@@ -73,7 +73,7 @@ namespace WinIPCamera
                         Windows.Storage.Streams.InMemoryRandomAccessStream imras = null;
                         try
                         { imras = await Task.Run(() => GetVideoFrameJPEG()); }
-                        catch (OutOfMemoryException) { bOutofMemoryException = true; }
+                        catch (OutOfMemoryException) { bOutOfMemoryException = true; }
 
                         int iAfterFrame = Environment.TickCount - iStarted;
                         if (imras != null && imras.Size > 0)
@@ -132,7 +132,7 @@ namespace WinIPCamera
 
                                 int iAfterPreview = Environment.TickCount - iStarted;
                             }
-                            catch (OutOfMemoryException) { bOutofMemoryException = true; }
+                            catch (OutOfMemoryException) { bOutOfMemoryException = true; }
                             catch (Exception ex)
                             {
                                 if (!ex.Message.Contains("0x88982F48"))
@@ -140,7 +140,7 @@ namespace WinIPCamera
                             }
                         }
                     }
-                    catch (OutOfMemoryException) { bOutofMemoryException = true; }
+                    catch (OutOfMemoryException) { bOutOfMemoryException = true; }
                     catch (Exception ex)
                     {
                         await Task.Delay(300);
@@ -154,7 +154,7 @@ namespace WinIPCamera
                         continue;
                     }
 
-                    if (bOutofMemoryException)
+                    if (bOutOfMemoryException)
                     {
                         sCaptureError = ClassLibraryUniversal.XRUtils.GetString("out_of_memory_during_jpeg_transcoding_win_ip_camera_requires_about_100_mb_memory_for_streaming_video_") +
                                   ClassLibraryUniversal.XRUtils.GetString("win_ip_camera_has_stopped_streaming_to_free_some_memory_and_will_try_to_restart_");

@@ -289,7 +289,7 @@ namespace WinIPCamera
         }
 
 
-        async Task CleanupMediaCaptureAsync(bool bReinitalizeCameraSettings = true)
+        async Task CleanupMediaCaptureAsync(bool bReinitializeCameraSettings = true)
         {
             using (await alInitializeCapture.LockAsync())
             {
