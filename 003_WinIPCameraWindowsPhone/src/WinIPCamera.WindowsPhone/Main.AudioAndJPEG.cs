@@ -128,8 +128,7 @@ namespace WinIPCamera
                         iAudioUIUpdateLastTimeMS = System.Environment.TickCount;
                         await Task.Delay(1);
 
-                        int level = Math.Max((short)0, asiAudio.Max()) * 100 / 32767;
-                        iAudioVolume = level;
+                        iAudioVolume = Math.Max((short)0, asiAudio.Max()) * 100 / 32767;
                         if (iAudioVolume > iAudioAlarmVolumeThreshold)
                         {
                             if (bAudioAlarmGoing == false && bAudioAlarmOn)
@@ -187,7 +186,7 @@ namespace WinIPCamera
                 for (int i = 0; i < 10; i++)
                 {
                     iLastWorkingPosition = 1;
-                    using (var l = await as_qIMRAS.LockAsync())
+                    using (await as_qIMRAS.LockAsync())
                     {
                         iLastWorkingPosition = 2;
                         if(qIMRAS.Count>1)

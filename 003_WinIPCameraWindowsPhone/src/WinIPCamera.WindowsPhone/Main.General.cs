@@ -62,7 +62,7 @@ namespace WinIPCamera
             bool result = await Utility.ShowConfirmationDialogAsync(XRUtils.GetString("clear_snapshots"), XRUtils.GetString("are_you_sure_you_want_to_delete_all_saved_snapshots_"), "Yes", "No");
             if (result)
             {
-                var folder = await KnownFolders.PicturesLibrary.CreateFolderAsync("WinIPCamera", CreationCollisionOption.ReplaceExisting);
+                await KnownFolders.PicturesLibrary.CreateFolderAsync("WinIPCamera", CreationCollisionOption.ReplaceExisting);
             }
         }
 
