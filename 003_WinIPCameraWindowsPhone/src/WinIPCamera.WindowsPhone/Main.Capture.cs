@@ -25,25 +25,25 @@ namespace WinIPCamera
         private async Task<string> SwitchOnFlashlightAsync()
         {
             string s = XRUtils.GetString("switching_on_the_flashlight_failed_");
-            Utility.AddLogAsync("Access.log", "Requested to switch on the flashlight", "local");
+            Utility.AddLogAsync(App.sAccessLogFileName, "Requested to switch on the flashlight", "local");
             if (bTorchControlSupported)
             {
                 if (bFlashlight)
                 {
                     s = XRUtils.GetString("flashlight_is_already_on_");
-                    Utility.AddLogAsync("Access.log", s, "local");
+                    Utility.AddLogAsync(App.sAccessLogFileName, s, "local");
                 }
                 else
                 {
                     await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => { mcCapture.VideoDeviceController.TorchControl.Enabled = true; });
                     s = XRUtils.GetString("the_flashlight_is_switched_on_");
-                    Utility.AddLogAsync("Access.log", s, "local");
+                    Utility.AddLogAsync(App.sAccessLogFileName, s, "local");
                 }
             }
             else
             {
                 s = XRUtils.GetString("flashlight_is_not_supported_by_the_current_video_capture_device_");
-                Utility.AddLogAsync("Access.log", s, "local");
+                Utility.AddLogAsync(App.sAccessLogFileName, s, "local");
             }
             return s;
         }
@@ -51,25 +51,25 @@ namespace WinIPCamera
         private async Task<string> SwitchOffFlashlightAsync()
         {
             string s = XRUtils.GetString("switching_off_the_flashlight_failed_");
-            Utility.AddLogAsync("Access.log", "Requested to switch off the flashlight", "local");
+            Utility.AddLogAsync(App.sAccessLogFileName, "Requested to switch off the flashlight", "local");
             if (bTorchControlSupported)
             {
                 if (bFlashlight)
                 {
                     await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => { mcCapture.VideoDeviceController.TorchControl.Enabled = false; });
                     s = XRUtils.GetString("the_flashlight_is_switched_off_");
-                    Utility.AddLogAsync("Access.log", s, "local");
+                    Utility.AddLogAsync(App.sAccessLogFileName, s, "local");
                 }
                 else
                 {
                     s = XRUtils.GetString("flashlight_is_already_off_");
-                    Utility.AddLogAsync("Access.log", s, "local");
+                    Utility.AddLogAsync(App.sAccessLogFileName, s, "local");
                 }
             }
             else
             {
                 s = XRUtils.GetString("flashlight_is_not_supported_by_the_current_video_capture_device_");
-                Utility.AddLogAsync("Access.log", s, "local");
+                Utility.AddLogAsync(App.sAccessLogFileName, s, "local");
             }
             return s;
         }

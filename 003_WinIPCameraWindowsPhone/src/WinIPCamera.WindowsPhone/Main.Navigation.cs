@@ -76,9 +76,9 @@ namespace WinIPCamera
         {
             try
             {
-                if (await DoesFileExistAsync(ApplicationData.Current.LocalFolder, "Access.log"))
+                if (await DoesFileExistAsync(ApplicationData.Current.LocalFolder, App.sAccessLogFileName))
                 {
-                    var file = await ApplicationData.Current.LocalFolder.GetFileAsync("Access.log");
+                    var file = await ApplicationData.Current.LocalFolder.GetFileAsync(App.sAccessLogFileName);
 
                     var prop = await file.GetBasicPropertiesAsync();
                     ulong ulSize = prop.Size;

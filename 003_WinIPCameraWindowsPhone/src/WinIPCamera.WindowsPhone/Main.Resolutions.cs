@@ -258,19 +258,19 @@ namespace WinIPCamera
                         });
 
                         sResult = XRUtils.GetString("resolution_has_been_increased_to_") + ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sResult);
+                        Utility.AddLogAsync(App.sAccessLogFileName, sResult);
                     }
                     else
                     {
                         sResult = XRUtils.GetString("unable_to_increase_the_resolution_because_the_current_resolution_is_the_maximum_") +
                           ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sResult);
+                        Utility.AddLogAsync(App.sAccessLogFileName, sResult);
                     }
                 }
                 else
                 {
                     sResult = XRUtils.GetString("there_is_only_one_resolution_");
-                    Utility.AddLogAsync("Access.log", "Requested to increase resolution, but there is only one camera");
+                    Utility.AddLogAsync(App.sAccessLogFileName, "Requested to increase resolution, but there is only one camera");
                 }
             }
             catch (Exception ex)
@@ -296,19 +296,19 @@ namespace WinIPCamera
                         });
 
                         sResult = XRUtils.GetString("resolution_has_been_decreased_to_") + ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sResult);
+                        Utility.AddLogAsync(App.sAccessLogFileName, sResult);
                     }
                     else
                     {
                         sResult = XRUtils.GetString("unable_to_decrease_the_resolution_because_the_current_resolution_is_the_minimum_") + 
                           ResolutionSelected.vep.Width + "x" + ResolutionSelected.vep.Height;
-                        Utility.AddLogAsync("Access.log", sResult);
+                        Utility.AddLogAsync(App.sAccessLogFileName, sResult);
                     }
                 }
                 else
                 {
                     sResult = XRUtils.GetString("there_is_only_one_resolution_");
-                    Utility.AddLogAsync("Access.log", "Requested to increase resolution, but there is only one camera");
+                    Utility.AddLogAsync(App.sAccessLogFileName, "Requested to increase resolution, but there is only one camera");
                 }
             }
             catch (Exception ex)
@@ -337,12 +337,12 @@ namespace WinIPCamera
                 sResult = XRUtils.GetString("camera_has_been_switched_to_") + diNew;
                 await Task.Delay(1000);
 
-                Utility.AddLogAsync("Access.log", sResult);
+                Utility.AddLogAsync(App.sAccessLogFileName, sResult);
             }
             else
             {
                 sResult = XRUtils.GetString("unable_to_switch_camera_because_there_is_only_one_camera_available_");
-                Utility.AddLogAsync("Access.log", sResult);
+                Utility.AddLogAsync(App.sAccessLogFileName, sResult);
             }
             return sResult;
         }

@@ -244,7 +244,7 @@ namespace WinIPCamera
         {
             StorageFolder folderResult = await KnownFolders.PicturesLibrary.CreateFolderAsync("WinIPCamera", CreationCollisionOption.OpenIfExists);
 
-            string s = Utility.GetOrSetDefaultSettingValue<string>("StorageFolderKey", string.Empty);
+            string s = Utility.GetOrSetDefaultSettingValue<string>(App.sStorageFolderKey, string.Empty);
             if (!string.IsNullOrEmpty(s))
             {
                 folderResult = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(s);

@@ -229,7 +229,7 @@ namespace WinIPCamera
                 bDisplayActive = false;
                 await Task.Delay(1000); // wait for streaming to be canceled and media capture to release.
                 // write truncated log file to ensure some not too big, truncation limited to 100K
-                Utility.TruncateLog("Access.log", 100000);
+                Utility.TruncateLog(App.sAccessLogFileName, 100000);
                 deferral.Complete();
                 deferral = null;
             }
