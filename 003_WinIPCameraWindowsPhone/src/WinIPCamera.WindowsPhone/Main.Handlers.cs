@@ -121,7 +121,7 @@ namespace WinIPCamera
         /// <summary>
         /// Runs a remote command that the server hands over (StepServer.DataReq, on the page's thread) and returns its answer
         /// </summary>
-        async Task<string> DataRead(StepServer sender, string sCommand)
+        async Task<string> RunRemoteCommandAsync(StepServer sender, string sCommand)
         {
             switch (sCommand)
             {
@@ -230,7 +230,7 @@ namespace WinIPCamera
 
                 _server = new Microsoft.Samples.SimpleCommunication.StepServer(this);
 
-                _server.DataReq += DataRead;
+                _server.DataReq += RunRemoteCommandAsync;
                 await _server.Start(iPort);
                 await Task.Run(async () =>
                 {
